@@ -1,0 +1,15 @@
+namespace RestaurantPOS.Application;
+
+public sealed record FiscalPaymentWorkflowResult(
+    Domain.Payment Payment,
+    Domain.FiscalTransaction? FiscalTransaction,
+    Exception? FiscalizationError)
+{
+    /// <summary>
+    /// Any state other than Confirmed, or any captured error, marks the payment as needing
+    /// recovery.
+    /// </summary>
+    public bool IsFiscalizationComplete => FiscalTransaction?.Status == Domain.FiscalTransactionStatus.Confirmed && FiscalizationError == null;
+
+    public bool RequiresFiscalRecovery => !IsFiscalizationComplete;
+}

@@ -1,0 +1,17 @@
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Extensions.DependencyInjection;
+using RestaurantPOS.Application;
+using RestaurantPOS.Application.Services;
+using RestaurantPOS.Domain;
+using RestaurantPOS.POS.Localization;
+
+namespace RestaurantPOS.POS.Views;
+
+/// <summary>Which colored panel the Save Table outcome is reported in.</summary>
+public enum SaveTableMessageType
+{
+    Success,
+    Information,
+    Error
+}

@@ -1,0 +1,10 @@
+namespace RestaurantPOS.Infrastructure.Licensing;
+
+public enum LicenseState
+{
+    Trial,
+    Active,
+    Grace,
+    Expired,
+    ClockProblem
+}

@@ -1,0 +1,11 @@
+namespace RestaurantPOS.Infrastructure.Tse;
+
+public enum TseHealth
+{
+    NotNeeded,
+    NotSetUp,
+    StickMissing,
+    DriverMissing,
+    Ready,
+    Cloud
+}

@@ -1,0 +1,11 @@
+namespace RestaurantPOS.Client.Helpers;
+
+public enum StationMode
+{
+    /// <summary>
+    /// Client mode picks the shorter database retry policy.
+    /// </summary>
+    Standalone,
+    Server,
+    Client
+}

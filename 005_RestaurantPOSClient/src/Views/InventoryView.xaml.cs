@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+namespace RestaurantPOS.Client.Views
+{
+    public partial class InventoryView : UserControl
+    {
+        /// <summary>
+        /// Code-behind only loads the XAML; behaviour lives in bindings.
+        /// </summary>
+        public InventoryView()
+        {
+            InitializeComponent();
+        }
+    }
+}

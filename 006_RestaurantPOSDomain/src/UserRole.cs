@@ -1,0 +1,6 @@
+namespace RestaurantPOS.Domain;
+
+/// <summary>
+/// Admin is 0, so an unset UserRole reads as Admin.
+/// </summary>
+public enum UserRole { Admin = 0, Manager = 1, Cashier = 2 }
