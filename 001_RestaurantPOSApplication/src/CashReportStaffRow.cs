@@ -1,5 +1,3 @@
-using RestaurantPOS.Domain.Enums;
-
 namespace RestaurantPOS.Application;
 
 /// <summary>

@@ -6,10 +6,10 @@ public sealed record FiscalCancellationWorkflowResult(
     Exception? FiscalizationError)
 {
     /// <summary>
-    /// Complete only when the transaction reached Voided and no error was captured; a Voided status
-    /// with an error still counts as incomplete.
+    /// Complete only when the transaction reached Cancelled and no error was captured; a Cancelled
+    /// status with an error still counts as incomplete.
     /// </summary>
-    public bool IsFiscalizationComplete => FiscalTransaction?.Status == Domain.FiscalTransactionStatus.Voided && FiscalizationError == null;
+    public bool IsFiscalizationComplete => FiscalTransaction?.Status == Domain.FiscalTransactionStatus.Cancelled && FiscalizationError == null;
 
     public bool RequiresFiscalRecovery => !IsFiscalizationComplete;
 }

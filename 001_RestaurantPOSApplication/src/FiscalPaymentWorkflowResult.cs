@@ -6,10 +6,10 @@ public sealed record FiscalPaymentWorkflowResult(
     Exception? FiscalizationError)
 {
     /// <summary>
-    /// Any state other than Confirmed, or any captured error, marks the payment as needing
+    /// Any state other than Finished, or any captured error, marks the payment as needing
     /// recovery.
     /// </summary>
-    public bool IsFiscalizationComplete => FiscalTransaction?.Status == Domain.FiscalTransactionStatus.Confirmed && FiscalizationError == null;
+    public bool IsFiscalizationComplete => FiscalTransaction?.Status == Domain.FiscalTransactionStatus.Finished && FiscalizationError == null;
 
     public bool RequiresFiscalRecovery => !IsFiscalizationComplete;
 }

@@ -58,7 +58,7 @@ public sealed class FiscalPendingStartRecoveryService
 
         // The store may hand back a non-pending record, so it is rejected here rather than
         // re-promoted.
-        if (pending.Status != FiscalTransactionStatus.Pending)
+        if (pending.Status != FiscalTransactionStatus.PendingStart)
         {
             throw new InvalidOperationException(
                 "The fiscal start operation is not pending.");
@@ -100,9 +100,9 @@ public sealed class FiscalPendingStartRecoveryService
         if (observed is null)
         {
             return new FiscalPendingStartRecoveryResult(
-                pending: pending,
-                promoted: false,
-                message:
+                Transaction: pending,
+                IsResolved: false,
+                Message:
                     "The provider could not confirm a started fiscal transaction. Manual recovery is required.");
         }
 
@@ -140,9 +140,9 @@ public sealed class FiscalPendingStartRecoveryService
                     CancellationToken.None);
 
         return new FiscalPendingStartRecoveryResult(
-            pending: started,
-            promoted: true,
-            message:
+            Transaction: started,
+            IsResolved: true,
+            Message:
                 "The pending fiscal start was reconciled with the provider.");
     }
 

@@ -95,7 +95,7 @@ public sealed class FiscalRecoveryExecutor : IFiscalRecoveryExecutor
         // Recovery only ever moves an open transaction forward; a finished or cancelled one must
         // not be finished or cancelled again.
         if (transaction.Status !=
-            FiscalTransactionStatus.Open)
+            FiscalTransactionStatus.Started)
         {
             throw new InvalidOperationException(
                 "Only open fiscal transactions can be recovered."

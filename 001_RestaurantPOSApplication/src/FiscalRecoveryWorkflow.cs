@@ -169,9 +169,9 @@ public sealed class FiscalRecoveryWorkflow : IFiscalRecoveryWorkflow
         // Both snapshots must be open; an identical snapshot that is no longer open still counts
         // as stale.
         if (originalTransaction.Status !=
-                FiscalTransactionStatus.Open ||
+                FiscalTransactionStatus.Started ||
             currentTransaction.Status !=
-                FiscalTransactionStatus.Open)
+                FiscalTransactionStatus.Started)
         {
             throw Stale();
         }

@@ -22,7 +22,7 @@ public interface IDeliveryOrderService
         int estimatedDeliveryMinutes,
         DeliveryPaymentType paymentType,
         DeliveryPaymentProvider paymentProvider,
-        DeliveryCalculationMode deliveryCalculationMode = DeliveryCalculationMode.None,
+        DeliveryCalculationMode deliveryCalculationMode = DeliveryCalculationMode.Route,
         Guid? deliveryZoneId = null,
         string? deliveryZoneName = null);
 

@@ -94,7 +94,7 @@ public sealed class NoOpFiscalTransactionService : IFiscalTransactionService, IF
         _transactions.Remove(transactionReference);
 
         return Task.FromResult(new FiscalTransactionCompleted(
-            FiscalTransactionStatus.Completed,
+            FiscalTransactionStatus.Finished,
             ProviderNameValue,
             transactionReference,
             null,
