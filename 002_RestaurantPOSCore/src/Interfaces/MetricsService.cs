@@ -32,6 +32,21 @@ namespace RestaurantPOS.Core.Interfaces
         public decimal MarginPercentage => Price > 0 ? (Profit / Price) * 100 : 0;
     }
 
+    public class IngredientConsumptionMetric
+    {
+        public string IngredientName { get; set; } = string.Empty;
+        public string Unit { get; set; } = string.Empty;
+        public decimal ConsumedQuantity { get; set; }
+    }
+
+    public class StockAlertMetric
+    {
+        public string IngredientName { get; set; } = string.Empty;
+        public decimal CurrentStock { get; set; }
+        public decimal MinimumStock { get; set; }
+        public string Unit { get; set; } = string.Empty;
+    }
+
     public interface IMetricsService
     {
         /// <summary>

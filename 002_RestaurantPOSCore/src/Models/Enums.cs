@@ -50,6 +50,15 @@ namespace RestaurantPOS.Core.Models
         Cancelled
     }
 
+    /// <summary>
+    /// How far an order was cancelled; Full leaves none of its lines as sold.
+    /// </summary>
+    public enum OrderCancellationLevel
+    {
+        None = 0,
+        Full = 1
+    }
+
     public enum OrderDiscountType
     {
         None,

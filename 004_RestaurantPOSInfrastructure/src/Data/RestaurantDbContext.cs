@@ -173,7 +173,7 @@ public class RestaurantDbContext : DbContext
 
         modelBuilder.Entity<ProductExtraGroup>()
             .HasOne(pe => pe.Product)
-            .WithMany()
+            .WithMany(p => p.ExtraGroups)
             .HasForeignKey(pe => pe.ProductId)
             .OnDelete(DeleteBehavior.Cascade);
 
@@ -185,7 +185,7 @@ public class RestaurantDbContext : DbContext
 
         modelBuilder.Entity<ProductExtra>()
             .HasOne(pe => pe.Product)
-            .WithMany()
+            .WithMany(p => p.Extras)
             .HasForeignKey(pe => pe.ProductId)
             .OnDelete(DeleteBehavior.Cascade);
 

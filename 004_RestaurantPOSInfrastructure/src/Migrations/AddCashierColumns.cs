@@ -1,10 +1,14 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
+using RestaurantPOS.Infrastructure.Data;
 
 #nullable disable
 
 namespace RestaurantPOS.Infrastructure.Migrations
 {
     /// <inheritdoc />
+    [DbContext(typeof(RestaurantDbContext))]
+    [Migration("20261015090000_AddCashierColumns")]
     public class AddCashierColumns : Migration
     {
         /// <inheritdoc />

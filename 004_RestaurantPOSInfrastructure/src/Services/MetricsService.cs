@@ -32,13 +32,13 @@ public class MetricsService : IMetricsService
         foreach (var prod in products)
         {
             decimal cost = 0;
-            if (prod.InventoryType == InventoryType.Preparado)
+            if (prod.InventoryType == InventoryType.Recipe)
             {
                 cost = recipeDetails
                     .Where(rd => rd.ReferenceId == prod.Id)
                     .Sum(i => i.Quantity * (i.InventoryItem?.CostPerUnit ?? 0));
             }
-            else if (prod.InventoryType == InventoryType.Retail)
+            else if (prod.InventoryType == InventoryType.Direct)
             {
                 if (prod.StockInventoryItemId.HasValue)
                 {
@@ -108,8 +108,8 @@ public class MetricsService : IMetricsService
         decimal totalEstimatedCost = 0;
         foreach (var o in orders)
         {
-            // Eliminated items carry neither product nor extras cost.
-            foreach (var item in o.OrderItems.Where(i => i.Status != ItemStatus.Eliminated))
+            // Cancelled items carry neither product nor extras cost.
+            foreach (var item in o.OrderItems.Where(i => i.Status != ItemStatus.Cancelled))
             {
                 // Cost is looked up by product name, so an item whose product is inactive, has
                 // zero cost or has a name missing from the costed list adds nothing to the
@@ -146,7 +146,7 @@ public class MetricsService : IMetricsService
             .AsNoTracking()
             .Include(t => t.InventoryItem)
             .ThenInclude(i => i.Unit)
-            .Where(t => t.Date >= startDate && t.Date <= endDate && t.Type == TransactionType.OUT)
+            .Where(t => t.Date >= startDate && t.Date <= endDate && t.Type == TransactionType.Sale)
             .ToListAsync();
 
         var consumption = transactions
@@ -190,7 +190,7 @@ public class MetricsService : IMetricsService
             .AsNoTracking()
             .Include(oi => oi.Product)
             .Include(oi => oi.Order)
-            .Where(oi => oi.Order.Status == OrderStatus.Paid && oi.Status != ItemStatus.Eliminated)
+            .Where(oi => oi.Order.Status == OrderStatus.Paid && oi.Status != ItemStatus.Cancelled)
             .Where(oi => oi.Order.Payments.Any(p => p.CreatedAt >= startDate && p.CreatedAt <= endDate))
             .ToListAsync();
 

@@ -1,0 +1,66 @@
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.Extensions.DependencyInjection;
+using RestaurantPOS.Core.Interfaces;
+using RestaurantPOS.Core.Models;
+using RestaurantPOS.Infrastructure.Data;
+using RestaurantPOS.Infrastructure.Services;
+
+namespace RestaurantPOS.Client.Tests;
+
+/// <summary>
+/// The Client's RestaurantDbContext on an in-memory SQLite database (the program uses SQL Server),
+/// created with EnsureCreated and registered as the program registers it (transient).
+/// </summary>
+public sealed class ClientDatabase : IDisposable
+{
+    private readonly SqliteConnection _connection = new("Data Source=:memory:");
+
+    public ServiceProvider Services { get; }
+
+    public ClientDatabase(Action<IServiceCollection>? register = null)
+    {
+        _connection.Open();
+        var services = new ServiceCollection();
+        services.AddDbContext<RestaurantDbContext>(
+            options => options.UseSqlite(_connection).ReplaceService<IModelCustomizer, SqliteModelCustomizer>(),
+            ServiceLifetime.Transient,
+            ServiceLifetime.Transient);
+        services.AddSingleton<ISalesEventService, SalesEventService>();
+        register?.Invoke(services);
+        Services = services.BuildServiceProvider();
+        using var context = NewContext();
+        context.Database.EnsureCreated();
+    }
+
+    public RestaurantDbContext NewContext() => Services.GetRequiredService<RestaurantDbContext>();
+
+    /// <summary>Saves the given entities in one context; their generated ids are set afterwards.</summary>
+    public void Save(params object[] entities)
+    {
+        using var context = NewContext();
+        context.AddRange(entities);
+        context.SaveChanges();
+    }
+
+    public void Dispose()
+    {
+        Services.Dispose();
+        _connection.Dispose();
+    }
+
+    /// <summary>
+    /// Runs the program's own model building, then gives Orders.RowVersion a default: SQLite has
+    /// no rowversion type, so the column would otherwise stay empty and break NOT NULL.
+    /// </summary>
+    private sealed class SqliteModelCustomizer(ModelCustomizerDependencies dependencies)
+        : RelationalModelCustomizer(dependencies)
+    {
+        public override void Customize(ModelBuilder modelBuilder, DbContext context)
+        {
+            base.Customize(modelBuilder, context);
+            modelBuilder.Entity<Order>().Property(order => order.RowVersion).HasDefaultValueSql("randomblob(8)");
+        }
+    }
+}
