@@ -143,7 +143,7 @@ public static class AutoBackup
             return AutoBackupOutcome.NotDue;
         }
         var (ok, _) = await BackupNowAsync(databasePath);
-        return ok ? AutoBackupOutcome.BackedUp : AutoBackupOutcome.Failed;
+        return ok ? AutoBackupOutcome.Done : AutoBackupOutcome.Failed;
     }
 
     /// <summary>

@@ -110,7 +110,7 @@ public sealed class BusinessReceiptService : IBusinessReceiptService
         // A payment counts as cancelled if either its audit trail records a cancellation or its
         // order is cancelled.
         var cancelled = await _context.PaymentAuditEntries.AsNoTracking().AnyAsync(x =>
-            x.PaymentId == paymentId && x.Action == PaymentAuditAction.Cancelled);
+            x.PaymentId == paymentId && x.Action == PaymentAuditAction.Voided);
         if (cancelled || order.Status == OrderStatus.Cancelled)
         {
             throw new InvalidOperationException(

@@ -26,7 +26,7 @@ internal static class CashReportSnapshotBuilder
             .ToListAsync();
         var voidedSet = (await db.PaymentAuditEntries.AsNoTracking()
             .Where(a => a.RestaurantId == restaurantId
-                        && a.Action == PaymentAuditAction.Deleted)
+                        && a.Action == PaymentAuditAction.Voided)
             .Select(a => a.PaymentId).ToListAsync()).ToHashSet();
         // The voided set covers all time, but only voided payments inside the window are counted.
         // They are split off before any total is taken.
@@ -94,7 +94,7 @@ internal static class CashReportSnapshotBuilder
         // No-op providers and blank signatures or serials are not counted.
         var signedOrders = await db.FiscalTransactions.AsNoTracking()
             .Where(f => ids.Contains(f.OrderId)
-                        && f.Status == FiscalTransactionStatus.Completed
+                        && f.Status == FiscalTransactionStatus.Finished
                         && f.SignatureValue != null && f.SignatureValue != ""
                         && f.TseSerialNumber != null && f.TseSerialNumber != ""
                         && f.Provider != "NO-OP" && f.Provider != "NoOp")

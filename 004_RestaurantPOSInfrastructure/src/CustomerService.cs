@@ -190,7 +190,7 @@ public class CustomerService : ICustomerService
 
         // A purchase counts only when the order is closed and its delivery was not cancelled.
         var completed = history
-            .Where(l => l.OrderStatus == OrderStatus.Closed
+            .Where(l => l.OrderStatus == OrderStatus.Paid
                         && l.Status != DeliveryStatus.Cancelled)
             .ToList();
 

@@ -182,10 +182,10 @@ public class DeliveryDriverService : IDeliveryDriverService
             // payment 20 and restaurant tip 2, amount is 22; with a driver tip of 3, amount is 20
             // and tip is 3. With no payments, the order total plus the delivery fee is used.
             var amount = payment?.Count > 0
-                ? payment.Sum(p => p.Amount + (p.TipRecipient == TipRecipient.Restaurant ? p.TipAmount : 0))
+                ? payment.Sum(p => p.Amount + (p.TipRecipient == TipRecipient.BusinessOwner ? p.TipAmount : 0))
                 : order.TotalAmount + delivery.DeliveryFee;
 
-            var tip = payment?.Where(p => p.TipRecipient == TipRecipient.Driver).Sum(p => p.TipAmount) ?? 0;
+            var tip = payment?.Where(p => p.TipRecipient == TipRecipient.Employee).Sum(p => p.TipAmount) ?? 0;
 
             // Empty parts are dropped, so an address without postal code and city has no trailing
             // comma.
@@ -294,7 +294,7 @@ public class DeliveryDriverService : IDeliveryDriverService
 
     private static bool IsCash(DriverDelivery d) =>
         d.Status == DeliveryStatus.Delivered
-        && d.PaymentType == DeliveryPaymentType.Pay
+        && d.PaymentType == DeliveryPaymentType.PayOnDelivery
         && d.Provider == DeliveryPaymentProvider.Cash;
 
     // Einmal verrechnet, immer verrechnet.

@@ -48,7 +48,7 @@ public class DeliveryOrderService : IDeliveryOrderService
     return await _context.DeliveryOrders
       .AsNoTracking()
       .Where(x => x.RestaurantId == restaurantId &&
-                  x.Status != DeliveryStatus.Completed &&
+                  x.Status != DeliveryStatus.Delivered &&
                   x.Status != DeliveryStatus.Cancelled)
       .OrderBy(x => x.CreatedAtUtc)
       .ToListAsync();
@@ -61,7 +61,7 @@ public class DeliveryOrderService : IDeliveryOrderService
     int estimatedDeliveryMinutes,
     DeliveryPaymentType paymentType,
     DeliveryPaymentProvider paymentProvider,
-    DeliveryCalculationMode deliveryCalculationMode = DeliveryCalculationMode.ManualPrice,
+    DeliveryCalculationMode deliveryCalculationMode = DeliveryCalculationMode.Route,
     Guid? deliveryZoneId = null,
     string? deliveryZoneName = null)
   {
@@ -109,7 +109,7 @@ public class DeliveryOrderService : IDeliveryOrderService
     // In Zones mode a zone id and a non-blank name are both required. In every other mode any zone
     // values that were passed in are thrown away, so the zone fields are filled only in Zones
     // mode.
-    if (deliveryCalculationMode == DeliveryCalculationMode.Zones)
+    if (deliveryCalculationMode == DeliveryCalculationMode.Zone)
     {
       if (deliveryZoneId is null || string.IsNullOrWhiteSpace(deliveryZoneName))
         throw new InvalidOperationException(
@@ -140,7 +140,7 @@ public class DeliveryOrderService : IDeliveryOrderService
       City = customer.City,
       CustomerNotes = customer.Notes,
 
-      Status = DeliveryStatus.Pending,
+      Status = DeliveryStatus.New,
       PaymentType = paymentType,
       PaymentProvider = paymentProvider,
 
@@ -176,7 +176,7 @@ public class DeliveryOrderService : IDeliveryOrderService
     // Editing is allowed only while the order is open and the delivery is neither completed nor
     // cancelled.
     if (order is null || order.Status != OrderStatus.Open ||
-        delivery.Status == DeliveryStatus.Completed ||
+        delivery.Status == DeliveryStatus.Delivered ||
         delivery.Status == DeliveryStatus.Cancelled)
       throw new InvalidOperationException(
         "Only active, open delivery orders can be edited.");
@@ -216,7 +216,7 @@ public class DeliveryOrderService : IDeliveryOrderService
       .FirstOrDefaultAsync(x => x.Id == delivery.OrderId && x.RestaurantId == restaurantId);
 
     if (order is null || order.Status != OrderStatus.Open ||
-        delivery.Status == DeliveryStatus.Completed ||
+        delivery.Status == DeliveryStatus.Delivered ||
         delivery.Status == DeliveryStatus.Cancelled)
       throw new InvalidOperationException(
         "Only active, open delivery orders can change payment method.");
@@ -237,7 +237,7 @@ public class DeliveryOrderService : IDeliveryOrderService
 
     var delivery = await GetTrackedAsync(restaurantId, deliveryOrderId);
 
-    if (delivery.Status == DeliveryStatus.Completed ||
+    if (delivery.Status == DeliveryStatus.Delivered ||
         delivery.Status == DeliveryStatus.Cancelled)
       throw new InvalidOperationException(
         "Completed delivery orders cannot be reassigned.");
@@ -270,9 +270,9 @@ public class DeliveryOrderService : IDeliveryOrderService
   {
     Authorize(restaurantId);
 
-    // Completed and Cancelled are routed to their own flows, so they always go through payment
+    // Delivered and Cancelled are routed to their own flows, so they always go through payment
     // settlement or order cancellation and never become a plain status change.
-    if (status == DeliveryStatus.Completed)
+    if (status == DeliveryStatus.Delivered)
     {
       await CompletePayOnDeliveryAsync(restaurantId, deliveryOrderId);
       return;
@@ -286,7 +286,7 @@ public class DeliveryOrderService : IDeliveryOrderService
 
     var delivery = await GetTrackedAsync(restaurantId, deliveryOrderId);
 
-    if (delivery.Status == DeliveryStatus.Completed ||
+    if (delivery.Status == DeliveryStatus.Delivered ||
         delivery.Status == DeliveryStatus.Cancelled)
       throw new InvalidOperationException(
         "Completed delivery orders cannot change status.");
@@ -329,7 +329,7 @@ public class DeliveryOrderService : IDeliveryOrderService
     if (delivery is null)
       throw new InvalidOperationException("Delivery order was not found.");
 
-    if (delivery.Status == DeliveryStatus.Completed ||
+    if (delivery.Status == DeliveryStatus.Delivered ||
         delivery.Status == DeliveryStatus.Cancelled)
       throw new InvalidOperationException(
         "Completed delivery orders cannot be cancelled.");
@@ -384,7 +384,7 @@ public class DeliveryOrderService : IDeliveryOrderService
     if (delivery is null)
       throw new InvalidOperationException("Delivery order was not found.");
 
-    if (delivery.Status == DeliveryStatus.Completed ||
+    if (delivery.Status == DeliveryStatus.Delivered ||
         delivery.Status == DeliveryStatus.Cancelled)
       throw new InvalidOperationException(
         "Completed delivery orders cannot be paid again.");
@@ -435,7 +435,7 @@ public class DeliveryOrderService : IDeliveryOrderService
     // The delivery was read untracked for validation, so it is loaded again here as a tracked
     // entity before its status is changed.
     var tracked = await GetTrackedAsync(restaurantId, deliveryOrderId);
-    tracked.Status = DeliveryStatus.Completed;
+    tracked.Status = DeliveryStatus.Delivered;
     tracked.UpdatedAtUtc = DateTime.UtcNow;
 
     await _context.SaveChangesAsync();
@@ -489,7 +489,7 @@ public class DeliveryOrderService : IDeliveryOrderService
     if (paymentType == DeliveryPaymentType.PaidOnline &&
         paymentProvider is not (
           DeliveryPaymentProvider.PayPal or
-          DeliveryPaymentProvider.Mollie))
+          DeliveryPaymentProvider.Lieferando))
       throw new InvalidOperationException(
         "Paid online must use an online payment provider.");
   }

@@ -137,10 +137,11 @@ public sealed class FirstRunSetupService : IFirstRunSetupService
                 CurrencyCode = normalizedCurrencyCode,
                 IsActive = true,
                 CreatedAt = DateTime.UtcNow,
-                ReceiptPaperSize = ReceiptPaperSize.Mm80
+                ReceiptPaperSize = ReceiptPaperSize.Thermal80mm
             };
 
             _context.Restaurants.Add(restaurant);
+            StarterMenu.AddTo(_context, restaurant);
         }
         else
         {

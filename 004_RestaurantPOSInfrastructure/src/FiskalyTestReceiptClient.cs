@@ -70,7 +70,7 @@ public sealed class FiskalyTestReceiptClient
         if (!SameReceipt(receipt, signedReceipt)) throw new InvalidOperationException("TEST: signed receipt differs from the saved snapshot. Manual review required.");
         var sig = tx.GetProperty("signature");
         if (string.IsNullOrWhiteSpace(Text(sig, "value"))) throw new InvalidOperationException("TEST: missing signature.");
-        return new(FiscalTransactionStatus.Signed, Provider, id, Text(tx, "number"), DateTimeOffset.FromUnixTimeSeconds(tx.GetProperty("time_start").GetInt64()).UtcDateTime, DateTimeOffset.FromUnixTimeSeconds(tx.GetProperty("time_end").GetInt64()).UtcDateTime, Text(sig, "counter"), Text(sig, "value"), Text(tx, "client_serial_number"), Text(tx, "tss_serial_number"));
+        return new(FiscalTransactionStatus.Finished, Provider, id, Text(tx, "number"), DateTimeOffset.FromUnixTimeSeconds(tx.GetProperty("time_start").GetInt64()).UtcDateTime, DateTimeOffset.FromUnixTimeSeconds(tx.GetProperty("time_end").GetInt64()).UtcDateTime, Text(sig, "counter"), Text(sig, "value"), Text(tx, "client_serial_number"), Text(tx, "tss_serial_number"));
     }
     /// <summary>
     /// Compares arrays as sets keyed by rate or payment type, ignoring order; a missing property

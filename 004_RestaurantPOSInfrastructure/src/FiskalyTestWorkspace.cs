@@ -78,7 +78,7 @@ public static class FiskalyTestWorkspace
             if (await File.ReadAllTextAsync(snapshotPath) != snapshot)
                 throw new InvalidOperationException("TEST: payment changed after signing started. Original snapshot preserved; review required.");
         }
-        else if (transaction.Status != FiscalTransactionStatus.Pending)
+        else if (transaction.Status != FiscalTransactionStatus.PendingStart)
         {
             throw new InvalidOperationException("TEST: original receipt snapshot is missing. Restore the TEST files before continuing.");
         }
@@ -96,10 +96,10 @@ public static class FiskalyTestWorkspace
         }
         // Checked after the snapshot comparison, so a retry of a finished payment returns the
         // stored record without signing again.
-        if (transaction.Status == FiscalTransactionStatus.Completed) return transaction;
+        if (transaction.Status == FiscalTransactionStatus.Finished) return transaction;
         var completed = await client.SignAsync(operation, receipt, cancellationToken);
         // A pending record is promoted to started before the completed result is saved.
-        if (transaction.Status == FiscalTransactionStatus.Pending)
+        if (transaction.Status == FiscalTransactionStatus.PendingStart)
             await store.PromotePendingStartAsync(operation, new FiscalTransactionStarted(completed.Provider, completed.TransactionReference, completed.StartedAtUtc));
         return await store.SaveCompletedAsync(completed);
     }

@@ -16,7 +16,7 @@ public sealed class KitchenTicketService : IKitchenTicketService
 
     public async Task<IReadOnlyList<OrderItem>> GetFoodItemsAsync(Order order)
     {
-        authorization.RequirePermission(AppPermission.SellAndPay);
+        authorization.RequirePermission(AppPermission.OperateOrders);
         authorization.RequireRestaurant(order.RestaurantId);
         // Query filters are bypassed so items already on the order still find their product and
         // category; restaurant scoping is applied explicitly instead.

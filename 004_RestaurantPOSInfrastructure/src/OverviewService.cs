@@ -93,7 +93,7 @@ public sealed class OverviewService : IOverviewService
                 x.payment.PaidAt,
                 _context.PaymentAuditEntries.Any(a =>
                     a.PaymentId == x.payment.Id &&
-                    (int)a.Action == (int)PaymentAuditAction.Annullato)))
+                    (int)a.Action == (int)PaymentAuditAction.Voided)))
             .ToListAsync();
     }
 

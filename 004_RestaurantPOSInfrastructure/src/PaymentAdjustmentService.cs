@@ -34,7 +34,7 @@ public class PaymentAdjustmentService : IPaymentAdjustmentService
   if(user.RestaurantId!=order.RestaurantId)throw new UnauthorizedAccessException("The current user cannot void payments for another restaurant.");
   // The payment row is never marked on a void, so the void audit entry is what prevents voiding
   // twice.
-  if(await _context.PaymentAuditEntries.AnyAsync(x=>x.PaymentId==payment.Id&&x.Action==PaymentAuditAction.PaymentVoided))throw new InvalidOperationException("This payment has already been voided.");
+  if(await _context.PaymentAuditEntries.AnyAsync(x=>x.PaymentId==payment.Id&&x.Action==PaymentAuditAction.Voided))throw new InvalidOperationException("This payment has already been voided.");
   if(order.Status!=OrderStatus.Paid)throw new InvalidOperationException("Only a paid order can be voided.");
   // The status change and its audit entry are saved in one transaction, so a failure leaves
   // neither behind.
@@ -45,7 +45,7 @@ public class PaymentAdjustmentService : IPaymentAdjustmentService
    // audit entry copies them as previous values.
    order.Status=OrderStatus.Cancelled;
    order.CancelledAt=DateTime.UtcNow;
-   var audit=new PaymentAuditEntry{RestaurantId=order.RestaurantId,PaymentId=payment.Id,OrderId=order.Id,Action=PaymentAuditAction.PaymentVoided,UserId=user.Id,PreviousPaymentMethod=payment.Method,PreviousTipAmount=payment.TipAmount,PreviousTipRecipient=payment.TipRecipient,Reason=reason,CreatedAtUtc=DateTime.UtcNow};
+   var audit=new PaymentAuditEntry{RestaurantId=order.RestaurantId,PaymentId=payment.Id,OrderId=order.Id,Action=PaymentAuditAction.Voided,UserId=user.Id,PreviousPaymentMethod=payment.Method,PreviousTipAmount=payment.TipAmount,PreviousTipRecipient=payment.TipRecipient,Reason=reason,CreatedAtUtc=DateTime.UtcNow};
    await _context.PaymentAuditEntries.AddAsync(audit);
    await _context.SaveChangesAsync();
    await transaction.CommitAsync();
@@ -83,7 +83,7 @@ public class PaymentAdjustmentService : IPaymentAdjustmentService
   if(user.RestaurantId!=order.RestaurantId)throw new UnauthorizedAccessException("The current user cannot adjust tips for another restaurant.");
   // A payment counts as voided if either a void audit entry exists or its order is already
   // cancelled.
-  if(await _context.PaymentAuditEntries.AnyAsync(x=>x.PaymentId==payment.Id&&x.Action==PaymentAuditAction.PaymentVoided)||order.Status==OrderStatus.Cancelled)throw new InvalidOperationException("A cancelled payment cannot be changed.");
+  if(await _context.PaymentAuditEntries.AnyAsync(x=>x.PaymentId==payment.Id&&x.Action==PaymentAuditAction.Voided)||order.Status==OrderStatus.Cancelled)throw new InvalidOperationException("A cancelled payment cannot be changed.");
   // Only paid orders reach the tip change, so open orders cannot have their tips altered here.
   if(order.Status!=OrderStatus.Paid)throw new InvalidOperationException("Only a paid order can have its tip adjusted.");
   // In add mode the increment becomes the new total, so 5.00 plus 2.50 stores 7.50. The earlier

@@ -208,7 +208,7 @@ public class PaymentService : IPaymentService
             // whatever was sent.
             if (tip.Amount > 0 &&
                 tip.Recipient is not
-                    (TipRecipient.Business or TipRecipient.Staff))
+                    (TipRecipient.BusinessOwner or TipRecipient.Employee))
                 throw new InvalidOperationException(
                     "A valid tip recipient is required.");
 
@@ -515,7 +515,7 @@ public class PaymentService : IPaymentService
 
             if (tip.Amount > 0 &&
                 tip.Recipient is not
-                    (TipRecipient.Business or TipRecipient.Staff))
+                    (TipRecipient.BusinessOwner or TipRecipient.Employee))
                 throw new InvalidOperationException(
                     "A valid tip recipient is required.");
 

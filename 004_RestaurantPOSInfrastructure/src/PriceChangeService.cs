@@ -173,7 +173,7 @@ public sealed partial class PriceChangeService : IPriceChangeService
         }
 
         // -100% or less would make every price zero or negative.
-        if (request.Mode == PriceChangeMode.Percentage && request.Value is <= -100 or > 1000)
+        if (request.Mode == PriceChangeMode.Percent && request.Value is <= -100 or > 1000)
         {
             throw new InvalidOperationException("The percentage must be between -99 and 1000.");
         }
@@ -183,15 +183,15 @@ public sealed partial class PriceChangeService : IPriceChangeService
             throw new InvalidOperationException("The amount is not valid.");
         }
 
-        // Fixed may be zero, which sets the price to nothing; negative prices are refused.
-        if (request.Mode == PriceChangeMode.Fixed && (request.Value < 0 || request.Value > MaxPrice))
+        // SetTo may be zero, which sets the price to nothing; negative prices are refused.
+        if (request.Mode == PriceChangeMode.SetTo && (request.Value < 0 || request.Value > MaxPrice))
         {
             throw new InvalidOperationException("The amount is not valid.");
         }
 
         // A zero percentage or amount changes nothing, so it is refused; zero is a valid fixed
         // price.
-        if (request.Value == 0 && request.Mode != PriceChangeMode.Fixed)
+        if (request.Value == 0 && request.Mode != PriceChangeMode.SetTo)
         {
             throw new InvalidOperationException("Enter a change other than zero.");
         }
@@ -202,16 +202,16 @@ public sealed partial class PriceChangeService : IPriceChangeService
         List<PriceChangeRow> rows, Guid productId, Guid? variantId, string name, string label, string category,
         PriceTargets target, decimal old, PriceChangeRequest request)
     {
-        // A destination without a price is only changed by a fixed price.
-        if (old == 0m && request.Mode != PriceChangeMode.Fixed)
+        // A destination without a price is only changed by SetTo.
+        if (old == 0m && request.Mode != PriceChangeMode.SetTo)
         {
             return;
         }
 
-        // Example: old 12.40 with Percentage 10 gives 13.64.
+        // Example: old 12.40 with Percent 10 gives 13.64.
         decimal next = request.Mode switch
         {
-            PriceChangeMode.Percentage => old * (1m + request.Value / 100m),
+            PriceChangeMode.Percent => old * (1m + request.Value / 100m),
             PriceChangeMode.Amount => old + request.Value,
             _ => request.Value
         };

@@ -97,8 +97,8 @@ public class ReservationService : IReservationService
         reservation.Email = NormalizeOptionalText(reservation.Email);
         reservation.PreOrderNotes = NormalizeOptionalText(reservation.PreOrderNotes);
         reservation.Notes = NormalizeOptionalText(reservation.Notes);
-        // New bookings always start as Pending, whatever status the caller sent.
-        reservation.Status = ReservationStatus.Pending;
+        // New bookings always start as Confirmed, whatever status the caller sent.
+        reservation.Status = ReservationStatus.Confirmed;
 
         // A creation time set by the caller is kept; only an unset one gets the current UTC time.
         if (reservation.CreatedAtUtc == default)

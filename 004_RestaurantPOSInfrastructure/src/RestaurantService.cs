@@ -61,7 +61,7 @@ public class RestaurantService : IRestaurantService
 
     public async Task UpdateAsync(Restaurant restaurant, decimal? amountFactor = null)
     {
-        _authorization.RequirePermission(AppPermission.SettingsManage);
+        _authorization.RequirePermission(AppPermission.ManageSettings);
         ValidateRestaurant(restaurant);
         var existingRestaurant = await _context.Restaurants.FirstOrDefaultAsync(r => r.Id == restaurant.Id);
         if (existingRestaurant == null)
@@ -86,8 +86,8 @@ public class RestaurantService : IRestaurantService
                 o.RestaurantId == existingRestaurant.Id && o.Status == OrderStatus.Open);
             var activeDeliveries = await _context.DeliveryOrders.CountAsync(d =>
                 d.RestaurantId == existingRestaurant.Id
-                && d.Status != DeliveryOrderStatus.Delivered
-                && d.Status != DeliveryOrderStatus.Cancelled);
+                && d.Status != DeliveryStatus.Delivered
+                && d.Status != DeliveryStatus.Cancelled);
 
             // The exception message is a key rather than prose, and the counts travel in Data so
             // the caller can show how many orders and deliveries block the change.
@@ -216,7 +216,7 @@ public class RestaurantService : IRestaurantService
     /// </summary>
     public async Task DeleteAsync(Guid id)
     {
-        _authorization.RequirePermission(AppPermission.SettingsManage);
+        _authorization.RequirePermission(AppPermission.ManageSettings);
         var restaurant = await _context.Restaurants.FirstOrDefaultAsync(r => r.Id == id);
         if (restaurant == null)
             throw new InvalidOperationException("Restaurant was not found.");
@@ -294,6 +294,19 @@ public class RestaurantService : IRestaurantService
     /// <summary>
     /// Turns whitespace-only input into null so that empty settings are never stored as blanks.
     /// </summary>
+    /// <summary>Minutes until take-away food is ready, as set at the till (5 to 120).</summary>
+    public async Task SetPrepMinutesAsync(Guid restaurantId, int minutes)
+    {
+        _authorization.RequirePermission(AppPermission.OperateOrders);
+        _authorization.RequireRestaurant(restaurantId);
+        if (minutes is < 5 or > 120)
+            throw new InvalidOperationException("The preparation time must be between 5 and 120 minutes.");
+        var restaurant = await _context.Restaurants.FirstOrDefaultAsync(r => r.Id == restaurantId)
+            ?? throw new InvalidOperationException("Restaurant not found.");
+        restaurant.PrepMinutes = minutes;
+        await _context.SaveChangesAsync();
+    }
+
     private static string? NormalizeOptional(string? value)
         => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 }

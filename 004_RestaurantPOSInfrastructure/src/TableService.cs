@@ -81,7 +81,7 @@ public class TableService : ITableService
         // example 19:00 with 90 minutes blocks until 20:30.
         var hasUpcomingReservation = await _context.Reservations.AnyAsync(r =>
             r.TableId == tableId &&
-            (r.Status == ReservationStatus.Pending || r.Status == ReservationStatus.Confirmed) &&
+            (r.Status == ReservationStatus.Confirmed || r.Status == ReservationStatus.Confirmed) &&
             r.ReservationDateTime.AddMinutes(r.DurationMinutes) > now);
         if (hasUpcomingReservation)
         {

@@ -56,7 +56,7 @@ public sealed class WorkTimeService : IWorkTimeService
     public async Task<StaffMember> AddEmployeeAsync(Guid restaurantId, string name, string? jobTitle, string? phone)
     {
         Authorize(restaurantId);
-        _authorization.RequirePermission(AppPermission.EditSettings);
+        _authorization.RequirePermission(AppPermission.ManageSettings);
         var (n, t, p) = Clean(name, jobTitle, phone);
         // The name check ignores case and looks only at active employees, so a removed employee's
         // name can be used again.
@@ -71,7 +71,7 @@ public sealed class WorkTimeService : IWorkTimeService
 
     public async Task<StaffMember> UpdateEmployeeAsync(Guid employeeId, string name, string? jobTitle, string? phone)
     {
-        _authorization.RequirePermission(AppPermission.EditSettings);
+        _authorization.RequirePermission(AppPermission.ManageSettings);
         // The restaurant is known only from the loaded row, so its check comes after the lookup.
         var employee = await _context.Employees.SingleOrDefaultAsync(x => x.Id == employeeId && x.IsActive)
             ?? throw new InvalidOperationException("Employee was not found.");
@@ -93,7 +93,7 @@ public sealed class WorkTimeService : IWorkTimeService
 
     public async Task RemoveEmployeeAsync(Guid employeeId)
     {
-        _authorization.RequirePermission(AppPermission.EditSettings);
+        _authorization.RequirePermission(AppPermission.ManageSettings);
         // Inactive rows are found too, so removing twice succeeds.
         var employee = await _context.Employees.SingleOrDefaultAsync(x => x.Id == employeeId)
             ?? throw new InvalidOperationException("Employee was not found.");
@@ -159,7 +159,7 @@ public sealed class WorkTimeService : IWorkTimeService
         return shift;
     }
 
-    public async Task<WorkShift> ClockOutAsync(Guid restaurantId, Guid userId)
+    public async Task<WorkShift?> ClockOutAsync(Guid restaurantId, Guid userId)
     {
         Authorize(restaurantId);
         // If several shifts are open, only the most recent one is closed.
@@ -175,7 +175,7 @@ public sealed class WorkTimeService : IWorkTimeService
 
     public async Task<WorkShift> CorrectAsync(Guid shiftId, DateTime startUtc, DateTime? endUtc)
     {
-        _authorization.RequirePermission(AppPermission.EditSettings);
+        _authorization.RequirePermission(AppPermission.ManageSettings);
         // Unspecified or Local kinds are rejected rather than converted.
         if (startUtc.Kind != DateTimeKind.Utc || endUtc is { Kind: not DateTimeKind.Utc })
             throw new ArgumentException("Times must be UTC.");

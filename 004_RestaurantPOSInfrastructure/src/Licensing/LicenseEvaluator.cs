@@ -40,8 +40,10 @@ public static class LicenseEvaluator
             }
         }
 
-        // With no recorded first run, the trial starts now, so a fresh install gets all 15 days.
-        var firstRun = facts.FirstRunUtc ?? now;
+        // With no recorded first run the database's copy counts, so removing the local state does
+        // not restart the trial; with neither, the trial starts now and a fresh install gets all
+        // 15 days.
+        var firstRun = facts.FirstRunUtc ?? facts.DatabaseCreatedUtc ?? now;
         // One day of slack allows small corrections; e.g. last seen 10:00 on day 5 and now 09:00
         // on day 4 is still fine, but anything earlier is a clock problem.
         if (trusted is not null && now < trusted.Value.AddDays(-1))

@@ -28,14 +28,14 @@ public static class LicenseGuard
     }
 
     /// <summary>
-    /// A brand-new sale: a delivery, a reservation, a 'New' order, or an order line
-    /// that is not added together with its order in a state past 'New'.
+    /// A brand-new sale: a delivery, a reservation, an 'Open' order, or an order line
+    /// that is not added together with its order in a state past 'Open'.
     /// </summary>
     public static bool StartsNewSale(object entity, IReadOnlyCollection<object> addedTogether) => entity switch
     {
-        Order order => order.Status == OrderStatus.New,
+        Order order => order.Status == OrderStatus.Open,
         DeliveryOrder or Reservation => true,
-        OrderItem item => !addedTogether.OfType<Order>().Any(o => o.Id == item.OrderId && o.Status != OrderStatus.New),
+        OrderItem item => !addedTogether.OfType<Order>().Any(o => o.Id == item.OrderId && o.Status != OrderStatus.Open),
         _ => false
     };
 }
