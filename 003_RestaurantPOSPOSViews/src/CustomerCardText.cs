@@ -138,9 +138,9 @@ internal static class CustomerCardText
 
     public static string Status(DeliveryStatus status, OrderStatus orderStatus)
     {
-        // A rejected delivery or canceled order shows as cancelled even if the order status is
+        // A cancelled delivery or cancelled order shows as cancelled even if the order status is
         // Paid.
-        if (status == DeliveryStatus.Rejected || orderStatus == OrderStatus.Canceled)
+        if (status == DeliveryStatus.Cancelled || orderStatus == OrderStatus.Cancelled)
             return T("Cancelled", "Storniert", "ملغى");
         return orderStatus == OrderStatus.Paid
             ? T("Paid", "Bezahlt", "مدفوع")

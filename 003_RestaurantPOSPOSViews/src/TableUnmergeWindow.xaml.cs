@@ -49,7 +49,7 @@ public partial class TableUnmergeWindow : Window
 
     private static string L(string key)
     {
-        return Application.Current
+        return System.Windows.Application.Current
             .TryFindResource(key)
             ?.ToString()
             ?? key;

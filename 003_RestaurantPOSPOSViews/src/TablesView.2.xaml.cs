@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using RestaurantPOS.Application;
-using RestaurantPOS.Application.Services;
 using RestaurantPOS.Domain;
 using RestaurantPOS.POS.Localization;
 

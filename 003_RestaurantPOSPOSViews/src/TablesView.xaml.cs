@@ -414,7 +414,7 @@ public partial class TablesView : UserControl
     /// </summary>
     private static string L(string key)
     {
-        return Application.Current
+        return System.Windows.Application.Current
             .TryFindResource(key)
             ?.ToString()
             ?? key;

@@ -24,7 +24,7 @@ namespace RestaurantPOS.POS.Views
         /// When kitchenItems is null, every item on the order is listed. Otherwise only the given
         /// items are listed, and the item total counts only those.
         /// </summary>
-        public TakeAwayKitchenTicketWindow(Order order, ReceiptPaperSize paperSize = ReceiptPaperSize.ThermalRoll_80mm,
+        public TakeAwayKitchenTicketWindow(Order order, ReceiptPaperSize paperSize = ReceiptPaperSize.Thermal80mm,
             IReadOnlyList<OrderItem>? kitchenItems = null)
         {
             InitializeComponent();
@@ -126,16 +126,16 @@ namespace RestaurantPOS.POS.Views
         private FlowDocument CreatePrintDocument(double printableWidth, double printableHeight)
         {
             // 58 mm and 80 mm rolls are converted to DIPs, and any other size falls back to 80 mm.
-            // The 2-inch roll uses the printer's full printable width.
+            // A4 uses the printer's full printable width.
             var widthDip = _paperSize switch
             {
-                ReceiptPaperSize.ThermalRoll_58mm => MillimetersToDip(58),
-                ReceiptPaperSize.ThermalRoll_2inch => printableWidth,
+                ReceiptPaperSize.Thermal58mm => MillimetersToDip(58),
+                ReceiptPaperSize.A4 => printableWidth,
                 _ => MillimetersToDip(80)
             };
 
-            var fontSize = _paperSize == ReceiptPaperSize.ThermalRoll_2inch ? 13d : 11d;
-            var padding = _paperSize == ReceiptPaperSize.ThermalRoll_2inch ? 35d : 10d;
+            var fontSize = _paperSize == ReceiptPaperSize.A4 ? 13d : 11d;
+            var padding = _paperSize == ReceiptPaperSize.A4 ? 35d : 10d;
             // The page is never wider than the printable area the printer reports.
             var pageWidth = System.Math.Min(widthDip, printableWidth);
 
