@@ -46,7 +46,7 @@ namespace RestaurantPOS.POS.Views
 
         private void CashButton_Click(object sender, RoutedEventArgs e)
         {
-            _selectedPaymentMethod = PaymentMethod.CASH;
+            _selectedPaymentMethod = PaymentMethod.Cash;
             CashDetailsPanel.Visibility = Visibility.Visible;
             SelectedMethodText.Text = L("Payment_MethodCash");
             // OK stays disabled until the recalculation below decides whether the entered cash is
@@ -58,7 +58,7 @@ namespace RestaurantPOS.POS.Views
 
         private void CardButton_Click(object sender, RoutedEventArgs e)
         {
-            _selectedPaymentMethod = PaymentMethod.CARD;
+            _selectedPaymentMethod = PaymentMethod.Card;
             CashDetailsPanel.Visibility = Visibility.Collapsed;
             SelectedMethodText.Text = L("Payment_MethodCard");
             CompletePaymentButton.IsEnabled = true;
@@ -72,7 +72,7 @@ namespace RestaurantPOS.POS.Views
 
         private void UpdateCashCalculation()
         {
-            if (_selectedPaymentMethod != PaymentMethod.CASH) return;
+            if (_selectedPaymentMethod != PaymentMethod.Cash) return;
 
             // An empty amount box counts as exact payment, so OK stays enabled.
             if (string.IsNullOrWhiteSpace(CashReceivedTextBox.Text))
@@ -135,10 +135,10 @@ namespace RestaurantPOS.POS.Views
 
             // This is captured before the tip dialog so the second pass knows whether to assume
             // the exact amount was handed over.
-            var cashEmpty = _selectedPaymentMethod == PaymentMethod.CASH
+            var cashEmpty = _selectedPaymentMethod == PaymentMethod.Cash
                 && string.IsNullOrWhiteSpace(CashReceivedTextBox.Text);
 
-            if (_selectedPaymentMethod == PaymentMethod.CASH)
+            if (_selectedPaymentMethod == PaymentMethod.Cash)
             {
                 if (cashEmpty)
                 {
@@ -180,7 +180,7 @@ namespace RestaurantPOS.POS.Views
             }
             else
             {
-                var tipDialog = new TipWindow(0m, global::RestaurantPOS.Domain.TipRecipient.RESTAURANT) { Owner = this };
+                var tipDialog = new TipWindow(0m, global::RestaurantPOS.Domain.TipRecipient.BusinessOwner) { Owner = this };
                 // Cancelling the tip dialog leaves this window open so the cashier can retry. The
                 // cash fields set above stay as they are until then.
                 if (tipDialog.ShowDialog() != true) return;
@@ -188,7 +188,7 @@ namespace RestaurantPOS.POS.Views
                 TipRecipient = TipAmount > 0 ? tipDialog.SelectedRecipient : null;
             }
 
-            if (SelectedPaymentMethod == PaymentMethod.CASH)
+            if (SelectedPaymentMethod == PaymentMethod.Cash)
             {
                 // For example, a total of 20, a tip of 2 and 25 received gives 3 change. With the
                 // amount box left empty, 22 is recorded as received.

@@ -518,7 +518,7 @@ namespace RestaurantPOS.POS.Views
             // Any paper size other than P58 or A4 falls back to the 80 mm layout.
             return _paperSize switch
             {
-                ReceiptPaperSize.P58 => new PrintLayout(
+                ReceiptPaperSize.Thermal58mm => new PrintLayout(
                     PageWidth: MillimetersToDip(58),
                     PageHeight: printerPrintableHeight,
                     Padding: 8,
