@@ -369,7 +369,7 @@ public class DeliveryOrderService : IDeliveryOrderService
   {
     Authorize(restaurantId);
 
-    // The payment and the Completed status are saved inside one transaction, so a failure at any
+    // The payment and the Delivered status are saved inside one transaction, so a failure at any
     // step before the commit leaves neither of them saved.
     await using var transaction =
       await _context.Database.BeginTransactionAsync();

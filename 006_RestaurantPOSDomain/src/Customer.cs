@@ -7,10 +7,10 @@ public class Customer
     public string FullName { get; set; } = "";
     public string Phone { get; set; } = "";
     public string? Email { get; set; }
-    public string? Street { get; set; }
-    public string? HouseNumber { get; set; }
-    public string? PostalCode { get; set; }
-    public string? City { get; set; }
+    public string Street { get; set; } = "";
+    public string HouseNumber { get; set; } = "";
+    public string PostalCode { get; set; } = "";
+    public string City { get; set; } = "";
     public string? Notes { get; set; }
     public DateTime CreatedAtUtc { get; set; }
     public DateTime UpdatedAtUtc { get; set; }

@@ -20,7 +20,8 @@ public sealed class SignedInUser(User? user) : ICurrentUserContext
 
 /// <summary>
 /// A fresh POS database in memory, set up by the first-run setup (German restaurant, EUR, starter
-/// menu), with the admin signed in. The services are made over it as the program makes them.
+/// menu), with the admin signed in. Each service is made over its own context on the one
+/// connection, as the program makes them per scope.
 /// </summary>
 public sealed class PosDb : IDisposable
 {
@@ -68,6 +69,14 @@ public sealed class PosDb : IDisposable
     /// 11-15 drinks (11 cola 3.20), 16-20 meat, 21-25 pasta.</summary>
     public Task<Product> ProductAsync(int number) => Db.Products.AsNoTracking().SingleAsync(p => p.ProductNumber == number);
 
+    /// <summary>An open order with a first line of the given dish.</summary>
+    public async Task<Order> OrderAsync(OrderType type, int productNumber, int quantity = 1, Guid? tableId = null)
+    {
+        var order = new Order { RestaurantId = RestaurantId, Type = type, TableId = tableId };
+        await Orders.CreateOrderWithFirstItemAsync(order, new OrderItem { ProductId = (await ProductAsync(productNumber)).Id, Quantity = quantity });
+        return order;
+    }
+
     public async Task<Table> TableAsync(int number)
     {
         var table = new Table { RestaurantId = RestaurantId, TableNumber = number, Capacity = 4 };
@@ -75,31 +84,42 @@ public sealed class PosDb : IDisposable
         return table;
     }
 
-    public OrderService Orders => new(Db, Auth);
-    public PaymentService Payments => new(Db, Auth);
-    public PaymentAdjustmentService PaymentAdjustments => new(Db, Auth, Session);
-    public TableService Tables => new(Db, Auth);
-    public ProductService Products => new(Db, Auth);
-    public ProductCategoryService Categories => new(Db, Auth);
-    public ProductPriceVariantService Variants => new(Db, Auth);
-    public AddOnService AddOns => new(Db, Auth);
-    public PriceChangeService PriceChanges => new(Db, Auth);
-    public CustomerService Customers => new(Db, Auth);
-    public DeliveryOrderService Deliveries => new(Db, Auth);
-    public DeliveryDriverService Drivers => new(Db, Auth);
-    public DeliveryZoneService Zones => new(Db, Auth);
-    public ReservationService Reservations => new(Db, Auth);
-    public UserService Users => new(Db, Auth);
-    public WorkTimeService WorkTime => new(Db, Auth);
-    public CashBookService CashBook => new(Db, Auth);
-    public CashClosingService CashClosings => new(Db, Auth, Session);
-    public CashRegisterIdentityService Registers => new(Db, Auth);
-    public BusinessReceiptService BusinessReceipts => new(Db, Auth, Session);
-    public DsfinvkExportService Dsfinvk => new(Db, Auth);
-    public RestaurantService Restaurants => new(Db, Auth);
+    public OrderService Orders => new(Scope(), Auth);
+    public PaymentService Payments => new(Scope(), Auth);
+    public PaymentAdjustmentService PaymentAdjustments => new(Scope(), Auth, Session);
+    public TableService Tables => new(Scope(), Auth);
+    public ProductService Products => new(Scope(), Auth);
+    public ProductCategoryService Categories => new(Scope(), Auth);
+    public ProductPriceVariantService Variants => new(Scope(), Auth);
+    public AddOnService AddOns => new(Scope(), Auth);
+    public PriceChangeService PriceChanges => new(Scope(), Auth);
+    public CustomerService Customers => new(Scope(), Auth);
+    public DeliveryOrderService Deliveries => new(Scope(), Auth);
+    public DeliveryDriverService Drivers => new(Scope(), Auth);
+    public DeliveryZoneService Zones => new(Scope(), Auth);
+    public ReservationService Reservations => new(Scope(), Auth);
+    public UserService Users => new(Scope(), Auth);
+    public WorkTimeService WorkTime => new(Scope(), Auth);
+    public CashBookService CashBook => new(Scope(), Auth);
+    public CashClosingService CashClosings => new(Scope(), Auth, Session);
+    public CashRegisterIdentityService Registers => new(Scope(), Auth);
+    public BusinessReceiptService BusinessReceipts => new(Scope(), Auth, Session);
+    public DsfinvkExportService Dsfinvk => new(Scope(), Auth);
+    public RestaurantService Restaurants => new(Scope(), Auth);
+
+    private readonly List<AppDbContext> _scopes = [];
+
+    /// <summary>A new context on the same database, like one scope of the program.</summary>
+    public AppDbContext Scope()
+    {
+        var db = new AppDbContext(Options);
+        _scopes.Add(db);
+        return db;
+    }
 
     public void Dispose()
     {
+        _scopes.ForEach(db => db.Dispose());
         Db.Dispose();
         Connection.Dispose();
     }
