@@ -2,7 +2,6 @@ using System.Threading;
 using System.Windows;
 using Microsoft.EntityFrameworkCore;
 using RestaurantPOS.Client.Views;
-using RestaurantPOS.Core.Enums;
 using RestaurantPOS.Core.Models;
 using RestaurantPOS.Infrastructure.Data;
 

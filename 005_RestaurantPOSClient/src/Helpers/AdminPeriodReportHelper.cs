@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
-using RestaurantPOS.Core.Entities;
-using RestaurantPOS.Core.Enums;
+using RestaurantPOS.Core.Models;
 using RestaurantPOS.Infrastructure.Data;
 
 namespace RestaurantPOS.Client.Helpers;

@@ -1,5 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using RestaurantPOS.Core.Enums;
+using RestaurantPOS.Core.Models;
 using RestaurantPOS.Infrastructure.Data;
 
 namespace RestaurantPOS.Client.Helpers;
@@ -20,7 +20,7 @@ public sealed class CashDrawerService : ICashDrawerService
         // With several checkout printer configs, whichever row the query returns first is used.
         var receiptConfiguration = await _context.PrinterConfigs
             .AsNoTracking()
-            .FirstOrDefaultAsync(c => c.Zone == PrinterZone.Checkout);
+            .FirstOrDefaultAsync(c => c.Zone == PrintZone.Caja);
 
         // A missing config and a blank printer name both fail before the printer is contacted.
         if (receiptConfiguration is null || string.IsNullOrWhiteSpace(receiptConfiguration.PrinterName))

@@ -8,5 +8,5 @@ public interface IPrinterService
     /// <summary>
     /// Paper width defaults to 58 unless another is passed.
     /// </summary>
-    Task PrintAsync(Order order, IEnumerable<OrderItem> items, string printerName, string title, bool isCancellation, int paperWidth = 58, PrintCutMode cutMode = PrintCutMode.Normal);
+    Task PrintAsync(Order order, IEnumerable<OrderItem> items, string printerName, string title, bool isCancellation, int paperWidth = 58, PrintCutMode cutMode = PrintCutMode.CorteParcial);
 }

@@ -76,7 +76,7 @@ public sealed class InventoryRecipesExcelService
         inventory.Column(8).Hide();
         Style(inventory);
 
-        var productMap = await _db.Products.AsNoTracking().Where(product => product.IsActive && product.InventoryType == InventoryType.RecipeBased).ToDictionaryAsync(product => product.Id);
+        var productMap = await _db.Products.AsNoTracking().Where(product => product.IsActive && product.InventoryType == InventoryType.Recipe).ToDictionaryAsync(product => product.Id);
         var extraMap = await _db.Extras.AsNoTracking().Where(extra => extra.IsActive).ToDictionaryAsync(extra => extra.Id);
         // Only details whose product is active and recipe-based, or whose extra is active, are
         // exported. That keeps the dictionary lookups below from missing a key.
@@ -133,7 +133,7 @@ public sealed class InventoryRecipesExcelService
         {
             _db.ChangeTracker.Clear();
             await using var transaction = await _db.Database.BeginTransactionAsync();
-            var auditChanges = new List<RestaurantPOS.Infrastructure.Services.AuditChangeRow>();
+            var auditChanges = new List<AuditChangeRow>();
             // Inventory is saved before recipes are previewed, but inside the same transaction, so
             // recipe rows can resolve newly created items. A recipe error then rolls back the
             // inventory changes too.
@@ -275,7 +275,7 @@ public sealed class InventoryRecipesExcelService
         {
             _db.ChangeTracker.Clear();
             await using var transaction = await _db.Database.BeginTransactionAsync();
-            var auditChanges = new List<RestaurantPOS.Infrastructure.Services.AuditChangeRow>();
+            var auditChanges = new List<AuditChangeRow>();
             var result = await ApplyInventoryRowsAsync(preview);
             ImportAuditRecorder.Capture(_db, auditChanges);
             await _db.SaveChangesAsync();
@@ -359,7 +359,7 @@ public sealed class InventoryRecipesExcelService
 
     public async Task ExportRecipesAsync(string path)
     {
-        var productMap = await _db.Products.AsNoTracking().Where(product => product.IsActive && product.InventoryType == InventoryType.RecipeBased).ToDictionaryAsync(product => product.Id);
+        var productMap = await _db.Products.AsNoTracking().Where(product => product.IsActive && product.InventoryType == InventoryType.Recipe).ToDictionaryAsync(product => product.Id);
         var extraMap = await _db.Extras.AsNoTracking().Where(extra => extra.IsActive).ToDictionaryAsync(extra => extra.Id);
 
         // The filter limits details to references present in the maps, so the indexing below
@@ -476,7 +476,7 @@ public sealed class InventoryRecipesExcelService
         {
             _db.ChangeTracker.Clear();
             await using var transaction = await _db.Database.BeginTransactionAsync();
-            var auditChanges = new List<RestaurantPOS.Infrastructure.Services.AuditChangeRow>();
+            var auditChanges = new List<AuditChangeRow>();
             var count = await ApplyRecipeRowsAsync(preview);
             ImportAuditRecorder.Capture(_db, auditChanges);
             await _db.SaveChangesAsync();
@@ -501,7 +501,7 @@ public sealed class InventoryRecipesExcelService
                 // A group made only of Eliminar rows turns the product into a non-inventory
                 // product. Any Guardar row makes it recipe-based, and the direct stock link is
                 // cleared in both cases.
-                product.InventoryType = group.All(value => value.Delete) ? InventoryType.None : InventoryType.RecipeBased;
+                product.InventoryType = group.All(value => value.Delete) ? InventoryType.None : InventoryType.Recipe;
                 product.StockInventoryItemId = null;
             }
             // The preview guarantees a non-null item for every non-delete row in a valid preview,

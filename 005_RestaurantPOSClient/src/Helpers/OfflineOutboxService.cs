@@ -221,7 +221,7 @@ public sealed class OfflineOutboxService
         var takeTable = await db.Tables.FirstOrDefaultAsync(t => t.Name == "PARA LLEVAR" || t.Name == "TAKEAWAY_INTERNAL", ct);
         if (takeTable is null)
         {
-            takeTable = new Table { Name = "TAKEAWAY_INTERNAL", Capacity = 0, Status = TableStatus.Available };
+            takeTable = new Table { Name = "TAKEAWAY_INTERNAL", Capacity = 0, Status = TableStatus.Free };
             db.Tables.Add(takeTable);
             await db.SaveChangesAsync(ct);
         }
@@ -248,7 +248,7 @@ public sealed class OfflineOutboxService
                 Quantity = line.Quantity,
                 UnitPrice = line.UnitPrice,
                 Notes = line.Notes,
-                Status = ItemStatus.Sent,
+                Status = ItemStatus.InPreparation,
                 SendState = SendState.Sent
             };
             db.OrderItems.Add(oi);

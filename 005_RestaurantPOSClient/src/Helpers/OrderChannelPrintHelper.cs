@@ -101,8 +101,8 @@ public static class OrderChannelPrintHelper
                 if (preparationArea is null || string.IsNullOrWhiteSpace(preparationArea.PrinterName))
                 {
                     var zone = string.Equals(areaName, "Barra", StringComparison.OrdinalIgnoreCase)
-                        ? PrintZone.Bar
-                        : PrintZone.Kitchen;
+                        ? PrintZone.Barra
+                        : PrintZone.Cocina;
 
                     config = await context.PrinterConfigs
                         .AsNoTracking()
@@ -125,7 +125,7 @@ public static class OrderChannelPrintHelper
                     title,
                     true,
                     (preparationArea?.PaperWidth ?? config?.PaperWidth ?? 58),
-                    preparationArea?.CutMode ?? config?.CutMode ?? PrintCutMode.Full);
+                    preparationArea?.CutMode ?? config?.CutMode ?? PrintCutMode.CorteCompleto);
             }
             catch
             {
@@ -153,6 +153,6 @@ public static class OrderChannelPrintHelper
         if (!string.IsNullOrWhiteSpace(product.CustomAreaName))
             return product.CustomAreaName;
 
-        return product.KitchenArea == KitchenArea.Barra ? "Barra" : "Cocina";
+        return product.KitchenArea == KitchenArea.Bar ? "Barra" : "Cocina";
     }
 }

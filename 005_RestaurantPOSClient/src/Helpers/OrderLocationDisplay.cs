@@ -14,13 +14,13 @@ public static class OrderLocationDisplay
         if (order is null)
             return fallback ?? "Cuenta";
 
-        if (order.IsExternalSale || order.ServiceMode == OrderServiceMode.ExternalNoConsumptionForStaff)
+        if (order.IsExternalSale || order.ServiceMode == OrderServiceMode.External)
             return "VENTA EXTERNA";
 
         if (!string.IsNullOrWhiteSpace(order.AccountLabel))
             return order.AccountLabel.Trim();
 
-        if (order.ServiceMode == OrderServiceMode.Bar)
+        if (order.ServiceMode == OrderServiceMode.BarAccount)
             return $"Cuenta de bar #{order.Id}";
 
         if (order.ServiceMode == OrderServiceMode.Takeaway)

@@ -44,7 +44,7 @@ public static class PrintHelper
 
         try
         {
-            dialog.PrintDocument(doc.DocumentPaginator, "Corte de Caja");
+            dialog.PrintDocument(((IDocumentPaginatorSource)doc).DocumentPaginator, "Corte de Caja");
         }
         catch (Exception ex)
         {
@@ -56,12 +56,12 @@ public static class PrintHelper
 
     public static bool PrintTicket(Order order, IEnumerable<OrderItem> items, decimal totalAmount, string ticketTitle = "Ticket")
     {
-        return PrintTicket(order, items, totalAmount, 0, 0, null, ticketTitle, null, 0, PrintCutMode.FullCut, null, DateTime.Now);
+        return PrintTicket(order, items, totalAmount, 0, 0, null, ticketTitle, null, 0, PrintCutMode.CorteCompleto, null, DateTime.Now);
     }
 
     public static bool PrintTicket(Order order, IEnumerable<OrderItem> items, decimal totalAmount,
         decimal cashAmount, decimal cardAmount, int? orderNumber, string ticketTitle = "Ticket",
-        string? printerName = null, int paperWidth = 0, PrintCutMode cutMode = PrintCutMode.FullCut,
+        string? printerName = null, int paperWidth = 0, PrintCutMode cutMode = PrintCutMode.CorteCompleto,
         string? folioText = null, DateTime? ticketDate = null)
     {
         var configuredWidth = paperWidth > 0 ? paperWidth : 58;
@@ -93,7 +93,7 @@ public static class PrintHelper
         {
             try
             {
-                dialog.PrintDocument(doc.DocumentPaginator, ticketTitle);
+                dialog.PrintDocument(((IDocumentPaginatorSource)doc).DocumentPaginator, ticketTitle);
                 // The cut is sent after the document is handed to the spooler; if printing throws,
                 // no cut is sent.
                 RawPrinter.SendCut(selectedPrinter, cutMode);
@@ -111,7 +111,7 @@ public static class PrintHelper
         }
         else
         {
-            dialog.PrintDocument(doc.DocumentPaginator, ticketTitle);
+            dialog.PrintDocument(((IDocumentPaginatorSource)doc).DocumentPaginator, ticketTitle);
         }
 
         return true;
@@ -155,7 +155,7 @@ public static class PrintHelper
         {
             try
             {
-                dialog.PrintDocument(doc.DocumentPaginator, "Ticket Dividido");
+                dialog.PrintDocument(((IDocumentPaginatorSource)doc).DocumentPaginator, "Ticket Dividido");
             }
             catch (Exception ex)
             {
@@ -168,7 +168,7 @@ public static class PrintHelper
         }
         else
         {
-            dialog.PrintDocument(doc.DocumentPaginator, "Ticket Dividido");
+            dialog.PrintDocument(((IDocumentPaginatorSource)doc).DocumentPaginator, "Ticket Dividido");
         }
     }
 
@@ -184,7 +184,7 @@ public static class PrintHelper
         {
             // The cash cut reads the ticket zone settings, so it uses the same printer and roll as
             // receipts.
-            var config = GetPrinterConfig(ResolveConnectionString(), PrintZone.Ticket);
+            var config = GetPrinterConfig(ResolveConnectionString(), PrintZone.Caja);
             if (config is not null)
             {
                 if (config.PaperWidth > 0)
@@ -213,7 +213,7 @@ public static class PrintHelper
             {
                 // A failure here gets one retry on the alternate LocalDB instance, only when the
                 // connection string names the default instance.
-                ticketConfig = GetPrinterConfig(connString, PrintZone.Ticket);
+                ticketConfig = GetPrinterConfig(connString, PrintZone.Caja);
             }
             catch
             {
@@ -221,7 +221,7 @@ public static class PrintHelper
                 if (connString.Contains("(localdb)\\MSSQLLocalDB"))
                 {
                     var fallbackConnString = connString.Replace("(localdb)\\MSSQLLocalDB", "(localdb)\\v11.0");
-                    try { ticketConfig = GetPrinterConfig(fallbackConnString, PrintZone.Ticket); } catch { }
+                    try { ticketConfig = GetPrinterConfig(fallbackConnString, PrintZone.Caja); } catch { }
                 }
             }
 

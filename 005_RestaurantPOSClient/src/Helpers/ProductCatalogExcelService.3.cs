@@ -1,10 +1,8 @@
 using System.Net.Http;
 using System.Net.Http.Json;
 using Microsoft.Win32;
-using MaterialDesignThemes.Wpf;
 using Microsoft.EntityFrameworkCore;
-using RestaurantPOS.Client.Services;
-using RestaurantPOS.Core.Entities;
+using RestaurantPOS.Core.Models;
 using RestaurantPOS.Infrastructure.Data;
 
 namespace RestaurantPOS.Client.Helpers;

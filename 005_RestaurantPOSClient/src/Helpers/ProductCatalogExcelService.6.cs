@@ -233,6 +233,6 @@ public sealed partial class ProductCatalogExcelService
         var willReplaceImages = importData.Products.Count(row => row.HasImage);
         // Updates are the kept products not being created. For example, 10 kept rows with 3
         // creations report 7 updates.
-        return new ProductCatalogImportPreview(importData, errors, willCreate, importData.Products.Count - willCreate, rowIdentityErrors, recipeIdentityErrors, willReplaceImages);
+        return new ProductCatalogImportPreview(importData, errors, importData.Products.Count - willCreate, willCreate, rowIdentityErrors, recipeIdentityErrors, willReplaceImages);
     }
 }

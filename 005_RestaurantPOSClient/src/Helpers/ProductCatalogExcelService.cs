@@ -301,11 +301,17 @@ public sealed partial class ProductCatalogExcelService
     private static IEnumerable<string> SplitNames(string value) => value.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase);
     private static bool IsBuiltInArea(string area) => area.Equals("Cocina", StringComparison.OrdinalIgnoreCase) || area.Equals("Barra", StringComparison.OrdinalIgnoreCase) || area.Equals("Ambos", StringComparison.OrdinalIgnoreCase);
     private static bool IsProductRecipeType(string type) => string.Equals(type, "producto", StringComparison.OrdinalIgnoreCase) || string.Equals(type, "product", StringComparison.OrdinalIgnoreCase);
+    private static bool IsExtraRecipeType(string type) => string.Equals(type, "extra", StringComparison.OrdinalIgnoreCase);
+    /// <summary>
+    /// A row creates a product when it names none by Id or GlobalId; a GlobalId row only creates
+    /// when no product holds or adopts it, which the import decides against the database.
+    /// </summary>
+    private static bool IsCreatingProduct(ProductRow row) => row.Id is null && row.GlobalId is null;
     private static string NormalizeRecipeType(string type) => IsProductRecipeType(type) ? "producto" : type.Trim().ToLowerInvariant();
     /// <summary>
     /// Any name other than the three built-in ones is kept as a custom area name in the second
     /// value, with Cocina as its base type.
     /// </summary>
-    private static (KitchenArea type, string? customAreaGlobalId) ParseArea(string value) => value.Trim().ToLowerInvariant() switch { "barra" => (KitchenArea.Barra, null), "ambos" => (KitchenArea.Ambos, null), "cocina" => (KitchenArea.Cocina, null), _ => (KitchenArea.Cocina, value.Trim()) };
-    private static string AreaName(KitchenArea value) => value switch { KitchenArea.Barra => "Barra", KitchenArea.Ambos => "Ambos", _ => "Cocina" };
+    private static (KitchenArea type, string? customAreaGlobalId) ParseArea(string value) => value.Trim().ToLowerInvariant() switch { "barra" => (KitchenArea.Bar, null), "ambos" => (KitchenArea.Both, null), "cocina" => (KitchenArea.Kitchen, null), _ => (KitchenArea.Kitchen, value.Trim()) };
+    private static string AreaName(KitchenArea value) => value switch { KitchenArea.Bar => "Barra", KitchenArea.Both => "Ambos", _ => "Cocina" };
 }

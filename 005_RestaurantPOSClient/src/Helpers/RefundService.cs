@@ -49,7 +49,7 @@ public sealed class RefundService : IRefundService
         while (await reader.ReadAsync()) refunded[reader.GetInt32(0)] = reader.GetInt32(1);
         // Cancelled lines are excluded here and also get no discount share, which matches the net
         // calculation.
-        return order.OrderItems.Where(i => i.Status != ItemStatus.Cancelado).Select(item =>
+        return order.OrderItems.Where(i => i.Status != ItemStatus.Cancelled).Select(item =>
         {
             var unitNet = decimal.Round(
                 netLineTotals.GetValueOrDefault(item.Id) / Math.Max(1, item.Quantity),
@@ -61,7 +61,7 @@ public sealed class RefundService : IRefundService
 
     private static Dictionary<int, decimal> CalculateNetLineTotals(Order order)
     {
-        var activeItems = order.OrderItems.Where(item => item.Status != ItemStatus.Cancelado).ToList();
+        var activeItems = order.OrderItems.Where(item => item.Status != ItemStatus.Cancelled).ToList();
         var grossByItem = activeItems.ToDictionary(
             item => item.Id,
             item =>
@@ -252,7 +252,7 @@ public sealed class RefundService : IRefundService
             // Without any unattributed sale movements, a line with no movements of its own is
             // taken to have used no stock, and nothing is restored.
             if (!hasUnattributedTransactions) continue;
-            if (item.Product?.InventoryType == InventoryType.Item
+            if (item.Product?.InventoryType == InventoryType.Direct
                 && item.Product.StockInventoryItemId.HasValue)
             {
                 Add(additions, item.Id, item.Product.StockInventoryItemId.Value, row.Quantity);
@@ -282,7 +282,7 @@ public sealed class RefundService : IRefundService
             inventoryItem.LastUpdated = DateTime.Now;
             _db.InventoryTransactions.Add(new InventoryTransaction
             {
-                InventoryItemId = inventoryItem.Id, Type = TransactionType.Refund, Quantity = quantity,
+                InventoryItemId = inventoryItem.Id, Type = TransactionType.Adjustment, Quantity = quantity,
                 ReferenceId = orderId, OrderItemId = entry.Key.Line,
                 Note = $"Restauración por devolución de venta #{orderId}", Date = DateTime.Now
             });
@@ -435,7 +435,7 @@ public sealed class RefundService : IRefundService
                 .Include(o => o.OrderItems).ThenInclude(i => i.Product).Include(o => o.OrderItems).ThenInclude(i => i.Extras).ThenInclude(e => e.Extra)
                 .FirstOrDefaultAsync(o => o.Id == orderId);
             if (order == null) return await RollbackAsync(transaction, "Venta no encontrada.");
-            if (order.Status != OrderStatus.Pagado) return await RollbackAsync(transaction, "Sólo se pueden devolver ventas pagadas.");
+            if (order.Status != OrderStatus.Paid) return await RollbackAsync(transaction, "Sólo se pueden devolver ventas pagadas.");
             // Refunds without item rows cannot be matched to lines or quantities, so available
             // quantities cannot be trusted. The check is repeated here inside the transaction
             // because the listing check may be out of date.
@@ -532,7 +532,7 @@ public sealed class RefundService : IRefundService
                 {
                     TerminalId = terminal.Id > 0 ? terminal.Id : null,
                     TerminalCodeSnapshot = terminal.Code, CashRegisterId = register.Id,
-                    Type = CashDrawerMovementType.Expense, Amount = -cashPart,
+                    Type = CashDrawerMovementType.Adjustment, Amount = -cashPart,
                     Reason = $"{(kind == RefundKind.Void ? "Anulación" : "Reembolso")} venta #{order.Id}: {reason}",
                     CreatedByUserId = authorizedByUserId, AuthorizedByUserId = authorizedByUserId,
                     CreatedAt = DateTime.Now

@@ -155,7 +155,7 @@ public sealed class ReliableInventoryService : IInventoryService, IDisposable
                     // Example: cola directly from StockInventoryItemId
                     // -----------------------------------------
                     if (item.Product?.InventoryType ==
-                        InventoryType.DirectStock)
+                        InventoryType.Direct)
                     {
                         if (!item.Product.StockInventoryItemId.HasValue)
                         {
@@ -453,7 +453,7 @@ public sealed class ReliableInventoryService : IInventoryService, IDisposable
             if (!products.TryGetValue(item.ProductId, out var product))
                 return $"No se encontró el producto #{item.ProductId}.";
 
-            if (product.InventoryType == InventoryType.DirectStock)
+            if (product.InventoryType == InventoryType.Direct)
             {
                 if (!product.StockInventoryItemId.HasValue)
                 {

@@ -102,7 +102,7 @@ public sealed partial class ReliableMetricsService : IMetricsService
     {
         var movements = await _db.InventoryTransactions.AsNoTracking()
             .Include(t => t.InventoryItem).ThenInclude(i => i.Unit)
-            .Where(t => t.Date >= startDate && t.Date <= endDate && t.Type == InventoryTransactionType.Sale)
+            .Where(t => t.Date >= startDate && t.Date <= endDate && t.Type == TransactionType.Sale)
             .ToListAsync();
         return movements.GroupBy(t => new { t.InventoryItemId, t.InventoryItem.Name, Unit = t.InventoryItem.Unit.Abbreviation })
             .Select(g => new IngredientConsumptionMetric { IngredientName = g.Key.Name, Unit = g.Key.Unit, ConsumedQuantity = -g.Sum(t => t.Quantity) })
@@ -210,6 +210,53 @@ public sealed partial class ReliableMetricsService : IMetricsService
     }
 
     private sealed record RefundProductMetric(int ProductId, string ProductName, int Quantity, decimal Amount);
+
+    /// <summary>
+    /// Current unit cost per product and per extra: a recipe product costs its "producto" recipe
+    /// lines at today's ingredient cost, a direct-stock product its stock item's cost per unit, an
+    /// extra its "extra" recipe lines. Ids without a cost are left out of the maps.
+    /// </summary>
+    private async Task<(Dictionary<int, decimal>, Dictionary<int, decimal>)> LoadCostMapsAsync(
+        IEnumerable<int> productIds,
+        IEnumerable<int> extraIds)
+    {
+        var productIdList = productIds.Distinct().ToList();
+        var extraIdList = extraIds.Distinct().ToList();
+        var products = await _db.Products.AsNoTracking()
+            .Where(p => productIdList.Contains(p.Id))
+            .Select(p => new { p.Id, p.InventoryType, p.StockInventoryItemId })
+            .ToListAsync();
+        var details = await _db.RecipeDetails.AsNoTracking()
+            .Include(d => d.InventoryItem)
+            .Where(d => (d.Type == "producto" && productIdList.Contains(d.ReferenceId))
+                     || (d.Type == "extra" && extraIdList.Contains(d.ReferenceId)))
+            .ToListAsync();
+        var stockItemIds = products.Where(p => p.StockInventoryItemId.HasValue).Select(p => p.StockInventoryItemId!.Value).ToList();
+        var stockCosts = await _db.InventoryItems.AsNoTracking()
+            .Where(i => stockItemIds.Contains(i.Id))
+            .ToDictionaryAsync(i => i.Id, i => i.CostPerUnit);
+
+        var productCosts = new Dictionary<int, decimal>();
+        foreach (var product in products)
+        {
+            var cost = product.InventoryType switch
+            {
+                InventoryType.Recipe => details
+                    .Where(d => d.Type == "producto" && d.ReferenceId == product.Id)
+                    .Sum(d => d.Quantity * (d.InventoryItem?.CostPerUnit ?? 0m)),
+                InventoryType.Direct when product.StockInventoryItemId.HasValue =>
+                    stockCosts.GetValueOrDefault(product.StockInventoryItemId.Value),
+                _ => 0m
+            };
+            if (cost > 0) productCosts[product.Id] = cost;
+        }
+
+        var extraCosts = details
+            .Where(d => d.Type == "extra")
+            .GroupBy(d => d.ReferenceId)
+            .ToDictionary(g => g.Key, g => g.Sum(d => d.Quantity * (d.InventoryItem?.CostPerUnit ?? 0m)));
+        return (productCosts, extraCosts);
+    }
 
     private async Task<List<OrderItem>> LoadSoldItemsAsync(IEnumerable<int> orderIds)
     {

@@ -283,7 +283,7 @@ public sealed class TerminalContext
 
         var preferredMode = stationMode switch
         {
-            StationMode.Server => TerminalMode.StandaloneOrServer,
+            StationMode.Server => TerminalMode.Server,
             StationMode.Client => TerminalMode.Client,
             _ => settings.Mode
         };

@@ -5,7 +5,6 @@ using System.Printing;
 using System.Threading.Tasks;
 using System.Windows.Documents;
 using System.Windows.Media;
-using RestaurantPOS.Client.Services;
 using RestaurantPOS.Core.Models;
 
 namespace RestaurantPOS.Client.Helpers
@@ -30,7 +29,7 @@ namespace RestaurantPOS.Client.Helpers
             return list.Distinct().ToList();
         }
 
-        public Task PrintAsync(Order order, IEnumerable<OrderItem> items, string printerName, string title, bool isCancellation, int paperWidth = 58, PrintCutMode cutMode = PrintCutMode.None)
+        public Task PrintAsync(Order order, IEnumerable<OrderItem> items, string printerName, string title, bool isCancellation, int paperWidth = 58, PrintCutMode cutMode = PrintCutMode.SinCorte)
         {
             // Snapshot the order on the calling thread before Task.Run; the print work then
             // touches only plain copies, never the caller's order, table, product or extra

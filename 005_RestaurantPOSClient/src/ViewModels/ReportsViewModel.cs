@@ -3,12 +3,8 @@ using System.Windows;
 using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
-using RestaurantPOS.Client.Data;
 using RestaurantPOS.Core.Models;
-using RestaurantPOS.Client.Features.Cash.Domain;
 using RestaurantPOS.Client.Helpers;
-using RestaurantPOS.Client.Services;
-using RestaurantPOS.Core.Models.Loyalty;
 
 namespace RestaurantPOS.Client.ViewModels
 {

@@ -23,7 +23,7 @@ public partial class SplitBillPerson : ObservableObject
     public bool HasDiscount => DiscountAmount > 0;
     public bool HasPromotionDiscount => PromotionDiscountAmount > 0;
     public string DiscountLabel => DiscountAmount <= 0 ? string.Empty :
-        DiscountType == OrderDiscountType.Percentage ? $"Descuento {DiscountValue:0.##}%" :
+        DiscountType == OrderDiscountType.Percent ? $"Descuento {DiscountValue:0.##}%" :
         $"Descuento {DiscountValue:C}";
 
     public ObservableCollection<SplitBillItem> Items { get; } = new();
@@ -40,8 +40,8 @@ public partial class SplitBillPerson : ObservableObject
         // A percentage applies to the amount left after promotions: 10% of (50 - 5) gives 4.50.
         var discount = DiscountType switch
         {
-            OrderDiscountType.Percentage => discountableSubtotal * (DiscountValue / 100m),
-            OrderDiscountType.Amount => DiscountValue,
+            OrderDiscountType.Percent => discountableSubtotal * (DiscountValue / 100m),
+            OrderDiscountType.FixedAmount => DiscountValue,
             _ => 0
         };
         // The discount is clamped to 0..discountableSubtotal before rounding to cents, so a fixed

@@ -25,7 +25,7 @@ public static class CashCutProductQueryService
             .Include(item => item.Product)
             .Include(item => item.Extras)
                 .ThenInclude(extra => extra.Extra)
-            .Where(item => ids.Contains(item.OrderId) && item.Status != OrderItemStatus.Cancelled)
+            .Where(item => ids.Contains(item.OrderId) && item.Status != ItemStatus.Cancelled)
             .ToListAsync();
 
         // Products group by name, so two products sharing a name merge into one row; a missing

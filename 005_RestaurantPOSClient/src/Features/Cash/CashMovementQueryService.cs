@@ -16,8 +16,8 @@ public static class CashMovementQueryService
         return context.CashDrawerMovements
             .AsNoTracking()
             .Where(movement => movement.CashRegisterId == cashRegisterId)
-            .Where(movement => movement.Type == CashDrawerMovementType.Income
-                            || movement.Type == CashDrawerMovementType.Expense
+            .Where(movement => movement.Type == CashDrawerMovementType.Deposit
+                            || movement.Type == CashDrawerMovementType.Withdrawal
                             || movement.Type == CashDrawerMovementType.Adjustment)
             .OrderBy(movement => movement.CreatedAt)
             .ToListAsync();

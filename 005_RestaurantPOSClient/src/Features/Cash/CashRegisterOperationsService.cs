@@ -45,7 +45,7 @@ public sealed class CashRegisterOperationsService
             TerminalId = terminal.Id,
             TerminalCodeSnapshot = terminal.Code,
             CashRegister = cashRegister,
-            Type = CashDrawerMovementType.Open,
+            Type = CashDrawerMovementType.Opening,
             Amount = openingBalance,
             Reason = "Fondo inicial",
             CreatedByUserId = userId,

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using RestaurantPOS.Core.Enums;
 using RestaurantPOS.Core.Models;
 using RestaurantPOS.Infrastructure.Data;
 
@@ -45,10 +44,10 @@ public sealed class DashboardMetricsService
         var activeTables = await context.Orders
             .AsNoTracking()
             .Where(order =>
-                order.Status != OrderStatus.Served
+                order.Status != OrderStatus.Closed
                 && order.Status != OrderStatus.Paid
                 && order.Status != OrderStatus.Cancelled
-                && order.Table is not null
+                && order.Table != null
                 && order.Table.Name != "TAKEAWAY_INTERNAL"
                 && order.Table.Name != "PARA LLEVAR"
                 && order.Table.Name != "PEDIDOS_INTERNAL")
@@ -65,10 +64,10 @@ public sealed class DashboardMetricsService
 
         // These count order items, not whole orders.
         var preparingOrders = await context.OrderItems
-            .CountAsync(item => item.Status == OrderItemStatus.Preparing);
+            .CountAsync(item => item.Status == ItemStatus.InPreparation);
 
         var readyOrders = await context.OrderItems
-            .CountAsync(item => item.Status == OrderItemStatus.Ready);
+            .CountAsync(item => item.Status == ItemStatus.Ready);
 
         // With no tables left after the filter the query returns no group, so counters is null and
         // each count falls back to zero.

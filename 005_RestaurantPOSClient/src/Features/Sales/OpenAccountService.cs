@@ -24,7 +24,7 @@ public sealed class OpenAccountService
         var order = new Order
         {
             TableId = null,
-            ServiceMode = OrderServiceMode.Bar,
+            ServiceMode = OrderServiceMode.BarAccount,
             AccountLabel = NormalizeLabel(label),
             UserId = userId,
             Status = OrderStatus.Open,
@@ -137,7 +137,7 @@ public sealed class OpenAccountService
                     }
 
                     order.TableId = targetTableId;
-                    order.ServiceMode = OrderServiceMode.DiningTable;
+                    order.ServiceMode = OrderServiceMode.Table;
                     order.AccountLabel = string.Empty;
                     targetTable.Status = TableStatus.Occupied;
                     await ActivateTableLinkAsync(order.Id, targetTable, actorUserId, isPrimary: true, cancellationToken);
@@ -279,7 +279,7 @@ public sealed class OpenAccountService
                 var newOrder = new Order
                 {
                     TableId = tableId,
-                    ServiceMode = OrderServiceMode.DiningTable,
+                    ServiceMode = OrderServiceMode.Table,
                     UserId = order.UserId,
                     Status = order.Status,
                     CreatedAt = DateTime.Now
@@ -359,7 +359,7 @@ public sealed class OpenAccountService
         }
 
         order.TableId = primaryTable.Id;
-        order.ServiceMode = OrderServiceMode.DiningTable;
+        order.ServiceMode = OrderServiceMode.Table;
         // Primary table name comes first, so joining "Mesa 3" into "Mesa 1" gives the label "Mesa
         // 1:3".
         var names = links
@@ -439,7 +439,7 @@ public sealed class OpenAccountService
         }
 
         target.TableId = primaryTable.Id;
-        target.ServiceMode = OrderServiceMode.DiningTable;
+        target.ServiceMode = OrderServiceMode.Table;
         var names = targetLinks
             .OrderByDescending(link => link.IsPrimary)
             .Select(link => link.TableNameSnapshot)
@@ -457,7 +457,7 @@ public sealed class OpenAccountService
         // and DiscountValue 15.
         if (target.DiscountAmount > 0)
         {
-            target.DiscountType = OrderDiscountType.Amount;
+            target.DiscountType = OrderDiscountType.FixedAmount;
             target.DiscountValue = target.DiscountAmount;
         }
         // An Open target takes the source's status; any other target status is kept.
@@ -483,7 +483,7 @@ public sealed class OpenAccountService
             ?? throw new InvalidOperationException("No se encontró la cuenta.");
         // Any of these conditions means the account is closed, so moves, merges, transfers and
         // splits are refused.
-        if (order.MergedIntoOrderId is not null || order.Status is OrderStatus.Cancelled or OrderStatus.Paid or OrderStatus.Merged)
+        if (order.MergedIntoOrderId is not null || order.Status is OrderStatus.Cancelled or OrderStatus.Paid or OrderStatus.Cancelled)
         {
             throw new InvalidOperationException("La cuenta ya no está abierta.");
         }
@@ -505,7 +505,7 @@ public sealed class OpenAccountService
                 link.Order.MergedIntoOrderId == null &&
                 link.Order.Status != OrderStatus.Cancelled &&
                 link.Order.Status != OrderStatus.Paid &&
-                link.Order.Status != OrderStatus.Merged)
+                link.Order.Status != OrderStatus.Cancelled)
             .Select(link => (int?)link.OrderId)
             .FirstOrDefaultAsync(cancellationToken);
         if (linkedOrderId is not null) return linkedOrderId;
@@ -517,7 +517,7 @@ public sealed class OpenAccountService
                 order.MergedIntoOrderId == null &&
                 order.Status != OrderStatus.Cancelled &&
                 order.Status != OrderStatus.Paid &&
-                order.Status != OrderStatus.Merged)
+                order.Status != OrderStatus.Cancelled)
             .Select(order => (int?)order.Id)
             .FirstOrDefaultAsync(cancellationToken);
     }
@@ -581,7 +581,7 @@ public sealed class OpenAccountService
             return "Cuenta combinada";
         }
 
-        if (order.ServiceMode == OrderServiceMode.Bar)
+        if (order.ServiceMode == OrderServiceMode.BarAccount)
         {
             return string.IsNullOrWhiteSpace(order.AccountLabel)
                 ? $"Cuenta de bar #{order.Id}"

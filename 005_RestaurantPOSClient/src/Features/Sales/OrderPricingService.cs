@@ -29,7 +29,7 @@ public sealed class OrderPricingService
 
         decimal amount = type switch
         {
-            OrderDiscountType.Percentage => baseTotal * (value / 100m),
+            OrderDiscountType.Percent => baseTotal * (value / 100m),
             OrderDiscountType.FixedAmount => value,
             _ => 0m
         };
@@ -45,7 +45,7 @@ public sealed class OrderPricingService
         if (amount <= 0m) return string.Empty;
         return type switch
         {
-            OrderDiscountType.Percentage => $"Descuento {value:0.##}%",
+            OrderDiscountType.Percent => $"Descuento {value:0.##}%",
             OrderDiscountType.FixedAmount => $"Descuento {value:C}",
             _ => "Descuento"
         };

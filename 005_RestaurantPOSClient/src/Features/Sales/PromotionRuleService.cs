@@ -31,7 +31,7 @@ public sealed class PromotionRuleService
         // With no date given, promotions are looked up for the current local time.
         var promotions = await _catalog.GetActiveAutomaticAsync(date ?? DateTime.Now, cancellationToken);
         var items = order.OrderItems
-            .Where(item => item.Status != ItemStatus.VOID)
+            .Where(item => item.Status != ItemStatus.Cancelled)
             .ToList();
 
         // With no live items or no active promotions the result is empty, leaving its default
@@ -58,7 +58,7 @@ public sealed class PromotionRuleService
         var total = 0m;
 
         var comboCandidates = promotions
-            .Where(promotion => promotion.Type == PromotionType.COMBO)
+            .Where(promotion => promotion.Type == PromotionType.Combo)
             .Select(promotion =>
             {
                 var groups = PromotionRuleParser.ParseComboGroups(promotion);
@@ -139,7 +139,7 @@ public sealed class PromotionRuleService
             });
         }
 
-        foreach (var promotion in promotions.Where(p => p.Type == PromotionType.PROMOCION_3X2))
+        foreach (var promotion in promotions.Where(p => p.Type == PromotionType.QuantityBased))
         {
             var productIds = PromotionRuleParser.ParseProductIds(promotion.ApplicableProductIds);
             // Rules where nothing is paid, or more is paid than bought, would give no discount or
@@ -188,7 +188,7 @@ public sealed class PromotionRuleService
             });
         }
 
-        foreach (var promotion in promotions.Where(p => p.Type == PromotionType.DESCUENTO_POR_UNIDAD))
+        foreach (var promotion in promotions.Where(p => p.Type == PromotionType.FixedAmountDiscount))
         {
             var productIds = PromotionRuleParser.ParseProductIds(promotion.ApplicableProductIds);
             if (productIds.Count == 0)

@@ -68,7 +68,7 @@ public sealed partial class SalesCheckoutService
             {
                 Name = "TAKEAWAY_INTERNAL",
                 Capacity = 0,
-                Status = TableStatus.Disponible
+                Status = TableStatus.Free
             };
             _context.Tables.Add(takeawayTable);
             await _context.SaveChangesAsync(cancellationToken);
@@ -80,7 +80,7 @@ public sealed partial class SalesCheckoutService
         request.Order.UserId = user.Id;
         request.Order.IsExternalSale = true;
         request.Order.ServiceMode = OrderServiceMode.External;
-        request.Order.Status = OrderStatus.Cerrado;
+        request.Order.Status = OrderStatus.Paid;
         request.Order.Subtotal = request.TotalAmount;
         request.Order.Tax = 0m;
         request.Order.Total = request.TotalAmount;
@@ -102,7 +102,7 @@ public sealed partial class SalesCheckoutService
                 Quantity = 1,
                 UnitPrice = request.TotalAmount,
                 CustomName = "VENTA EXTERNA",
-                Status = ItemStatus.Delivered,
+                Status = ItemStatus.Served,
                 SendState = SendState.Sent,
                 CreatedAt = request.PaidAt
             });
@@ -142,7 +142,7 @@ public sealed partial class SalesCheckoutService
         // Cancelled and zero-quantity lines do not count as pending, so an order left with only
         // those is treated as fully paid.
         var remainingItems = request.CurrentOrder.OrderItems
-            .Where(i => i.Status != ItemStatus.Cancelado && i.Quantity > 0)
+            .Where(i => i.Status != ItemStatus.Cancelled && i.Quantity > 0)
             .ToList();
         var hasRemainingItems = remainingItems.Count > 0;
         var completedItems = hasRemainingItems
@@ -155,22 +155,22 @@ public sealed partial class SalesCheckoutService
 
         if (hasRemainingItems)
         {
-            request.CurrentOrder.Status = OrderStatus.Abierto;
+            request.CurrentOrder.Status = OrderStatus.Open;
             request.CurrentOrder.ClosedAt = null;
 
             if (request.CurrentTable != null)
             {
-                request.CurrentTable.Status = TableStatus.Ocupada;
+                request.CurrentTable.Status = TableStatus.Occupied;
             }
         }
         else
         {
-            request.CurrentOrder.Status = OrderStatus.Pagado;
+            request.CurrentOrder.Status = OrderStatus.Paid;
             request.CurrentOrder.ClosedAt = request.PaidAt;
 
             if (request.CurrentTable != null)
             {
-                request.CurrentTable.Status = TableStatus.Disponible;
+                request.CurrentTable.Status = TableStatus.Free;
             }
 
             await ReleaseLinkedTablesAsync(request.CurrentOrder.Id, cancellationToken);
@@ -193,7 +193,7 @@ public sealed partial class SalesCheckoutService
             request.TransferAmount,
             request.ReferenceFolio,
             request.AllowCashDrawer,
-            paidOrder.OrderItems.Where(i => i.Status != ItemStatus.Cancelado).ToList(),
+            paidOrder.OrderItems.Where(i => i.Status != ItemStatus.Cancelled).ToList(),
             request.LocalFolioNumber,
             request.LocalFolioText,
             null,
@@ -203,12 +203,13 @@ public sealed partial class SalesCheckoutService
             request.PaperWidth,
             request.CutMode,
             request.PaidAt,
+            SendPreparationAfterPayment: false,
+            PreparationContext: null!,
             PrintTicket: request.PrintTicket,
             ProcessInventory: request.ProcessInventory,
             UseOfflineFallback: request.UseOfflineFallback,
             NotifyPreparationCompletedAsync: request.NotifyPreparationCompletedAsync,
-            PreparationCompletedItems: hasRemainingItems ? null : completedItems,
-            AllowPostCloseCashReceipt: request.ProcessInventory);
+            PreparationCompletedItems: hasRemainingItems ? null : completedItems);
 
         var result = await FinalizePaymentAsync(paymentRequest, cancellationToken);
 
@@ -220,6 +221,170 @@ public sealed partial class SalesCheckoutService
                 ? "Pago parcial registrado. La mesa queda abierta con el resto pendiente."
                 : "Cuenta dividida liquidada. Mesa liberada.",
             result.OfflineMessage);
+    }
+
+    /// <summary>
+    /// Settles one order in full: the payment goes to the terminal's open shift, the order is
+    /// closed as paid and its tables are freed, all in one transaction. Printing, stock, preparation
+    /// and the drawer follow the commit and never undo it. When the shift rule is on, a terminal
+    /// without an open shift is refused before anything changes. A connection failure on a
+    /// non-standalone station queues the sale in the offline outbox instead.
+    /// </summary>
+    public async Task<SalesCheckoutResult> FinalizePaymentAsync(
+        SalesPaymentCheckoutRequest request,
+        CancellationToken cancellationToken = default)
+    {
+        var order = request.Order;
+        if (order is null)
+        {
+            return new SalesCheckoutResult(false, "No hay una cuenta para cobrar.");
+        }
+
+        var payment = SalesPaymentFactory.Create(new SalesPaymentRequest(
+            order.OperationId ?? Guid.NewGuid(),
+            request.CashierUserId,
+            request.Terminal,
+            request.LocalFolioNumber,
+            request.LocalFolioText,
+            request.PaymentMethod,
+            request.TotalAmount,
+            request.CashAmount,
+            request.CardAmount,
+            request.TransferAmount,
+            request.ReferenceFolio ?? string.Empty,
+            0m,
+            request.PaidAt,
+            order));
+        // Read fresh on every payment, as the sales screen does, so a changed rule applies at once.
+        var requireOpenShift = new PaymentSettingsService().GetSettings().RequireOpenShiftForSales;
+
+        string? refusal;
+        try
+        {
+            await PaymentSchemaService.EnsureAsync(_context);
+            refusal = request.ProcessInventory && !request.StockValidated
+                ? await _paidOrderInventoryService.ValidateStockAsync(order)
+                : null;
+            if (refusal is null)
+            {
+                refusal = await _context.Database.CreateExecutionStrategy().ExecuteAsync(async () =>
+                {
+                    await using var transaction = await _context.Database.BeginTransactionAsync(cancellationToken);
+                    try
+                    {
+                        if (_context.Entry(order).State == EntityState.Detached)
+                        {
+                            if (order.Id > 0) _context.Attach(order);
+                            else _context.Orders.Add(order);
+                        }
+
+                        _context.Payments.Add(payment);
+                        // The shift is checked before the order changes, so a refused sale leaves
+                        // the order exactly as it was.
+                        if (requireOpenShift
+                            && !await _salesPaymentPersistenceService.TryApplyToRegisterAsync(payment, request.Terminal, cancellationToken))
+                        {
+                            await transaction.RollbackAsync(cancellationToken);
+                            _context.Entry(payment).State = EntityState.Detached;
+                            return "No se puede cobrar porque esta caja no tiene un turno abierto. Abre un turno en Caja para continuar.";
+                        }
+
+                        order.Status = OrderStatus.Paid;
+                        order.ClosedAt = request.PaidAt;
+                        order.OperationId ??= payment.OperationId;
+
+                        if (request.Table != null)
+                        {
+                            if (_context.Entry(request.Table).State == EntityState.Detached)
+                            {
+                                _context.Attach(request.Table);
+                            }
+
+                            request.Table.Status = TableStatus.Free;
+                        }
+
+                        if (order.Id > 0)
+                        {
+                            await ReleaseLinkedTablesAsync(order.Id, cancellationToken);
+                        }
+
+                        // The pending inventory job commits with the payment, so a deduction that
+                        // fails after commit is retried by the worker.
+                        if (request.ProcessInventory
+                            && (order.Id == 0 || !await _context.InventoryProcessingJobs.AnyAsync(job => job.OrderId == order.Id, cancellationToken)))
+                        {
+                            _context.InventoryProcessingJobs.Add(new InventoryProcessingJob { Order = order });
+                        }
+
+                        await _salesPaymentPersistenceService.PersistAsync(payment, request.Terminal, cancellationToken);
+                        await transaction.CommitAsync(cancellationToken);
+                        return null;
+                    }
+                    catch
+                    {
+                        await transaction.RollbackAsync(cancellationToken);
+                        throw;
+                    }
+                });
+            }
+        }
+        catch (Exception ex) when (request.UseOfflineFallback
+                                   && !_terminalContext.IsStandaloneStation
+                                   && IsConnectivityFailure(ex))
+        {
+            // The tracked changes never reached the server; the outbox keeps the sale as plain
+            // values until the sync replays it.
+            _context.ChangeTracker.Clear();
+            EnqueueOfflineSale(request, payment, request.CashReceivedAmount);
+            if (request.PrintTicket)
+            {
+                TryPrintTicket(request, payment, request.CashReceivedAmount);
+            }
+
+            return new SalesCheckoutResult(
+                true,
+                "Sin conexión con el servidor: la venta quedó guardada en este equipo y se enviará al recuperar la conexión.",
+                true,
+                ex.GetBaseException().Message);
+        }
+
+        if (refusal is not null)
+        {
+            return new SalesCheckoutResult(false, refusal);
+        }
+
+        if (request.PrintTicket)
+        {
+            TryPrintTicket(request, payment, request.CashReceivedAmount);
+        }
+
+        await ProcessInventoryAndSaleEventAsync(order, request.ProcessInventory, request.NotifyPreparationCompletedAsync, cancellationToken);
+
+        if (request.NotifyPreparationCompletedAsync != null && request.PreparationCompletedItems is { Count: > 0 })
+        {
+            try
+            {
+                await request.NotifyPreparationCompletedAsync(request.PreparationCompletedItems);
+            }
+            catch
+            {
+            }
+        }
+
+        if (request.SendPreparationAfterPayment && request.PreparationContext != null)
+        {
+            await SalesPreparationDispatchService.SendToKitchenAsync(order, request.IsTakeaway, request.PreparationContext);
+            await SalesPreparationDispatchService.SendToBarAsync(order, request.IsTakeaway, request.PreparationContext);
+            await SalesPreparationDispatchService.PrintPendingCustomAreasAsync(order, request.IsTakeaway, request.PreparationContext);
+        }
+
+        await TryOpenCashDrawerAsync(payment.CashAmount, request.AllowCashDrawer, cancellationToken);
+
+        // Change is what the customer handed over beyond the cash applied to the bill.
+        var change = request.CashReceivedAmount - request.CashAmount;
+        return new SalesCheckoutResult(
+            true,
+            change > 0 ? $"Venta registrada. Cambio: {change:C}" : "Venta registrada.");
     }
 
     public async Task<SalesSplitAmountPaymentResult> RegisterSplitAmountPaymentAsync(
@@ -264,7 +429,7 @@ public sealed partial class SalesCheckoutService
                         .Where(value => value.OrderId == request.Order.Id)
                         .SumAsync(value => (decimal?)value.Amount, cancellationToken) ?? 0m;
                     await transaction.CommitAsync(cancellationToken);
-                    return (true, request.Order.Status == OrderStatus.Cerrado, Math.Max(0m, request.Order.Total - alreadyPaid), existingPayment, true, string.Empty);
+                    return (true, request.Order.Status == OrderStatus.Paid, Math.Max(0m, request.Order.Total - alreadyPaid), existingPayment, true, string.Empty);
                 }
 
                 // On SQL Server this takes an update lock on the order row and holds it until
@@ -288,7 +453,7 @@ public sealed partial class SalesCheckoutService
 
                 // A missing row or a closed, paid or cancelled order takes no more partial
                 // payments. The rollback releases the row lock.
-                if (state == null || state.Status is OrderStatus.Cerrado or OrderStatus.Pagado or OrderStatus.Cancelado)
+                if (state == null || state.Status is OrderStatus.Paid or OrderStatus.Closed or OrderStatus.Cancelled)
                 {
                     await transaction.RollbackAsync(cancellationToken);
                     return (false, false, 0m, (Payment?)null, false, "La cuenta ya no está abierta para recibir abonos.");
@@ -361,7 +526,7 @@ public sealed partial class SalesCheckoutService
 
                 if (settlesOrder)
                 {
-                    request.Order.Status = OrderStatus.Cerrado;
+                    request.Order.Status = OrderStatus.Paid;
                     request.Order.ClosedAt = request.PaidAt;
                     _context.Entry(request.Order).Property(value => value.Status).IsModified = true;
                     _context.Entry(request.Order).Property(value => value.ClosedAt).IsModified = true;
@@ -376,7 +541,7 @@ public sealed partial class SalesCheckoutService
                             _context.Attach(table);
                         }
 
-                        table.Status = TableStatus.Disponible;
+                        table.Status = TableStatus.Free;
                         _context.Entry(table).Property(value => value.Status).IsModified = true;
                     }
                 }
@@ -543,7 +708,7 @@ public sealed partial class SalesCheckoutService
             AccountLabel = request.CurrentOrder.AccountLabel,
             UserId = request.CurrentOrder.UserId,
             OperationId = Guid.NewGuid(),
-            Status = OrderStatus.Cerrado,
+            Status = OrderStatus.Paid,
             CreatedAt = request.CurrentOrder.CreatedAt,
             ClosedAt = request.PaidAt,
             Subtotal = request.SubtotalAmount,
@@ -648,12 +813,12 @@ public sealed partial class SalesCheckoutService
         var completedItems = new List<OrderItem>();
         foreach (var item in items ?? Enumerable.Empty<OrderItem>())
         {
-            if (item.Status is ItemStatus.Cancelado or ItemStatus.Delivered)
+            if (item.Status is ItemStatus.Cancelled or ItemStatus.Served)
             {
                 continue;
             }
 
-            item.Status = ItemStatus.Delivered;
+            item.Status = ItemStatus.Served;
             completedItems.Add(item);
         }
 
@@ -681,7 +846,7 @@ public sealed partial class SalesCheckoutService
             var linkedTable = await _context.Tables.FindAsync(new object[] { link.TableId }, cancellationToken);
             if (linkedTable is not null)
             {
-                linkedTable.Status = TableStatus.Disponible;
+                linkedTable.Status = TableStatus.Free;
             }
         }
     }
@@ -757,7 +922,7 @@ public sealed partial class SalesCheckoutService
         decimal cashReceived)
     {
         var offlineItems = (request.Order.OrderItems ?? new List<OrderItem>())
-            .Where(i => i.Status != ItemStatus.Cancelado)
+            .Where(i => i.Status != ItemStatus.Cancelled)
             .Select(i => new OfflineSaleItemLine
             {
                 ProductId = i.ProductId,

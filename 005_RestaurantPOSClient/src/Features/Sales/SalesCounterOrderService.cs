@@ -156,7 +156,7 @@ IF COL_LENGTH('dbo.OrderOperationalDetails','Notes') IS NULL
             // are skipped, but this order always counts. For example, orders 40, 41 and 43 today
             // (41 all void) make 43 number 2.
             var countInDay = await _context.Orders.AsNoTracking()
-                .Where(o => o.TableId == tableId && !o.IsExternalSale && o.Id <= order.Id && o.CreatedAt >= start && o.CreatedAt < end && (o.Id == order.Id || o.OrderItems.Any(i => i.Status != RestaurantPOS.Core.Models.OrderItemStatus.Void)))
+                .Where(o => o.TableId == tableId && !o.IsExternalSale && o.Id <= order.Id && o.CreatedAt >= start && o.CreatedAt < end && (o.Id == order.Id || o.OrderItems.Any(i => i.Status != RestaurantPOS.Core.Models.ItemStatus.Cancelled)))
                 .CountAsync();
             // The result is at least 1, even when this order's own row does not match the filter,
             // for example when it is external.

@@ -75,7 +75,7 @@ public sealed class SalesOrderCatalogService
         {
             var promos = await _context.Promotions
                 .AsNoTracking()
-                .Where(p => p.IsActive && p.Type == PromotionType.ComboPriceByCategory)
+                .Where(p => p.IsActive && p.Type == PromotionType.Combo)
                 .ToListAsync();
             var now = DateTime.Now;
 
@@ -112,7 +112,7 @@ public sealed class SalesOrderCatalogService
                     Name = promo.Name,
                     Price = promo.DiscountValue,
                     CategoryId = PromotionsCategoryId,
-                    KitchenArea = KitchenArea.NoSendToKitchen
+                    KitchenArea = KitchenArea.Kitchen
                 });
             }
         }
@@ -470,7 +470,7 @@ public sealed class SalesOrderCatalogService
 
         var promo = await _context.Promotions
             .AsNoTracking()
-            .FirstOrDefaultAsync(p => p.Id == promotionId && p.Type == PromotionType.ComboPriceByCategory);
+            .FirstOrDefaultAsync(p => p.Id == promotionId && p.Type == PromotionType.Combo);
         if (promo is null || !promo.IsActive || !PromotionSchedule.IsAvailable(promo, DateTime.Now))
         {
             return new List<int>();
@@ -498,7 +498,7 @@ public sealed class SalesOrderCatalogService
 
         var promo = await _context.Promotions
             .AsNoTracking()
-            .FirstOrDefaultAsync(p => p.Id == promotionId && p.Type == PromotionType.ComboPriceByCategory);
+            .FirstOrDefaultAsync(p => p.Id == promotionId && p.Type == PromotionType.Combo);
         if (promo is null || !promo.IsActive || !PromotionSchedule.IsAvailable(promo, DateTime.Now))
         {
             return new List<PromotionComboGroup>();

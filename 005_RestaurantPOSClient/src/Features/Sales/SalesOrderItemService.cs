@@ -31,7 +31,7 @@ public sealed class SalesOrderItemService
         // already in the kitchen keeps its own line.
         var existingItem = currentOrder.OrderItems.FirstOrDefault(oi =>
             oi.Status == ItemStatus.Pending &&
-            oi.SendState == SendState.NotSent &&
+            oi.SendState == SendState.Pending &&
             oi.OriginTableId == originTableId &&
             HasSameConfiguration(oi, product.Id, normalizedNote, selectedExtras));
 
@@ -166,10 +166,10 @@ public sealed class SalesOrderItemService
         // Only items already sent to preparation get a canceled send state, which lets the caller
         // tell the kitchen; unsent items are just marked canceled.
         var wasSentToPreparation = dbItem.SendState == SendState.Sent;
-        dbItem.Status = ItemStatus.Canceled;
+        dbItem.Status = ItemStatus.Cancelled;
         if (wasSentToPreparation)
         {
-            dbItem.SendState = SendState.Canceled;
+            dbItem.SendState = SendState.CancelPending;
         }
 
         await _context.SaveChangesAsync(cancellationToken);

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Windows;
 using Microsoft.EntityFrameworkCore;
@@ -28,7 +29,7 @@ public static class SalesPreparationDispatchService
 
         // Items marked Both are picked up here and by the bar dispatch.
         var items = (currentOrder.OrderItems ?? new List<OrderItem>())
-            .Where(i => i.Status != ItemStatus.Cancelado && i.SendState == SendState.Pending && (i.Product?.KitchenArea == KitchenArea.Kitchen || i.Product?.KitchenArea == KitchenArea.Both))
+            .Where(i => i.Status != ItemStatus.Cancelled && i.SendState == SendState.Pending && (i.Product?.KitchenArea == KitchenArea.Kitchen || i.Product?.KitchenArea == KitchenArea.Both))
             .ToList();
         if (items.Count == 0) return;
 
@@ -36,7 +37,7 @@ public static class SalesPreparationDispatchService
             await scope.EnsureCounterCustomerReferenceAsync();
 
         var cfg = await scope.Context.PrinterConfigs.AsNoTracking()
-            .FirstOrDefaultAsync(c => c.Zone == PrinterZone.KitchenHot);
+            .FirstOrDefaultAsync(c => c.Zone == PrintZone.Cocina);
         if (cfg == null || string.IsNullOrWhiteSpace(cfg.PrinterName))
         {
             if (!isTakeaway || scope.OperationSettingsService.GetSettings().WarnWhenPreparationPrinterMissing)
@@ -76,7 +77,7 @@ public static class SalesPreparationDispatchService
         if (currentOrder == null) return;
 
         var items = (currentOrder.OrderItems ?? new List<OrderItem>())
-            .Where(i => i.Status != ItemStatus.Cancelado && i.SendState == SendState.Pending && (i.Product?.KitchenArea == KitchenArea.Bar || i.Product?.KitchenArea == KitchenArea.Both))
+            .Where(i => i.Status != ItemStatus.Cancelled && i.SendState == SendState.Pending && (i.Product?.KitchenArea == KitchenArea.Bar || i.Product?.KitchenArea == KitchenArea.Both))
             .ToList();
         if (items.Count == 0) return;
 
@@ -84,7 +85,7 @@ public static class SalesPreparationDispatchService
             await scope.EnsureCounterCustomerReferenceAsync();
 
         var cfg = await scope.Context.PrinterConfigs.AsNoTracking()
-            .FirstOrDefaultAsync(c => c.Zone == PrinterZone.KitchenBar);
+            .FirstOrDefaultAsync(c => c.Zone == PrintZone.Barra);
         if (cfg == null || string.IsNullOrWhiteSpace(cfg.PrinterName))
         {
             if (!isTakeaway || scope.OperationSettingsService.GetSettings().WarnWhenPreparationPrinterMissing)
@@ -122,7 +123,7 @@ public static class SalesPreparationDispatchService
         if (order == null) return;
 
         var sentItems = order.OrderItems
-            .Where(i => i.Status != ItemStatus.Cancelado && i.SendState == SendState.Sent)
+            .Where(i => i.Status != ItemStatus.Cancelled && i.SendState == SendState.Sent)
             .ToList();
 
         // Narrows the reprint to the last printed batch only when at least one of its items is
@@ -184,7 +185,7 @@ public static class SalesPreparationDispatchService
             .ToList();
         if (cocinaItems.Any())
         {
-            var cfg = await scope.Context.PrinterConfigs.AsNoTracking().FirstOrDefaultAsync(c => c.Zone == PrinterZone.KitchenHot);
+            var cfg = await scope.Context.PrinterConfigs.AsNoTracking().FirstOrDefaultAsync(c => c.Zone == PrintZone.Cocina);
             if (cfg == null || string.IsNullOrWhiteSpace(cfg.PrinterName))
                 MessageBox.Show("Impresora de Cocina no configurada.", "Comandas", MessageBoxButton.OK, MessageBoxImage.Warning);
             else
@@ -196,7 +197,7 @@ public static class SalesPreparationDispatchService
             .ToList();
         if (barraItems.Any())
         {
-            var cfg = await scope.Context.PrinterConfigs.AsNoTracking().FirstOrDefaultAsync(c => c.Zone == PrinterZone.KitchenBar);
+            var cfg = await scope.Context.PrinterConfigs.AsNoTracking().FirstOrDefaultAsync(c => c.Zone == PrintZone.Barra);
             if (cfg == null || string.IsNullOrWhiteSpace(cfg.PrinterName))
                 MessageBox.Show("Impresora de Barra no configurada.", "Comandas", MessageBoxButton.OK, MessageBoxImage.Warning);
             else
@@ -216,7 +217,7 @@ public static class SalesPreparationDispatchService
         // The group key is the area name as stored on the product, untrimmed. The printer lookup
         // below needs an exact name match against an active area.
         var pendingCustom = currentOrder.OrderItems
-            .Where(i => i.Status != ItemStatus.Cancelado && i.SendState == SendState.Pending
+            .Where(i => i.Status != ItemStatus.Cancelled && i.SendState == SendState.Pending
                         && !string.IsNullOrWhiteSpace(i.Product?.CustomAreaName))
             .GroupBy(i => i.Product!.CustomAreaName!)
             .ToList();
@@ -269,7 +270,7 @@ public static class SalesPreparationDispatchService
         // Items match the area name case-insensitively, but the printer lookup below compares
         // areaName exactly as given.
         var items = currentOrder.OrderItems
-            .Where(i => i.Status != ItemStatus.Cancelado
+            .Where(i => i.Status != ItemStatus.Cancelled
                         && i.SendState == SendState.Pending
                         && string.Equals(i.Product?.CustomAreaName, areaName, StringComparison.OrdinalIgnoreCase))
             .ToList();

@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using RestaurantPOS.Client.Helpers;
-using RestaurantPOS.Client.Models;
-using RestaurantPOS.Core.FoodCost;
 using RestaurantPOS.Core.Models;
 using RestaurantPOS.Infrastructure.Data;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using RestaurantPOS.Client.ViewModels;
-using RestaurantPOS.Core.DTOs;
 using RestaurantPOS.Core.Models;
 using RestaurantPOS.Core.Services;
 using RestaurantPOS.Infrastructure.Data;

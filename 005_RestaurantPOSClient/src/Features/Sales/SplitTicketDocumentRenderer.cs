@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using Table = System.Windows.Documents.Table;
 using RestaurantPOS.Client.Helpers;
 using RestaurantPOS.Client.ViewModels;
 using RestaurantPOS.Core.Models;
@@ -74,7 +75,7 @@ public static class SplitTicketDocumentRenderer
             orderFontSize);
         // POS orders are labelled as an account and every other service mode as a table. A null
         // order also falls to "Mesa".
-        var locationLabel = originalOrder?.ServiceMode == OrderServiceMode.POS
+        var locationLabel = originalOrder?.ServiceMode == OrderServiceMode.BarAccount
             ? "Cuenta"
             : "Mesa";
         AddText(

@@ -53,7 +53,7 @@ public sealed class SplitTicketPrintService
             $"Ticket {person.Name}",
             printerName,
             paperWidth,
-            PrintCutMode.NoCut,
+            PrintCutMode.SinCorte,
             null,
             printedAt ?? DateTime.Now));
     }

@@ -1,9 +1,11 @@
+using System.IO;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using Table = System.Windows.Documents.Table;
 using RestaurantPOS.Client.Helpers;
 using RestaurantPOS.Core.Models;
 
@@ -73,7 +75,7 @@ public static class TicketDocumentRenderer
         AddText(document, $"Fecha: {(ticketDate ?? DateTime.Now):dd/MM/yyyy HH:mm}", orderFontSize);
         // Fast-food orders are labelled by account, and all other modes, including a null order,
         // by table.
-        var locationLabel = order?.ServiceMode == OrderServiceMode.FastFood ? "Cuenta" : "Mesa";
+        var locationLabel = order?.ServiceMode == OrderServiceMode.BarAccount ? "Cuenta" : "Mesa";
         AddText(document, $"{locationLabel}: {OrderLocationDisplay.Get(order)}", orderFontSize);
         AddText(document, $"Mesero: {order?.User?.FullName ?? "N/A"}", orderFontSize);
         // This is read even when the order is null, passing a null id. Each field prints only when
@@ -159,7 +161,7 @@ public static class TicketDocumentRenderer
             {
                 var suffix = order.DiscountType switch
                 {
-                    OrderDiscountType.Percentage => $" ({order.DiscountValue:0.##}%)",
+                    OrderDiscountType.Percent => $" ({order.DiscountValue:0.##}%)",
                     OrderDiscountType.FixedAmount => $" ({order.DiscountValue:C})",
                     _ => string.Empty
                 };
