@@ -83,7 +83,7 @@ public partial class POSView : UserControl
     /// </summary>
     public POSView(
         IServiceProvider serviceProvider,
-        OrderType orderType = OrderType.RestaurantTable,
+        OrderType orderType = OrderType.Restaurant,
         Guid? initialTableId = null,
         bool embeddedDeliveryMode = false)
     {
@@ -93,7 +93,7 @@ public partial class POSView : UserControl
         _orderType = orderType;
         _initialTableId = initialTableId;
 
-        if (orderType == OrderType.RestaurantTable && initialTableId is null)
+        if (orderType == OrderType.Restaurant && initialTableId is null)
         {
             ProductsSection.Visibility = Visibility.Collapsed;
             OrderSection.Visibility = Visibility.Collapsed;
@@ -107,19 +107,19 @@ public partial class POSView : UserControl
             TablesSection.VerticalAlignment = VerticalAlignment.Stretch;
         }
 
-        TablesSection.Visibility = orderType == OrderType.RestaurantTable && initialTableId is null
+        TablesSection.Visibility = orderType == OrderType.Restaurant && initialTableId is null
             ? Visibility.Visible
             : Visibility.Collapsed;
-        PreBillButton.Visibility = orderType == OrderType.RestaurantTable && initialTableId.HasValue
+        PreBillButton.Visibility = orderType == OrderType.Restaurant && initialTableId.HasValue
             ? Visibility.Visible
             : Visibility.Collapsed;
-        SaveTableButton.Visibility = orderType == OrderType.RestaurantTable && initialTableId.HasValue
+        SaveTableButton.Visibility = orderType == OrderType.Restaurant && initialTableId.HasValue
             ? Visibility.Visible
             : Visibility.Collapsed;
 
         // In a table window the content spans both outer grid rows and the products fill the left
         // column.
-        if (orderType == OrderType.RestaurantTable && initialTableId.HasValue)
+        if (orderType == OrderType.Restaurant && initialTableId.HasValue)
         {
             PosHeaderPanel.Visibility = Visibility.Collapsed;
             Grid.SetRow(PosContentGrid, 0);
@@ -132,7 +132,7 @@ public partial class POSView : UserControl
         // Kitchen tickets are offered in a table window and for take-away, matching the checks in
         // KitchenTicketButton_Click.
         KitchenTicketButton.Visibility =
-            orderType == OrderType.RestaurantTable && initialTableId.HasValue ||
+            orderType == OrderType.Restaurant && initialTableId.HasValue ||
             orderType == OrderType.TakeAway
                 ? Visibility.Visible
                 : Visibility.Collapsed;
@@ -287,7 +287,7 @@ public partial class POSView : UserControl
             await LoadCategoriesAsync();
             await LoadProductsAsync();
             await LoadOpenOrdersAsync();
-            if (_orderType == OrderType.RestaurantTable)
+            if (_orderType == OrderType.Restaurant)
             {
                 await LoadTablesAsync();
             }
@@ -428,14 +428,14 @@ public partial class POSView : UserControl
                 BadgesTip = display.ShowLabels ? MenuBadgesTip(product) : null,
                 Price = _orderType switch
                 {
-                    OrderType.RestaurantTable => product.Price,
+                    OrderType.Restaurant => product.Price,
                     OrderType.TakeAway => product.TakeAwayPrice,
                     OrderType.Delivery => product.DeliveryPrice,
                     _ => throw new InvalidOperationException("Unsupported order type.")
                 },
                 FormattedPrice = FormatMoney(_orderType switch
                 {
-                    OrderType.RestaurantTable => product.Price,
+                    OrderType.Restaurant => product.Price,
                     OrderType.TakeAway => product.TakeAwayPrice,
                     OrderType.Delivery => product.DeliveryPrice,
                     _ => throw new InvalidOperationException("Unsupported order type.")
@@ -783,7 +783,7 @@ public partial class POSView : UserControl
             .ToList();
 
         var activeOrders = (await _orderService.GetActiveOrdersByRestaurantAsync(_currentRestaurant.Id))
-            .Where(order => order.Type == OrderType.RestaurantTable)
+            .Where(order => order.Type == OrderType.Restaurant)
             .ToList();
 
         var now = DateTime.Now;
@@ -1037,7 +1037,7 @@ public partial class POSView : UserControl
 
             var activeOrders = (await _orderService.GetActiveOrdersByRestaurantAsync(
                     _currentRestaurant.Id))
-                .Where(order => order.Type == OrderType.RestaurantTable)
+                .Where(order => order.Type == OrderType.Restaurant)
                 .ToList();
 
             var groups = tables
@@ -1350,13 +1350,13 @@ public partial class POSView : UserControl
             decimal basePriceForAddOns = selectedVariant is null
                 ? _orderType switch
                 {
-                    OrderType.RestaurantTable => selectedProduct.Price,
+                    OrderType.Restaurant => selectedProduct.Price,
                     OrderType.TakeAway => selectedProduct.TakeAwayPrice,
                     _ => selectedProduct.DeliveryPrice
                 }
                 : _orderType switch
                 {
-                    OrderType.RestaurantTable => selectedVariant.RestaurantPrice,
+                    OrderType.Restaurant => selectedVariant.RestaurantPrice,
                     OrderType.TakeAway => selectedVariant.TakeAwayPrice,
                     _ => selectedVariant.DeliveryPrice
                 };
@@ -1389,14 +1389,14 @@ public partial class POSView : UserControl
             UnitPrice = selectedVariant is null
                 ? _orderType switch
                 {
-                    OrderType.RestaurantTable => selectedProduct.Price,
+                    OrderType.Restaurant => selectedProduct.Price,
                     OrderType.TakeAway => selectedProduct.TakeAwayPrice,
                     OrderType.Delivery => selectedProduct.DeliveryPrice,
                     _ => throw new InvalidOperationException("Unsupported order type.")
                 }
                 : _orderType switch
                 {
-                    OrderType.RestaurantTable => selectedVariant.RestaurantPrice,
+                    OrderType.Restaurant => selectedVariant.RestaurantPrice,
                     OrderType.TakeAway => selectedVariant.TakeAwayPrice,
                     OrderType.Delivery => selectedVariant.DeliveryPrice,
                     _ => throw new InvalidOperationException("Unsupported order type.")
@@ -1412,7 +1412,7 @@ public partial class POSView : UserControl
             {
                 RestaurantId = _currentRestaurant.Id,
                 Type = _orderType,
-                TableId = _orderType == OrderType.RestaurantTable
+                TableId = _orderType == OrderType.Restaurant
                     ? _selectedTable?.Id
                     : null,
                 ReadyAt = _orderType == OrderType.TakeAway
@@ -1678,8 +1678,8 @@ public partial class POSView : UserControl
                     Window.GetWindow(this),
                     L("POS_CancelEmptyMessage"),
                     L("POS_CancelEmptyTitle"),
-                    isDanger: false,
-                    itemsToLeft: true);
+                    danger: false,
+                    tall: true);
 
                 if (!confirm)
                 {
@@ -1886,8 +1886,8 @@ public partial class POSView : UserControl
                     Window.GetWindow(this),
                     L("POS_CancelEmptyMessage"),
                     L("POS_CancelEmptyTitle"),
-                    isDanger: false,
-                    itemsToLeft: true);
+                    danger: false,
+                    tall: true);
 
                 if (!confirm)
                 {
@@ -1986,7 +1986,7 @@ public partial class POSView : UserControl
         }
 
         // A table order must still be on a table to be split here.
-        if (_orderType == OrderType.RestaurantTable && _currentOrder.TableId is null)
+        if (_orderType == OrderType.Restaurant && _currentOrder.TableId is null)
         {
             return;
         }
@@ -2136,7 +2136,7 @@ public partial class POSView : UserControl
 
         var window = new TipWindow(
             current.Amount,
-            current.Amount > 0 ? current.Recipient : TipRecipient.Restaurant)
+            current.Amount > 0 ? current.Recipient : TipRecipient.BusinessOwner)
         {
             Owner = Window.GetWindow(this)
         };
@@ -2271,7 +2271,7 @@ public partial class POSView : UserControl
                     cashReceived,
                     new TipPaymentRequest(
                         paymentWindow.TipAmount,
-                        paymentWindow.TipRecipient ?? TipRecipient.Restaurant));
+                        paymentWindow.TipRecipient ?? TipRecipient.BusinessOwner));
 
                 _pendingTips.Remove(payment.OrderId);
             }
@@ -2368,7 +2368,7 @@ public partial class POSView : UserControl
             Window.GetWindow(this),
             $"{L("POS_CancelOrderQuestion")}\n\n{L("Common_Order")} #{_currentOrder.OrderNumber}",
             L("POS_CancelOrderTitle"),
-            isDanger: true);
+            danger: true);
 
         if (!confirm)
         {
@@ -2518,7 +2518,7 @@ public partial class POSView : UserControl
     /// </summary>
     private void CaptureTableSessionSnapshot()
     {
-        if (_orderType != OrderType.RestaurantTable ||
+        if (_orderType != OrderType.Restaurant ||
             _initialTableId is null ||
             _currentOrder is null)
         {
@@ -2530,7 +2530,7 @@ public partial class POSView : UserControl
 
     private async void KitchenTicketButton_Click(object sender, RoutedEventArgs e)
     {
-        var restaurantTableMode = _orderType == OrderType.RestaurantTable
+        var restaurantTableMode = _orderType == OrderType.Restaurant
             && _initialTableId is not null;
         var takeAwayMode = _orderType == OrderType.TakeAway;
 
@@ -2630,7 +2630,7 @@ public partial class POSView : UserControl
     /// </summary>
     private async void SaveTableButton_Click(object sender, RoutedEventArgs e)
     {
-        if (_orderType != OrderType.RestaurantTable || _initialTableId is null)
+        if (_orderType != OrderType.Restaurant || _initialTableId is null)
         {
             return;
         }
@@ -2687,7 +2687,7 @@ public partial class POSView : UserControl
     /// </summary>
     public async Task<bool> PrepareToLeaveTableAsync()
     {
-        if (_orderType != OrderType.RestaurantTable ||
+        if (_orderType != OrderType.Restaurant ||
             _initialTableId is null ||
             _tableSessionFinished)
         {
@@ -2827,7 +2827,7 @@ public partial class POSView : UserControl
     private void ResetCurrentOrder()
     {
         _currentOrder = null;
-        if (_orderType == OrderType.RestaurantTable && _initialTableId is not null)
+        if (_orderType == OrderType.Restaurant && _initialTableId is not null)
         {
             _selectedTable = _tables.FirstOrDefault(
                 item => item.Table.Id == _initialTableId.Value)?.Table;

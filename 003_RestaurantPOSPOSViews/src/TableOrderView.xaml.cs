@@ -14,7 +14,7 @@ public partial class TableOrderView : UserControl
     {
         InitializeComponent();
         TableNumberText.Text = table.TableNumber.ToString();
-        _posView = new POSView(serviceProvider, OrderType.DineIn, table.Id, showTableOverview: false);
+        _posView = new POSView(serviceProvider, OrderType.Restaurant, table.Id);
         PosHost.Content = _posView;
     }
 

@@ -15,7 +15,7 @@ public partial class TableOrderWindow : Window
         Title = $"Table {table.TableNumber}";
         TableStatusText.Text = $"Table {table.TableNumber}";
         // The table overview is hidden because this window is already scoped to one table.
-        PosHost.Content = new POSView(serviceProvider, OrderType.DineIn, table.Id, showTableOverview: false);
+        PosHost.Content = new POSView(serviceProvider, OrderType.Restaurant, table.Id);
     }
 
     private void SaveTableButton_Click(object sender, RoutedEventArgs e)
