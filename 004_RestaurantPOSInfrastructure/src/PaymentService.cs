@@ -283,7 +283,8 @@ public class PaymentService : IPaymentService
                 CashReceived = savedCashReceived,
                 ChangeAmount = changeAmount,
                 CurrencyCode = currencyCode,
-                PaidAt = DateTime.UtcNow
+                PaidAt = DateTime.UtcNow,
+                CreatedByName = _authorization.CurrentUserName
             };
 
             await _context.Payments.AddAsync(payment);
@@ -611,7 +612,8 @@ public class PaymentService : IPaymentService
                 CashReceived = savedCashReceived,
                 ChangeAmount = changeAmount,
                 CurrencyCode = currencyCode,
-                PaidAt = DateTime.UtcNow
+                PaidAt = DateTime.UtcNow,
+                CreatedByName = _authorization.CurrentUserName
             };
 
             await _context.Payments.AddAsync(payment);

@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using RestaurantPOS.Application;
 using RestaurantPOS.Domain;
 using RestaurantPOS.Infrastructure;
+using RestaurantPOS.Infrastructure.Services;
 using Xunit;
 
 // Money rounding, the active currency and the licence folder are process-wide, so tests run one
@@ -39,6 +40,7 @@ public sealed class PosDb : IDisposable
         Options = new DbContextOptionsBuilder<AppDbContext>().UseSqlite(Connection).Options;
         Db = new AppDbContext(Options);
         Db.Database.EnsureCreated();
+        Db.Database.Migrate();
         Session = new SignedInUser(null);
         Auth = new AuthorizationService(Session);
     }
@@ -51,10 +53,12 @@ public sealed class PosDb : IDisposable
     public Restaurant Restaurant { get; private set; } = null!;
     public User Admin { get; private set; } = null!;
 
-    public static async Task<PosDb> CreateAsync()
+    /// <summary>With setUp false the database stays empty and nobody is signed in.</summary>
+    public static async Task<PosDb> CreateAsync(bool setUp = true)
     {
         CurrencyInfo.Activate(CurrencyInfo.Euro, "DE");
         var pos = new PosDb();
+        if (!setUp) return pos;
         await new FirstRunSetupService(pos.Db).InitializeAsync("Test Restaurant", "admin", AdminPassword, "Anna Admin");
         pos.Restaurant = await pos.Db.Restaurants.SingleAsync();
         pos.Admin = await pos.Db.Users.AsNoTracking().SingleAsync();
@@ -106,6 +110,7 @@ public sealed class PosDb : IDisposable
     public BusinessReceiptService BusinessReceipts => new(Scope(), Auth, Session);
     public DsfinvkExportService Dsfinvk => new(Scope(), Auth);
     public RestaurantService Restaurants => new(Scope(), Auth);
+    public BackupService Backups => new(Scope(), Auth);
 
     private readonly List<AppDbContext> _scopes = [];
 
