@@ -424,7 +424,7 @@ SELECT CASE WHEN EXISTS (SELECT 1 FROM dbo.Tables WHERE LEN(SalonName) > 80)
                     try
                     {
                         var builder = new SqlConnectionStringBuilder(connectionString);
-                        var broadcast = new UdpBroadcastService(httpPort: kdsPort, udpPort: 52525, version: "1.0", server: builder.DataSource, database: builder.InitialCatalog);
+                        var broadcast = new UdpBroadcastService(serverPort: kdsPort, broadcastPort: 52525, version: "1.0", sqlDataSource: builder.DataSource, databaseName: builder.InitialCatalog);
                         broadcast.Start();
                     }
                     catch { }

@@ -214,7 +214,7 @@ public static class KdsServerHost
 			}
 		}
 
-		foreach (var promotion in allActive.Where(p => p.Type == PromotionType.BuyXGetY))
+		foreach (var promotion in allActive.Where(p => p.Type == PromotionType.QuantityBased))
 		{
 			var productIds = PromotionRuleParser.ParseProductIds(promotion.ApplicableProductIds);
 			var buyQuantity = promotion.BuyQuantity;
@@ -241,7 +241,7 @@ public static class KdsServerHost
 
 		// Fixed amounts are taken off every remaining unit and do not reduce the remaining
 		// quantities, so more than one fixed or percent promotion can apply to the same units.
-		foreach (var promotion in allActive.Where(p => p.Type == PromotionType.FixedAmountOff))
+		foreach (var promotion in allActive.Where(p => p.Type == PromotionType.FixedAmountDiscount))
 		{
 			var productIds = PromotionRuleParser.ParseProductIds(promotion.ApplicableProductIds);
 			foreach (var productId in productIds)
@@ -251,7 +251,7 @@ public static class KdsServerHost
 			}
 		}
 
-		foreach (var promotion in allActive.Where(p => p.Type == PromotionType.PercentOff))
+		foreach (var promotion in allActive.Where(p => p.Type == PromotionType.PercentageDiscount))
 		{
 			var percent = promotion.DiscountValue;
 			// The percentage must be in the range (0, 100]. For example 3 units at 4.50 with 20%

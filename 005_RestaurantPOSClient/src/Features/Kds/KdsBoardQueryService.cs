@@ -1,5 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using RestaurantPOS.Core.Enums;
+using RestaurantPOS.Core.Models;
 using RestaurantPOS.Client.Helpers;
 using RestaurantPOS.Infrastructure.Data;
 
@@ -52,11 +52,11 @@ public static class KdsBoardQueryService
         // or once the line has been sent, so an unsent, unpaid takeaway line stays off the board;
         // orders with no table always pass.
         query = includeActive
-                                ? query.Where(item => (item.Status == OrderItemStatus.Pending
-                                                || item.Status == OrderItemStatus.InPreparation
-                                                || item.Status == OrderItemStatus.Ready)
-                                                && (item.Order.Table == null || item.Order.Table.Name != "TAKEAWAY_INTERNAL" || item.Order.Status == OrderStatus.Paid || item.SendState == OrderItemSendState.Sent))
-                                : query.Where(item => item.Status == OrderItemStatus.Ready || item.Status == OrderItemStatus.Delivered);
+                                ? query.Where(item => (item.Status == ItemStatus.Pending
+                                                || item.Status == ItemStatus.InPreparation
+                                                || item.Status == ItemStatus.Ready)
+                                                && (item.Order.Table == null || item.Order.Table.Name != "TAKEAWAY_INTERNAL" || item.Order.Status == OrderStatus.Paid || item.SendState == SendState.Sent))
+                                : query.Where(item => item.Status == ItemStatus.Ready || item.Status == ItemStatus.Served);
 
         // History returns only the 50 newest lines, and it takes them before the area filter below
         // runs. That filter works in memory, so a kitchen or bar history can hold fewer than 50
@@ -73,9 +73,9 @@ public static class KdsBoardQueryService
         // value is ignored. Lines from products with a custom area name are excluded from both
         // kitchen and bar. An empty role with an empty custom area returns every line unfiltered.
         if (normalizedRole == "kitchen")
-            rows = rows.Where(item => (item.area == (int)KitchenAreaType.Kitchen || item.area == (int)KitchenAreaType.Both) && !item.isCustom);
+            rows = rows.Where(item => (item.area == (int)KitchenArea.Kitchen || item.area == (int)KitchenArea.Both) && !item.isCustom);
         else if (normalizedRole == "bar")
-            rows = rows.Where(item => (item.area == (int)KitchenAreaType.Bar || item.area == (int)KitchenAreaType.Both) && !item.isCustom);
+            rows = rows.Where(item => (item.area == (int)KitchenArea.Bar || item.area == (int)KitchenArea.Both) && !item.isCustom);
         else if (!string.IsNullOrWhiteSpace(customArea))
         {
             // A '+' is read as a space, so "Cold+Room" matches a custom area named "Cold Room".

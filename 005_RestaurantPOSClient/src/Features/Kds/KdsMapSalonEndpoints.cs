@@ -100,8 +100,8 @@ public static class KdsMapSalonEndpoints
                     var ownOrders = await (
                         from order in database.Orders.AsNoTracking()
                         where order.UserId == waiterUserId
-                            && (int)order.Status != (int)OrderStatuses.Paid
-                            && (int)order.Status != (int)OrderStatuses.Cancelled
+                            && (int)order.Status != (int)OrderStatus.Paid
+                            && (int)order.Status != (int)OrderStatus.Cancelled
                             && order.MergedIntoOrderId == null
                         select new { order.Id, order.TableId })
                         .ToListAsync();
@@ -119,7 +119,7 @@ public static class KdsMapSalonEndpoints
                         .Select(order => order.TableId!.Value));
                     var ownOccupiedSet = ownOccupied.ToHashSet();
                     tables = tables
-                        .Where(table => table.Status == TableStatus.Available
+                        .Where(table => table.Status == TableStatus.Free
                             || ownOccupiedSet.Contains(table.Id))
                         .ToList();
                 }

@@ -7,11 +7,9 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using RestaurantPOS.Client.Features.Orders;
 using RestaurantPOS.Client.Helpers;
 using RestaurantPOS.Client.KDS;
 using RestaurantPOS.Client.Realtime;
-using RestaurantPOS.Client.Services;
 using RestaurantPOS.Core.Interfaces;
 using RestaurantPOS.Core.Models;
 using RestaurantPOS.Infrastructure.Data;
@@ -242,8 +240,8 @@ public static class KdsOrderActionEndpoints
                     var waiterName = operationSettingsService.GetSettings().ShowWaiterNameOnPreparationTicket && !string.IsNullOrWhiteSpace(order.User?.FullName)
                         ? $" - Mesero: {order.User.FullName.Trim()}"
                         : string.Empty;
-                    await DispatchBuiltInAreaAsync(database, printer, notifier, order, KdsPreparationItemSelector.SelectKitchenItems(pending), PrintZone.Kitchen, "Cocina", $"COCINA{waiterName}", printed, missing, uncertain);
-                    await DispatchBuiltInAreaAsync(database, printer, notifier, order, KdsPreparationItemSelector.SelectBarItems(pending), PrintZone.Bar, "Barra", $"BARRA{waiterName}", printed, missing, uncertain);
+                    await DispatchBuiltInAreaAsync(database, printer, notifier, order, KdsPreparationItemSelector.SelectKitchenItems(pending), PrintZone.Cocina, "Cocina", $"COCINA{waiterName}", printed, missing, uncertain);
+                    await DispatchBuiltInAreaAsync(database, printer, notifier, order, KdsPreparationItemSelector.SelectBarItems(pending), PrintZone.Barra, "Barra", $"BARRA{waiterName}", printed, missing, uncertain);
                     var custom = await KdsCustomPreparationAreaDispatchService.DispatchAsync(database, printer, notifier, order, pending, waiterName);
                     printed.AddRange(custom.Printed.Select(value => new KdsPrintAreaResponseDto
                     {
@@ -251,7 +249,7 @@ public static class KdsOrderActionEndpoints
                         Count = value.Count,
                         Printer = value.PrinterName
                     }));
-                    missing.AddRange(custom.Missing.Select(value => new KdsPrintAreaResponseDto
+                    missing.AddRange(custom.MissingPrinter.Select(value => new KdsPrintAreaResponseDto
                     {
                         Area = value.Area,
                         Count = value.Count,
@@ -734,11 +732,12 @@ public static class KdsOrderActionEndpoints
             TerminalContext terminalContext,
             TerminalStateService terminalStateService,
             ISalesEventService salesEventService,
+            IInventoryService inventoryService,
             ICashDrawerService cashDrawerService,
             IHubContext<PosHub> hub) =>
         {
             var mobilePermissions = mobilePermissionsService.GetSettings();
-            if (!mobilePermissions.CanProcessPayments)
+            if (!mobilePermissions.CanCharge)
             {
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
             }
@@ -767,25 +766,28 @@ public static class KdsOrderActionEndpoints
                 });
             }
 
-            var amount = req.Amount > 0 ? req.Amount : order.Total;
+            // The tendered amount is what the phone splits over cash, card and transfer.
+            var tendered = req.CashAmount + req.CardAmount + req.TransferAmount;
+            var amount = tendered > 0 ? tendered : order.Total;
             var methodText = string.IsNullOrWhiteSpace(req.Method) ? "En efectivo" : req.Method.Trim();
             var paymentMethod = methodText.Equals("Tarjeta", StringComparison.OrdinalIgnoreCase)
-                ? PaymentMethod.Card
+                ? "Card"
                 : methodText.Equals("Transferencia", StringComparison.OrdinalIgnoreCase)
-                    ? PaymentMethod.Transfer
+                    ? "Transfer"
                     : methodText.Equals("Crédito", StringComparison.OrdinalIgnoreCase)
-                        ? PaymentMethod.Credit
-                        : PaymentMethod.Cash;
+                        ? "Credit"
+                        : "Cash";
 
-            var terminal = await db.Terminals.FirstOrDefaultAsync(t => t.TerminalId == terminalContext.TerminalId);
+            var terminalSettings = terminalContext.GetSettings();
+            var terminal = await db.Terminals.FirstOrDefaultAsync(t => t.Code == terminalSettings.Code);
             if (terminal == null)
             {
                 terminal = new Terminal
                 {
-                    TerminalId = terminalContext.TerminalId,
-                    Name = terminalContext.TerminalName,
+                    Code = terminalSettings.Code,
+                    Name = terminalSettings.Name,
                     IsActive = true,
-                    LastSeen = DateTime.UtcNow
+                    LastSeenAt = DateTime.UtcNow
                 };
                 db.Terminals.Add(terminal);
                 await db.SaveChangesAsync();
@@ -799,19 +801,18 @@ public static class KdsOrderActionEndpoints
                 order,
                 amount,
                 paymentMethod,
-                req.Reference,
+                req.ReferenceFolio,
                 null,
                 onOrderPaid: async paidOrder =>
                 {
                     foreach (var item in paidOrder.OrderItems.Where(i => i.Status != ItemStatus.Cancelled))
                     {
-                        item.Status = ItemStatus.Delivered;
-                        if (item.Product != null)
-                        {
-                            await item.Product.DeductStockAsync(item.Quantity, db, $"Orden #{paidOrder.Id}");
-                        }
+                        item.Status = ItemStatus.Served;
                     }
                     await db.SaveChangesAsync();
+                    // Stock for the paid order is taken once per order (the service skips an order
+                    // it has already processed).
+                    await inventoryService.ProcessSaleAsync(paidOrder);
                 },
                 onTableOccupiedRecalculate: async tableId => await OrderLifecycleHelper.RecalculateTableStatusAsync(db, tableId),
                 () => Task.CompletedTask,
@@ -820,14 +821,14 @@ public static class KdsOrderActionEndpoints
                     var customerId = orderForChange.CustomerId;
                     var targetTableId = orderForChange.TableId;
 
-                    if (orderForChange.IsTakeaway || customerId.HasValue)
+                    if (orderForChange.ServiceMode == OrderServiceMode.Takeaway || customerId.HasValue)
                     {
                         orderForChange.TableId = null;
                         await OrderLifecycleHelper.RecalculateTableStatusAsync(db, targetTableId);
                         await hub.Clients.All.SendAsync("TableStatusUpdated", new TableStatusUpdatedEventDto
                         {
                             TableId = targetTableId,
-                            Status = (int)RestaurantPOS.Client.KDS.TableStatus.Available
+                            Status = (int)TableStatus.Free
                         });
                     }
                 },
@@ -865,16 +866,12 @@ public static class KdsOrderActionEndpoints
 
             try
             {
-                var drawerResult = await cashDrawerService.OpenIfEnabledAsync(
-                    CashDrawerManualActions.PaymentDrawerReason(
-                        orderId,
-                        paymentMethod,
-                        order.Total,
-                        amount,
-                        changeAmount,
-                        "KDS móvil"));
+                // The drawer opens only when the phones may open it and this payment asks for it.
+                var drawerResult = mobilePermissions.CanOpenCashDrawer && req.AllowCashDrawer
+                    ? await cashDrawerService.OpenAsync()
+                    : null;
 
-                if (!drawerResult.HasSuccess)
+                if (drawerResult is { Success: false })
                 {
                     KdsDebugLogger.Log(
                         $"Caja no se abrió al cobrar orden móvil #{orderId}: " +

@@ -21,10 +21,10 @@ public static class KdsOrderQueryService
             .Include(item => item.Extras).ThenInclude(extra => extra.Extra)
             .Where(item =>
                 (includeRecentlyServed && item.Status == ItemStatus.Served && item.CreatedAt >= recentLimit)
-                || (item.Status == ItemStatus.Cancelled && item.Order != null && item.Order.Status == OrderStatus.Delivered && item.CreatedAt >= recentLimit)
+                || (item.Status == ItemStatus.Cancelled && item.Order != null && item.Order.Status == OrderStatus.Paid && item.CreatedAt >= recentLimit)
                 || (item.Status != ItemStatus.Served && item.Status != ItemStatus.Cancelled))
             .Where(item => item.Order != null && item.Product != null)
-            .Where(item => item.Order!.Table.Name != "TAKEAWAY_INTERNAL" || item.Order.Status == OrderStatus.Served || item.SendState == ItemSendState.Held)
+            .Where(item => item.Order!.Table.Name != "TAKEAWAY_INTERNAL" || item.Order.Status == OrderStatus.Paid || item.SendState == SendState.Sent)
             .OrderBy(item => item.CreatedAt)
             .ToListAsync();
 

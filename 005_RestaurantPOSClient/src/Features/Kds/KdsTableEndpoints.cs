@@ -23,7 +23,7 @@ public static class KdsTableEndpoints
                 return Results.NotFound();
             }
 
-            if (table.Status != TableStatus.Available)
+            if (table.Status != TableStatus.Free)
             {
                 return Results.Conflict(new KdsApiMessageResponseDto
                 {
@@ -46,7 +46,7 @@ public static class KdsTableEndpoints
             {
                 TableId = table.Id,
                 UserId = waiter.Id,
-                Status = OrderStatus.Pending,
+                Status = OrderStatus.Open,
                 CreatedAt = DateTime.Now
             };
 
@@ -134,7 +134,7 @@ public static class KdsTableEndpoints
                 order.ClosedAt = DateTime.Now;
             }
 
-            table.Status = TableStatus.Available;
+            table.Status = TableStatus.Free;
             await database.SaveChangesAsync();
 
             await hub.Clients.All.SendAsync("TableFreed", new KdsTableStatusEventDto
@@ -220,7 +220,7 @@ public static class KdsTableEndpoints
                 order.ClosedAt = DateTime.Now;
             }
 
-            table.Status = TableStatus.Available;
+            table.Status = TableStatus.Free;
             await database.SaveChangesAsync();
 
             await hub.Clients.All.SendAsync("TableFreed", new KdsTableStatusEventDto

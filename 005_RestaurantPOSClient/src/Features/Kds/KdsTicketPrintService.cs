@@ -81,7 +81,7 @@ public static class KdsTicketPrintService
 
             var configuration = await database.PrinterConfigs
                 .AsNoTracking()
-                .FirstOrDefaultAsync(value => value.Zone == PrinterZone.Caja);
+                .FirstOrDefaultAsync(value => value.Zone == PrintZone.Caja);
 
             if (string.IsNullOrWhiteSpace(configuration?.PrinterName))
             {
