@@ -32,6 +32,8 @@ public sealed class ReceiptTaxBreakdownCalculator
     /// <summary>
     /// Each line's total less the order discount (rounded per line, as in the sales report),
     /// grouped by rate in ascending order; the VAT of a group is taken out of its summed gross.
+    /// The cents the per-line rounding leaves over go to the largest line, so the lines add up to
+    /// the order's total (its discount rounded once on the subtotal, as the payment charges it).
     /// </summary>
     public ReceiptTaxBreakdown Calculate(IEnumerable<OrderItem> items, decimal discountPercentage)
     {
@@ -39,9 +41,17 @@ public sealed class ReceiptTaxBreakdownCalculator
         if (discountPercentage < 0m || discountPercentage > 100m)
             throw new ArgumentOutOfRangeException(nameof(discountPercentage));
 
-        var lines = items
+        var itemList = items.ToList();
+        var lines = itemList
             .Select(item => (item.TaxRate, Gross: MoneyRounding.Round(item.TotalPrice * (1m - discountPercentage / 100m))))
             .ToList();
+        var subtotal = itemList.Sum(item => item.TotalPrice);
+        var leftOver = subtotal - MoneyRounding.Round(subtotal * discountPercentage / 100m) - lines.Sum(line => line.Gross);
+        if (leftOver != 0m)
+        {
+            var largest = lines.IndexOf(lines.MaxBy(line => line.Gross));
+            lines[largest] = (lines[largest].TaxRate, lines[largest].Gross + leftOver);
+        }
 
         var groups = lines
             .Where(line => line.TaxRate.HasValue)

@@ -123,7 +123,7 @@ public partial class BusinessReceiptWindow : Window
 
         AddSeparator(document);
 
-        var table = new Table { CellSpacing = 0 };
+        var table = new System.Windows.Documents.Table { CellSpacing = 0 };
         // Star widths 3 : 1.5 : 2.5 : 2.5 give the item column 3/9.5 of the width, about 32 %.
         table.Columns.Add(new TableColumn { Width = new GridLength(3, GridUnitType.Star) });
         table.Columns.Add(new TableColumn { Width = new GridLength(1.5, GridUnitType.Star) });
@@ -526,7 +526,7 @@ public partial class BusinessReceiptWindow : Window
     {
         return _order.Type switch
         {
-            OrderType.DineIn => T("Restaurant", "Restaurant", "المطعم"),
+            OrderType.Restaurant => T("Restaurant", "Restaurant", "المطعم"),
             OrderType.TakeAway => T("Takeaway", "Außer Haus", "سفري"),
             _ => _order.Type.ToString()
         };

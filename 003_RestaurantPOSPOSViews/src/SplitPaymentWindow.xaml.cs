@@ -241,7 +241,7 @@ public partial class SplitPaymentWindow : Window
                 splitLines,
                 paymentWindow.SelectedPaymentMethod,
                 cashReceived,
-                new TipPaymentRequest(paymentWindow.TipAmount, paymentWindow.TipRecipient ?? TipRecipient.Business));
+                new TipPaymentRequest(paymentWindow.TipAmount, paymentWindow.TipRecipient ?? TipRecipient.BusinessOwner));
 
             HasCompletedPayment = true;
 

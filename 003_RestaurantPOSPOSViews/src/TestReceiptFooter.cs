@@ -64,7 +64,7 @@ internal static class TestReceiptFooter
         // SingleOrDefault throws if an order has two transactions. When this is called from
         // Attach, the error shows the unavailable text.
         var tx = db.FiscalTransactions.SingleOrDefault(x => x.OrderId == orderId);
-        if (tx is null || tx.Status != FiscalTransactionStatus.Completed)
+        if (tx is null || tx.Status != FiscalTransactionStatus.Finished)
             return "TEST ONLY — NOT AN OFFICIAL RECEIPT\nTEST signature pending / not signed.";
 
         var order = db.Orders.AsNoTracking().Include(x => x.Items).Single(x => x.Id == orderId);
