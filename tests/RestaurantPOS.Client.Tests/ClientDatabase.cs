@@ -36,6 +36,14 @@ public sealed class ClientDatabase : IDisposable
 
     public RestaurantDbContext NewContext() => Services.GetRequiredService<RestaurantDbContext>();
 
+    /// <summary>
+    /// The same SQLite set-up for another service collection (a web host's), by connection string:
+    /// with a database file each context opens its own connection, so background work the program
+    /// starts (the sale-completed stock pass) can run beside a request.
+    /// </summary>
+    public static DbContextOptionsBuilder UseClientSqlite(DbContextOptionsBuilder options, string connectionString) =>
+        options.UseSqlite(connectionString).ReplaceService<IModelCustomizer, SqliteModelCustomizer>();
+
     /// <summary>Saves the given entities in one context; their generated ids are set afterwards.</summary>
     public void Save(params object[] entities)
     {
@@ -62,5 +70,21 @@ public sealed class ClientDatabase : IDisposable
             base.Customize(modelBuilder, context);
             modelBuilder.Entity<Order>().Property(order => order.RowVersion).HasDefaultValueSql("randomblob(8)");
         }
+    }
+}
+
+/// <summary>
+/// The Client keeps its settings files (station, terminal, permissions, KDS token) under the
+/// user's AppData; the tests get a temporary one (XDG_CONFIG_HOME on Linux) before any test runs.
+/// </summary>
+internal static class TestAppData
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Isolate()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "restaurantpos-client-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(folder, recursive: true); } catch (IOException) { } };
     }
 }

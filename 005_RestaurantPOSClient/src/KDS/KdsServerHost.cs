@@ -124,7 +124,7 @@ public static class KdsServerHost
 	return app;
 }
 
-	private static async Task<decimal> CalculatePromotionsDiscount(List<OrderItem> validItems, RestaurantDbContext db)
+	internal static async Task<decimal> CalculatePromotionsDiscount(List<OrderItem> validItems, RestaurantDbContext db)
 	{
 		if (validItems.Count == 0) return 0m;
 
