@@ -16,7 +16,7 @@ public sealed partial class ProductCatalogExcelService
     private sealed record EmbeddedImage(byte[] Bytes, string ContentType);
     internal sealed partial record RecipeRow
     {
-        public string? Action { get; init; }
+        public string? Action { get; init; } = Action;
     }
     /// <summary>
     /// Recipe row after its names are matched to ids; InventoryItemId stays null when the row

@@ -235,4 +235,263 @@ public sealed partial class ProductCatalogExcelService
         // creations report 7 updates.
         return new ProductCatalogImportPreview(importData, errors, importData.Products.Count - willCreate, willCreate, rowIdentityErrors, recipeIdentityErrors, willReplaceImages);
     }
+
+    /// <summary>
+    /// Applies a valid preview in one transaction, as the inventory import does: categories, areas,
+    /// groups, extras and inventory are matched by GlobalId, then Id, then name, and created when
+    /// missing; then the products with their compatible extras and groups; then the recipes, each
+    /// reference replacing its ingredients. Stock is never changed here. The audit entry is written
+    /// in the same transaction, so the import and its record commit together.
+    /// </summary>
+    public async Task<ProductCatalogImportResult> ImportAsync(ProductCatalogImportPreview preview, int? userId, string userName, string path)
+    {
+        if (!preview.IsValid) throw new InvalidOperationException("El archivo contiene errores.");
+        var input = preview.Input;
+        return await _context.Database.CreateExecutionStrategy().ExecuteAsync(async () =>
+        {
+            _context.ChangeTracker.Clear();
+            await using var transaction = await _context.Database.BeginTransactionAsync();
+            var auditChanges = new List<AuditChangeRow>();
+            int categoriesCreated = 0, areasCreated = 0, groupsCreated = 0, extrasCreated = 0;
+            int inventoryCreated = 0, inventoryUpdated = 0, productsCreated = 0, productsUpdated = 0, imagesApplied = 0;
+
+            var categories = await _context.Categories.ToListAsync();
+            Category ResolveCategory(string name, string? parentName, string? globalId)
+            {
+                var parent = string.IsNullOrWhiteSpace(parentName) ? null : ResolveCategory(parentName, null, null);
+                var stableId = globalId is null ? null : ParseOptionalGlobalId(globalId);
+                var category = (stableId is { } id ? categories.FirstOrDefault(c => c.GlobalId == id) : null)
+                    ?? categories.FirstOrDefault(c => c.Name.Equals(name.Trim(), StringComparison.OrdinalIgnoreCase) && c.ParentCategory == parent);
+                if (category is null)
+                {
+                    category = new Category { Name = name.Trim() };
+                    categories.Add(category);
+                    _context.Categories.Add(category);
+                    categoriesCreated++;
+                }
+                category.Name = name.Trim();
+                category.IsActive = true;
+                category.ParentCategory = parent;
+                if (stableId is { } adopted) category.GlobalId = adopted;
+                return category;
+            }
+            // Parents first, so a subcategory row finds the parent its own row describes.
+            foreach (var row in input.Categories.OrderBy(row => string.IsNullOrWhiteSpace(row.Parent) ? 0 : 1))
+                ResolveCategory(row.Name, row.Parent, row.GlobalId);
+
+            var areas = await _context.PreparationAreas.ToListAsync();
+            string? ResolveArea(string name)
+            {
+                if (string.IsNullOrWhiteSpace(name) || IsBuiltInArea(name)) return null;
+                var stableId = ReadNamedGlobalId(input.AreaGlobalIds!, name);
+                var area = (stableId is { } id ? areas.FirstOrDefault(a => a.GlobalId == id) : null)
+                    ?? areas.FirstOrDefault(a => a.Name.Equals(name.Trim(), StringComparison.OrdinalIgnoreCase));
+                if (area is null)
+                {
+                    area = new PreparationArea { Name = name.Trim() };
+                    areas.Add(area);
+                    _context.PreparationAreas.Add(area);
+                    areasCreated++;
+                }
+                area.Name = name.Trim();
+                area.IsActive = true;
+                if (stableId is { } adopted) area.GlobalId = adopted;
+                return area.Name;
+            }
+            foreach (var name in input.Areas) ResolveArea(name);
+
+            var groups = await _context.ExtraGroups.ToListAsync();
+            ExtraGroup ResolveGroup(string name, string? globalId = null)
+            {
+                var stableId = globalId is null ? null : ParseOptionalGlobalId(globalId);
+                var group = (stableId is { } id ? groups.FirstOrDefault(g => g.GlobalId == id) : null)
+                    ?? groups.FirstOrDefault(g => g.Name.Equals(name.Trim(), StringComparison.OrdinalIgnoreCase));
+                if (group is null)
+                {
+                    group = new ExtraGroup { Name = name.Trim() };
+                    groups.Add(group);
+                    _context.ExtraGroups.Add(group);
+                    groupsCreated++;
+                }
+                group.Name = name.Trim();
+                group.IsActive = true;
+                if (stableId is { } adopted) group.GlobalId = adopted;
+                return group;
+            }
+            foreach (var row in input.Groups)
+            {
+                var group = ResolveGroup(row.Name, row.GlobalId);
+                group.IsRequired = row.Required;
+                group.MinSelections = row.Min;
+                group.MaxSelections = row.Max;
+                group.DisplayOrder = row.Order;
+            }
+
+            var extras = await _context.Extras.ToListAsync();
+            foreach (var row in input.Extras)
+            {
+                var stableId = row.GlobalId is null ? null : ParseOptionalGlobalId(row.GlobalId);
+                var extra = (stableId is { } id ? extras.FirstOrDefault(e => e.GlobalId == id) : null)
+                    ?? extras.FirstOrDefault(e => e.Name.Equals(row.Name.Trim(), StringComparison.OrdinalIgnoreCase));
+                if (extra is null)
+                {
+                    extra = new Extra();
+                    extras.Add(extra);
+                    _context.Extras.Add(extra);
+                    extrasCreated++;
+                }
+                extra.Name = row.Name.Trim();
+                extra.Price = row.Price;
+                extra.IsActive = true;
+                extra.ExtraGroup = string.IsNullOrWhiteSpace(row.Group) ? null : ResolveGroup(row.Group);
+                if (stableId is { } adopted) extra.GlobalId = adopted;
+            }
+
+            var units = await _context.Units.ToListAsync();
+            var items = await _context.InventoryItems.ToListAsync();
+            foreach (var row in input.Inventory)
+            {
+                var unit = units.FirstOrDefault(u => u.Name.Equals(row.Unit.Trim(), StringComparison.OrdinalIgnoreCase) || u.Abbreviation.Equals(row.Unit.Trim(), StringComparison.OrdinalIgnoreCase));
+                if (unit is null)
+                {
+                    unit = new Unit { Name = row.Unit.Trim(), Abbreviation = row.Unit.Trim() };
+                    units.Add(unit);
+                    _context.Units.Add(unit);
+                }
+                var stableId = row.GlobalId is null ? null : ParseOptionalGlobalId(row.GlobalId);
+                var item = (stableId is { } id ? items.FirstOrDefault(i => i.GlobalId == id) : null)
+                    ?? (stableId is null && row.Id is { } localId ? items.FirstOrDefault(i => i.Id == localId) : null)
+                    ?? items.FirstOrDefault(i => NormalizeKey(i.Name) == NormalizeKey(row.Name) && i.Unit == unit);
+                if (item is null)
+                {
+                    // A new item starts empty; stock only moves through Inventario.
+                    item = new InventoryItem { CurrentStock = 0m };
+                    items.Add(item);
+                    _context.InventoryItems.Add(item);
+                    inventoryCreated++;
+                }
+                else
+                {
+                    inventoryUpdated++;
+                }
+                item.Name = row.Name.Trim();
+                item.Unit = unit;
+                item.LegacyUnit = unit.Abbreviation;
+                item.MinimumStock = row.MinimumStock;
+                item.CostPerUnit = row.CostPerUnit;
+                item.IsArchived = row.IsArchived;
+                item.LastUpdated = DateTime.Now;
+                if (stableId is { } adopted) item.GlobalId = adopted;
+            }
+
+            var products = await _context.Products.Include(p => p.Extras).Include(p => p.ExtraGroups).ToListAsync();
+            foreach (var row in input.Products)
+            {
+                var category = ResolveCategory(row.Category!, row.CategoryParent, null);
+                var stableId = row.GlobalId is null ? null : ParseOptionalGlobalId(row.GlobalId);
+                var product = stableId is { } id
+                    ? products.FirstOrDefault(p => p.GlobalId == id)
+                      ?? SingleOrNull(products.Where(p => p.Name.Equals(row.Name.Trim(), StringComparison.OrdinalIgnoreCase) && p.Category == category))
+                    : row.Id is { } localId ? products.FirstOrDefault(p => p.Id == localId) : null;
+                if (product is null)
+                {
+                    product = new Product();
+                    products.Add(product);
+                    _context.Products.Add(product);
+                    productsCreated++;
+                }
+                else
+                {
+                    productsUpdated++;
+                }
+                product.Name = row.Name.Trim();
+                product.Price = row.Price;
+                product.Category = category;
+                product.IsActive = row.Active;
+                var (kitchenArea, customArea) = ParseArea(row.Area ?? string.Empty);
+                product.KitchenArea = kitchenArea;
+                product.CustomAreaName = customArea is null ? null : ResolveArea(customArea);
+                if (stableId is { } adopted) product.GlobalId = adopted;
+                if (row.HasImage)
+                {
+                    product.ImagePath = SaveProductImage(row);
+                    imagesApplied++;
+                }
+
+                // The lists replace the active links; links to inactive extras or groups are not
+                // exported, so they are kept.
+                var wantedExtras = SplitNames(row.Extras ?? string.Empty)
+                    .Select(name => extras.First(e => e.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
+                    .ToList();
+                foreach (var link in product.Extras.Where(l => l.Extra.IsActive && !wantedExtras.Contains(l.Extra)).ToList())
+                {
+                    product.Extras.Remove(link);
+                    _context.ProductExtras.Remove(link);
+                }
+                foreach (var extra in wantedExtras.Where(e => product.Extras.All(l => l.Extra != e)))
+                    product.Extras.Add(new ProductExtra { Extra = extra });
+
+                var wantedGroups = SplitNames(row.Groups ?? string.Empty).Select(name => ResolveGroup(name)).ToList();
+                foreach (var link in product.ExtraGroups.Where(l => l.ExtraGroup.IsActive && !wantedGroups.Contains(l.ExtraGroup)).ToList())
+                {
+                    product.ExtraGroups.Remove(link);
+                    _context.ProductExtraGroups.Remove(link);
+                }
+                foreach (var group in wantedGroups.Where(g => product.ExtraGroups.All(l => l.ExtraGroup != g)))
+                    product.ExtraGroups.Add(new ProductExtraGroup { ExtraGroup = group });
+            }
+
+            // Saved before the recipes so new products, extras and items have ids to point at.
+            ImportAuditRecorder.Capture(_context, auditChanges);
+            await _context.SaveChangesAsync();
+
+            var resolved = input.Recipes.Select(row =>
+            {
+                var isDelete = row.Action.Equals("Eliminar", StringComparison.OrdinalIgnoreCase);
+                var referenceId = row.ReferenceGlobalId is null ? null : ParseOptionalGlobalId(row.ReferenceGlobalId);
+                int? reference = IsProductRecipeType(row.Type)
+                    ? (referenceId is { } pid ? products.FirstOrDefault(p => p.GlobalId == pid) : null)?.Id
+                      ?? products.FirstOrDefault(p => p.Name.Equals(row.Reference.Trim(), StringComparison.OrdinalIgnoreCase))?.Id
+                    : (referenceId is { } eid ? extras.FirstOrDefault(e => e.GlobalId == eid) : null)?.Id
+                      ?? extras.FirstOrDefault(e => e.Name.Equals(row.Reference.Trim(), StringComparison.OrdinalIgnoreCase))?.Id;
+                if (reference is null)
+                    throw new InvalidOperationException($"Recetas fila {row.Row}: no existe la referencia '{row.Reference}'.");
+                var inventoryId = row.InventoryGlobalId is null ? null : ParseOptionalGlobalId(row.InventoryGlobalId);
+                var item = isDelete
+                    ? null
+                    : (inventoryId is { } iid ? items.FirstOrDefault(i => i.GlobalId == iid) : null)
+                      ?? items.FirstOrDefault(i => NormalizeKey(i.Name) == NormalizeKey(row.Inventory))
+                      ?? throw new InvalidOperationException($"Recetas fila {row.Row}: no existe el insumo '{row.Inventory}'.");
+                return new ResolvedRecipeRow(row, row.Type, reference.Value, item?.Id, isDelete);
+            }).ToList();
+
+            foreach (var group in resolved.GroupBy(row => (row.Type, row.ReferenceId)))
+            {
+                var old = await _context.RecipeDetails.Where(d => d.Type == group.Key.Type && d.ReferenceId == group.Key.ReferenceId).ToListAsync();
+                _context.RecipeDetails.RemoveRange(old);
+                if (group.Key.Type == "producto")
+                {
+                    var product = products.First(p => p.Id == group.Key.ReferenceId);
+                    product.InventoryType = group.All(row => row.IsDelete) ? InventoryType.None : InventoryType.Recipe;
+                    product.StockInventoryItemId = null;
+                }
+                foreach (var row in group.Where(row => !row.IsDelete))
+                    _context.RecipeDetails.Add(new RecipeDetail { Type = row.Type, ReferenceId = row.ReferenceId, InventoryItemId = row.InventoryItemId!.Value, Quantity = row.Source.Quantity });
+            }
+
+            ImportAuditRecorder.Capture(_context, auditChanges);
+            await _context.SaveChangesAsync();
+            await ImportAuditRecorder.RecordAsync(_context, "Catálogo", path, auditChanges, userId, userName,
+                $"{productsCreated} productos creados, {productsUpdated} actualizados; {categoriesCreated} categorías, {areasCreated} áreas, {groupsCreated} grupos y {extrasCreated} extras nuevos; {inventoryCreated} insumos creados y {inventoryUpdated} actualizados; {imagesApplied} imágenes.");
+            await transaction.CommitAsync();
+            return new ProductCatalogImportResult(productsCreated, productsUpdated, categoriesCreated, areasCreated,
+                groupsCreated, extrasCreated, inventoryCreated, inventoryUpdated, imagesApplied);
+        });
+    }
+
+    private static Product? SingleOrNull(IEnumerable<Product> matches)
+    {
+        var list = matches.Take(2).ToList();
+        return list.Count == 1 ? list[0] : null;
+    }
 }

@@ -593,11 +593,9 @@ public sealed partial class SalesCheckoutService
             }
             catch (Exception ex)
             {
-                MessageBox.Show(
+                ShowWarning(
                     $"El pago se registró, pero hubo un error al imprimir: {ex.Message}",
-                    "Dividir cuenta",
-                    MessageBoxButton.OK,
-                    MessageBoxImage.Warning);
+                    "Dividir cuenta");
             }
         }
 
@@ -674,11 +672,9 @@ public sealed partial class SalesCheckoutService
                     job.NextAttemptAt = DateTime.Now.AddMinutes(Math.Min(30, Math.Pow(2, Math.Min(job.Attempts, 5))));
                     await _context.SaveChangesAsync(cancellationToken);
 
-                    MessageBox.Show(
+                    ShowWarning(
                         $"La venta se registró. El descuento de inventario quedó pendiente y se reintentará automáticamente: {job.LastError}",
-                        "Inventario pendiente",
-                        MessageBoxButton.OK,
-                        MessageBoxImage.Warning);
+                        "Inventario pendiente");
                 }
             }
             catch
@@ -908,11 +904,9 @@ public sealed partial class SalesCheckoutService
         var cashDrawerResult = await _salesCashDrawerService.OpenForCashPaymentAsync(cashAmount, cancellationToken);
         if (cashDrawerResult.Required && !cashDrawerResult.Succeeded)
         {
-            MessageBox.Show(
+            ShowWarning(
                 $"La venta se registró, pero no se pudo abrir el cajón: {cashDrawerResult.Message}",
-                "Cajón de dinero",
-                MessageBoxButton.OK,
-                MessageBoxImage.Warning);
+                "Cajón de dinero");
         }
     }
 
@@ -998,13 +992,18 @@ public sealed partial class SalesCheckoutService
         }
         catch (Exception ex)
         {
-            MessageBox.Show(
+            ShowWarning(
                 $"La venta se registró, pero hubo un error al imprimir: {ex.Message}",
-                request.TicketTitle,
-                MessageBoxButton.OK,
-                MessageBoxImage.Warning);
+                request.TicketTitle);
         }
     }
+
+    /// <summary>
+    /// The sale is already recorded when one of these warnings shows. The window lives in its own
+    /// method, so a checkout only loads WPF when a warning is actually shown.
+    /// </summary>
+    private static void ShowWarning(string message, string caption) =>
+        MessageBox.Show(message, caption, MessageBoxButton.OK, MessageBoxImage.Warning);
 
     /// <summary>
     /// Treats SQL and timeout errors, found anywhere in the inner-exception chain, as connectivity
