@@ -73,13 +73,13 @@ public sealed class SalesKdsNotificationService
                 OrderItemId = itemToNotify.Id,
                 OrderId = itemToNotify.OrderId,
                 TableName = !isExternalOrder 
-                    ? (itemToNotify.Order?.ServiceMode == OrderServiceMode.AutoServicio ? OrderLocationDisplay.Get(itemToNotify.Order) : (isTakeaway ? displayLabel : OrderLocationDisplay.Get(itemToNotify.Order)))
+                    ? (itemToNotify.Order?.ServiceMode == OrderServiceMode.BarAccount ? OrderLocationDisplay.Get(itemToNotify.Order) : (isTakeaway ? displayLabel : OrderLocationDisplay.Get(itemToNotify.Order)))
                     : displayTableName,
                 ProductName = itemToNotify.Product.Name,
                 Quantity = itemToNotify.Quantity,
                 Observations = itemToNotify.Notes,
                 CreatedAt = itemToNotify.Order?.CreatedAt ?? DateTime.Now,
-                State = itemToNotify.Status,
+                State = (OrderState)itemToNotify.Status,
                 Area = area,
                 CustomAreaName = itemToNotify.Product.CustomAreaName,
                 Extras = itemToNotify.Extras?.Select(ex => new KdsExtraDto
