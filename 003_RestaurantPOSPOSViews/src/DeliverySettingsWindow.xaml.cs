@@ -115,10 +115,10 @@ public partial class DeliverySettingsWindow : Window
     private DeliveryCalculationMode GetSelectedMode()
     {
         var selected = CalculationModeComboBox.SelectedItem as System.Windows.Controls.ComboBoxItem;
-        // Compare the Tag ordinally. Any other tag, or no selection at all, counts as Simple.
+        // Compare the Tag ordinally. Any other tag, or no selection at all, counts as Route.
         return string.Equals(selected?.Tag?.ToString(), "Zone", StringComparison.Ordinal)
             ? DeliveryCalculationMode.Zone
-            : DeliveryCalculationMode.Simple;
+            : DeliveryCalculationMode.Route;
     }
 
     private async void SaveModeButton_Click(object sender, RoutedEventArgs e)
@@ -348,7 +348,7 @@ internal static class DeliveryText
         text.ToString(Culture);
 
     public static string Status(DeliveryStatus status) =>
-        Translate(status == DeliveryStatus.InDelivery ? "Out for Delivery" : status.ToString());
+        Translate(status == DeliveryStatus.OutForDelivery ? "Out for Delivery" : status.ToString());
 
     public static string Payment(DeliveryPaymentProvider provider) =>
         provider switch

@@ -29,7 +29,7 @@ internal static class MenuText
         var key = "MenuText_" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)))[..12];
 
         // A missing resource or a non-string resource both fall back to the original text.
-        string localized = Application.Current.TryFindResource(key) as string ?? text;
+        string localized = System.Windows.Application.Current.TryFindResource(key) as string ?? text;
 
         return args.Length > 0
             ? string.Format(System.Globalization.CultureInfo.CurrentCulture, localized, args)

@@ -70,7 +70,7 @@ public static class ModernButtons
         }
 
         // If the style key is absent from application resources the button keeps its current look.
-        if (Application.Current?.TryFindResource(styleKey) is Style style)
+        if (System.Windows.Application.Current?.TryFindResource(styleKey) is Style style)
         {
             button.Style = style;
         }

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 
 namespace RestaurantPOS.POS.Localization;
 

@@ -1,0 +1,40 @@
+using System.Windows;
+using Microsoft.Extensions.DependencyInjection;
+using RestaurantPOS.Application;
+using RestaurantPOS.Infrastructure.Licensing;
+using RestaurantPOS.POS.Localization;
+
+namespace RestaurantPOS.POS.Views;
+
+public partial class App : System.Windows.Application
+{
+    /// <summary>The root of the program's services; each screen works in a scope of its own.</summary>
+    public static IServiceProvider ServiceProvider { get; private set; } = null!;
+
+    public static IServiceScope CreateScope() => ServiceProvider.CreateScope();
+
+    public static void RefreshActiveCurrency() => PosServices.RefreshActiveCurrency(ServiceProvider);
+
+    /// <summary>
+    /// The database (the TEST workspace's under --fiskaly-test), the services, the licence gate,
+    /// the language and currency; then the first-run setup while no user exists, else the login.
+    /// </summary>
+    protected override async void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        var dbPath = FiskalyTestMode.Enabled ? FiskalyTestMode.Initialize() : PosServices.DefaultDatabasePath();
+        ServiceProvider = PosServices.Add(new ServiceCollection(), dbPath).BuildServiceProvider();
+        PosServices.PrepareDatabase(ServiceProvider);
+        LicenseService.Enforced = true;
+        LocalizationManager.SetLanguage(LanguagePreference.Load());
+        RefreshActiveCurrency();
+
+        bool setupRequired;
+        using (var scope = CreateScope())
+            setupRequired = await scope.ServiceProvider.GetRequiredService<IFirstRunSetupService>().IsSetupRequiredAsync();
+
+        Window first = setupRequired ? new FirstRunSetupWindow() : new LoginWindow();
+        MainWindow = first;
+        first.Show();
+    }
+}
