@@ -44,6 +44,8 @@ public static class PosServices
         services.AddScoped<ITableService, TableService>();
         services.AddScoped<IOrderService, OrderService>();
         services.AddScoped<IPaymentService, PaymentService>();
+        services.AddScoped<IPaymentAdjustmentService, PaymentAdjustmentService>();
+        services.AddScoped<IOverviewService, OverviewService>();
         services.AddScoped<IKitchenTicketService, KitchenTicketService>();
         services.AddScoped<IReservationService, ReservationService>();
         services.AddScoped<IProductService, ProductService>();
