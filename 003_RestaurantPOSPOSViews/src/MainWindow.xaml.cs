@@ -25,6 +25,7 @@ public partial class MainWindow : Window
     private void ShowMainMenu()
     {
         var menu = new MainMenuView();
+        menu.TablesRequested += (_, _) => ShowScreen(services => new TablesView(services));
         menu.DashboardRequested += (_, _) => ShowScreen(services => new DashboardView(services));
         menu.SettingsRequested += (_, _) => ShowScreen(services => new SettingsView(services));
         ShowScreen(_ => menu);
