@@ -385,7 +385,7 @@ public sealed class DriverSettlementWindow : Window
 
         // Rows still on the road show that status instead of a payment type and use the amber text
         // colour.
-        var status = delivery.Status == DeliveryStatus.OnTheRoad;
+        var status = delivery.Status == DeliveryStatus.OutForDelivery;
         string[] cells =
         [
             delivery.TimeUtc.ToLocalTime().ToString("HH:mm", CultureInfo.InvariantCulture),
@@ -423,11 +423,11 @@ public sealed class DriverSettlementWindow : Window
     /// as cash.
     /// </summary>
     private static string PaymentName(DriverDelivery delivery) =>
-        delivery.PaymentType == DeliveryPaymentType.Online
+        delivery.PaymentType == DeliveryPaymentType.PaidOnline
             ? delivery.Provider switch
             {
                 DeliveryPaymentProvider.Lieferando => "Lieferando",
-                DeliveryPaymentProvider.Paypal => "PayPal",
+                DeliveryPaymentProvider.PayPal => "PayPal",
                 _ => CustomerCardText.T("Paid online", "Online bezahlt", "مدفوع أونلاين")
             }
             : delivery.Provider == DeliveryPaymentProvider.Card

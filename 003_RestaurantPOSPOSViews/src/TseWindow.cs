@@ -48,9 +48,9 @@ internal sealed class TseWindow : Window
     public static string HealthText(TseHealth health) => health switch
     {
         TseHealth.Ready => T("TSE ready", "TSE bereit", "جهاز TSE جاهز"),
-        TseHealth.CloudConfigured => T("Cloud TSE selected", "Cloud-TSE gewählt", "تم اختيار TSE سحابي"),
+        TseHealth.Cloud => T("Cloud TSE selected", "Cloud-TSE gewählt", "تم اختيار TSE سحابي"),
         TseHealth.StickMissing => T("TSE stick not found – plug it in", "TSE-Stick nicht gefunden – bitte einstecken", "لم يُعثر على فلاشة TSE – أدخلها في الجهاز"),
-        TseHealth.StickNotReady => T("TSE stick found – the maker's driver is not installed yet", "TSE-Stick gefunden – der Herstellertreiber ist noch nicht eingebaut", "تم العثور على الفلاشة – برنامج تشغيل الشركة المصنّعة لم يُدمج بعد"),
+        TseHealth.DriverMissing => T("TSE stick found – the maker's driver is not installed yet", "TSE-Stick gefunden – der Herstellertreiber ist noch nicht eingebaut", "تم العثور على الفلاشة – برنامج تشغيل الشركة المصنّعة لم يُدمج بعد"),
         TseHealth.NotSetUp => T("No TSE set up yet", "Noch keine TSE eingerichtet", "لم يتم إعداد TSE بعد"),
         _ => "",
     };
@@ -368,7 +368,7 @@ internal sealed class TseWindow : Window
         _state.Text = HealthText(health);
         // Green means ready or cloud, red means the stick is missing, and amber covers every other
         // state.
-        _state.Foreground = B(health is TseHealth.Ready or TseHealth.CloudConfigured ? "#2F7A4A" : health == TseHealth.StickMissing ? "#B0412F" : "#9A3412");
+        _state.Foreground = B(health is TseHealth.Ready or TseHealth.Cloud ? "#2F7A4A" : health == TseHealth.StickMissing ? "#B0412F" : "#9A3412");
         // The enum name goes into ItemStatus so UI automation can read the state independently of
         // the displayed language.
         AutomationProperties.SetItemStatus(_state, health.ToString());

@@ -51,7 +51,7 @@ internal sealed class FiskalyTestAutoSigner
                         o.RestaurantId == restaurantId) &&
                     !db.FiscalTransactions.Any(f =>
                         f.OrderId == p.OrderId &&
-                        f.Status == FiscalTransactionStatus.Completed))
+                        f.Status == FiscalTransactionStatus.Finished))
                 .OrderBy(p => p.PaidAt)
                 .Select(p => p.Id)
                 .ToListAsync(ct);
