@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using RestaurantPOS.Application;
 using RestaurantPOS.Infrastructure;
 using RestaurantPOS.Infrastructure.Services;
+using RestaurantPOS.Infrastructure.Tse;
 
 namespace RestaurantPOS.POS;
 
@@ -64,7 +65,40 @@ public static class PosServices
         services.AddScoped<ICashBookService, CashBookService>();
         services.AddScoped<ICashRegisterIdentityService, CashRegisterIdentityService>();
         services.AddScoped<IBackupService, BackupService>();
+        services.AddScoped<ICashClosingService, CashClosingService>();
+        services.AddScoped<IDsfinvkExportService, DsfinvkExportService>();
+        AddFiscal(services);
         return services;
+    }
+
+    /// <summary>
+    /// The TSE: the USB stick service over the makers' drivers that are built in (IUsbTseDriver;
+    /// none yet), the cloud service (one instance, as it keeps its token), and the provider the
+    /// saved TSE setup chooses for the fiscal workflows.
+    /// </summary>
+    private static void AddFiscal(IServiceCollection services)
+    {
+        services.AddScoped<UsbTseFiscalTransactionService>();
+        services.AddSingleton(_ => new FiskalyFiscalTransactionService(new HttpClient(), FiskalyFiscalOptions.FromEnvironment()));
+        services.AddSingleton<NoOpFiscalTransactionService>();
+        services.AddScoped<IFiscalTransactionService>(sp => TseSetup.Load().Mode switch
+        {
+            TseMode.Cloud => sp.GetRequiredService<FiskalyFiscalTransactionService>(),
+            TseMode.UsbStick => sp.GetRequiredService<UsbTseFiscalTransactionService>(),
+            _ => sp.GetRequiredService<NoOpFiscalTransactionService>(),
+        });
+        services.AddScoped(sp => (IFiscalProviderIdentity)sp.GetRequiredService<IFiscalTransactionService>());
+        services.AddScoped<IFiscalTransactionLookupService>(sp => sp.GetRequiredService<FiskalyFiscalTransactionService>());
+        services.AddScoped<IFiscalStartOperationLookupService>(sp => sp.GetRequiredService<FiskalyFiscalTransactionService>());
+        services.AddScoped<FiscalTransactionStore>();
+        services.AddScoped<IFiscalTransactionStore>(sp => sp.GetRequiredService<FiscalTransactionStore>());
+        services.AddScoped<IFiscalStartIntentStore>(sp => sp.GetRequiredService<FiscalTransactionStore>());
+        services.AddScoped<IFiscalTransactionCoordinator, FiscalTransactionCoordinator>();
+        services.AddScoped<IFiscalPosWorkflow, FiscalPosWorkflow>();
+        services.AddScoped<IFiscalRecoveryAssessmentService, FiscalRecoveryAssessmentService>();
+        services.AddScoped<IFiscalRecoveryExecutor, FiscalRecoveryExecutor>();
+        services.AddScoped<IFiscalRecoveryWorkflow, FiscalRecoveryWorkflow>();
+        services.AddScoped<FiscalPendingStartRecoveryService>();
     }
 
     /// <summary>Creates the database from the model when there is none, then runs the migrations not yet applied.</summary>
