@@ -26,7 +26,9 @@ public partial class MainWindow : Window
     {
         var menu = new MainMenuView();
         menu.TablesRequested += (_, _) => ShowScreen(services => new TablesView(services));
+        menu.OverviewRequested += (_, _) => ShowScreen(services => new OverviewView(services));
         menu.DashboardRequested += (_, _) => ShowScreen(services => new DashboardView(services));
+        menu.OrderHistoryRequested += (_, _) => ShowScreen(services => new OrderHistoryView(services));
         menu.SettingsRequested += (_, _) => ShowScreen(services => new SettingsView(services));
         ShowScreen(_ => menu);
     }
