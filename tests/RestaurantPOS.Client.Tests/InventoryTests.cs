@@ -1,5 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using RestaurantPOS.Client.Helpers;
+using RestaurantPOS.Client.ViewModels;
 using RestaurantPOS.Core.Interfaces;
 using RestaurantPOS.Core.Models;
 using RestaurantPOS.Infrastructure.Services;
@@ -112,5 +114,33 @@ public sealed class InventoryTests : IDisposable
             await _inventory.ValidateOrderStockAsync(SaveOrder(new OrderItem { ProductId = _soda.Id, Quantity = 1 })));
         Assert.Equal("El producto 'Ensalada' está configurado como receta, pero no tiene insumos.",
             await _inventory.ValidateOrderStockAsync(SaveOrder(new OrderItem { ProductId = emptyRecipe.Id, Quantity = 1 })));
+    }
+
+    [Fact]
+    public void RecipeEditorShowsTheChosenExtrasStoredIngredientsWithTheirCost()
+    {
+        var bacon = new InventoryItem { Name = "Tocino", UnitId = 1, CurrentStock = 300, CostPerUnit = 0.25m };
+        _db.Save(bacon, new Extra { Name = "Extra inactivo", Price = 5, IsActive = false });
+        _db.Save(new RecipeDetail { Type = "extra", ReferenceId = _extraCheese.Id, InventoryItemId = bacon.Id, Quantity = 12 });
+        using (var context = _db.NewContext())
+        {
+            context.InventoryItems.Single(value => value.Id == _cheese.Id).CostPerUnit = 0.1m;
+            context.SaveChanges();
+        }
+        var editor = new RecipesViewModel(_db.NewContext(), new SecureAuthenticationService(_db.Services.GetRequiredService<IServiceScopeFactory>()));
+
+        editor.SelectedRecipeType = "Extra";
+        var reference = Assert.Single(editor.AvailableReferences);
+        editor.SelectedReference = reference;
+
+        Assert.Equal("Extra queso", reference.Name);
+        Assert.Equal(["Queso", "Tocino"], editor.CurrentIngredients.Select(row => row.InventoryItem.Name).Order());
+        Assert.Equal(30 * 0.1m + 12 * 0.25m, editor.TotalCost);
+        Assert.True(editor.IsRecipeConfigVisible);
+        Assert.False(editor.IsProductConfigVisible);
+
+        editor.RemoveIngredient(editor.CurrentIngredients.Single(row => row.InventoryItemId == bacon.Id));
+
+        Assert.Equal(3m, editor.TotalCost);
     }
 }

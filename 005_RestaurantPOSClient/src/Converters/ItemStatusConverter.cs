@@ -19,9 +19,9 @@ namespace RestaurantPOS.Client.Converters
                 return status switch
                 {
                     ItemStatus.Pending => "Pendiente",
-                    ItemStatus.Preparing => "En Preparación",
+                    ItemStatus.InPreparation => "En Preparación",
                     ItemStatus.Ready => "Listo",
-                    ItemStatus.Delivered => "Servido",
+                    ItemStatus.Served => "Servido",
                     ItemStatus.Cancelled => "Cancelado",
                     _ => status.ToString()
                 };

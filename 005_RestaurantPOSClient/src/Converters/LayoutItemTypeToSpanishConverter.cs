@@ -9,14 +9,14 @@ namespace RestaurantPOS.Client.Converters
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            // Only chairs, stools and walls are translated; other layout types show their enum
+            // Only chairs, benches and walls are translated; other layout types show their enum
             // name.
             if (value is LayoutItemType type)
             {
                 return type switch
                 {
                     LayoutItemType.Chair => "Silla",
-                    LayoutItemType.Stool => "Banco",
+                    LayoutItemType.Bench => "Banco",
                     LayoutItemType.Wall => "Pared",
                     _ => type.ToString()
                 };

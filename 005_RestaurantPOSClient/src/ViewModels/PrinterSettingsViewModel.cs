@@ -71,7 +71,7 @@ public partial class PrinterSettingsViewModel : ObservableObject
         // A missing config or a non-positive width falls back to 58; a stored width of 80 is kept
         // as is.
         CajaWidth = (cajaCfg?.PaperWidth is > 0) ? cajaCfg.PaperWidth : 58;
-        CajaCutMode = cajaCfg?.CutMode ?? PrintCutMode.PartialCut;
+        CajaCutMode = cajaCfg?.CutMode ?? PrintCutMode.CorteParcial;
 
         var allAreas = await _context.PreparationAreas.ToListAsync();
         var cocina = allAreas.FirstOrDefault(a => string.Equals(a.Name, "Cocina", StringComparison.OrdinalIgnoreCase));
@@ -184,8 +184,8 @@ public partial class PrinterSettingsViewModel : ObservableObject
             var barra = Areas.FirstOrDefault(a => a.IsBuiltIn && string.Equals(a.Name, "Barra", StringComparison.OrdinalIgnoreCase));
             // If a built-in area is missing from the list, its zone is saved with no printer,
             // width 58 and partial cut.
-            Upsert(configs, PrintZone.Cocina, TranslatePrinter(cocina?.PrinterName), cocina?.PaperWidth ?? 58, cocina?.CutMode ?? PrintCutMode.PartialCut);
-            Upsert(configs, PrintZone.Barra, TranslatePrinter(barra?.PrinterName), barra?.PaperWidth ?? 58, barra?.CutMode ?? PrintCutMode.PartialCut);
+            Upsert(configs, PrintZone.Cocina, TranslatePrinter(cocina?.PrinterName), cocina?.PaperWidth ?? 58, cocina?.CutMode ?? PrintCutMode.CorteParcial);
+            Upsert(configs, PrintZone.Barra, TranslatePrinter(barra?.PrinterName), barra?.PaperWidth ?? 58, barra?.CutMode ?? PrintCutMode.CorteParcial);
 
             foreach (var area in Areas)
             {
@@ -270,7 +270,7 @@ public partial class PrinterSettingsViewModel : ObservableObject
                 IsBuiltIn = false,
                 IsActive = true,
                 PaperWidth = 58,
-                CutMode = PrintCutMode.PartialCut,
+                CutMode = PrintCutMode.CorteParcial,
                 CreatedAt = DateTime.Now
             };
 

@@ -1,7 +1,6 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RestaurantPOS.Client.Services;
 using RestaurantPOS.Core.Models;
 using RestaurantPOS.Infrastructure.Data;
 

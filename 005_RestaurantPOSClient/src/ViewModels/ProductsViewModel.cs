@@ -281,7 +281,7 @@ namespace RestaurantPOS.Client.ViewModels
             try
             {
                 var service = new ProductCatalogExcelService(_context, _scopeFactory);
-                await service.ExportAsync(dialog.FileName);
+                await service.ExportCatalogAsync(dialog.FileName);
                 MessageBox.Show("Catálogo exportado correctamente.", "Productos", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
@@ -306,7 +306,7 @@ namespace RestaurantPOS.Client.ViewModels
                 var service = new ProductCatalogExcelService(_context, _scopeFactory);
                 // The preview reads and checks the whole file before anything is written; nothing
                 // is imported unless it is valid and the user confirms.
-                var preview = await service.PreviewAsync(dialog.FileName);
+                var preview = await service.BuildImportPreviewAsync(dialog.FileName);
                 if (!preview.IsValid)
                 {
                     // At most 12 errors are listed so the message box stays readable; for example,

@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using RestaurantPOS.Client.Helpers;
-using RestaurantPOS.Client.Services;
 
 namespace RestaurantPOS.Client.ViewModels
 

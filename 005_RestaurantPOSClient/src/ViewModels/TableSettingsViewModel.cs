@@ -575,7 +575,7 @@ namespace RestaurantPOS.Client.ViewModels
         [RelayCommand]
         private void AddTable()
         {
-            AddTableInternal(TableShape.Rectangle, "Mesa");
+            AddTableInternal(TableShape.Square, "Mesa");
         }
 
         [RelayCommand]
