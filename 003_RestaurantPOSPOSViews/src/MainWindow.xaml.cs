@@ -30,6 +30,8 @@ public partial class MainWindow : Window
         menu.DashboardRequested += (_, _) => ShowScreen(services => new DashboardView(services));
         menu.OrderHistoryRequested += (_, _) => ShowScreen(services => new OrderHistoryView(services));
         menu.SettingsRequested += (_, _) => ShowScreen(services => new SettingsView(services));
+        menu.ProductsRequested += (_, _) => ShowScreen(services => new ProductsView(services));
+        menu.UsersRequested += (_, _) => ShowScreen(services => new UsersView(services));
         ShowScreen(_ => menu);
     }
 

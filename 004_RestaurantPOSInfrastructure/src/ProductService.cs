@@ -122,6 +122,8 @@ public class ProductService : IProductService
         existing.DeliveryPrice = product.DeliveryPrice;
         existing.TaxRate = product.TaxRate;
         existing.Category = product.Category.Trim();
+        existing.CategoryId = product.CategoryId;
+        existing.Barcode = product.Barcode;
         existing.IsAvailable = product.IsAvailable;
 
         await _context.SaveChangesAsync();

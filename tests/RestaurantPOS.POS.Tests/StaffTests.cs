@@ -1,3 +1,4 @@
+using RestaurantPOS.Application;
 using RestaurantPOS.Domain;
 using RestaurantPOS.Infrastructure;
 using Xunit;
@@ -66,5 +67,31 @@ public class StaffTests
         await pos.Reservations.CancelAsync(first.Id);
         var second = await pos.Reservations.CreateAsync(Booking(at.AddHours(1)));
         Assert.Equal(2, second.ReservationNumber);
+    }
+    [Fact]
+    public async Task AUserCreatedWithARoleGetsItsTickedPermissionsAndLosesTheSessionWhenDeactivated()
+    {
+        using var pos = await PosDb.CreateAsync();
+        // The Users screen ticks the role's defaults, here with the cash book added and payments taken away.
+        var ticked = RolePermissions.Defaults(UserRole.Cashier).Append(AppPermission.ManageCashBook).Where(p => p != AppPermission.Payments);
+        var carl = await pos.Users.CreateAsync(pos.RestaurantId, "carl", "till-pass-1", "Carl Cashier", UserRole.Cashier);
+        await pos.Users.SetAccessAsync(carl.Id, ticked, null, false);
+
+        var signedIn = (await pos.Users.AuthenticateAsync(pos.RestaurantId, "carl", "till-pass-1"))!;
+        var carlsAuth = new AuthorizationService(new SignedInUser(signedIn));
+        Assert.True(carlsAuth.HasPermission(AppPermission.OperateOrders) && carlsAuth.HasPermission(AppPermission.ManageCashBook));
+        Assert.False(carlsAuth.HasPermission(AppPermission.Payments) || carlsAuth.HasPermission(AppPermission.ManageUsers));
+        Assert.Contains(await pos.WorkTime.GetEmployeesAsync(pos.RestaurantId), m => m.Id == carl.Id);
+
+        // A reset password replaces the old one.
+        await pos.Users.ChangePasswordAsync(carl.Id, "till-pass-2");
+        Assert.Null(await pos.Users.AuthenticateAsync(pos.RestaurantId, "carl", "till-pass-1"));
+        Assert.NotNull(await pos.Users.AuthenticateAsync(pos.RestaurantId, "carl", "till-pass-2"));
+
+        // Deactivated, the running session is refused and Carl leaves the clock-in roster.
+        await pos.Users.SetActiveAsync(carl.Id, false);
+        Assert.Null(await new CurrentSessionValidator(pos.Scope()).RefreshAsync(carl.Id, pos.RestaurantId));
+        Assert.DoesNotContain(await pos.WorkTime.GetEmployeesAsync(pos.RestaurantId), m => m.Id == carl.Id);
+        Assert.Contains(await pos.Users.GetByRestaurantIdAsync(pos.RestaurantId), u => u.Id == carl.Id && !u.IsActive);
     }
 }

@@ -41,6 +41,7 @@ public static class PosServices
         services.AddScoped<ICurrentSessionValidator, CurrentSessionValidator>();
         services.AddScoped<IFirstRunSetupService, FirstRunSetupService>();
         services.AddScoped<IUserService, UserService>();
+        services.AddScoped<IWorkTimeService, WorkTimeService>();
         services.AddScoped<IRestaurantService, RestaurantService>();
         services.AddScoped<ITableService, TableService>();
         services.AddScoped<IOrderService, OrderService>();
