@@ -1,6 +1,7 @@
 using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using RestaurantPOS.Application;
+using RestaurantPOS.Infrastructure;
 using RestaurantPOS.Infrastructure.Licensing;
 using RestaurantPOS.POS.Localization;
 
@@ -25,6 +26,8 @@ public partial class App : System.Windows.Application
         var dbPath = FiskalyTestMode.Enabled ? FiskalyTestMode.Initialize() : PosServices.DefaultDatabasePath();
         ServiceProvider = PosServices.Add(new ServiceCollection(), dbPath).BuildServiceProvider();
         PosServices.PrepareDatabase(ServiceProvider);
+        // The day's automatic backup; its outcome is recorded in its settings, never thrown.
+        _ = AutoBackup.RunIfDueAsync(dbPath);
         LicenseService.Enforced = true;
         LocalizationManager.SetLanguage(LanguagePreference.Load());
         RefreshActiveCurrency();

@@ -1,5 +1,7 @@
 using System.Windows;
+using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
+using RestaurantPOS.Domain;
 using RestaurantPOS.POS.Localization;
 
 namespace RestaurantPOS.POS.Views;
@@ -12,6 +14,11 @@ public partial class MainWindow : Window
     /// <summary>The services of the screen shown; disposed when another screen replaces it.</summary>
     private IServiceScope? _screenScope;
 
+    /// <summary>TEST profile only (--fiskaly-test): signs paid orders in the background.</summary>
+    private readonly FiskalyTestAutoSigner? _testSigner = FiskalyTestMode.Enabled ? new FiskalyTestAutoSigner() : null;
+    private readonly CancellationTokenSource _closed = new();
+    private DispatcherTimer? _testTimer;
+
     public MainWindow()
     {
         InitializeComponent();
@@ -20,7 +27,33 @@ public partial class MainWindow : Window
             ? string.IsNullOrWhiteSpace(user.FullName) ? user.Username : user.FullName
             : string.Empty;
         ShowMainMenu();
+
+        if (_testSigner is not null && CurrentUserSession.User is { } signedIn)
+        {
+            FiskalyTestButton.Visibility = Visibility.Visible;
+            _testTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
+            _testTimer.Tick += async (_, _) => await ReconcileTestAsync(signedIn);
+            Loaded += async (_, _) => { _testTimer.Start(); await ReconcileTestAsync(signedIn); };
+        }
     }
+
+    private async Task ReconcileTestAsync(User user)
+    {
+        try
+        {
+            FiskalyTestButton.Content = await _testSigner!.ReconcileAsync(user.Id, user.RestaurantId, _closed.Token);
+        }
+        catch (OperationCanceledException) when (_closed.IsCancellationRequested)
+        {
+        }
+        catch (Exception ex)
+        {
+            FiskalyTestButton.Content = "TEST · Signing stopped: " + ex.Message;
+        }
+    }
+
+    private void FiskalyTestButton_Click(object sender, RoutedEventArgs e) =>
+        new FiskalyTestPaymentsWindow(_testSigner!.GetError) { Owner = this }.ShowDialog();
 
     private void ShowMainMenu()
     {
@@ -29,6 +62,7 @@ public partial class MainWindow : Window
         menu.OverviewRequested += (_, _) => ShowScreen(services => new OverviewView(services));
         menu.DashboardRequested += (_, _) => ShowScreen(services => new DashboardView(services));
         menu.OrderHistoryRequested += (_, _) => ShowScreen(services => new OrderHistoryView(services));
+        menu.SalesReportsRequested += (_, _) => ShowScreen(services => new SalesReportsView(services));
         menu.SettingsRequested += (_, _) => ShowScreen(services => new SettingsView(services));
         menu.ProductsRequested += (_, _) => ShowScreen(services => new ProductsView(services));
         menu.UsersRequested += (_, _) => ShowScreen(services => new UsersView(services));
@@ -58,6 +92,8 @@ public partial class MainWindow : Window
 
     protected override void OnClosed(EventArgs e)
     {
+        _testTimer?.Stop();
+        _closed.Cancel();
         _screenScope?.Dispose();
         base.OnClosed(e);
     }

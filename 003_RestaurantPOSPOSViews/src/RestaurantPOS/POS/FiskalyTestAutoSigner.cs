@@ -3,6 +3,7 @@ using RestaurantPOS.Domain;
 using RestaurantPOS.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
+using RestaurantPOS.POS.Views;
 
 namespace RestaurantPOS.POS;
 
