@@ -393,7 +393,7 @@ public partial class DeliveryView : UserControl
 
         Loaded += DeliveryView_Loaded;
 
-        _deliveryPosView = new POSView(serviceProvider, OrderType.Delivery, isEmbeddedInOrderTabs: true);
+        _deliveryPosView = new POSView(serviceProvider, OrderType.Delivery, embeddedDeliveryMode: true);
         DeliveryPosHost.Content = _deliveryPosView;
     }
 

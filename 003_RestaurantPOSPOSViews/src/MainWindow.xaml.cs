@@ -58,6 +58,8 @@ public partial class MainWindow : Window
     private void ShowMainMenu()
     {
         var menu = new MainMenuView();
+        menu.RestaurantRequested += (_, _) => ShowRestaurant();
+        menu.TakeAwayRequested += (_, _) => ShowScreen(services => new POSView(services, OrderType.TakeAway));
         menu.TablesRequested += (_, _) => ShowScreen(services => new TablesView(services));
         menu.OverviewRequested += (_, _) => ShowScreen(services => new OverviewView(services));
         menu.DashboardRequested += (_, _) => ShowScreen(services => new DashboardView(services));
@@ -68,6 +70,22 @@ public partial class MainWindow : Window
         menu.UsersRequested += (_, _) => ShowScreen(services => new UsersView(services));
         ShowScreen(_ => menu);
     }
+
+    /// <summary>
+    /// The floor plan. A table opened on it goes to its order view, whose Restaurant button brings
+    /// the floor plan back.
+    /// </summary>
+    private void ShowRestaurant() => ShowScreen(services =>
+    {
+        var floor = new POSView(services, OrderType.Restaurant);
+        floor.TableOpenRequested += (_, table) => ShowScreen(tableServices =>
+        {
+            var tableView = new TableOrderView(tableServices, table);
+            tableView.RestaurantRequested += (_, _) => ShowRestaurant();
+            return tableView;
+        });
+        return floor;
+    });
 
     private void ShowScreen(Func<IServiceProvider, UIElement> create)
     {
