@@ -21,6 +21,8 @@ public class Payment
     public virtual User? Cashier { get; set; }
 
     public int? TerminalId { get; set; }
+    [ForeignKey(nameof(TerminalId))]
+    public virtual Terminal? Terminal { get; set; }
     [MaxLength(20)]
     public string TerminalCodeSnapshot { get; set; } = string.Empty;
 

@@ -1,5 +1,6 @@
 using System.Data.Common;
 using System.Windows;
+using Microsoft.Win32;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
@@ -97,7 +98,7 @@ namespace RestaurantPOS.Client.ViewModels
                 await _cashRegisterOperationsService.RegisterMovementAsync(
                     _currentRegister,
                     terminal,
-                    CashDrawerMovementType.WithdrawIn,
+                    CashDrawerMovementType.Withdrawal,
                     monto,
                     motivo,
                     currentUser.Id,
@@ -443,9 +444,9 @@ namespace RestaurantPOS.Client.ViewModels
                 .Select(m => new CashCutCashMovementRow
                 {
                     Time = m.CreatedAt,
-                    Type = m.Type == CashDrawerMovementType.MoneyIn ? "Ingreso" : m.Type == CashDrawerMovementType.WithdrawIn ? "Retiro" : "Ajuste",
+                    Type = m.Type == CashDrawerMovementType.Deposit ? "Ingreso" : m.Type == CashDrawerMovementType.Withdrawal ? "Retiro" : "Ajuste",
                     Concept = string.IsNullOrWhiteSpace(m.Reason) ? "Sin concepto" : m.Reason,
-                    Amount = m.Type == CashDrawerMovementType.WithdrawIn ? -Math.Abs(m.Amount) : m.Amount
+                    Amount = m.Type == CashDrawerMovementType.Withdrawal ? -Math.Abs(m.Amount) : m.Amount
                 })
                 .ToList();
         }
@@ -586,6 +587,174 @@ namespace RestaurantPOS.Client.ViewModels
             HistorialTotalTransferencia = HistorialCortes.Sum(c => c.TotalTransferencia);
             HistorialDiferencia = HistorialCortes.Sum(c => c.Diferencia);
             HistorialTotalEsperado = HistorialCortes.Sum(c => c.TotalEsperado);
+        }
+
+        /// <summary>
+        /// Clears and rebuilds the closing's Movimientos list from payments and drawer movements tied
+        /// to its Id. showEmptyMessage is false during export so no dialog appears per closing.
+        /// </summary>
+        private async Task CargarDetalleAsync(CashCutRow corte, bool showEmptyMessage = true)
+        {
+            corte.Movimientos.Clear();
+
+            var pagos = await _context.Payments
+                .Include(p => p.Order)
+                    .ThenInclude(o => o.User)
+                .Include(p => p.Cashier)
+                .Where(p => p.CashRegisterId == corte.Id)
+                .OrderByDescending(p => p.CreatedAt)
+                .ToListAsync();
+
+            var mov = await _context.CashDrawerMovements
+                .Where(m => m.CashRegisterId == corte.Id)
+                .OrderByDescending(m => m.CreatedAt)
+                .ToListAsync();
+
+            var items = new List<SaleHistoryRow>();
+
+            foreach (var p in pagos)
+            {
+                // An empty PaymentMethod is inferred from the amounts: both cash and card above zero
+                // gives "Mixto", card only gives "Tarjeta", and anything else, including all zeros,
+                // gives "Efectivo".
+                var met = string.IsNullOrEmpty(p.PaymentMethod)
+                    ? (p.CashAmount > 0 && p.CardAmount > 0 ? "Mixto" : p.CardAmount > 0 ? "Tarjeta" : "Efectivo")
+                    : p.PaymentMethod;
+
+                items.Add(new SaleHistoryRow
+                {
+                    SortAt = p.CreatedAt,
+                    Hora = p.CreatedAt.ToString("HH:mm"),
+                    Tipo = "Venta",
+                    Venta = p.OrderId,
+                    MetodoPago = met,
+                    Referencia = BuildPaymentReference(p),
+                    Monto = p.Amount,
+                    TotalOrdenado = p.Order?.Total ?? 0,
+                    Mesero = p.Order?.User?.FullName ?? "",
+                    Cajero = p.Cashier?.FullName ?? ""
+                });
+            }
+
+            foreach (var m in mov)
+            {
+                var tipoMov = m.Type switch
+                {
+                    CashDrawerMovementType.Opening => "Fondo inicial",
+                    CashDrawerMovementType.Deposit => "Ingreso",
+                    CashDrawerMovementType.Withdrawal => "Retiro",
+                    CashDrawerMovementType.Adjustment => "Ajuste",
+                    _ => "Movimiento"
+                };
+
+                items.Add(new SaleHistoryRow
+                {
+                    SortAt = m.CreatedAt,
+                    Hora = m.CreatedAt.ToString("HH:mm"),
+                    Tipo = tipoMov,
+                    Venta = 0,
+                    MetodoPago = "Efectivo",
+                    Referencia = string.IsNullOrWhiteSpace(m.Reason) ? "" : m.Reason,
+                    Monto = m.Type == CashDrawerMovementType.Withdrawal ? -m.Amount : m.Amount,
+                    TotalOrdenado = 0,
+                    Mesero = "",
+                    Cajero = ""
+                });
+            }
+
+            // Payments and movements are merged and sorted together by SortAt, newest first, so the
+            // two kinds interleave by time.
+            foreach (var i in items.OrderByDescending(i => i.SortAt))
+                corte.Movimientos.Add(i);
+
+            // The message appears only when both queries return nothing.
+            if (items.Count == 0 && showEmptyMessage)
+                MessageBox.Show("Este corte no tiene ventas ni movimientos asociados.", "Información", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+
+        [RelayCommand]
+        private async Task ExportarHistorialExcel()
+        {
+            if (HistorialCortes.Count == 0)
+            {
+                MessageBox.Show(
+                    "No hay cortes en el período seleccionado.",
+                    "Exportar historial",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Information);
+                return;
+            }
+
+            var dialog = new SaveFileDialog
+            {
+                Filter = "Excel Workbook (*.xlsx)|*.xlsx",
+                FileName = $"Historial_Cortes_{DateTime.Now:yyyyMMdd_HHmm}.xlsx",
+                Title = "Exportar historial de cortes"
+            };
+
+            if (dialog.ShowDialog() != true)
+                return;
+
+            try
+            {
+                var products = new List<(int CashRegisterId, CashCutProductRow Product)>();
+
+                foreach (var cut in HistorialCortes)
+                {
+                    // Distinct keeps an order paid in several payments from being counted more than
+                    // once in the product summary.
+                    var orderIds = await _context.Payments
+                        .AsNoTracking()
+                        .Where(p => p.CashRegisterId == cut.Id)
+                        .Select(p => p.OrderId)
+                        .Distinct()
+                        .ToListAsync();
+
+                    // The cut Id is paired with each product row so the export can group product sales
+                    // by closing.
+                    products.AddRange((await BuildProductSalesSummaryAsync(orderIds, cut.Id))
+                        .Select(product => (cut.Id, product)));
+
+                    // Details are loaded only once per closing; HasDetailsLoaded stops a repeat export
+                    // from querying again.
+                    if (!cut.HasDetailsLoaded)
+                    {
+                        await CargarDetalleAsync(cut, showEmptyMessage: false);
+                        cut.HasDetailsLoaded = true;
+                    }
+                }
+
+                var exportService = new CashCutHistoryExcelService();
+                await exportService.ExportAsync(
+                    dialog.FileName,
+                    HistorialCortes.ToList(),
+                    products,
+                    FechaDesde,
+                    FechaHasta,
+                    TerminalNombre,
+                    UsuarioFiltro?.Id > 0 ? UsuarioFiltro.Display : "Todos los usuarios",
+                    HistorialTotalVendido,
+                    HistorialTotalEfectivo,
+                    HistorialTotalTarjeta,
+                    HistorialTotalTransferencia,
+                    HistorialTotalEsperado,
+                    HistorialCortes.Sum(c => c.TotalContado),
+                    HistorialDiferencia);
+
+                MessageBox.Show(
+                    "Historial exportado correctamente.",
+                    "Exportar historial",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    $"No se pudo exportar el historial: {ex.GetBaseException().Message}",
+                    "Exportar historial",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+            }
         }
     }
 }

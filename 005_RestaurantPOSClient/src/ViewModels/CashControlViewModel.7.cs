@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using RestaurantPOS.Client.Features.Cash;
-using RestaurantPOS.Client.Features.Users;
 using RestaurantPOS.Client.Helpers;
 using RestaurantPOS.Core.Models;
 using RestaurantPOS.Infrastructure.Data;
@@ -15,7 +14,7 @@ namespace RestaurantPOS.Client.ViewModels;
 
 public partial class CashControlViewModel : ObservableObject
 {
-    private async Task CargarCorteActualAsync(Terminal selected)
+    private async Task LoadForTerminalAsync(TerminalOption selected)
     {
         var terminal = await ResolveTerminalEntityAsync(selected);
 
@@ -113,7 +112,7 @@ public partial class CashControlViewModel : ObservableObject
         _payments = payments;
 
         TotalVendido = payments.Sum(p => p.Amount);
-        TotalEfectivo = payments.Sum(p => GetCashAmount(p));
+        TotalEfectivo = payments.Sum(p => GetCashPortion(p));
         TotalTarjeta = payments.Sum(p => p.CardAmount);
         TotalTransferencia = payments.Sum(p => p.TransferAmount);
 
@@ -203,8 +202,8 @@ public partial class CashControlViewModel : ObservableObject
         // adjustment falls into neither.
         Ingresos = movements
             .Where(m =>
-                m.Type == CashDrawerMovementType.Ingreso ||
-                (m.Type == CashDrawerMovementType.Ajuste && m.Amount > 0))
+                m.Type == CashDrawerMovementType.Deposit ||
+                (m.Type == CashDrawerMovementType.Adjustment && m.Amount > 0))
             .Sum(m => m.Amount);
 
         // Refund and void drawer adjustments are left out of withdrawals by their reason prefix,
@@ -212,8 +211,8 @@ public partial class CashControlViewModel : ObservableObject
         // counting both would subtract it twice.
         Retiros = movements
             .Where(m =>
-                m.Type == CashDrawerMovementType.Retiro ||
-                (m.Type == CashDrawerMovementType.Ajuste &&
+                m.Type == CashDrawerMovementType.Withdrawal ||
+                (m.Type == CashDrawerMovementType.Adjustment &&
                     m.Amount < 0 &&
                     !m.Reason.StartsWith("Reembolso", StringComparison.OrdinalIgnoreCase) &&
                     !m.Reason.StartsWith("Anulación", StringComparison.OrdinalIgnoreCase)))
@@ -261,16 +260,16 @@ public partial class CashControlViewModel : ObservableObject
         {
             var tipo = m.Type switch
             {
-                CashDrawerMovementType.FondoInicial => "Fondo inicial",
-                CashDrawerMovementType.Ingreso => "Ingreso",
-                CashDrawerMovementType.Retiro => "Retiro",
-                CashDrawerMovementType.Ajuste => "Ajuste",
+                CashDrawerMovementType.Opening => "Fondo inicial",
+                CashDrawerMovementType.Deposit => "Ingreso",
+                CashDrawerMovementType.Withdrawal => "Retiro",
+                CashDrawerMovementType.Adjustment => "Ajuste",
                 _ => "Movimiento"
             };
 
             // Withdrawals are stored as positive amounts and shown as negative. Adjustments
             // already carry their own sign.
-            var signed = m.Type == CashDrawerMovementType.Retiro ? -m.Amount : m.Amount;
+            var signed = m.Type == CashDrawerMovementType.Withdrawal ? -m.Amount : m.Amount;
 
             rows.Add(new CashMovementRow
             {
@@ -289,7 +288,7 @@ public partial class CashControlViewModel : ObservableObject
             {
                 SortAt = refund.CreatedAt,
                 Hora = refund.CreatedAt.ToString("HH:mm"),
-                Tipo = refund.Kind == OrderRefundKind.Void ? "Anulación" : "Reembolso",
+                Tipo = refund.Kind == RefundKind.Void ? "Anulación" : "Reembolso",
                 MetodoPago = GetRefundPaymentMethod(refund),
                 Referencia = $"Orden #{refund.OrderId} - {refund.Reason}",
                 Monto = -refund.Amount
@@ -304,5 +303,56 @@ public partial class CashControlViewModel : ObservableObject
         await EnsureUsuariosAsync();
         if (IsHistoryVisible)
             await CargarHistorialAsync();
+    }
+
+    /// <summary>
+    /// Counts how much of a payment went into the drawer as cash.
+    /// </summary>
+    internal static decimal GetCashPortion(Payment p)
+    {
+        // A null method is read as empty so the comparisons below never see null.
+        var m = (p.PaymentMethod ?? "").Trim();
+        // A payment is treated as pure cash when its method is "Efectivo" or "Cash" (trimmed, any
+        // case) or when it has cash and no card amount. The cash is then capped at the payment
+        // amount, so change handed back is not counted: CashAmount 500 on Amount 320 yields 320.
+        if (string.Equals(m, "Efectivo", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(m, "Cash", StringComparison.OrdinalIgnoreCase)
+            || (p.CashAmount > 0 && p.CardAmount == 0))
+            return Math.Min(p.CashAmount, p.Amount);
+        // Mixed payments return CashAmount unclamped.
+        return p.CashAmount;
+    }
+
+    /// <summary>
+    /// Builds the reference as the trimmed local folio, or "Orden #&lt;OrderId&gt;" when there is
+    /// none, followed by " | Ref: &lt;reference&gt;" only when a reference folio is present. For
+    /// example, folio "A-12" with reference "778" gives "A-12 | Ref: 778".
+    /// </summary>
+    private static string BuildPaymentReference(Payment payment)
+    {
+        var localFolio = !string.IsNullOrWhiteSpace(payment.LocalFolioText)
+            ? payment.LocalFolioText.Trim()
+            : $"Orden #{payment.OrderId}";
+
+        var paymentReference = (payment.ReferenceFolio ?? string.Empty).Trim();
+        return string.IsNullOrWhiteSpace(paymentReference)
+            ? localFolio
+            : $"{localFolio} | Ref: {paymentReference}";
+    }
+
+    /// <summary>
+    /// Same format as BuildPaymentReference, but an offline sale has no order id, so a missing
+    /// folio falls back to "Venta offline".
+    /// </summary>
+    private static string BuildOfflinePaymentReference(OfflineSalePayload sale)
+    {
+        var localFolio = string.IsNullOrWhiteSpace(sale.LocalFolioText)
+            ? "Venta offline"
+            : sale.LocalFolioText.Trim();
+
+        var paymentReference = (sale.ReferenceFolio ?? string.Empty).Trim();
+        return string.IsNullOrWhiteSpace(paymentReference)
+            ? localFolio
+            : $"{localFolio} | Ref: {paymentReference}";
     }
 }

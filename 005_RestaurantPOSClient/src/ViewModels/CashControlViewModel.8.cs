@@ -3,12 +3,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.EntityFrameworkCore;
-using RestaurantPOS.Client.Data;
 using RestaurantPOS.Client.Features.Cash;
-using RestaurantPOS.Client.Features.Cash.Domain;
-using RestaurantPOS.Client.Features.Cash.Helpers;
 using RestaurantPOS.Client.Helpers;
-using RestaurantPOS.Client.Services;
 using RestaurantPOS.Core.Models;
 
 namespace RestaurantPOS.Client.ViewModels
@@ -45,30 +41,30 @@ namespace RestaurantPOS.Client.ViewModels
                 // falls back to "Usuario", so the ticket never prints an empty heading. Cash
                 // movements are always sent as null on a reprint.
                 _cashCutPrintService.Print(new CashCutPrintRequest(
-                    CabeceraTicket: string.IsNullOrWhiteSpace(corte.Caja)
+                    Title: string.IsNullOrWhiteSpace(corte.Caja)
                         ? "CORTE DE CAJA"
                         : $"CORTE DE {corte.Caja.ToUpperInvariant()}",
 
-                    FechaCorte: corte.FechaCierre,
+                    Date: corte.FechaCierre,
 
-                    UsuarioCortero: string.IsNullOrWhiteSpace(corte.UsuarioCierre)
+                    User: string.IsNullOrWhiteSpace(corte.UsuarioCierre)
                         ? "Usuario"
                         : corte.UsuarioCierre,
 
-                    TotalVendido: corte.TotalVendido,
-                    TotalEsperado: corte.TotalEsperado,
-                    TotalEfectivo: corte.TotalEfectivo,
-                    TotalTarjeta: corte.TotalTarjeta,
-                    TotalContado: corte.TotalContado,
-                    Diferencia: corte.Diferencia,
+                    TotalSold: corte.TotalVendido,
+                    Expected: corte.TotalEsperado,
+                    Cash: corte.TotalEfectivo,
+                    Card: corte.TotalTarjeta,
+                    Counted: corte.TotalContado,
+                    Difference: corte.Diferencia,
 
-                    TotalVentas: orderIds.Distinct().Count(),
-                    Observaciones: corte.Observaciones,
+                    SalesCount: orderIds.Distinct().Count(),
+                    Observations: corte.Observaciones,
 
-                    Productos: productos,
-                    TotalTransferencia: corte.TotalTransferencia,
+                    Products: productos,
+                    Transfer: corte.TotalTransferencia,
 
-                    MovimientosCaja: null
+                    Movements: null
                 ));
             }
             catch (Exception ex)

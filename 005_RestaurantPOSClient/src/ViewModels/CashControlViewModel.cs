@@ -259,13 +259,136 @@ namespace RestaurantPOS.Client.ViewModels
             OnPropertyChanged(nameof(TotalEsperadoEnCuenta));
             OnPropertyChanged(nameof(TotalEsperadoTurno));
         }
+
+        partial void OnSelectedTerminalTabChanged(TerminalOption value)
+        {
+            // The flag lets code set the tab without triggering a load; a null selection also loads
+            // nothing.
+            if (_suppressTerminalSelectionLoad || value == null)
+                return;
+            // Fire-and-forget: the setter cannot await, so exceptions from the load are not observed
+            // here.
+            _ = LoadForTerminalAsync(value);
+        }
+
+        /// <summary>
+        /// IsCutVisible is re-announced because the view shows the cut and history in exchange.
+        /// </summary>
+        partial void OnIsHistoryVisibleChanged(bool value) => OnPropertyChanged(nameof(IsCutVisible));
+
+        /// <summary>
+        /// The cash panels also depend on this flag, so their computed visibility is re-raised.
+        /// </summary>
+        partial void OnShowOpenShiftButtonChanged(bool value)
+        {
+            OnPropertyChanged(nameof(CanShowCashMovementPanel));
+            OnPropertyChanged(nameof(CanShowCashActions));
+        }
+
+        partial void OnCanOpenCashDrawerChanged(bool value)
+        {
+            OnPropertyChanged(nameof(CanShowOpenDrawerButton));
+            OnPropertyChanged(nameof(CanShowCashActions));
+        }
+        partial void OnCanManageCashMovementsChanged(bool value)
+        {
+            OnPropertyChanged(nameof(CanShowMovementButtons));
+            OnPropertyChanged(nameof(CanShowCashMovementPanel));
+            OnPropertyChanged(nameof(CanShowCashActions));
+        }
+        partial void OnCanManageCashActionsChanged(bool value)
+        {
+            OnPropertyChanged(nameof(CanShowMovementButtons));
+            OnPropertyChanged(nameof(CanShowCashActions));
+        }
+
+        partial void OnShowMovementButtonsChanged(bool value)
+        {
+            OnPropertyChanged(nameof(CanShowMovementButtons));
+            OnPropertyChanged(nameof(CanShowOpenDrawerButton));
+            OnPropertyChanged(nameof(CanShowCashMovementPanel));
+            OnPropertyChanged(nameof(CanShowCashActions));
+        }
+
+        /// <summary>
+        /// Every toggle, including the first assignment through the property, reads, changes and saves
+        /// the whole payment settings object.
+        /// </summary>
+        partial void OnRequirePaymentReferenceFolioChanged(bool value)
+        {
+            var p = _paymentSettingsService.GetSettings();
+            p.RequireReferenceFolio = value;
+            _paymentSettingsService.SaveSettings(p);
+        }
+        partial void OnRequireOpenShiftForSalesChanged(bool value)
+        {
+            var p = _paymentSettingsService.GetSettings();
+            p.RequireOpenShiftForSales = value;
+            _paymentSettingsService.SaveSettings(p);
+        }
+
+        private async Task LoadCashControlAccessAsync()
+        {
+            var currentUser = _authService.GetCurrentUser();
+            // Only the Cajero role is restricted here; for other roles or no user the permission flags
+            // are left untouched.
+            if (currentUser == null || currentUser.Role != UserRole.Cashier)
+                return;
+
+            var data = await _context.Users
+                .AsNoTracking()
+                .Where(u => u.Id == currentUser.Id)
+                .Select(u => new { u.CashierAllowedSections })
+                .SingleOrDefaultAsync();
+            // No matching user row leaves every flag as it was rather than clearing it.
+            if (data == null)
+                return;
+
+            // Entries are split on ';', trimmed and compared case-insensitively, so "
+            // caja.verhistorial ;;" still grants Caja.VerHistorial; a null column yields an empty set.
+            var allowed = (data.CashierAllowedSections ?? string.Empty)
+                .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+            // A cashier counts as configured if the set holds the marker "Caja.Configurado" or any
+            // other "Caja." entry; only then are the individual flags read from the list.
+            var hasCashStructure = allowed.Contains("Caja.Configurado") ||
+                                   allowed.Any(x => x.StartsWith("Caja.", StringComparison.OrdinalIgnoreCase) &&
+                                                    !string.Equals(x, "Caja.Configurado", StringComparison.OrdinalIgnoreCase));
+            // Without any "Caja." entry every cash permission is forced off, so a cashier saved before
+            // these sections existed sees no history, amounts, cut or drawer actions.
+            if (!hasCashStructure)
+            {
+                // Compatibilidad con usuarios existentes sin estructura caja.* guardada.
+                CanViewCashHistory = false;
+                CanViewExpectedAmounts = false;
+                CanViewCutResult = false;
+                CanPerformCashCut = false;
+                CanOpenCashDrawer = false;
+                CanManageCashMovements = false;
+                CanManageCashActions = false;
+                return;
+            }
+
+            CanViewCashHistory = allowed.Contains("Caja.VerHistorial");
+            CanViewExpectedAmounts = allowed.Contains("Caja.VerMontosEsperados");
+            CanViewCutResult = allowed.Contains("Caja.VerResultadoCorte");
+            CanPerformCashCut = allowed.Contains("Caja.RealizarCorte");
+            CanOpenCashDrawer = allowed.Contains("Caja.AbrirCajon");
+            CanManageCashMovements = allowed.Contains("Caja.Movimientos");
+            // Compatibilidad: cuentas anteriores tenían un único permiso de movimientos.
+            CanManageCashActions = allowed.Contains("Caja.AccionesConfigurado")
+                ? allowed.Contains("Caja.Acciones")
+                : allowed.Contains("Caja.Movimientos");
+        }
+
 // Cache de pagos tal cual lo captura la caja (efectivo/tarjeta/transferencia).
         // Se usa para cálculos de esperado/contado sin depender de si el usuario incluyó o no la venta en la cuenta.
         private List<Payment> _payments = new();
 
         public async System.Threading.Tasks.Task LoadAsync()
         {
-            await ApplyCurrentUserCashPermissionsAsync();
+            await LoadCashControlAccessAsync();
             var currentTerminal = ResolveCurrentTerminal();
             await EnsureTerminalTabsAsync(currentTerminal);
 
@@ -396,7 +519,7 @@ private async System.Threading.Tasks.Task<Terminal> ResolveTerminalEntityAsync(T
             }
 
             // fallback
-            return new Terminal { Id = selected.Id, Code = selected.Code, Name = selected.Name, Mode = TerminalMode.ModeSingle, IsActive = true };
+            return new Terminal { Id = selected.Id, Code = selected.Code, Name = selected.Name, Mode = TerminalMode.Standalone, IsActive = true };
         }
 
         private bool TryPromptDecimal(string prompt, string title, out decimal value, bool allowZero = false)
@@ -573,7 +696,7 @@ private async System.Threading.Tasks.Task<Terminal> ResolveTerminalEntityAsync(T
                 await _cashRegisterOperationsService.RegisterMovementAsync(
                     _currentRegister,
                     terminal,
-                    CashDrawerMovementType.Entrada,
+                    CashDrawerMovementType.Deposit,
                     monto,
                     motivo,
                     user.Id);

@@ -967,10 +967,10 @@ WHERE oi.Status <> @cancelledStatus;";
 
     private static string GetRoleLabel(UserRole role) => role switch
     {
-        UserRole.Administrador => "Administrador",
-        UserRole.Cajero => "Cajero",
-        UserRole.Mesero => "Mesero",
-        UserRole.Cocina => "Cocina",
+        UserRole.Admin => "Administrador",
+        UserRole.Cashier => "Cajero",
+        UserRole.Waiter => "Mesero",
+        UserRole.Kitchen => "Cocina",
         _ => role.ToString()
     };
 

@@ -11,7 +11,6 @@ using RestaurantPOS.Client.Helpers;
 using RestaurantPOS.Core.Models;
 using RestaurantPOS.Core.Interfaces;
 using RestaurantPOS.Infrastructure.Data;
-using MaterialDesignThemes.Wpf;
 
 namespace RestaurantPOS.Client.ViewModels;
 
@@ -54,6 +53,48 @@ public partial class ReportsViewModel : ObservableObject
     [ObservableProperty] private ReportSaleRow? _seleccionActual;
     [ObservableProperty] private bool _isLoading;
 
+    partial void OnDesdeChanged(DateTime value) => ScheduleDateRefresh();
+    partial void OnHastaChanged(DateTime value) => ScheduleDateRefresh();
+
+    partial void OnMeseroSeleccionadoChanged(User? value)
+    {
+        if (!_suppressFilterRefresh)
+            _ = GenerarReporteAsync();
+    }
+
+    partial void OnCajeroSeleccionadoChanged(User? value)
+    {
+        if (!_suppressFilterRefresh)
+            _ = GenerarReporteAsync();
+    }
+
+    partial void OnMetodoPagoSeleccionadoChanged(string? value)
+    {
+        if (!_suppressFilterRefresh)
+            _ = GenerarReporteAsync();
+    }
+
+    // Cuando cambia el resultado base o el tamaño de página, recalcular totales acumulativos
+    // para mostrarlos correctamente sin depender de lo paginado actual.
+    partial void OnResultadosChanged(List<ReportSaleRow> value)
+    {
+        RefreshPagination();
+    }
+
+    partial void OnCurrentPageChanged(int value) => RefreshPagination();
+
+    partial void OnPageSizeChanged(int value)
+    {
+        CurrentPage = 1;
+        RefreshPagination();
+    }
+
+    partial void OnSeleccionActualChanged(ReportSaleRow? value)
+    {
+        ReimprimirTicketCommand.NotifyCanExecuteChanged();
+        ProcesarDevolucionCommand.NotifyCanExecuteChanged();
+    }
+
     private string? _cajaPrinterName;
     private int _cajaPaperWidth = 58;
     private PrintCutMode _cajaCutMode;
@@ -81,7 +122,7 @@ public partial class ReportsViewModel : ObservableObject
         {
             // Only the first cashier-zone config is used. When there is none, or the read fails,
             // the defaults stay in place.
-            var cfg = await _context.PrinterConfigs.AsNoTracking().FirstOrDefaultAsync(c => (int)c.Zone == (int)PrinterZone.Cashier);
+            var cfg = await _context.PrinterConfigs.AsNoTracking().FirstOrDefaultAsync(c => (int)c.Zone == (int)PrintZone.Caja);
             if (cfg != null)
             {
                 _cajaPrinterName = cfg.PrinterName;

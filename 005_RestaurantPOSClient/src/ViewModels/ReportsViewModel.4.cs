@@ -93,7 +93,7 @@ namespace RestaurantPOS.Client.ViewModels
                     .Include(i => i.Product)
                     .Include(i => i.Extras) // Incluimos la lista de extras
                         .ThenInclude(e => e.Extra) // De esa lista, incluimos los datos del Extra (Nombre)
-                    .Where(i => i.OrderId == fila.OrderId && i.Status != OrderStatus.Cancelled)
+                    .Where(i => i.OrderId == fila.OrderId && i.Status != ItemStatus.Cancelled)
                     .OrderBy(i => i.Id)
                     .ToListAsync();
 
@@ -148,7 +148,7 @@ namespace RestaurantPOS.Client.ViewModels
                 }
                 // Sale movements are matched by ReferenceId equal to the order id, so only
                 // movements written with that order as their reference are reversed.
-                var inventoryTransactions = await _context.InventoryTransactions.Where(t => t.ReferenceId == id && t.Type == InventoryMovementType.Sale).ToListAsync();
+                var inventoryTransactions = await _context.InventoryTransactions.Where(t => t.ReferenceId == id && t.Type == TransactionType.Sale).ToListAsync();
                 foreach (var transaction in inventoryTransactions)
                 {
                     var itemInventory = await _context.InventoryItems.FindAsync(transaction.InventoryItemId);
@@ -475,7 +475,48 @@ namespace RestaurantPOS.Client.ViewModels
         [RelayCommand]
         public async Task ExportarCsvAsync()
         {
-            await Task.CompletedTask;
+            var sfd = new SaveFileDialog
+            {
+                Title      = "Exportar reporte de ventas",
+                FileName   = $"ventas_{DateTime.Today:yyyy-MM-dd}.csv",
+                Filter     = "CSV (*.csv)|*.csv|Excel (*.csv)|*.csv",
+                DefaultExt = ".csv",
+            };
+            if (sfd.ShowDialog() != true) return;
+            var filePath = sfd.FileName;
+
+            try
+            {
+                var rows = Resultados.ToList();
+
+                var sb = new System.Text.StringBuilder();
+                sb.AppendLine("Fecha,Mesa,Mesero,Cajero,Total,Metodo Pago,Estado");
+
+                foreach (var r in rows)
+                {
+                    // Fields are written unquoted, so a comma inside a name or payment method shifts
+                    // the columns. Total uses the current culture's decimal format.
+                    sb.AppendLine(
+                        $"{r.FechaHora:yyyy-MM-dd HH:mm}," +
+                        $"{r.Mesa}," +
+                        $"{(string.IsNullOrEmpty(r.Mesero) ? "—" : r.Mesero)}," +
+                        $"{(string.IsNullOrEmpty(r.Cajero) ? "—" : r.Cajero)}," +
+                        $"{r.Total}," +
+                        $"{(string.IsNullOrEmpty(r.MetodoPago) ? "—" : r.MetodoPago)}," +
+                        $"{r.Estado}");
+                }
+
+                // Encoding.UTF8 writes a byte-order mark, which helps Excel detect UTF-8 for accented
+                // text.
+                var content = sb.ToString();
+                await Task.Run(() => System.IO.File.WriteAllText(filePath, content, System.Text.Encoding.UTF8));
+
+                ReportStatus = $"CSV exportado: {System.IO.Path.GetFileName(filePath)} ({rows.Count} ventas)";
+            }
+            catch (Exception ex)
+            {
+                ReportStatus = $"Error al exportar: {ex.Message}";
+            }
         }
     }
 }

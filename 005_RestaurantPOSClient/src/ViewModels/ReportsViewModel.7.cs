@@ -17,7 +17,7 @@ public partial class ReportsViewModel : ObservableObject
     /// four collections are emptied and the error is shown, so the screen never mixes old and new
     /// data.
     /// </summary>
-    private async Task SearchAsync()
+    private async Task GenerarReporteAsync()
     {
         // Serializes access to the shared context; a second search waits here rather than running
         // a query at the same time. The lock is always released in finally.
@@ -105,7 +105,7 @@ public partial class ReportsViewModel : ObservableObject
                     IsExternalSale = p.Order.IsExternalSale,
                     MesaName = p.Order.AccountLabel != ""
                         ? p.Order.AccountLabel
-                        : p.Order.ServiceMode == (int)ServiceMode.DineIn
+                        : p.Order.ServiceMode == OrderServiceMode.BarAccount
                             ? string.Format("Cuenta de bar #{0}", p.Order.Id)
                             : (p.Order.Table != null ? p.Order.Table.Name : "Cuenta sin mesa"),
                     MeseroName = p.Order.User.FullName,
@@ -204,12 +204,11 @@ public partial class ReportsViewModel : ObservableObject
                     Pagos = orderPayments
                         .Select(payment => new ReportPaymentDetail
                         {
-                            MetodoPago = payment.PaymentMethod,
+                            Metodo = payment.PaymentMethod,
                             Efectivo = payment.CashAmount,
                             Tarjeta = payment.CardAmount,
                             Transferencia = payment.TransferAmount,
-                            Monto = payment.Amount,
-                            Cambio = payment.ChangeAmount
+                            Importe = payment.Amount
                         })
                         .ToList(),
                     Estado = orderInfo.Status.ToString(),
@@ -218,7 +217,7 @@ public partial class ReportsViewModel : ObservableObject
                     RefundLabel = refundInfo == null
                         ? string.Empty
                         : refundInfo.Amount >= orderInfo.TotalOrder
-                            ? refundInfo.Kind == RefundKind.Return
+                            ? refundInfo.Kind == Helpers.RefundKind.Void
                                 ? "ANULADA"
                                 : "REEMBOLSADA"
                             : "DEVOLUCIÓN PARCIAL",
@@ -250,7 +249,7 @@ public partial class ReportsViewModel : ObservableObject
                     .Include(i => i.Product)
                     .Include(i => i.Extras)
                     .AsNoTracking()
-                    .Where(i => i.Status != OrderItemStatus.Cancelled);
+                    .Where(i => i.Status != ItemStatus.Cancelled);
 
                 // Products are filtered through their order's payments, independently of the sale
                 // list above, so the product totals may not match the sale rows exactly.
