@@ -69,11 +69,11 @@ namespace RestaurantPOS.Client.ViewModels
 
             var license = _licenseManager.GetCurrentLicense();
             HasInstalledLicense = license is not null;
-            // The mode selector is shown only with a licence that is Enterprise or allows both
+            // The mode selector is shown only with a licence that is client/server or allows both
             // server and client mode; otherwise StationModeOptions stays empty and
             // SelectedStationModeOption stays null.
             ShowStationModeSelector = license is not null &&
-                (license.Deployment == DeploymentType.Enterprise ||
+                (license.Deployment == DeploymentType.ClientServer ||
                  (license.AllowServerMode && license.AllowClientMode));
             StationModeOptions = new ObservableCollection<ConnectionModeOption>();
             StationModeOptions.Clear();

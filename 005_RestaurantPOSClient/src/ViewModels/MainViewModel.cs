@@ -12,24 +12,12 @@ using Microsoft.EntityFrameworkCore;
 using RestaurantPOS.Core.Interfaces;
 using RestaurantPOS.Core.Security;
 using RestaurantPOS.Core.Models;
-using RestaurantPOS.Client.Data;
-using RestaurantPOS.Client.Features.Products;
-using RestaurantPOS.Client.Features.Inventory;
-using RestaurantPOS.Client.Features.Reports;
-using RestaurantPOS.Client.Features.Users;
-using RestaurantPOS.Client.Features.Administration;
-using RestaurantPOS.Client.Features.Backup;
-using RestaurantPOS.Client.Features.PrintFormat;
 using RestaurantPOS.Client.Helpers;
 using RestaurantPOS.Client.Helpers.Licensing;
 using RestaurantPOS.Client.Views;
-using RestaurantPOS.Client.Features.CashControl;
-using RestaurantPOS.Client.Features.Tables;
-using RestaurantPOS.Client.Features.Customers;
 using RestaurantPOS.Client.Features.Navigation;
 using RestaurantPOS.Client.Features.Dashboard;
 using RestaurantPOS.Client.Features.Sales;
-using RestaurantPOS.Client.Helpers.Market;
 using RestaurantPOS.Infrastructure.Data;
 
 namespace RestaurantPOS.Client.ViewModels;
@@ -275,10 +263,10 @@ public partial class MainViewModel : ObservableObject
         };
         dashboardTimer.Start();
 
-        // In Local mode no connectivity timer is started and the indicator is fixed at online with
+        // In Standalone mode no connectivity timer is started and the indicator is fixed at online with
         // nothing pending.
         var stationSettings = _stationSettingsService.GetSettings();
-        ShowOnlineStatus = stationSettings.Mode != StationMode.Local;
+        ShowOnlineStatus = stationSettings.Mode != StationMode.Standalone;
         if (!ShowOnlineStatus)
         {
             IsOnline = true;
@@ -300,7 +288,7 @@ public partial class MainViewModel : ObservableObject
             checking = true;
             try
             {
-                var online = await _sqlConnectivityService.IsServerReachableAsync();
+                var online = await _sqlConnectivityService.IsServerReachableAsync(CancellationToken.None);
                 IsOnline = online;
                 TerminalDisplayName = _terminalContext.GetDisplayName();
                 var terminalCode = _terminalContext.GetSettings().Code;
@@ -313,7 +301,7 @@ public partial class MainViewModel : ObservableObject
                     if ((DateTime.Now - lastSyncAttempt).TotalSeconds >= 5)
                     {
                         lastSyncAttempt = DateTime.Now;
-                        await _offlineOutboxService.TrySyncPendingAsync(_serviceProvider);
+                        await _offlineOutboxService.TrySyncPendingAsync(_serviceProvider, CancellationToken.None);
                         PendingSyncCount = _offlineOutboxService.GetPendingCount(terminalCode);
                     }
                 }
@@ -449,7 +437,7 @@ public partial class MainViewModel : ObservableObject
 
             var printerConfig = await context.PrinterConfigs
                 .AsNoTracking()
-                .FirstOrDefaultAsync(config => config.Zone == KitchenZone.Cashier);
+                .FirstOrDefaultAsync(config => config.Zone == PrintZone.Caja);
 
             if (printerConfig is null || string.IsNullOrWhiteSpace(printerConfig.PrinterName))
             {
@@ -465,11 +453,11 @@ public partial class MainViewModel : ObservableObject
                 .ThenBy(payment => payment.Id)
                 .ToListAsync();
 
-            // A reprint counts as partial when the order is not yet Paid or Completed, or when it
+            // A reprint counts as partial when the order is not yet Paid or Closed, or when it
             // was paid in more than one payment. Then only the last payment's amounts are printed,
             // with no items. Otherwise every payment row is summed. For example, rows of 100 and
             // 50 give a partial reprint showing 50.
-            var isPartialReprint = order.Status is not (OrderStatus.Paid or OrderStatus.Completed) || paymentRows.Count > 1;
+            var isPartialReprint = order.Status is not (OrderStatus.Paid or OrderStatus.Closed) || paymentRows.Count > 1;
             // Cancelled items are left off a full reprint so the printed lines match what was
             // charged.
             var includedItems = isPartialReprint
@@ -713,7 +701,7 @@ public partial class MainViewModel : ObservableObject
             // Only a commercial license with a key asks for a licensed update check. Every other
             // license gets the public latest release.
             OnlineLicenseUpdateResult updateResult = !string.IsNullOrWhiteSpace(currentLicense.LicenseKey)
-                && currentLicense.Mode == LicenseMode.Commercial
+                && currentLicense.Mode == LicenseMode.ServerActivated
                 ? await client.CheckUpdatesAsync(currentLicense.LicenseKey!, machineId, currentVersion)
                 : await client.GetLatestReleaseAsync(currentVersion);
 
