@@ -75,7 +75,8 @@ public sealed class ClientDatabase : IDisposable
 
 /// <summary>
 /// The Client keeps its settings files (station, terminal, permissions, KDS token) under the
-/// user's AppData; the tests get a temporary one (XDG_CONFIG_HOME on Linux) before any test runs.
+/// user's AppData, and the split bill's state under LocalAppData; the tests get a temporary folder
+/// for both (XDG_CONFIG_HOME and XDG_DATA_HOME on Linux) before any test runs.
 /// </summary>
 internal static class TestAppData
 {
@@ -85,6 +86,7 @@ internal static class TestAppData
         var folder = Path.Combine(Path.GetTempPath(), "restaurantpos-client-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(folder, recursive: true); } catch (IOException) { } };
     }
 }

@@ -55,11 +55,11 @@ public partial class BarAccountsViewModel : ObservableObject
                 .Include(order => order.User)
                 .Include(order => order.OrderItems)
                 .Where(order =>
-                    order.ServiceMode == ServiceMode.Barra &&
+                    order.ServiceMode == OrderServiceMode.BarAccount &&
                     order.MergedIntoOrderId == null &&
                     order.Status != OrderStatus.Cancelled &&
-                    order.Status != OrderStatus.Delivered &&
-                    order.Status != OrderStatus.PaidCash)
+                    order.Status != OrderStatus.Closed &&
+                    order.Status != OrderStatus.Paid)
                 .OrderBy(order => order.CreatedAt)
                 .ToListAsync();
 

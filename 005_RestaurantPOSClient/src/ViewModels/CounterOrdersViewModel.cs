@@ -82,7 +82,7 @@ public partial class CounterOrdersViewModel : ObservableObject
         var order = new Order
         {
             TableId = table.Id,
-            ServiceMode = OrderServiceMode.Counter,
+            ServiceMode = OrderServiceMode.Takeaway,
             UserId = _mainViewModel.CurrentUser?.Id ?? 1,
             Status = OrderStatus.Open,
             CreatedAt = DateTime.Now
@@ -124,7 +124,7 @@ public partial class CounterOrdersViewModel : ObservableObject
         // refreshed instead of printing.
         if (order == null) { await LoadAsync(); return; }
 
-        var cfg = await _context.PrinterConfigs.AsNoTracking().FirstOrDefaultAsync(c => c.Zone == PrinterZone.Ticket);
+        var cfg = await _context.PrinterConfigs.AsNoTracking().FirstOrDefaultAsync(c => c.Zone == PrintZone.Caja);
         // Cancelled items are left off the printed ticket, but the total passed is still
         // order.Total as stored.
         var items = order.OrderItems.Where(i => i.Status != ItemStatus.Cancelled).ToList();
@@ -145,7 +145,7 @@ public partial class CounterOrdersViewModel : ObservableObject
                 $"Pedido mostrador{prefix}{suffix}",
                 cfg?.PrinterName,
                 cfg?.PaperWidth ?? 58,
-                cfg?.CutMode ?? PrintCutMode.Immediate,
+                cfg?.CutMode ?? PrintCutMode.CorteCompleto,
                 null,
                 DateTime.Now));
         }
@@ -206,11 +206,11 @@ public partial class CounterOrdersViewModel : ObservableObject
             _context,
             _printerService,
             order,
-            title: "MOSTRADOR CANCELADO",
-            source: "Mostrador",
-            label: label,
-            orderNumber: orderNumber,
-            orderDescription: "La orden");
+            titlePrefix: "MOSTRADOR CANCELADO",
+            channelName: "Mostrador",
+            displayLabel: label,
+            printOrderNumber: orderNumber,
+            warningOwner: "La orden");
 
         order.Status = OrderStatus.Cancelled;
         order.ClosedAt = DateTime.Now;

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RestaurantPOS.Core.Models;
 using RestaurantPOS.Infrastructure.Data;
-using RestaurantPOS.Infrastructure.Repositories;
 using Microsoft.EntityFrameworkCore;
 
 namespace RestaurantPOS.Client.ViewModels;

@@ -93,7 +93,7 @@ namespace RestaurantPOS.Client.ViewModels
         {
             get
             {
-                if (Items.Any(i => i.Status == ItemStatus.Cooking)) return 0;
+                if (Items.Any(i => i.Status == ItemStatus.InPreparation)) return 0;
                 if (Items.Any(i => i.Status == ItemStatus.Pending)) return 1;
                 if (Items.Any(i => i.Status == ItemStatus.Ready)) return 2;
                 return 3;
@@ -109,7 +109,7 @@ namespace RestaurantPOS.Client.ViewModels
             get
             {
                 if (Items.Any(i => i.Status == ItemStatus.Pending)) return "Iniciar pedido";
-                if (Items.Any(i => i.Status == ItemStatus.Cooking)) return "Marcar listo";
+                if (Items.Any(i => i.Status == ItemStatus.InPreparation)) return "Marcar listo";
                 if (IsCancelled) return "Quitar";
                 return "Entregar pedido";
             }

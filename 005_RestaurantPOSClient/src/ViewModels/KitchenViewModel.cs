@@ -323,7 +323,7 @@ public partial class KitchenViewModel : ObservableObject, IDisposable
             }
 
             PendingCount = items.Count(i => i.Status == ItemStatus.Pending);
-            InPreparationCount = items.Count(i => i.Status == ItemStatus.Preparing);
+            InPreparationCount = items.Count(i => i.Status == ItemStatus.InPreparation);
             ReadyCount = items.Count(i => i.Status == ItemStatus.Ready);
             ActiveOrderCount = groups.Count;
             LastUpdatedText = $"Actualizado {DateTime.Now:HH:mm:ss}";
@@ -523,7 +523,7 @@ public partial class KitchenViewModel : ObservableObject, IDisposable
     /// </summary>
     private string BuildPreparationDisplayName(RestaurantPOS.Core.Models.Order order, string currentTitle, string? reference, int? takeawayNumber)
     {
-        if (order.ServiceMode == RestaurantPOS.Core.Models.OrderServiceMode.Delivery)
+        if (order.ServiceMode == RestaurantPOS.Core.Models.OrderServiceMode.External)
             return RestaurantPOS.Client.Helpers.OrderLocationDisplay.Get(order, null);
 
         var tableName = order.Table?.Name ?? string.Empty;
@@ -590,8 +590,8 @@ public partial class KitchenViewModel : ObservableObject, IDisposable
         try
         {
             // Avanzar estado en memoria
-            if (item.Status == ItemStatus.Pending) item.Status = ItemStatus.Preparing;
-            else if (item.Status == ItemStatus.Preparing) item.Status = ItemStatus.Ready;
+            if (item.Status == ItemStatus.Pending) item.Status = ItemStatus.InPreparation;
+            else if (item.Status == ItemStatus.InPreparation) item.Status = ItemStatus.Ready;
             else if (item.Status == ItemStatus.Ready) item.Status = ItemStatus.Served;
 
             // Saved before syncing the stage, because the sync reads the items back through the
@@ -600,7 +600,7 @@ public partial class KitchenViewModel : ObservableObject, IDisposable
 
             await SyncPedidoStageFromItemsAsync(item.OrderId);
 
-            await _notifier.NotifyOrderStateChanged(item.Id, item.Status);
+            await _notifier.NotifyOrderStateChanged(item.Id, (OrderState)item.Status);
             await LoadOrdersAsync();
         }
         catch (Exception ex)
@@ -656,7 +656,7 @@ public partial class KitchenViewModel : ObservableObject, IDisposable
 
             foreach (var item in items)
             {
-                await _notifier.NotifyOrderStateChanged(item.Id, item.Status);
+                await _notifier.NotifyOrderStateChanged(item.Id, (OrderState)item.Status);
             }
 
             await LoadOrdersAsync();
@@ -700,7 +700,7 @@ public partial class KitchenViewModel : ObservableObject, IDisposable
 
             var newStage = activeItems.All(i => i.Status == Core.Models.ItemStatus.Ready || i.Status == Core.Models.ItemStatus.Served)
                 ? "Listo"
-                : activeItems.Any(i => i.Status == Core.Models.ItemStatus.Preparing || i.Status == Core.Models.ItemStatus.Ready || i.Status == Core.Models.ItemStatus.Served)
+                : activeItems.Any(i => i.Status == Core.Models.ItemStatus.InPreparation || i.Status == Core.Models.ItemStatus.Ready || i.Status == Core.Models.ItemStatus.Served)
                     ? "En preparacion"
                     : "Pendiente";
 
@@ -847,8 +847,8 @@ WHERE OrderId = {orderId};");
             // and one Ready, becomes one Preparing and one Served.
             foreach (var item in group.Items)
             {
-                if (item.Status == ItemStatus.Pending) item.Status = ItemStatus.Preparing;
-                else if (item.Status == ItemStatus.Preparing) item.Status = ItemStatus.Ready;
+                if (item.Status == ItemStatus.Pending) item.Status = ItemStatus.InPreparation;
+                else if (item.Status == ItemStatus.InPreparation) item.Status = ItemStatus.Ready;
                 else if (item.Status == ItemStatus.Ready) item.Status = ItemStatus.Served;
             }
 
@@ -861,7 +861,7 @@ WHERE OrderId = {orderId};");
 
             foreach (var item in group.Items)
             {
-                await _notifier.NotifyOrderStateChanged(item.Id, item.Status);
+                await _notifier.NotifyOrderStateChanged(item.Id, (OrderState)item.Status);
             }
 
             await LoadOrdersAsync();

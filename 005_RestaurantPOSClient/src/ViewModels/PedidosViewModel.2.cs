@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
-using RestaurantPOS.Client.Services;
 using RestaurantPOS.Core.Models;
 using RestaurantPOS.Infrastructure.Data;
 
@@ -32,7 +31,7 @@ public class PedidoRow : ObservableObject
     /// Completed counts as paid too, not just Paid.
     /// </summary>
     public bool IsPaid
-        => PaymentStatus == OrderStatus.Paid || PaymentStatus == OrderStatus.Completed;
+        => PaymentStatus == OrderStatus.Paid || PaymentStatus == OrderStatus.Closed;
     /// <summary>
     /// A cancelled order is not paid, yet it cannot be charged.
     /// </summary>
@@ -54,9 +53,3 @@ public class PedidoRow : ObservableObject
         ? "Sin repartidor"
         : DeliveryDriver;
 }
-
-public sealed record PedidoProductRow(
-    string Product,
-    int Quantity,
-    decimal Price,
-    decimal Subtotal);

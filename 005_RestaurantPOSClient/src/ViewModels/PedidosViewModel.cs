@@ -154,10 +154,10 @@ public partial class PedidosViewModel : ObservableObject
         var order = new Order
         {
             TableId = table.Id,
-            ServiceMode = OrderServiceMode.Pedido,
+            ServiceMode = OrderServiceMode.External,
             UserId = _mainViewModel.CurrentUser?.Id ?? 1,
             CustomerId = SelectedCustomer?.Id,
-            Status = OrderStatus.Pending,
+            Status = OrderStatus.Open,
             CreatedAt = DateTime.Now
         };
         _context.Orders.Add(order);
@@ -492,15 +492,15 @@ public partial class PedidosViewModel : ObservableObject
             _ticketPrintService.Print(new TicketPrintRequest(
                 Order: order,
                 Items: activeItems,
-                Subtotal: order.Total,
-                CashGiven: 0,
-                CashChange: 0,
-                CommandPrintedCount: null,
+                Total: order.Total,
+                CashAmount: 0,
+                CardAmount: 0,
+                OrderNumber: null,
                 Title: $"Pedido {row.CustomerName}",
                 PrinterName: printer?.PrinterName,
                 PaperWidth: printer?.PaperWidth ?? 58,
-                CutMode: printer?.CutMode ?? PrintCutMode.Total,
-                LogoBase64: null,
+                CutMode: printer?.CutMode ?? PrintCutMode.CorteCompleto,
+                FolioText: null,
                 PrintedAt: DateTime.Now));
         }
         catch (Exception ex)
@@ -526,7 +526,7 @@ public partial class PedidosViewModel : ObservableObject
         if (order == null) return;
 
         var pending = order.OrderItems
-            .Where(i => i.Status != ItemStatus.Cancelled && i.SendState == SendState.NotSent && i.Product != null)
+            .Where(i => i.Status != ItemStatus.Cancelled && i.SendState == SendState.Pending && i.Product != null)
             .ToList();
         if (!pending.Any())
         {
@@ -598,7 +598,7 @@ public partial class PedidosViewModel : ObservableObject
             Quantity = item.Quantity,
             Observations = item.Notes,
             CreatedAt = order.CreatedAt,
-            State = item.Status,
+            State = (OrderState)item.Status,
             Area = RestaurantPOS.Client.Helpers.KitchenAreaHelper.GetDeviceRole(item.Product),
             CustomAreaName = item.Product.CustomAreaName
         };

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using RestaurantPOS.Client.Services;
 using RestaurantPOS.Core.Models;
 using RestaurantPOS.Infrastructure.Data;
 

@@ -48,9 +48,9 @@ public partial class PromotionsViewModel : ObservableObject
     public BulkObservableCollection<PromotionComboGroupEditor> ComboGroups { get; } = new();
     public ObservableCollection<PromotionTypeDisplay> PromotionTypes { get; } = new()
     {
-        new() { Type = PromotionType.FixedAmount, Name = "Monto Fijo" },
+        new() { Type = PromotionType.FixedAmountDiscount, Name = "Monto Fijo" },
         new() { Type = PromotionType.Combo, Name = "Combo" },
-        new() { Type = PromotionType.BuyXGetY, Name = "Promoción por Cantidad (NxM)" }
+        new() { Type = PromotionType.QuantityBased, Name = "Promoción por Cantidad (NxM)" }
     };
 
     public PromotionsViewModel(RestaurantDbContext context)
@@ -106,7 +106,7 @@ public partial class PromotionsViewModel : ObservableObject
     {
         SelectedPromotion = null;
         EditName = "";
-        EditType = PromotionType.BuyXGetY;
+        EditType = PromotionType.QuantityBased;
         EditDiscountValue = 0;
         EditIsActive = true;
         EditValidFrom = DateTime.Today;
@@ -306,7 +306,7 @@ public partial class PromotionsViewModel : ObservableObject
 
         // Buy N, pay M. For example 3x2 means buy 3 and pay 2. Paying more than is bought is
         // rejected, while paying the same as is bought is allowed.
-        if (EditType == PromotionType.BuyXGetY && (EditBuyQty <= 0 || EditPayQty <= 0 || EditPayQty > EditBuyQty))
+        if (EditType == PromotionType.QuantityBased && (EditBuyQty <= 0 || EditPayQty <= 0 || EditPayQty > EditBuyQty))
         {
             System.Windows.MessageBox.Show("En una promoción por cantidad, comprar y pagar deben ser mayores a cero, y pagar no puede superar comprar.");
             return;

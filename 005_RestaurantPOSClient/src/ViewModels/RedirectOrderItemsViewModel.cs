@@ -227,7 +227,7 @@ namespace RestaurantPOS.Client.ViewModels
 
         private static string ResolveTableTitle(Order order)
         {
-            if (order.ServiceMode == OrderServiceMode.Delivery)
+            if (order.ServiceMode == OrderServiceMode.External)
                 return OrderLocationDisplay.Get(order, null);
 
             if (string.Equals(order.Table?.Name, "TAKEAWAY_INTERNAL", StringComparison.OrdinalIgnoreCase))
@@ -243,7 +243,7 @@ namespace RestaurantPOS.Client.ViewModels
         /// </summary>
         private async Task<string> ResolvePrintTitleAsync(RestaurantDbContext db, Order order, string destinationArea)
         {
-            if (order.ServiceMode == OrderServiceMode.Delivery)
+            if (order.ServiceMode == OrderServiceMode.External)
                 return $"{destinationArea.ToUpperInvariant()} — {OrderLocationDisplay.Get(order, null)}";
 
             if (!string.Equals(order.Table?.Name, "TAKEAWAY_INTERNAL", StringComparison.OrdinalIgnoreCase))
@@ -264,7 +264,7 @@ namespace RestaurantPOS.Client.ViewModels
         {
             if (string.Equals(destinationArea, "Cocina", StringComparison.OrdinalIgnoreCase))
             {
-                var module = await db.PrinterConfigs.AsNoTracking().FirstOrDefaultAsync(c => c.Zone == PrinterZone.Module);
+                var module = await db.PrinterConfigs.AsNoTracking().FirstOrDefaultAsync(c => c.Zone == PrintZone.Cocina);
                 return module == null ? null : new RedirectPrinterTarget(
                     module.PrinterName,
                     module.PaperWidth > 0 ? module.PaperWidth : 58,
@@ -273,7 +273,7 @@ namespace RestaurantPOS.Client.ViewModels
 
             if (string.Equals(destinationArea, "Barra", StringComparison.OrdinalIgnoreCase))
             {
-                var bar = await db.PrinterConfigs.AsNoTracking().FirstOrDefaultAsync(c => c.Zone == PrinterZone.Bar);
+                var bar = await db.PrinterConfigs.AsNoTracking().FirstOrDefaultAsync(c => c.Zone == PrintZone.Barra);
                 return bar == null ? null : new RedirectPrinterTarget(
                     bar.PrinterName,
                     bar.PaperWidth > 0 ? bar.PaperWidth : 58,

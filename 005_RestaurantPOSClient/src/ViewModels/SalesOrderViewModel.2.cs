@@ -77,7 +77,7 @@ namespace RestaurantPOS.Client.ViewModels
                 await _context.SaveChangesAsync();
 
                 // Recalculate to sync UI
-                await RecalculateTotals(sendToKds: true);
+                await RecalculateTotals(saveToDb: true);
                 UpdateSendCounts(); // Call this to ensure UI updates
             }
             catch (Exception ex)

@@ -1,16 +1,9 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MaterialDesignThemes.Wpf;
 using Microsoft.EntityFrameworkCore;
-using RestaurantPOS.Client.Features.LocalNetwork;
 using RestaurantPOS.Client.Helpers;
-using RestaurantPOS.Client.Features.Orders;
 using RestaurantPOS.Client.Features.Sales;
-using RestaurantPOS.Client.Features.Settings;
-using RestaurantPOS.Client.Features.SoftPaymentGateway;
-using RestaurantPOS.Infrastructure.Features.Catalog.Products;
 using RestaurantPOS.Core.Models;
-using RestaurantPOS.Core.Models.DTOs;
 using RestaurantPOS.Core.Services;
 using RestaurantPOS.Infrastructure.Services;
 using System;

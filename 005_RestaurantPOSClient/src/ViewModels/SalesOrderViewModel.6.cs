@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using RestaurantPOS.Client.Helpers;
 using System;
 using System.Linq;
@@ -13,6 +14,7 @@ public partial class SalesOrderViewModel : ObservableObject
     /// OPERACIÓN / VENTA EXTERNA — pantalla dedicada (ExternalSaleWindow) +
     /// diálogo de cobro ligero (PaymentDialog).
     /// </summary>
+    [RelayCommand]
     private async Task OpenExternalSaleAsync()
     {
         // Only takeaway orders with an open shift may start an external sale. Otherwise nothing is
@@ -43,7 +45,7 @@ public partial class SalesOrderViewModel : ObservableObject
                 return;
             }
 
-            await RegisterExternalSaleAsync(window, paymentDialog);
+            await NewExternalSaleAsync(window, paymentDialog);
         }
         catch (Exception ex)
         {

@@ -13,12 +13,7 @@ using RestaurantPOS.Client.Features.Kds;
 using RestaurantPOS.Client.Features.Sales;
 using RestaurantPOS.Client.Helpers;
 using RestaurantPOS.Client.KDS;
-using RestaurantPOS.Client.Printing.Layouts;
-using RestaurantPOS.Client.Printing.Render;
-using RestaurantPOS.Client.Printing.ViewModels;
-using RestaurantPOS.Client.Printing.Views;
 using RestaurantPOS.Client.Realtime;
-using RestaurantPOS.Client.Services;
 using RestaurantPOS.Client.Views;
 using WpfApplication = System.Windows.Application;
 using WpfMessageBox = System.Windows.MessageBox;
@@ -32,6 +27,7 @@ public partial class SalesOrderViewModel : ObservableObject
     /// in one pass through the checkout service. A table order needs two presses: the first prints
     /// a pre-bill and marks the table occupied, the second takes payment and frees the table.
     /// </summary>
+    [RelayCommand]
     private async Task PayOrderAsync()
     {
         // Nothing is charged without a loaded order and an open shift, so no payment can be
@@ -151,11 +147,10 @@ public partial class SalesOrderViewModel : ObservableObject
                     _cajaPaperWidth,
                     _cajaCutMode,
                     DateTime.Now,
-                    AutoSendTakeawayToKitchen: !IsTakeaway || _operationSettingsService.GetSettings().CounterAutoSendToKitchenAfterPayment,
-                    PreparationDispatchContext: preparationDispatchContext,
-                    KeepOffline: true,
-                    CloseEmptyTakeawayDuringPersistedPayment: true,
-                    CollectAffectedAreaSectorIdsWhenOffline: true));
+                    SendPreparationAfterPayment: !IsTakeaway || _operationSettingsService.GetSettings().CounterAutoSendToKitchenAfterPayment,
+                    PreparationContext: preparationDispatchContext,
+                    PrintTicket: ShouldPrintFinalTicket(),
+                    UseOfflineFallback: true));
 
                 if (!checkoutResult.Success)
                 {
@@ -339,8 +334,8 @@ public partial class SalesOrderViewModel : ObservableObject
 
             // The table is freed in memory before persisting. Kitchen displays are told about it
             // even if the save later falls back to offline.
-            CurrentTable.Status = TableStatus.Available;
-            await _openAccountService.SetLinkedTableStatusAsync(CurrentOrder.Id, TableStatus.Available);
+            CurrentTable.Status = TableStatus.Free;
+            await _openAccountService.SetLinkedTableStatusAsync(CurrentOrder.Id, TableStatus.Free);
 
             try
             {
@@ -368,7 +363,7 @@ public partial class SalesOrderViewModel : ObservableObject
                 // marked closed in the tracked entities.
                 await _salesPaymentPersistenceService.PersistAsync(payment, terminal);
             }
-            catch (Exception onlineEx) when (IsRecoverableOfflineFailure(onlineEx) && !_terminalContext.IsStandaloneStation)
+            catch (Exception onlineEx) when (IsTransientReadFailure(onlineEx) && !_terminalContext.IsStandaloneStation)
             {
                 // The outbox copies order lines and extras as plain values, so the sale can be
                 // replayed without the tracked entities.
@@ -474,13 +469,15 @@ public partial class SalesOrderViewModel : ObservableObject
                         CurrentOrder,
                         itemsForFinalTicket!,
                         TotalAmount,
-                        payment.Tip,
-                        IUserPreferences.GetSuggestedTipPercent(),
+                        payment.CashAmount,
+                        payment.CardAmount + payment.TransferAmount,
                         null,
                         "Ticket",
                         _cajaPrinterName,
                         _cajaPaperWidth,
-                        _cajaCutMode));
+                        _cajaCutMode,
+                        payment.LocalFolioText,
+                        payment.CreatedAt));
                 }
                 catch (Exception ex)
                 {

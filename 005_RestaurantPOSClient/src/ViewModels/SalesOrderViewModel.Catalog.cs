@@ -350,8 +350,41 @@ namespace RestaurantPOS.Client.ViewModels
             }
 
             // Totals are saved once after all combo lines are added.
-            await RecalculateTotals(saveToDB: true);
+            await RecalculateTotals(saveToDb: true);
             return true;
+        }
+
+        // Configuración temporal de una promoción combo en el cliente: platos seleccionados y sus extras posicionales.
+        private sealed class ComboProductConfiguration
+        {
+            public Product? Product { get; init; }
+            public List<(int ExtraId, int Qty)> Extras { get; init; } = new();
+            public string Note { get; init; } = string.Empty;
+            public Dictionary<int, Extra> ExtraLookup { get; init; } = new();
+        }
+
+        private async Task AddOrMergeConfiguredItem(Product? product, IReadOnlyCollection<(int ExtraId, int Qty)> selectedExtras, string? note, IReadOnlyDictionary<int, Extra> extraLookup)
+        {
+            // Agrega o fusiona la línea configurada, la deja seleccionada y recalcula los totales.
+            if (CurrentOrder == null || product == null) return;
+
+            // The table id falls back to the order's own TableId when no table is selected.
+            var result = await _salesOrderItemService.AddOrMergeConfiguredItemAsync(CurrentOrder, product, selectedExtras, note, extraLookup, CurrentTable?.Id ?? CurrentOrder.TableId);
+            if (result.Success && result.Item != null)
+            {
+                // The service can merge into an existing line, so the item is added only when its id
+                // is not already in the order.
+                if (!CurrentOrder.OrderItems.Any(i => i.Id == result.Item.Id))
+                {
+                    CurrentOrder.OrderItems.Add(result.Item);
+                }
+                SelectedOrderItem = result.Item;
+                // The row refresh runs on the UI dispatcher.
+                System.Windows.Application.Current.Dispatcher.Invoke(() => RefreshOrderItemRow(result.Item));
+            }
+
+            // Totals are recalculated and persisted even when the add failed.
+            await RecalculateTotals(true);
         }
 
         private async Task<List<int>> ResolvePromotionProductIds(int pseudoProductId)
@@ -449,7 +482,7 @@ namespace RestaurantPOS.Client.ViewModels
                     }
                 }
 
-                await RecalculateTotals(saveToDB: true);
+                await RecalculateTotals(saveToDb: true);
             }
             catch (Exception ex)
             {
@@ -501,7 +534,7 @@ namespace RestaurantPOS.Client.ViewModels
                     orderItem.Extras = (dbItem.Extras ?? new List<OrderItemExtra>()).ToList();
                 }
 
-                await RecalculateTotals(saveToDB: true);
+                await RecalculateTotals(saveToDb: true);
             }
             catch (Exception ex)
             {
@@ -588,7 +621,7 @@ namespace RestaurantPOS.Client.ViewModels
                     }
                 }
 
-                await RecalculateTotals(saveToDB: true);
+                await RecalculateTotals(saveToDb: true);
                 UpdateSendCounts();
             }
             catch (Exception ex)

@@ -36,7 +36,7 @@ namespace RestaurantPOS.Client.ViewModels
                 // the print decision.
                 var dbItem = cancellation.Item;
 
-                await RecalculateTotals();
+                await RecalculateTotals(saveToDb: true);
 
                 // Hub and KDS notices are best effort: the line is already cancelled and totals
                 // recalculated, so a failed broadcast must not show the removal error or stop the
@@ -89,7 +89,7 @@ namespace RestaurantPOS.Client.ViewModels
                 // and the service left it Cancelled; a line removed before sending needs no paper.
                 // The print order is built first so a null result skips printing.
                 if (cancellation.WasSentToPreparation
-                    && dbItem.SendState == SendState.Cancelled
+                    && dbItem.SendState == SendState.CancelPending
                     && orderToPrint is not null)
                 {
                     // Printing runs on a thread-pool task that is not awaited for its outcome
@@ -114,7 +114,7 @@ namespace RestaurantPOS.Client.ViewModels
                                         new List<OrderItem> { dbItem },
                                         customArea.PrinterName,
                                         customName.ToUpperInvariant(),
-                                        areaCopyEnabled: true,
+                                        isCancellation: true,
                                         paperWidth: customArea.PaperWidth,
                                         cutMode: customArea.CutMode);
 
@@ -130,10 +130,10 @@ namespace RestaurantPOS.Client.ViewModels
                                 // custom area name. Any KitchenArea other than Bar maps to the
                                 // kitchen zone.
                                 var zone = dbItem.Product!.KitchenArea == KitchenArea.Bar
-                                    ? PrintZone.Bar
-                                    : PrintZone.Kitchen;
+                                    ? PrintZone.Barra
+                                    : PrintZone.Cocina;
 
-                                var zoneName = zone == PrintZone.Bar
+                                var zoneName = zone == PrintZone.Barra
                                     ? "BARRA"
                                     : "COCINA";
 
@@ -148,7 +148,7 @@ namespace RestaurantPOS.Client.ViewModels
                                         new List<OrderItem> { dbItem },
                                         zoneConfig.PrinterName,
                                         zoneName,
-                                        areaCopyEnabled: true,
+                                        isCancellation: true,
                                         paperWidth: zoneConfig.PaperWidth,
                                         cutMode: zoneConfig.CutMode);
                                 }
@@ -267,9 +267,9 @@ namespace RestaurantPOS.Client.ViewModels
             splitVm.PrintedAsync = async () =>
             {
                 if (CurrentTable is null) return;
-                CurrentTable.Status = TableStatus.Billing;
+                CurrentTable.Status = TableStatus.BillOpen;
                 if (CurrentOrder != null) {
-                    await _openAccountService.SetLinkedTableStatusAsync(CurrentOrder.Id, TableStatus.Billing);
+                    await _openAccountService.SetLinkedTableStatusAsync(CurrentOrder.Id, TableStatus.BillOpen);
                 }
                 try { await _context.SaveChangesAsync(); } catch { }
                 UpdatePayButtonText();
@@ -532,7 +532,7 @@ namespace RestaurantPOS.Client.ViewModels
                 // Changes made while dispatching are saved here, then totals and pending counts
                 // are refreshed.
                 await _context.SaveChangesAsync();
-                await RecalculateTotals();
+                await RecalculateTotals(saveToDb: true);
                 UpdateSendCounts();
             }
             catch (Exception ex)
@@ -558,7 +558,7 @@ namespace RestaurantPOS.Client.ViewModels
 
                 await SalesPreparationDispatchService.SendToBarAsync(CurrentOrder!, IsTakeaway, appContext);
                 await _context.SaveChangesAsync();
-                await RecalculateTotals();
+                await RecalculateTotals(saveToDb: true);
                 UpdateSendCounts();
             }
             catch (Exception ex)
@@ -635,13 +635,13 @@ namespace RestaurantPOS.Client.ViewModels
             // of both counts and shown per area instead.
             CocinaPendingCount = CurrentOrder.OrderItems
                 .Count(i => i.Status != ItemStatus.Cancelled
-                    && i.SendState == SendState.NotSent
-                    && (i.Product?.KitchenArea ?? KitchenArea.Cocina) == KitchenArea.Cocina
+                    && i.SendState == SendState.Pending
+                    && (i.Product?.KitchenArea ?? KitchenArea.Kitchen) == KitchenArea.Kitchen
                     && string.IsNullOrWhiteSpace(i.Product?.CustomAreaName));
 
             BarraPendingCount = CurrentOrder.OrderItems
                 .Count(i => i.Status != ItemStatus.Cancelled
-                    && i.SendState == SendState.NotSent
+                    && i.SendState == SendState.Pending
                     && i.Product?.KitchenArea == KitchenArea.Bar
                     && string.IsNullOrWhiteSpace(i.Product?.CustomAreaName));
 
@@ -662,7 +662,7 @@ namespace RestaurantPOS.Client.ViewModels
             var areas = CurrentOrder.OrderItems
                 .Where(i =>
                     i.Status != ItemStatus.Cancelled &&
-                    i.SendState == SendState.NotSent &&
+                    i.SendState == SendState.Pending &&
                     !string.IsNullOrWhiteSpace(i.Product?.CustomAreaName))
                 .GroupBy(i => i.Product.CustomAreaName)
                 .Select(g => new AreaPending { AreaName = g.Key, Count = g.Count() })
@@ -696,7 +696,7 @@ namespace RestaurantPOS.Client.ViewModels
 
             PayButtonText = tableStatus switch
             {
-                TableStatus.Billing => ShouldPrintFinalTicket() ? "COBRO FINAL" : "LIBERAR MESA",
+                TableStatus.BillOpen => ShouldPrintFinalTicket() ? "COBRO FINAL" : "LIBERAR MESA",
                 _ => "IMPRIMIR TICKET"
             };
         }
@@ -724,6 +724,11 @@ namespace RestaurantPOS.Client.ViewModels
             {
                 return false;
             }
+        }
+
+        private sealed class TicketSettingsDto
+        {
+            public bool PrintFinalTicket { get; set; }
         }
     }
 }

@@ -91,13 +91,13 @@ public partial class SalesOrderViewModel
                 Total: reprintTotal,
                 CashAmount: reprintCashAmount,
                 CardAmount: reprintCardAmount,
-                CajaOrderNumber: ticketOrderNumber,
-                TicketTitle: title,
-                CajaPrinterName: _cajaPrinterName,
-                CajaPaperWidth: _cajaPaperWidth,
-                CajaCutMode: _cajaCutMode,
-                LocalFolioText: lastPayment?.LocalFolioText,
-                GeneratedAt: lastPayment?.CreatedAt ?? order.CreatedAt));
+                OrderNumber: ticketOrderNumber,
+                Title: title,
+                PrinterName: _cajaPrinterName,
+                PaperWidth: _cajaPaperWidth,
+                CutMode: _cajaCutMode,
+                FolioText: lastPayment?.LocalFolioText,
+                PrintedAt: lastPayment?.CreatedAt ?? order.CreatedAt));
         }
         catch (Exception ex)
         {

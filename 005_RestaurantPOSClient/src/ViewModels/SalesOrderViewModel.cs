@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using RestaurantPOS.Client.Helpers;
-using RestaurantPOS.Core.Events;
 using RestaurantPOS.Core.Models;
 using RestaurantPOS.Infrastructure.Data;
 using System;
@@ -16,7 +15,6 @@ using Microsoft.Data.SqlClient;
 using RestaurantPOS.Client.Views;
 using System.Threading;
 using RestaurantPOS.Client.KDS;
-using RestaurantPOS.Core.Enums;
 using RestaurantPOS.Core.Interfaces;
 
 
@@ -202,6 +200,13 @@ public partial class SalesOrderViewModel : ObservableObject
     [ObservableProperty]
     private bool _hasSentItems;
 
+    // Bloques pendientes exactos por área, para que la app nunca infiera áreas desde un receipt global.
+    public class AreaPending
+    {
+        public string AreaName { get; set; } = string.Empty;
+        public int Count { get; set; }
+    }
+
     public ObservableCollection<AreaPending> CustomAreaPendings { get; } = new();
 
     private string? _cajaPrinterName;
@@ -248,7 +253,7 @@ public partial class SalesOrderViewModel : ObservableObject
         PromotedProductIds.CollectionChanged += OnPromotedProductIdsChanged;
         // Loading starts without being awaited. The view model is usable before the data arrives,
         // and any exception from this task is not observed here.
-        _ = LoadDataAsync();
+        _ = LoadActiveOrderAsync();
     }
 
     private void OnAppliedPromotionsChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
@@ -273,7 +278,7 @@ public partial class SalesOrderViewModel : ObservableObject
         {
             var printerConfig = await _context.PrinterConfigs
                 .AsNoTracking()
-                .FirstOrDefaultAsync(c => c.Zone == PrinterZone.Caja);
+                .FirstOrDefaultAsync(c => c.Zone == PrintZone.Caja);
 
             if (printerConfig != null)
             {
@@ -453,9 +458,9 @@ public partial class SalesOrderViewModel : ObservableObject
 
         try
         {
-            // This reloads through LoadDataAsync. The success message appears whenever that call
+            // This reloads through LoadActiveOrderAsync. The success message appears whenever that call
             // completes without throwing.
-            await LoadDataAsync();
+            await LoadActiveOrderAsync();
             MessageBox.Show("La orden se sincronizó con la información actual del servidor.", "Sincronizar mesa", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)

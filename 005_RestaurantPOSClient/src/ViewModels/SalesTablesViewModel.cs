@@ -188,7 +188,7 @@ public partial class SalesTablesViewModel : ObservableObject, IDisposable
                 .Include(o => o.User)
                 .Include(o => o.OrderItems)
                 .Include(o => o.LinkedTables)
-                .Where(o => o.Status != OrderStatus.Paid && o.Status != OrderStatus.Cancelled && o.Status != OrderStatus.Transferred)
+                .Where(o => o.Status != OrderStatus.Paid && o.Status != OrderStatus.Cancelled && o.Status != OrderStatus.Closed)
                 .Where(o => o.MergedIntoOrderId == null)
                 .OrderByDescending(o => o.CreatedAt)
                 .ToListAsync(token);
@@ -399,7 +399,7 @@ END";
         // tables can appear free in the restored snapshot.
         List<Order> activeOrders = _context.Orders.Local
             .Where(o => o.Status != OrderStatus.Paid)
-            .Where(o => o.Status != OrderStatus.Cancelled && o.Status != OrderStatus.Transferred)
+            .Where(o => o.Status != OrderStatus.Cancelled && o.Status != OrderStatus.Closed)
             .Where(o => o.MergedIntoOrderId == null)
             .ToList();
         Dictionary<int, Order> activeOrderByTable = BuildActiveOrdersByTable(activeOrders);
@@ -885,7 +885,7 @@ END";
                 .Include(o => o.OrderItems)
                 .Include(o => o.Payments)
                 .Where(o => (o.TableId == tableVm.Id || orderIds.Contains(o.Id)) && o.MergedIntoOrderId == null)
-                .Where(o => o.Status != OrderStatus.Paid && o.Status != OrderStatus.Cancelled && o.Status != OrderStatus.Transferred)
+                .Where(o => o.Status != OrderStatus.Paid && o.Status != OrderStatus.Cancelled && o.Status != OrderStatus.Closed)
                 .ToListAsync();
 
             // Any account with a live item or any payment blocks the whole release; only empty
@@ -959,10 +959,10 @@ END";
                     // Both the main table and active links are checked, so a table that is a
                     // secondary member of another account cannot be opened again.
                     hasActiveOrder = await _context.Orders.AnyAsync(o =>
-                        o.MergedIntoOrderId == null && o.TableId == tableVm.Id && o.Status != OrderStatus.Paid && o.Status != OrderStatus.Cancelled && o.Status != OrderStatus.Transferred);
+                        o.MergedIntoOrderId == null && o.TableId == tableVm.Id && o.Status != OrderStatus.Paid && o.Status != OrderStatus.Cancelled && o.Status != OrderStatus.Closed);
                     if (!hasActiveOrder)
                         hasActiveOrder = await _context.OrderTableLinks.AnyAsync(link =>
-                            link.IsActive && link.TableId == tableVm.Id && link.Order.Status != OrderStatus.Paid && link.Order.Status != OrderStatus.Cancelled && link.Order.Status != OrderStatus.Transferred);
+                            link.IsActive && link.TableId == tableVm.Id && link.Order.Status != OrderStatus.Paid && link.Order.Status != OrderStatus.Cancelled && link.Order.Status != OrderStatus.Closed);
                     if (hasActiveOrder)
                     {
                         await transaction.RollbackAsync();
@@ -979,7 +979,7 @@ END";
                         TableId = tableToUpdate.Id,
                         ServiceMode = OrderServiceMode.Table,
                         UserId = waiterUserId,
-                        Status = OrderStatus.Orden,
+                        Status = OrderStatus.Open,
                         CreatedAt = DateTime.Now
                     };
                     tableLink = new OrderTableLink

@@ -540,7 +540,7 @@ public partial class SplitBillViewModel : ObservableObject
         var items = new List<SplitBillItem>();
         var promotionUnits = new List<(string Key, decimal Amount)>();
         foreach (var item in _originalOrder.OrderItems.Where(i =>
-                     i.Status != ItemStatus.Saved ))
+                     i.Status != ItemStatus.Cancelled ))
         {
             var extrasTotal = item.Extras?.Sum(e => e.UnitPrice * e.Quantity) ?? 0;
             // Extras are spread evenly over the line's units. Example: 3 units with 6.00 of extras

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using RestaurantPOS.Client.Services;
 using RestaurantPOS.Core.Models;
 using System.Windows.Media; // Required for Colors
 using System;
@@ -191,7 +190,7 @@ namespace RestaurantPOS.Client.ViewModels
             {
                 switch (Status)
                 {
-                    case TableStatus.Available:
+                    case TableStatus.Free:
                         return "Libre";
                     case TableStatus.Occupied:
                         return "Ocupada";
@@ -360,7 +359,7 @@ namespace RestaurantPOS.Client.ViewModels
             }
 
             // Distinct Blue (Material Blue 800) for Bank Tables
-            if (Status == TableStatus.Available && IsBankTable)
+            if (Status == TableStatus.Free && IsBankTable)
             {
                 StatusColor = new SolidColorBrush(System.Windows.Media.Color.FromRgb(21, 101, 192));
                 return;
@@ -369,7 +368,7 @@ namespace RestaurantPOS.Client.ViewModels
             StatusColor = Status switch
             {
                 // Dark Green (Material Green 800) for Available Standard Tables
-                TableStatus.Available => new SolidColorBrush(System.Windows.Media.Color.FromRgb(46, 125, 50)),
+                TableStatus.Free => new SolidColorBrush(System.Windows.Media.Color.FromRgb(46, 125, 50)),
 
                 // Orange (500) for Occupied Standard Tables
                 TableStatus.Occupied => new SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 152, 0)),

@@ -25,7 +25,7 @@ namespace RestaurantPOS.Client.Views
             _currentTotal = currentTotal;
             TotalText.Text = $"Total actual: {currentTotal:C}";
 
-            if (currentType == OrderDiscountType.Fixed)
+            if (currentType == OrderDiscountType.FixedAmount)
             {
                 FixedRadio.IsChecked = true;
             }
@@ -60,7 +60,7 @@ namespace RestaurantPOS.Client.Views
         /// </summary>
         private void UpdatePreview()
         {
-            var type = FixedRadio.IsChecked == true ? OrderDiscountType.Fixed : OrderDiscountType.Percent;
+            var type = FixedRadio.IsChecked == true ? OrderDiscountType.FixedAmount : OrderDiscountType.Percent;
             var value = ParseDecimal(ValueBox.Text);
 
             decimal discountAmount = 0m;
@@ -69,7 +69,7 @@ namespace RestaurantPOS.Client.Views
                 // For example, 200 at 15% gives 30 off and a new total of 170.
                 discountAmount = _currentTotal * (value / 100m);
             }
-            else if (type == OrderDiscountType.Fixed)
+            else if (type == OrderDiscountType.FixedAmount)
             {
                 discountAmount = value;
             }
@@ -135,7 +135,7 @@ namespace RestaurantPOS.Client.Views
 
         private void Ok_Click(object sender, RoutedEventArgs e)
         {
-            var type = FixedRadio.IsChecked == true ? OrderDiscountType.Fixed : OrderDiscountType.Percent;
+            var type = FixedRadio.IsChecked == true ? OrderDiscountType.FixedAmount : OrderDiscountType.Percent;
             var value = ParseDecimal(ValueBox.Text);
 
             // Zero and unparseable input are rejected here. A fixed amount above the total is
