@@ -215,7 +215,7 @@ public partial class DeliveryCustomerReceiptWindow : Window
         // 80 mm width.
         var paperWidth = _restaurant.ReceiptPaperSize switch
         {
-            ReceiptPaperSize.Mm58 => 219d,
+            ReceiptPaperSize.Thermal58mm => 219d,
             ReceiptPaperSize.A4 => 793d,
             _ => 302d
         };

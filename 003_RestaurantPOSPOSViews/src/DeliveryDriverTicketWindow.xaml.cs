@@ -17,7 +17,7 @@ public partial class DeliveryDriverTicketWindow : Window
         Order order,
         DeliveryOrder deliveryOrder,
         string driverName,
-        ReceiptPaperSize paperSize = ReceiptPaperSize.Mm80)
+        ReceiptPaperSize paperSize = ReceiptPaperSize.Thermal80mm)
     {
         InitializeComponent();
         DeliveryText.Configure(this);
@@ -76,7 +76,7 @@ public partial class DeliveryDriverTicketWindow : Window
         return _deliveryOrder.PaymentProvider switch
         {
             DeliveryPaymentProvider.Cash => DeliveryText.Get("Delivery_E2DA108F6300"),
-            DeliveryPaymentProvider.Pin => DeliveryText.Get("Delivery_BE3702E3F1AF"),
+            DeliveryPaymentProvider.Card => DeliveryText.Get("Delivery_BE3702E3F1AF"),
             _ => _deliveryOrder.PaymentProvider.ToString()
         };
     }
@@ -119,7 +119,7 @@ public partial class DeliveryDriverTicketWindow : Window
         // which is about 302.4 DIP.
         double targetWidth = (_paperSize switch
         {
-            ReceiptPaperSize.Mm58 => MillimetersToDip(58),
+            ReceiptPaperSize.Thermal58mm => MillimetersToDip(58),
             ReceiptPaperSize.A4 => printableWidth,
             _ => MillimetersToDip(80)
         });

@@ -17,7 +17,7 @@ public partial class DeliveryKitchenTicketWindow : Window
 
     public DeliveryKitchenTicketWindow(
         Order order,
-        ReceiptPaperSize paperSize = ReceiptPaperSize.Mm80,
+        ReceiptPaperSize paperSize = ReceiptPaperSize.Thermal80mm,
         IReadOnlyList<OrderItem>? kitchenItems = null)
     {
         InitializeComponent();
@@ -76,18 +76,18 @@ public partial class DeliveryKitchenTicketWindow : Window
 
     private FlowDocument CreatePrintDocument(double printableWidth, double printableHeight)
     {
-        // Thermal_80x180 takes the full printable width. Any size other than 58 mm falls back to
+        // A4 takes the full printable width. Any size other than 58 mm falls back to
         // 80 mm.
         var pageWidth = _paperSize switch
         {
-            ReceiptPaperSize.Mm58 => MillimetersToDip(58),
-            ReceiptPaperSize.Thermal_80x180 => printableWidth,
+            ReceiptPaperSize.Thermal58mm => MillimetersToDip(58),
+            ReceiptPaperSize.A4 => printableWidth,
             _ => MillimetersToDip(80)
         };
 
-        // Thermal_80x180 gets wider padding and a larger font than the 58 mm and 80 mm sizes.
-        var padding = _paperSize == ReceiptPaperSize.Thermal_80x180 ? 35.0 : 10.0;
-        var fontSize = _paperSize == ReceiptPaperSize.Thermal_80x180 ? 13.0 : 11.0;
+        // A4 gets wider padding and a larger font than the 58 mm and 80 mm sizes.
+        var padding = _paperSize == ReceiptPaperSize.A4 ? 35.0 : 10.0;
+        var fontSize = _paperSize == ReceiptPaperSize.A4 ? 13.0 : 11.0;
         // The page is never wider than the printer's printable area. Example: 80 mm is about 302
         // DIP, so a 280 DIP printable width gives 280.
         var usableWidth = Math.Min(pageWidth, printableWidth);

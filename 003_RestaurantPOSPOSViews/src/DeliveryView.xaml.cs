@@ -68,8 +68,8 @@ public partial class DeliveryView : UserControl
                 => orders.TryGetValue(d.OrderId, out var o) ? o.TotalAmount + d.DeliveryFee : d.DeliveryFee;
             string Name(Guid? id) => id is null ? "" : drivers.FirstOrDefault(x => x.Id == id)?.Name ?? "?";
 
-            var awaiting = deliveries.Where(d => d.Status is DeliveryStatus.Pending or DeliveryStatus.InProgress).ToList();
-            var ready = deliveries.Where(d => d.Status == DeliveryStatus.ReadyToDeliver).ToList();
+            var awaiting = deliveries.Where(d => d.Status is DeliveryStatus.New or DeliveryStatus.Preparing).ToList();
+            var ready = deliveries.Where(d => d.Status == DeliveryStatus.Ready).ToList();
             var onTheWay = deliveries.Where(d => d.Status == DeliveryStatus.OutForDelivery).ToList();
             var settling = deliveries.Where(d => d.AwaitsCash).ToList();
 
@@ -274,7 +274,7 @@ public partial class DeliveryView : UserControl
     {
         var button = BoardButton(T("Ready to go", "Fertig zur Abfahrt", "جاهز للانطلاق"), "#1F6B5E", "\uE73E");
         AutomationProperties.SetAutomationId(button, "BoardReady_" + Number(d));
-        button.Click += async (_, _) => await RunAsync(button, () => _deliveryOrderService.UpdateStatusAsync(_currentRestaurant!.Id, d.Id, DeliveryStatus.ReadyToDeliver));
+        button.Click += async (_, _) => await RunAsync(button, () => _deliveryOrderService.UpdateStatusAsync(_currentRestaurant!.Id, d.Id, DeliveryStatus.Ready));
         return button;
     }
 
@@ -333,7 +333,7 @@ public partial class DeliveryView : UserControl
         AutomationProperties.SetAutomationId(button, "BoardDelivered_" + Number(d));
         button.Click += async (_, _) =>
         {
-            var question = d.PaymentType == DeliveryPaymentType.PaidCash && d.PaymentProvider == DeliveryPaymentProvider.Bar
+            var question = d.PaymentType == DeliveryPaymentType.PayOnDelivery && d.PaymentProvider == DeliveryPaymentProvider.Cash
                 ? T("Was the order handed over and paid in cash to the driver? The order then waits under “Money with driver” until he hands the money in.", "Wurde die Bestellung übergeben und dem Fahrer bar bezahlt? Sie wartet dann unter „Geld beim Fahrer“, bis er das Geld abgibt.", "هل سُلّم الطلب ودفع الزبون نقداً للسائق؟ سيبقى الطلب في «المال مع السائق» حتى يسلّم المال.")
                 : T("Was the order handed over to the customer?", "Wurde die Bestellung an den Kunden übergeben?", "هل سُلّم الطلب للزبون؟");
             if (System.Environment.GetEnvironmentVariable("RESTAURANTPOS_TEST_CONFIRM") != "yes"
@@ -380,7 +380,7 @@ public partial class DeliveryView : UserControl
         DeliveryText.Configure(this);
         DriverSettlementButton.Visibility =
             CurrentUserSession.User is { } user
-            && RolePermissions.HasPermission(user, AppPermission.ManageSystem)
+            && RolePermissions.HasPermission(user, AppPermission.ManageSettings)
                 ? Visibility.Visible : Visibility.Collapsed;
 
         _serviceProvider = serviceProvider;
@@ -740,7 +740,7 @@ public partial class DeliveryView : UserControl
     {
         if (_currentRestaurant is null) return;
 
-        var isZoneMode = _currentRestaurant.DeliveryCalculationMode == DeliveryCalculationMode.ZoneBased;
+        var isZoneMode = _currentRestaurant.DeliveryCalculationMode == DeliveryCalculationMode.Zone;
 
         DeliveryRoutePanel.Visibility = isZoneMode ? Visibility.Collapsed : Visibility.Visible;
         DeliveryZonePanel.Visibility = isZoneMode ? Visibility.Visible : Visibility.Collapsed;
@@ -1136,7 +1136,7 @@ public partial class DeliveryView : UserControl
         var deliveryPaymentType =
             selectedPaymentTypeItem.Tag?.ToString() == "PaidOnline"
                 ? DeliveryPaymentType.PaidOnline
-                : DeliveryPaymentType.PaidCash;
+                : DeliveryPaymentType.PayOnDelivery;
 
         if (selectedPaymentProviderItem.Tag is not DeliveryPaymentProvider deliveryPaymentProvider)
         {
@@ -1189,7 +1189,7 @@ public partial class DeliveryView : UserControl
             if (_currentRestaurant is null)
                 throw new InvalidOperationException(DeliveryText.Get("Delivery_C64E8C01CE43"));
 
-            if (_currentRestaurant.DeliveryCalculationMode == DeliveryCalculationMode.ZoneBased)
+            if (_currentRestaurant.DeliveryCalculationMode == DeliveryCalculationMode.Zone)
             {
                 if (_selectedDeliveryZone is null)
                 {
@@ -1440,7 +1440,7 @@ public partial class DeliveryView : UserControl
 
             var type = t.Tag?.ToString() == "PaidOnline"
                 ? DeliveryPaymentType.PaidOnline
-                : DeliveryPaymentType.PaidCash;
+                : DeliveryPaymentType.PayOnDelivery;
 
             deliveryOrder.PaymentType = type;
             deliveryOrder.PaymentProvider = provider;
@@ -1538,7 +1538,7 @@ public partial class DeliveryView : UserControl
                 var selectedPaymentType =
                     selectedPaymentTypeItem.Tag?.ToString() == "PaidOnline"
                         ? DeliveryPaymentType.PaidOnline
-                        : DeliveryPaymentType.PaidCash;
+                        : DeliveryPaymentType.PayOnDelivery;
 
                 await _deliveryOrderService.UpdatePaymentAsync(_currentRestaurant.Id, deliveryOrder.Id,
                     selectedPaymentType, selectedPaymentProvider);
@@ -1755,7 +1755,7 @@ public partial class DeliveryView : UserControl
         }
         else
         {
-            DeliveryPaymentProviderComboBox.Items.Add(new ComboBoxItem { Content = DeliveryText.Get("Delivery_E2DA108F6300"), Tag = DeliveryPaymentProvider.Bar });
+            DeliveryPaymentProviderComboBox.Items.Add(new ComboBoxItem { Content = DeliveryText.Get("Delivery_E2DA108F6300"), Tag = DeliveryPaymentProvider.Cash });
             DeliveryPaymentProviderComboBox.Items.Add(new ComboBoxItem { Content = DeliveryText.Get("Delivery_BE3702E3F1AF"), Tag = DeliveryPaymentProvider.Card });
         }
 

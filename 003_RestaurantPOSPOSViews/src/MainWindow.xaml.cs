@@ -60,6 +60,8 @@ public partial class MainWindow : Window
         var menu = new MainMenuView();
         menu.RestaurantRequested += (_, _) => ShowRestaurant();
         menu.TakeAwayRequested += (_, _) => ShowScreen(services => new POSView(services, OrderType.TakeAway));
+        menu.DeliveryRequested += (_, _) => ShowScreen(services => new DeliveryView(services));
+        menu.ReservationsRequested += (_, _) => ShowScreen(services => new ReservationsView(services));
         menu.TablesRequested += (_, _) => ShowScreen(services => new TablesView(services));
         menu.OverviewRequested += (_, _) => ShowScreen(services => new OverviewView(services));
         menu.DashboardRequested += (_, _) => ShowScreen(services => new DashboardView(services));

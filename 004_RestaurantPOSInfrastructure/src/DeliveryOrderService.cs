@@ -40,7 +40,8 @@ public class DeliveryOrderService : IDeliveryOrderService
   }
 
   /// <summary>
-  /// Active means every status other than Completed or Cancelled, listed oldest first.
+  /// Active means every status other than Cancelled, and Delivered only while the driver still
+  /// holds the cash (AwaitsCash, which the board's money column lists), oldest first.
   /// </summary>
   public async Task<IEnumerable<DeliveryOrder>> GetActiveAsync(Guid restaurantId)
   {
@@ -48,7 +49,10 @@ public class DeliveryOrderService : IDeliveryOrderService
     return await _context.DeliveryOrders
       .AsNoTracking()
       .Where(x => x.RestaurantId == restaurantId &&
-                  x.Status != DeliveryStatus.Delivered &&
+                  (x.Status != DeliveryStatus.Delivered ||
+                   x.PaymentType == DeliveryPaymentType.PayOnDelivery &&
+                   x.PaymentProvider == DeliveryPaymentProvider.Cash &&
+                   x.CashCollectedAtUtc == null) &&
                   x.Status != DeliveryStatus.Cancelled)
       .OrderBy(x => x.CreatedAtUtc)
       .ToListAsync();

@@ -129,3 +129,59 @@ public sealed class PosDb : IDisposable
         Connection.Dispose();
     }
 }
+
+/// <summary>
+/// An SMTP server on 127.0.0.1 (the SmtpServer package) that takes mail only from the given user
+/// and password and keeps what it receives.
+/// </summary>
+public sealed class LocalSmtpServer : IAsyncDisposable
+{
+    private readonly SmtpServer.SmtpServer _server;
+    private readonly Task _running;
+
+    public LocalSmtpServer(string user, string password)
+    {
+        using (var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0))
+        {
+            probe.Start();
+            Port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        }
+        var options = new SmtpServer.SmtpServerOptionsBuilder()
+            .ServerName("localhost")
+            .Endpoint(e => e.Endpoint(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, Port))
+                .AuthenticationRequired().AllowUnsecureAuthentication())
+            .Build();
+        var services = new SmtpServer.ComponentModel.ServiceProvider();
+        services.Add(new Store(Messages));
+        services.Add(new Users(user, password));
+        _server = new SmtpServer.SmtpServer(options, services);
+        _running = _server.StartAsync(CancellationToken.None);
+    }
+
+    public int Port { get; }
+    public List<MimeKit.MimeMessage> Messages { get; } = [];
+
+    public async ValueTask DisposeAsync()
+    {
+        _server.Shutdown();
+        await _running;
+    }
+
+    private sealed class Store(List<MimeKit.MimeMessage> messages) : SmtpServer.Storage.MessageStore
+    {
+        public override async Task<SmtpServer.Protocol.SmtpResponse> SaveAsync(SmtpServer.ISessionContext context,
+            SmtpServer.IMessageTransaction transaction, System.Buffers.ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
+        {
+            using var stream = new MemoryStream(System.Buffers.BuffersExtensions.ToArray(buffer));
+            var message = await MimeKit.MimeMessage.LoadAsync(stream, cancellationToken);
+            lock (messages) messages.Add(message);
+            return SmtpServer.Protocol.SmtpResponse.Ok;
+        }
+    }
+
+    private sealed class Users(string user, string password) : SmtpServer.Authentication.UserAuthenticator
+    {
+        public override Task<bool> AuthenticateAsync(SmtpServer.ISessionContext context, string name, string secret, CancellationToken cancellationToken) =>
+            Task.FromResult(name == user && secret == password);
+    }
+}

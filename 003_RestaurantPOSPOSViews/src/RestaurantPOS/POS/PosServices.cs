@@ -23,6 +23,9 @@ public static class PosServices
         return string.IsNullOrWhiteSpace(configured) ? "restaurantpos.db" : configured;
     }
 
+    private static Uri? ConfiguredUri(string variable) =>
+        Environment.GetEnvironmentVariable(variable) is { Length: > 0 } value ? new Uri(value) : null;
+
     /// <summary>
     /// One AppDbContext and one set of services per scope; the signed-in user is the one
     /// CurrentUserSession holds.
@@ -60,8 +63,12 @@ public static class PosServices
         services.AddScoped<IDeliveryOrderService, DeliveryOrderService>();
         services.AddScoped<IDeliveryDriverService, DeliveryDriverService>();
         services.AddScoped<IDeliveryZoneService, DeliveryZoneService>();
-        services.AddScoped<IDeliveryRouteService, DeliveryRouteService>();
+        // The geocoder and the route server: RESTAURANTPOS_GEOCODING_URL and RESTAURANTPOS_ROUTING_URL,
+        // else the public ones.
+        services.AddScoped<IDeliveryRouteService>(sp => new DeliveryRouteService(
+            sp.GetRequiredService<HttpClient>(), ConfiguredUri("RESTAURANTPOS_GEOCODING_URL"), ConfiguredUri("RESTAURANTPOS_ROUTING_URL")));
         services.AddScoped<IDeliveryNotificationService, SmtpDeliveryNotificationService>();
+        services.AddScoped<IReservationNotificationService, SmtpReservationNotificationService>();
         services.AddScoped<ISmtpCredentialStore, SmtpCredentialStore>();
         services.AddScoped<ICashBookService, CashBookService>();
         services.AddScoped<ICashRegisterIdentityService, CashRegisterIdentityService>();
