@@ -29,6 +29,9 @@ public partial class App : System.Windows.Application
         // The day's automatic backup; its outcome is recorded in its settings, never thrown.
         _ = AutoBackup.RunIfDueAsync(dbPath);
         LicenseService.Enforced = true;
+        // The background looks for a key published for this machine and for a newer version.
+        _ = LicenseSync.FetchAsync();
+        _ = UpdateService.CheckAsync();
         LocalizationManager.SetLanguage(LanguagePreference.Load());
         RefreshActiveCurrency();
 

@@ -28,3 +28,24 @@ public class LicenseEvaluatorTests
         Assert.False(result.Status.CanWrite);
     }
 }
+
+public class LicenseServerTests
+{
+    [Fact]
+    public async Task TheStartsBackgroundLooksInstallNoKeyAndOfferNoUpdateFromAServerThatPublishesNone()
+    {
+        await using var server = new RestaurantPOS.Stubs.PosLicenseServerStandIn();
+        await server.StartAsync();
+        Environment.SetEnvironmentVariable("RESTAURANTPOS_LICENSE_URL", server.BaseUrl);
+        Environment.SetEnvironmentVariable("RESTAURANTPOS_UPDATE_URL", server.BaseUrl);
+        var before = Directory.GetFiles(PosDb.LicenseFolder);
+
+        Assert.Equal(LicenseSyncResult.NoKeyYet, await LicenseSync.FetchAsync());
+        Assert.Equal(UpdateCheckResult.Unreachable, await UpdateService.CheckAsync());
+
+        Assert.Equal($"/keys/{LicenseService.MachineCode}.txt", server.Requests[0]);
+        Assert.Equal("/latest.txt", server.Requests[1]);
+        Assert.Equal(before, Directory.GetFiles(PosDb.LicenseFolder));
+        Assert.Null(UpdateService.Available);
+    }
+}
