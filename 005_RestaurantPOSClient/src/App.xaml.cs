@@ -21,7 +21,6 @@ using RestaurantPOS.Client.KDS;
 using RestaurantPOS.Client.Views;
 using RestaurantPOS.Core.Interfaces;
 using RestaurantPOS.Infrastructure.Data;
-using RestaurantPOS.Core.Entities;
 using System.Security.Principal;
 using Microsoft.Win32;
 using Microsoft.Data.SqlClient;
@@ -51,7 +50,7 @@ namespace RestaurantPOS.Client
                 bool requireActivation = true;
                 if (existingLicense != null)
                 {
-                    if (existingLicense.Type == LicenseType.Commercial)
+                    if (existingLicense.Type == LicenseType.Permanent)
                     {
                         requireActivation = false;
                     }
@@ -481,7 +480,7 @@ SELECT CASE WHEN EXISTS (SELECT 1 FROM dbo.Tables WHERE LEN(SalonName) > 80)
                 var currentLicense = licenseManager.GetCurrentLicense();
                 if (currentLicense == null ||
                     string.IsNullOrWhiteSpace(currentLicense.LicenseKey) ||
-                    currentLicense.Mode != LicenseMode.Online)
+                    currentLicense.Mode != LicenseMode.ServerActivated)
                 {
                     return;
                 }
@@ -553,13 +552,13 @@ SELECT CASE WHEN EXISTS (SELECT 1 FROM dbo.Tables WHERE LEN(SalonName) > 80)
         {
             if (license == null)
             {
-                var (active, _) = TrialManager.CheckTrialStatus();
+                var (active, _, _) = TrialManager.CheckTrialStatus();
                 return active ? "NoLicenseTrial" : "NoLicenseExpired";
             }
 
-            if (license.Type == LicenseType.Commercial)
+            if (license.Type == LicenseType.Permanent)
             {
-                return license.Mode != LicenseMode.Online
+                return license.Mode != LicenseMode.ServerActivated
                     ? "LicensedLegacy"
                     : "LicensedOnline";
             }

@@ -72,7 +72,7 @@ public static class NavigationViewFactory
                         .AsNoTracking()
                         .FirstOrDefaultAsync(order =>
                             order.Id == barOrderId
-                            && order.ServiceMode == OrderServiceMode.Bar
+                            && order.ServiceMode == OrderServiceMode.BarAccount
                             && order.MergedIntoOrderId == null);
 
                     if (barOrder == null)
@@ -143,7 +143,7 @@ public static class NavigationViewFactory
 
                     if (table == null)
                     {
-                        table = new Table { Name = "TAKEAWAY_INTERNAL", Capacity = 0, Status = TableStatus.Available };
+                        table = new Table { Name = "TAKEAWAY_INTERNAL", Capacity = 0, Status = TableStatus.Free };
                         context.Tables.Add(table);
                         await context.SaveChangesAsync();
                     }
@@ -165,9 +165,9 @@ public static class NavigationViewFactory
                     var order = new Order
                     {
                         TableId = table.Id,
-                        ServiceMode = OrderServiceMode.Mostrador,
+                        ServiceMode = OrderServiceMode.Takeaway,
                         UserId = userId.Value,
-                        Status = OrderStatus.Pending,
+                        Status = OrderStatus.Open,
                         CreatedAt = DateTime.Now
                     };
                     // Saving before building the view is required so that order.Id holds the
@@ -200,7 +200,7 @@ public static class NavigationViewFactory
         return await context.Users
             .AsNoTracking()
             .Where(user => user.IsActive)
-            .OrderByDescending(user => (int)user.Role == (int)UserRole.Administrator)
+            .OrderByDescending(user => (int)user.Role == (int)UserRole.Admin)
             .ThenBy(user => user.Id)
             .Select(user => (int?)user.Id)
             .FirstOrDefaultAsync();
