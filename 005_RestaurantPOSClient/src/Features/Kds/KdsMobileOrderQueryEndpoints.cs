@@ -25,38 +25,7 @@ public static class KdsMobileOrderQueryEndpoints
                 return Results.NotFound();
             }
 
-            return Results.Json(new KdsMobileOrderResponseDto
-            {
-                OrderId = order.Id,
-                TableId = order.TableId ?? 0,
-                Status = (int)order.Status,
-                CreatedAt = order.CreatedAt,
-                CreatedAtUnix = new DateTimeOffset(order.CreatedAt).ToUnixTimeSeconds(),
-                Subtotal = order.Subtotal,
-                Tax = order.Tax,
-                Total = order.Total,
-                Items = order.OrderItems
-                    .Select(item => new KdsMobileOrderItemResponseDto
-                    {
-                        Id = item.Id,
-                        ProductId = item.ProductId,
-                        ProductName = item.Product.Name,
-                        Quantity = item.Quantity,
-                        UnitPrice = item.UnitPrice,
-                        Notes = item.Notes,
-                        Status = (int)item.Status,
-                        Extras = item.Extras
-                            .Select(extra => new KdsTableOrderExtraResponseDto
-                            {
-                                Id = extra.ExtraId,
-                                Name = extra.Extra.Name,
-                                Quantity = extra.Quantity,
-                                UnitPrice = extra.UnitPrice
-                            })
-                            .ToList()
-                    })
-                    .ToList()
-            });
+            return Results.Json(KdsTableEndpoints.ToMobileResponse(order));
         });
     }
 }

@@ -235,6 +235,45 @@ public static class KdsTableEndpoints
         });
     }
 
+    /// <summary>The order as the phone shows it: totals, lines and their extras.</summary>
+    internal static KdsMobileOrderResponseDto ToMobileResponse(Order order)
+    {
+        var items = order.OrderItems
+            .Select(item => new KdsMobileOrderItemResponseDto
+            {
+                Id = item.Id,
+                ProductId = item.ProductId,
+                ProductName = item.Product.Name,
+                Quantity = item.Quantity,
+                UnitPrice = item.UnitPrice,
+                Notes = item.Notes,
+                Status = (int)item.Status,
+                Extras = item.Extras
+                    .Select(extra => new KdsTableOrderExtraResponseDto
+                    {
+                        Id = extra.ExtraId,
+                        Name = extra.Extra.Name,
+                        Quantity = extra.Quantity,
+                        UnitPrice = extra.UnitPrice
+                    })
+                    .ToList()
+            })
+            .ToList();
+
+        return new KdsMobileOrderResponseDto
+        {
+            OrderId = order.Id,
+            TableId = order.TableId ?? 0,
+            Status = (int)order.Status,
+            CreatedAt = order.CreatedAt,
+            CreatedAtUnix = new DateTimeOffset(order.CreatedAt).ToUnixTimeSeconds(),
+            Subtotal = order.Subtotal,
+            Tax = order.Tax,
+            Total = order.Total,
+            Items = items
+        };
+    }
+
     public static void MapQueries(WebApplication app)
     {
         app.MapGet("/api/tables/{tableId:int}/order", async (int tableId, RestaurantDbContext database) =>
@@ -257,40 +296,7 @@ public static class KdsTableEndpoints
                 return Results.NotFound();
             }
 
-            var items = order.OrderItems
-                .Select(item => new KdsMobileOrderItemResponseDto
-                {
-                    Id = item.Id,
-                    ProductId = item.ProductId,
-                    ProductName = item.Product.Name,
-                    Quantity = item.Quantity,
-                    UnitPrice = item.UnitPrice,
-                    Notes = item.Notes,
-                    Status = (int)item.Status,
-                    Extras = item.Extras
-                        .Select(extra => new KdsTableOrderExtraResponseDto
-                        {
-                            Id = extra.ExtraId,
-                            Name = extra.Extra.Name,
-                            Quantity = extra.Quantity,
-                            UnitPrice = extra.UnitPrice
-                        })
-                        .ToList()
-                })
-                .ToList();
-
-            return Results.Json(new KdsMobileOrderResponseDto
-            {
-                OrderId = order.Id,
-                TableId = order.TableId ?? 0,
-                Status = (int)order.Status,
-                CreatedAt = order.CreatedAt,
-                CreatedAtUnix = new DateTimeOffset(order.CreatedAt).ToUnixTimeSeconds(),
-                Subtotal = order.Subtotal,
-                Tax = order.Tax,
-                Total = order.Total,
-                Items = items
-            });
+            return Results.Json(ToMobileResponse(order));
         });
 
         app.MapGet("/api/tables/active-orders", async (HttpRequest request, RestaurantDbContext database, MobileWaiterPermissionsService mobilePermissionsService) =>
