@@ -2,6 +2,8 @@ using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
+using RestaurantPOS.Client.Features.Sales;
+using RestaurantPOS.Client.Helpers;
 using RestaurantPOS.Core.Interfaces;
 using RestaurantPOS.Core.Models;
 using RestaurantPOS.Infrastructure.Data;
@@ -32,6 +34,17 @@ public sealed class ClientDatabase : IDisposable
         Services = services.BuildServiceProvider();
         using var context = NewContext();
         context.Database.EnsureCreated();
+    }
+
+    /// <summary>The till services the sales screen joins over the context, registered as the program registers them.</summary>
+    public static void AddTillServices(IServiceCollection services)
+    {
+        services.AddSingleton<StationSettingsService>();
+        services.AddSingleton<TerminalContext>();
+        services.AddSingleton<OfflineOutboxService>();
+        services.AddSingleton<IInventoryService, ReliableInventoryService>();
+        services.AddTransient<PaidOrderInventoryService>();
+        services.AddTransient<ICashDrawerService, CashDrawerService>();
     }
 
     public RestaurantDbContext NewContext() => Services.GetRequiredService<RestaurantDbContext>();

@@ -18,15 +18,7 @@ namespace RestaurantPOS.Client.Tests;
 [Collection("Client app data")]
 public sealed class SalesScreensTests : IDisposable
 {
-    private readonly ClientDatabase _db = new(services =>
-    {
-        services.AddSingleton<StationSettingsService>();
-        services.AddSingleton<TerminalContext>();
-        services.AddSingleton<OfflineOutboxService>();
-        services.AddSingleton<IInventoryService, ReliableInventoryService>();
-        services.AddTransient<PaidOrderInventoryService>();
-        services.AddTransient<ICashDrawerService, CashDrawerService>();
-    });
+    private readonly ClientDatabase _db = new(ClientDatabase.AddTillServices);
     private readonly Terminal _terminal = new() { Code = "CAJA1", Name = "Caja 1" };
     private readonly Category _category = new() { Name = "Comida" };
     private readonly Product _burger = new() { Name = "Hamburguesa", Price = 100 };

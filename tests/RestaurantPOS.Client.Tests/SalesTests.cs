@@ -17,15 +17,7 @@ namespace RestaurantPOS.Client.Tests;
 [Collection("Client app data")]
 public sealed class SalesTests : IDisposable
 {
-    private readonly ClientDatabase _db = new(services =>
-    {
-        services.AddSingleton<StationSettingsService>();
-        services.AddSingleton<TerminalContext>();
-        services.AddSingleton<OfflineOutboxService>();
-        services.AddSingleton<IInventoryService, ReliableInventoryService>();
-        services.AddTransient<PaidOrderInventoryService>();
-        services.AddTransient<ICashDrawerService, CashDrawerService>();
-    });
+    private readonly ClientDatabase _db = new(ClientDatabase.AddTillServices);
     private readonly Terminal _terminal = new() { Code = "CAJA1", Name = "Caja 1" };
     private readonly Category _category = new() { Name = "Comida" };
     private readonly InventoryItem _cans = new() { Name = "Refresco lata", UnitId = 5, CurrentStock = 24 };
