@@ -207,8 +207,8 @@ public partial class CustomersViewModel : ObservableObject
         if (string.IsNullOrWhiteSpace(customer.Name))
         {
             MessageBox.Show("El cliente necesita nombre.", "Clientes", MessageBoxButton.OK, MessageBoxImage.Warning);
-            // Reloading after a rejected save refreshes the list but does not undo the in-memory
-            // edit on the tracked entity.
+            // The rejected edit is undone on the tracked entity, so the next save does not write it.
+            await _context.Entry(customer).ReloadAsync();
             await LoadAsync();
             return;
         }
