@@ -7,13 +7,7 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
 
 namespace RestaurantPOS.Stubs;
 
@@ -39,16 +33,11 @@ public sealed class GeoRoutingStandIn : IAsyncDisposable
 
     public async Task StartAsync()
     {
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
-        builder.Services.Configure<HostOptions>(o => o.ShutdownTimeout = TimeSpan.FromSeconds(1));
-        var app = builder.Build();
+        var app = LocalServer.CreateBuilder().Build();
         app.MapGet("/search", (string? q) => Results.Text(Search(q ?? string.Empty).ToJsonString(), "application/json"));
         app.MapGet("/route/v1/driving/{coordinates}", (string coordinates) => Route(coordinates));
         await app.StartAsync();
-        var port = new Uri(app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First()).Port;
-        BaseUrl = $"http://127.0.0.1:{port}/";
+        BaseUrl = $"http://127.0.0.1:{LocalServer.PortOf(app)}/";
         _app = app;
     }
 
@@ -104,9 +93,7 @@ public sealed class GeoRoutingStandIn : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        if (_app is null) return;
-        await _app.StopAsync();
-        await _app.DisposeAsync();
+        await LocalServer.StopAsync(_app);
         _app = null;
     }
 }

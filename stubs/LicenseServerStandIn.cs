@@ -6,13 +6,7 @@
 // environment variable that OnlineLicenseClient reads (its BaseUrl).
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
 
 namespace RestaurantPOS.Stubs;
 
@@ -25,11 +19,7 @@ public sealed class LicenseServerStandIn : IAsyncDisposable
 
     public async Task StartAsync()
     {
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
-        builder.Services.Configure<HostOptions>(o => o.ShutdownTimeout = TimeSpan.FromSeconds(1));
-        var app = builder.Build();
+        var app = LocalServer.CreateBuilder().Build();
         app.MapPost("/api/licenses/activate", async (HttpRequest request) =>
         {
             var body = await ReadBodyAsync(request);
@@ -82,8 +72,7 @@ public sealed class LicenseServerStandIn : IAsyncDisposable
                 statusCode: StatusCodes.Status403Forbidden);
         });
         await app.StartAsync();
-        var port = new Uri(app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First()).Port;
-        BaseUrl = $"http://127.0.0.1:{port}";
+        BaseUrl = $"http://127.0.0.1:{LocalServer.PortOf(app)}";
         _app = app;
     }
 
@@ -119,9 +108,7 @@ public sealed class LicenseServerStandIn : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        if (_app is null) return;
-        await _app.StopAsync();
-        await _app.DisposeAsync();
+        await LocalServer.StopAsync(_app);
         _app = null;
     }
 }

@@ -4,12 +4,7 @@
 // and no update is ever offered. It runs on 127.0.0.1 and is reached through
 // RESTAURANTPOS_LICENSE_URL and RESTAURANTPOS_UPDATE_URL.
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 
 namespace RestaurantPOS.Stubs;
 
@@ -25,10 +20,7 @@ public sealed class PosLicenseServerStandIn : IAsyncDisposable
 
     public async Task StartAsync()
     {
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
-        var app = builder.Build();
+        var app = LocalServer.CreateBuilder().Build();
         app.Run(context =>
         {
             lock (Requests) Requests.Add(context.Request.Path.Value ?? string.Empty);
@@ -36,16 +28,13 @@ public sealed class PosLicenseServerStandIn : IAsyncDisposable
             return Task.CompletedTask;
         });
         await app.StartAsync();
-        var port = new Uri(app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First()).Port;
-        BaseUrl = $"http://127.0.0.1:{port}";
+        BaseUrl = $"http://127.0.0.1:{LocalServer.PortOf(app)}";
         _app = app;
     }
 
     public async ValueTask DisposeAsync()
     {
-        if (_app is null) return;
-        await _app.StopAsync();
-        await _app.DisposeAsync();
+        await LocalServer.StopAsync(_app);
         _app = null;
     }
 }

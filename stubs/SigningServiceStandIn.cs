@@ -10,13 +10,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
 
 namespace RestaurantPOS.Stubs;
 
@@ -46,11 +40,7 @@ public sealed class SigningServiceStandIn : IAsyncDisposable
     /// <summary>Starts on a free port the first time, and on the same port after a stop.</summary>
     public async Task StartAsync()
     {
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.UseUrls($"http://127.0.0.1:{_port}");
-        builder.Services.Configure<HostOptions>(o => o.ShutdownTimeout = TimeSpan.FromSeconds(1));
-        var app = builder.Build();
+        var app = LocalServer.CreateBuilder(_port).Build();
         var api = app.MapGroup("/api/v2");
         api.MapPost("/auth", (HttpRequest request) => AuthenticateAsync(request));
         api.MapGet("/tss/{tss}", (HttpContext http, string tss) =>
@@ -67,15 +57,13 @@ public sealed class SigningServiceStandIn : IAsyncDisposable
         });
         api.MapPut("/tss/{tss}/tx/{tx}", PutTransactionAsync);
         await app.StartAsync();
-        _port = new Uri(app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First()).Port;
+        _port = LocalServer.PortOf(app);
         _app = app;
     }
 
     public async Task StopAsync()
     {
-        if (_app is null) return;
-        await _app.StopAsync();
-        await _app.DisposeAsync();
+        await LocalServer.StopAsync(_app);
         _app = null;
     }
 
