@@ -100,11 +100,6 @@ public class CompositionTests
             .Concat(type.GetConstructors(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
             .Concat(type.GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic).SelectMany(AllMethods));
 
-    private static readonly Dictionary<short, OpCode> OpCodesByValue = typeof(OpCodes)
-        .GetFields(BindingFlags.Public | BindingFlags.Static)
-        .Select(field => (OpCode)field.GetValue(null)!)
-        .ToDictionary(op => op.Value);
-
     private sealed record GenericCall(string Owner, string Name, string[] TypeArguments, int ParameterCount);
 
     /// <summary>
@@ -114,10 +109,8 @@ public class CompositionTests
     private static IEnumerable<GenericCall> GenericCalls(MethodBase method, MetadataReader metadata)
     {
         var il = method.GetMethodBody()?.GetILAsByteArray() ?? [];
-        for (var i = 0; i < il.Length;)
+        foreach (var (op, i) in CompiledIl.Instructions(il))
         {
-            var op = il[i] == 0xFE ? OpCodesByValue[(short)(0xFE00 | il[i + 1])] : OpCodesByValue[il[i]];
-            i += op.Size;
             if ((op == OpCodes.Call || op == OpCodes.Callvirt) && il[i + 3] == 0x2B)
             {
                 var spec = metadata.GetMethodSpecification(MetadataTokens.MethodSpecificationHandle(BitConverter.ToInt32(il, i) & 0xFFFFFF));
@@ -132,15 +125,6 @@ public class CompositionTests
                     yield return new GenericCall(owner, metadata.GetString(member.Name), arguments, parameters);
                 }
             }
-            i += op.OperandType switch
-            {
-                OperandType.InlineNone => 0,
-                OperandType.ShortInlineBrTarget or OperandType.ShortInlineI or OperandType.ShortInlineVar => 1,
-                OperandType.InlineVar => 2,
-                OperandType.InlineI8 or OperandType.InlineR => 8,
-                OperandType.InlineSwitch => 4 + 4 * BitConverter.ToInt32(il, i),
-                _ => 4
-            };
         }
     }
 

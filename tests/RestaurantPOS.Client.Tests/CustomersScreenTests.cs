@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using RestaurantPOS.Client.ViewModels;
@@ -19,11 +20,10 @@ public class CustomersScreenTests
         var moveNext = method.GetCustomAttribute<AsyncStateMachineAttribute>()!.StateMachineType.GetMethod("MoveNext", BindingFlags.Instance | BindingFlags.NonPublic)!;
         var il = moveNext.GetMethodBody()!.GetILAsByteArray()!;
         var calls = new List<MethodBase>();
-        for (var i = 0; i + 4 < il.Length; i++)
+        foreach (var (op, operand) in CompiledIl.Instructions(il).Where(x => x.Op == OpCodes.Call || x.Op == OpCodes.Callvirt))
         {
-            if (il[i] is not (0x28 or 0x6F)) continue; // call, callvirt
-            try { calls.Add(moveNext.Module.ResolveMethod(BitConverter.ToInt32(il, i + 1))!); i += 4; }
-            catch (Exception) { } // not a method token, or a WPF method that cannot be loaded here
+            try { calls.Add(moveNext.Module.ResolveMethod(BitConverter.ToInt32(il, operand))!); }
+            catch (FileNotFoundException) { } // a WPF method, which cannot be loaded here
         }
 
         var reload = calls.FindIndex(m => m.Name == nameof(EntityEntry.ReloadAsync) && m.DeclaringType == typeof(EntityEntry));
