@@ -68,11 +68,8 @@ public sealed class FiscalTransactionStore : IFiscalTransactionStore, IFiscalSta
     public Task<FiscalTransaction?> GetOpenByOrderIdAsync(Guid orderId, CancellationToken cancellationToken = default) =>
         Newest(x => x.OrderId == orderId && x.Status == FiscalTransactionStatus.Started, cancellationToken);
 
-    public async Task<IReadOnlyList<FiscalTransaction>> GetOpenByRestaurantIdAsync(Guid restaurantId, CancellationToken cancellationToken = default) =>
-        await _context.FiscalTransactions
-            .Where(x => x.RestaurantId == restaurantId && x.Status == FiscalTransactionStatus.Started)
-            .OrderBy(x => x.CreatedAtUtc)
-            .ToListAsync(cancellationToken);
+    public Task<IReadOnlyList<FiscalTransaction>> GetOpenByRestaurantIdAsync(Guid restaurantId, CancellationToken cancellationToken = default) =>
+        OldestFirst(restaurantId, FiscalTransactionStatus.Started, cancellationToken);
 
     /// <summary>A repeated call with the same operation id returns the intent already kept.</summary>
     public async Task<FiscalTransaction> CreatePendingStartAsync(Guid orderId, Guid restaurantId, string provider, Guid operationId, DateTime requestedAtUtc, CancellationToken cancellationToken = default)
@@ -122,14 +119,17 @@ public sealed class FiscalTransactionStore : IFiscalTransactionStore, IFiscalSta
     public Task<FiscalTransaction?> GetPendingStartByOrderIdAsync(Guid orderId, CancellationToken cancellationToken = default) =>
         Newest(x => x.OrderId == orderId && x.Status == FiscalTransactionStatus.PendingStart, cancellationToken);
 
-    public async Task<IReadOnlyList<FiscalTransaction>> GetPendingStartsByRestaurantIdAsync(Guid restaurantId, CancellationToken cancellationToken = default) =>
-        await _context.FiscalTransactions
-            .Where(x => x.RestaurantId == restaurantId && x.Status == FiscalTransactionStatus.PendingStart)
-            .OrderBy(x => x.CreatedAtUtc)
-            .ToListAsync(cancellationToken);
+    public Task<IReadOnlyList<FiscalTransaction>> GetPendingStartsByRestaurantIdAsync(Guid restaurantId, CancellationToken cancellationToken = default) =>
+        OldestFirst(restaurantId, FiscalTransactionStatus.PendingStart, cancellationToken);
 
     private Task<FiscalTransaction?> Newest(System.Linq.Expressions.Expression<Func<FiscalTransaction, bool>> filter, CancellationToken cancellationToken) =>
         _context.FiscalTransactions.Where(filter).OrderByDescending(x => x.CreatedAtUtc).FirstOrDefaultAsync(cancellationToken);
+
+    private async Task<IReadOnlyList<FiscalTransaction>> OldestFirst(Guid restaurantId, FiscalTransactionStatus status, CancellationToken cancellationToken) =>
+        await _context.FiscalTransactions
+            .Where(x => x.RestaurantId == restaurantId && x.Status == status)
+            .OrderBy(x => x.CreatedAtUtc)
+            .ToListAsync(cancellationToken);
 
     private static void RequireIds(Guid orderId, Guid restaurantId)
     {
