@@ -56,9 +56,9 @@ public sealed class DiscountedSalesReportCalculator
         ArgumentNullException.ThrowIfNull(order);
         ArgumentNullException.ThrowIfNull(item);
 
-        // The range check applies to the rounded percentage, not the raw value.
-        var discountPercentage = MoneyRounding.Round(
-            order.DiscountPercentage);
+        // The range check applies to the percentage as stored on the order.
+        var discountPercentage =
+            order.DiscountPercentage;
 
         if (discountPercentage < 0m ||
             discountPercentage > 100m)
