@@ -40,9 +40,9 @@ public sealed class FiscalizedPaymentWorkflow : IFiscalizedPaymentWorkflow
         // completion.
         var payment = await _paymentService.ProcessPaymentAsync(orderId, method, cashReceived);
 
-        // A cancellation seen here throws after the payment is already taken, leaving it without
-        // registration.
-        cancellationToken.ThrowIfCancellationRequested();
+        // Once the payment is taken, cancellation is no longer honoured so that it is always
+        // registered.
+        cancellationToken = CancellationToken.None;
 
         var fiscalizationRequest = new FiscalizationRequest(
             order.Id,
