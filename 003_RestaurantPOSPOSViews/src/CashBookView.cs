@@ -91,6 +91,8 @@ public sealed partial class CashBookView : UserControl
         Foreground = CustomerCardText.Brush("#2A241F")
     };
     private Button? _next;
+    private bool _saving;
+    private int _loadVersion;
 
     public CashBookView(IServiceProvider serviceProvider)
     {
@@ -381,6 +383,11 @@ public sealed partial class CashBookView : UserControl
 
     private async Task SaveAsync()
     {
+        if (_saving)
+        {
+            return;
+        }
+
         // The old success or error message is cleared first, so it cannot stay next to a new
         // result.
         _message.Text = string.Empty;
@@ -422,6 +429,7 @@ public sealed partial class CashBookView : UserControl
             return;
         }
 
+        _saving = true;
         try
         {
             var entry = await _book.AddAsync(_restaurantId, _kind, amount, _reason.Text);
@@ -446,6 +454,10 @@ public sealed partial class CashBookView : UserControl
             // InvalidOperationException shows the service's own message unchanged. Other
             // exceptions are not caught here.
             ShowError(ex is UnauthorizedAccessException ? L("Common_AccessDenied") : ex.Message);
+        }
+        finally
+        {
+            _saving = false;
         }
     }
 
@@ -517,6 +529,7 @@ public sealed partial class CashBookView : UserControl
 
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         var today = DateOnly.FromDateTime(DateTime.Now);
         _dayText.Text = DayName(_day);
         if (_next is not null)
@@ -549,6 +562,12 @@ public sealed partial class CashBookView : UserControl
         catch (UnauthorizedAccessException)
         {
             ShowError(L("Common_AccessDenied"));
+            return;
+        }
+
+        // A newer load has started meanwhile; only the newest one fills the list.
+        if (version != _loadVersion)
+        {
             return;
         }
 
