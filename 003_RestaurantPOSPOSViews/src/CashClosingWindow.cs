@@ -26,6 +26,8 @@ internal sealed class CashClosingWindow : Window
     private readonly DateTime _toUtc;
     private CashReportSnapshot? _preview;
     private CashBookTotals? _book;
+    /// <summary>Set once the closing exists, so a later attempt only fetches its report.</summary>
+    private Guid? _closingId;
 
     private readonly TextBox _opening = Amount();
     private readonly TextBox _counted = Amount();
@@ -509,8 +511,8 @@ internal sealed class CashClosingWindow : Window
         _close.IsEnabled = false;
         try
         {
-            var closing = await _closings.CreateNextAsync(_restaurantId, _register.Id, _fromUtc, _toUtc, count, _comment.Text.Trim());
-            Result = await _closings.GetReportAsync(closing.Id);
+            _closingId ??= (await _closings.CreateNextAsync(_restaurantId, _register.Id, _fromUtc, _toUtc, count, _comment.Text.Trim())).Id;
+            Result = await _closings.GetReportAsync(_closingId.Value);
             // Setting DialogResult closes the dialog. Result is set first so the caller can read
             // the report.
             DialogResult = true;
