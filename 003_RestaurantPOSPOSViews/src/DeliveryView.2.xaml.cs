@@ -742,12 +742,23 @@ public partial class DeliveryView : UserControl
 
         window.ShowDialog();
 
-        var refreshed = await _restaurantService.GetByIdAsync(
-            _currentRestaurant.Id);
-        if (refreshed is not null)
+        try
         {
-            _currentRestaurant = refreshed;
-            await ApplyDeliveryCalculationModeAsync();
+            var refreshed = await _restaurantService.GetByIdAsync(
+                _currentRestaurant.Id);
+            if (refreshed is not null)
+            {
+                _currentRestaurant = refreshed;
+                await ApplyDeliveryCalculationModeAsync();
+            }
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(
+                ex.Message,
+                DeliveryText.Get("Delivery_52BFE584A5FC"),
+                MessageBoxButton.OK,
+                MessageBoxImage.Error);
         }
     }
 
@@ -1884,7 +1895,18 @@ public partial class DeliveryView : UserControl
 
         window.ShowDialog();
 
-        await LoadDeliveryDriversAsync();
+        try
+        {
+            await LoadDeliveryDriversAsync();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(
+                ex.Message,
+                DeliveryText.Get("Delivery_52BFE584A5FC"),
+                MessageBoxButton.OK,
+                MessageBoxImage.Error);
+        }
     }
 
     /// <summary>
