@@ -116,6 +116,7 @@ public partial class DeliveryView : UserControl
                 row.Children.Add(info);
                 var settle = BoardButton(T("Settle", "Abrechnen", "محاسبة"), "#9A6A12", "\uE8EF");
                 settle.Margin = new Thickness(14, 0, 0, 0);
+                settle.Visibility = DriverSettlementButton.Visibility;
                 AutomationProperties.SetAutomationId(settle, "SettleDriver_" + driverName);
                 settle.Click += async (_, _) =>
                 {
@@ -728,11 +729,19 @@ public partial class DeliveryView : UserControl
 
         settingsWindow.ShowDialog();
 
-        var refreshedRestaurant = await _restaurantService.GetByIdAsync(_currentRestaurant.Id);
-        if (refreshedRestaurant is not null)
+        try
         {
-            _currentRestaurant = refreshedRestaurant;
-            await ApplyDeliveryCalculationModeAsync();
+            var refreshedRestaurant = await _restaurantService.GetByIdAsync(_currentRestaurant.Id);
+            if (refreshedRestaurant is not null)
+            {
+                _currentRestaurant = refreshedRestaurant;
+                await ApplyDeliveryCalculationModeAsync();
+            }
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, DeliveryText.Get("Delivery_52BFE584A5FC"),
+                MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -1715,7 +1724,15 @@ public partial class DeliveryView : UserControl
 
         window.ShowDialog();
 
-        await LoadDeliveryDriversAsync();
+        try
+        {
+            await LoadDeliveryDriversAsync();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, DeliveryText.Get("Delivery_52BFE584A5FC"),
+                MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private async Task LoadDeliveryDriversAsync()
