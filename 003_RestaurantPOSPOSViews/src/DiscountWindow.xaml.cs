@@ -70,7 +70,7 @@ public partial class DiscountWindow : Window
         var text = PercentageTextBox.Text.Trim();
         // Tries the user's culture first, then the invariant culture with commas turned into dots,
         // so "12,5" and "12.5" both read as 12.5 whatever the culture.
-        var parsed = decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out percentage);
+        var parsed = decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out percentage);
         if (!parsed)
             parsed = decimal.TryParse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out percentage);
 
