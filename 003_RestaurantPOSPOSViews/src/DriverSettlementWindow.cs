@@ -43,6 +43,7 @@ public sealed class DriverSettlementWindow : Window
     /// so the same driver stays expanded on another day.
     /// </summary>
     private readonly HashSet<Guid> _open = [];
+    private int _loadVersion;
 
     public DriverSettlementWindow(IDeliveryDriverService drivers, Guid restaurantId)
     {
@@ -138,6 +139,7 @@ public sealed class DriverSettlementWindow : Window
     private async Task LoadAsync()
     {
         // The next button is disabled on today's date, so the window never steps into the future.
+        var version = ++_loadVersion;
         var today = (_day == DateOnly.FromDateTime(DateTime.Now));
         _dayText.Text = DayName(_day);
         if (_next is not null) _next.IsEnabled = !today;
@@ -147,6 +149,7 @@ public sealed class DriverSettlementWindow : Window
         // button have already changed.
         try { days = await _drivers.GetDayAsync(_restaurantId, _day); }
         catch (Exception ex) { MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error); return; }
+        if (version != _loadVersion) return;
 
         // Cards are rebuilt, not updated, because each card's handlers capture its DriverDay.
         _cards.Children.Clear();
@@ -248,6 +251,7 @@ public sealed class DriverSettlementWindow : Window
         // Settling is only possible while the balance is non-zero, and a negative balance counts.
         // A driver at exactly zero cannot record a hand-over.
         settle.IsEnabled = day.StillToHandIn != 0;
+        var cardDay = _day;
         AutomationProperties.SetAutomationId(settle, $"DriverSettle{index}");
         settle.Click += async (_, _) =>
         {
@@ -255,8 +259,8 @@ public sealed class DriverSettlementWindow : Window
             if (dialog.ShowDialog() != true) return;
             try
             {
-                // _day is read when the button is clicked, not when the card was built.
-                await _drivers.SettleAsync(_restaurantId, day.DriverId, _day, dialog.HandedIn, dialog.Note);
+                // The day is the one the card was built for, not the one selected at click time.
+                await _drivers.SettleAsync(_restaurantId, day.DriverId, cardDay, dialog.HandedIn, dialog.Note);
             }
             catch (Exception ex)
             {
