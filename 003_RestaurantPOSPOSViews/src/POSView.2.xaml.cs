@@ -464,6 +464,8 @@ public partial class POSView : UserControl
     {
         ProductSearchSuggestionsPopup.IsOpen = false;
 
+        if (!_products.Contains(selected))
+            CategoryFilterList.SelectedIndex = 0;
         ProductsList.SelectedItem = selected;
         ProductsList.ScrollIntoView(selected);
 
@@ -986,7 +988,7 @@ public partial class POSView : UserControl
 
         var selectedProduct = selectedProductItem.Product;
 
-        if (_currentRestaurant is null)
+        if (_currentRestaurant is null || !ProductsList.IsEnabled)
             return;
 
         ProductsList.IsEnabled = false;
@@ -2210,6 +2212,7 @@ public partial class POSView : UserControl
     private void ResetCurrentOrder()
     {
         _currentOrder = null;
+        _tableSessionSnapshot = null;
 
         // In the table window the table stays selected after a reset, so the next product added
         // opens a new order on the same table.
