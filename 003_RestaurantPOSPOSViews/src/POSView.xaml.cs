@@ -642,6 +642,10 @@ public partial class POSView : UserControl
     private async Task ActivateSearchSuggestionAsync(ProductDisplayItem selected)
     {
         ProductSearchSuggestionsPopup.IsOpen = false;
+        if (!_products.Contains(selected))
+        {
+            CategoryFilterList.SelectedIndex = 0;
+        }
         ProductsList.SelectedItem = selected;
         ProductsList.ScrollIntoView(selected);
 
@@ -1294,7 +1298,7 @@ public partial class POSView : UserControl
 
         var selectedProduct = selectedDisplayItem.Product;
 
-        if (_currentRestaurant == null)
+        if (_currentRestaurant == null || !ProductsList.IsEnabled)
         {
             return;
         }
@@ -2827,6 +2831,7 @@ public partial class POSView : UserControl
     private void ResetCurrentOrder()
     {
         _currentOrder = null;
+        _tableSessionSnapshot = null;
         if (_orderType == OrderType.Restaurant && _initialTableId is not null)
         {
             _selectedTable = _tables.FirstOrDefault(
