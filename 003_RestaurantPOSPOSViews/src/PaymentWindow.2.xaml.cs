@@ -104,10 +104,12 @@ public partial class PaymentWindow : Window
             .Replace("€", string.Empty)
             .Replace(" ", string.Empty);
 
-        // Current culture first, then a comma-as-dot retry under invariant culture, so "12,50"
-        // reads as 12.50 even where the culture expects a dot.
-        return decimal.TryParse(normalized, NumberStyles.Number, CultureInfo.CurrentCulture, out amount)
-            || decimal.TryParse(normalized.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
+        // Current culture first without group separators, then a comma-as-dot retry under
+        // invariant culture, so "12,50" reads as 12.50 even where the culture expects a dot. A
+        // current-culture parse with group separators comes last.
+        return decimal.TryParse(normalized, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out amount)
+            || decimal.TryParse(normalized.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount)
+            || decimal.TryParse(normalized, NumberStyles.Number, CultureInfo.CurrentCulture, out amount);
     }
 
     private string FormatMoney(decimal amount)
