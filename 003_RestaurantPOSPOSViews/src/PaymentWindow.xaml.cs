@@ -107,8 +107,9 @@ namespace RestaurantPOS.POS.Views
             if (string.IsNullOrWhiteSpace(text)) return false;
 
             // The currency symbol, the listed codes and spaces are removed before parsing, so
-            // "25,50 €" becomes "25,50". The current culture is tried first. The fallback reads a
-            // comma as the decimal point under the invariant culture.
+            // "25,50 €" becomes "25,50". The current culture is tried first, without group
+            // separators. The fallback reads a comma as the decimal point under the invariant
+            // culture; a current-culture parse with group separators comes last.
             var normalized = text
                 .Trim()
                 .Replace(_currencyDisplay, string.Empty, StringComparison.OrdinalIgnoreCase)
@@ -118,8 +119,9 @@ namespace RestaurantPOS.POS.Views
                 .Replace("€", string.Empty)
                 .Replace(" ", string.Empty);
 
-            return decimal.TryParse(normalized, NumberStyles.Number, CultureInfo.CurrentCulture, out amount)
-                || decimal.TryParse(normalized.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
+            return decimal.TryParse(normalized, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out amount)
+                || decimal.TryParse(normalized.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount)
+                || decimal.TryParse(normalized, NumberStyles.Number, CultureInfo.CurrentCulture, out amount);
         }
 
         private string FormatMoney(decimal amount)
