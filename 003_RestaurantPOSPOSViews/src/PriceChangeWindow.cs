@@ -464,6 +464,7 @@ public sealed class PriceChangeWindow : Window
             return;
         }
 
+        _apply.IsEnabled = false;
         try
         {
             var changed = await _service.ApplyAsync(_restaurantId, _previewed);
@@ -483,6 +484,7 @@ public sealed class PriceChangeWindow : Window
         }
         catch (Exception ex) when (ex is InvalidOperationException or UnauthorizedAccessException)
         {
+            _apply.IsEnabled = _previewed is not null;
             ShowError(ErrorText(ex.Message));
         }
     }
