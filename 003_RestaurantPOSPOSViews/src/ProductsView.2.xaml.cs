@@ -284,9 +284,11 @@ namespace RestaurantPOS.POS.Views
             ProductNameTextBox.Text = _selectedProduct.Name;
             ProductNumberTextBox.Text = _selectedProduct.ProductNumber?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
             // SelectedValue is matched against the Id of the active categories only. A product
-            // whose category is inactive, or that has no CategoryId, leaves the combo empty.
+            // with no CategoryId is matched by its stored category name instead. A product whose
+            // category is inactive leaves the combo empty.
             // Saving that product then writes an empty category name and a null CategoryId.
-            CategoryComboBox.SelectedValue = _selectedProduct.CategoryId;
+            CategoryComboBox.SelectedValue = _selectedProduct.CategoryId
+                ?? _categories.FirstOrDefault(c => c.IsActive && string.Equals(c.Name, _selectedProduct.Category, StringComparison.OrdinalIgnoreCase))?.Id;
             PriceTextBox.Text = _selectedProduct.Price.ToString(CurrencyInfo.InputFormat, CultureInfo.CurrentCulture);
             TakeAwayPriceTextBox.Text = _selectedProduct.TakeAwayPrice.ToString(CurrencyInfo.InputFormat, CultureInfo.CurrentCulture);
             IsAvailableCheckBox.IsChecked = _selectedProduct.IsAvailable;
@@ -296,11 +298,23 @@ namespace RestaurantPOS.POS.Views
             ApplyVatCheckBox.IsChecked = _selectedProduct.TaxRate > 0;
             TaxRateComboBox.SelectedIndex = _selectedProduct.TaxRate == 7 ? 0 : 1;
             UpdateVatControls();
-            // This is awaited after the fields are filled, so a quick second selection can let the
-            // first load's variants land in the editor after the second product's fields.
+            // This is awaited after the fields are filled. A load whose product is no longer the
+            // selected one leaves the editor untouched.
             // _selectedProduct is read inside for the fallback row, so it must be set before this
             // call.
-            await LoadPriceVariantsAsync(_selectedProduct.Id);
+            try
+            {
+                await LoadPriceVariantsAsync(_selectedProduct.Id);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    L("Products_LoadError") + "\n\n" + MenuText.T(ex.Message),
+                    L("Products_ErrorTitle"),
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return;
+            }
 
             DeleteProductButton.IsEnabled = true;
             UpdateAvailabilityButton();
@@ -308,9 +322,17 @@ namespace RestaurantPOS.POS.Views
 
         private async System.Threading.Tasks.Task LoadPriceVariantsAsync(Guid productId)
         {
+            // The rows are emptied before the load too, so a failed load leaves none of the
+            // previous product's rows in the editor.
             _priceVariants.Clear();
 
-            foreach (var variant in await _productPriceVariantService.GetByProductIdAsync(productId))
+            var loadedVariants = await _productPriceVariantService.GetByProductIdAsync(productId);
+            if (_selectedProduct?.Id != productId)
+                return;
+
+            _priceVariants.Clear();
+
+            foreach (var variant in loadedVariants)
             {
                 _priceVariants.Add(new PriceVariantEditorItem
                 {
@@ -795,12 +817,12 @@ namespace RestaurantPOS.POS.Views
                 .Replace("IQD", string.Empty, StringComparison.OrdinalIgnoreCase)
                 .Trim();
 
-            // The current culture is tried first and the invariant culture second, with commas
-            // turned into dots. For example, "3,50" parses as 3.50 under the fallback. But under
-            // an en-US culture, "3,50" is read in the first attempt with ',' as a thousands
-            // separator and gives 350.
-            return decimal.TryParse(cleaned, NumberStyles.Number, CultureInfo.CurrentCulture, out price) ||
-                   decimal.TryParse(cleaned.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out price);
+            // The current culture is tried first without thousands separators, then the invariant
+            // culture with commas turned into dots, so "3,50" parses as 3.50 also under an en-US
+            // culture. A current-culture parse that allows thousands separators comes last.
+            return decimal.TryParse(cleaned, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out price) ||
+                   decimal.TryParse(cleaned.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out price) ||
+                   decimal.TryParse(cleaned, NumberStyles.Number, CultureInfo.CurrentCulture, out price);
         }
 
         private bool IsProductCategoryActive(Product product)
