@@ -469,8 +469,9 @@ public partial class ProductsView : UserControl
         BarcodeTextBox.Text = _selectedProduct.Barcode ?? string.Empty;
 
         // The combo is matched by Id against active categories only. A product without a
-        // CategoryId shows no category.
-        CategoryComboBox.SelectedValue = _selectedProduct.CategoryId;
+        // CategoryId is matched by its stored category name instead.
+        CategoryComboBox.SelectedValue = _selectedProduct.CategoryId
+            ?? _categories.FirstOrDefault(c => c.IsActive && string.Equals(c.Name, _selectedProduct.Category, StringComparison.OrdinalIgnoreCase))?.Id;
 
         PriceTextBox.Text = _selectedProduct.Price.ToString(CurrencyInfo.InputFormat, CultureInfo.CurrentCulture);
         TakeAwayPriceTextBox.Text = _selectedProduct.TakeAwayPrice.ToString(CurrencyInfo.InputFormat, CultureInfo.CurrentCulture);
@@ -482,7 +483,15 @@ public partial class ProductsView : UserControl
         TaxRateComboBox.SelectedIndex = _selectedProduct.TaxRate == 7m ? 0 : 1;
         UpdateVatControls();
 
-        await LoadPriceVariantsAsync(_selectedProduct.Id);
+        try
+        {
+            await LoadPriceVariantsAsync(_selectedProduct.Id);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(L("Products_LoadError") + "\n\n" + MenuText.T(ex.Message), L("Products_ErrorTitle"), MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
         await ShowProductAddOnsAsync(_selectedProduct.Id);
         DeleteProductButton.IsEnabled = true;
         UpdateAvailabilityButton();
@@ -492,6 +501,11 @@ public partial class ProductsView : UserControl
     {
         _priceVariants.Clear();
         var loaded = await _productPriceVariantService.GetByProductIdAsync(productId);
+        // A load whose product is no longer the selected one leaves the editor untouched.
+        if (_selectedProduct?.Id != productId)
+            return;
+
+        _priceVariants.Clear();
         foreach (var variant in loaded)
         {
             _priceVariants.Add(new PriceVariantEditorItem
@@ -958,10 +972,12 @@ public partial class ProductsView : UserControl
             .Replace("IQD", string.Empty, StringComparison.OrdinalIgnoreCase)
             .Trim();
 
-        // The current culture is tried first. Only when that parse fails are commas turned into
-        // dots and the text parsed with the invariant culture.
-        return decimal.TryParse(cleaned, NumberStyles.Number, CultureInfo.CurrentCulture, out price)
-            || decimal.TryParse(cleaned.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out price);
+        // The current culture is tried first, without thousands separators. When that parse fails,
+        // commas are turned into dots and the text parsed with the invariant culture; a current
+        // culture parse that allows thousands separators comes last.
+        return decimal.TryParse(cleaned, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out price)
+            || decimal.TryParse(cleaned.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out price)
+            || decimal.TryParse(cleaned, NumberStyles.Number, CultureInfo.CurrentCulture, out price);
     }
 
     private bool IsProductCategoryActive(Product product)
