@@ -224,6 +224,7 @@ public partial class SplitPaymentWindow : Window
 
         // Disabled while the payment runs so a second click cannot submit the same lines twice.
         PaySelectedButton.IsEnabled = false;
+        var paymentDone = false;
 
         try
         {
@@ -244,6 +245,7 @@ public partial class SplitPaymentWindow : Window
                 new TipPaymentRequest(paymentWindow.TipAmount, paymentWindow.TipRecipient ?? TipRecipient.BusinessOwner));
 
             HasCompletedPayment = true;
+            paymentDone = true;
 
             // The receipt is printed from the order the payment created, reloaded from the
             // service.
@@ -283,7 +285,11 @@ public partial class SplitPaymentWindow : Window
                 MessageBoxButton.OK,
                 MessageBoxImage.Warning);
 
-            // The lists are left as they were so the staff can retry or change the selection.
+            // Lines already paid are dropped from the selection; otherwise the lists are left as
+            // they were so the staff can retry or change the selection.
+            if (paymentDone)
+                _selectedItems.Clear();
+
             RefreshLists();
             UpdateTotal();
         }
@@ -294,6 +300,9 @@ public partial class SplitPaymentWindow : Window
                 System.Windows.Application.Current.TryFindResource("SplitPayment_Title")?.ToString() ?? "Split Payment",
                 MessageBoxButton.OK,
                 MessageBoxImage.Error);
+
+            if (paymentDone)
+                _selectedItems.Clear();
 
             RefreshLists();
             UpdateTotal();
