@@ -124,10 +124,12 @@ internal static class SupportInfo
             if (!Directory.Exists(dir))
                 return "(no error log)";
 
-            // The two most recently written log files are taken, newest first.
+            // The two most recently written log files are taken, then ordered oldest first so the
+            // newest lines come last.
             var files = Directory.GetFiles(dir, "*.log")
                 .OrderByDescending(File.GetLastWriteTimeUtc)
                 .Take(2)
+                .Reverse()
                 .ToList();
             if (files.Count == 0)
                 return "(no error log)";
