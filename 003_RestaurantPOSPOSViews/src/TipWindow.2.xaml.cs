@@ -98,17 +98,23 @@ public partial class TipWindow : Window
             .Trim();
 
         // The current culture is tried first. The second attempt turns commas into points and
-        // parses as invariant, so "2,50" also works on an English system. With grouping allowed,
-        // "1,000" under a German culture parses as 1.000 before the fallback is tried.
+        // parses as invariant, so "2,50" also works on an English system. Group separators are
+        // not allowed in the first attempt, while "1,000" under a German culture parses as 1.000.
+        // A current-culture attempt with group separators comes last.
         return decimal.TryParse(
                    normalized,
-                   System.Globalization.NumberStyles.Number,
+                   System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
                    System.Globalization.CultureInfo.CurrentCulture,
                    out amount)
                || decimal.TryParse(
                    normalized.Replace(',', '.'),
                    System.Globalization.NumberStyles.Number,
                    System.Globalization.CultureInfo.InvariantCulture,
+                   out amount)
+               || decimal.TryParse(
+                   normalized,
+                   System.Globalization.NumberStyles.Number,
+                   System.Globalization.CultureInfo.CurrentCulture,
                    out amount);
     }
 }
