@@ -98,7 +98,11 @@ namespace RestaurantPOS.POS.Views
                 .Replace("EUR", string.Empty, StringComparison.OrdinalIgnoreCase)
                 .Trim();
 
-            return decimal.TryParse(normalized, NumberStyles.Number, CultureInfo.CurrentCulture, out amount)
+            // Group separators are accepted only when the culture's decimal mark is also present.
+            var styles = normalized.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator)
+                ? NumberStyles.Number
+                : NumberStyles.Number & ~NumberStyles.AllowThousands;
+            return decimal.TryParse(normalized, styles, CultureInfo.CurrentCulture, out amount)
                 || decimal.TryParse(normalized.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
         }
 
