@@ -68,7 +68,7 @@ public sealed class CashBookService : ICashBookService
     {
         entry.CreatedByName = _authorization.CurrentUserName;
         entry.CreatedAtUtc = DateTime.UtcNow;
-        await using var transaction = await _context.Database.BeginTransactionAsync();
+        await using var transaction = await _context.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable);
         // The next number is the restaurant's highest plus one, so the first entry is 1.
         var current = await _context.CashBookEntries.Where(x => x.RestaurantId == entry.RestaurantId).MaxAsync(x => (long?)x.Number) ?? 0;
         entry.Number = current + 1;
