@@ -1,3 +1,4 @@
+using System.Data;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using RestaurantPOS.Application;
@@ -30,6 +31,7 @@ public sealed class CashClosingService : ICashClosingService
     {
         if (id == Guid.Empty)
             throw new ArgumentException("Cash closing is required.", nameof(id));
+        _authorization.RequirePermission(AppPermission.ViewReports);
 
         var closing = await _context.CashClosings.AsNoTracking()
             .FirstOrDefaultAsync(x => x.Id == id);
@@ -37,8 +39,6 @@ public sealed class CashClosingService : ICashClosingService
         if (closing == null)
             return null;
 
-        // Only restaurant access is checked here; the ViewReports permission is left to callers
-        // such as GetReportAsync.
         _authorization.RequireRestaurant(closing.RestaurantId);
 
         return closing;
@@ -147,6 +147,8 @@ public sealed class CashClosingService : ICashClosingService
         if (register == null)
             throw new InvalidOperationException("Active cash register identity was not found.");
 
+        await using var transaction = await _context.Database.BeginTransactionAsync(IsolationLevel.Serializable);
+
         // Periods overlap when one starts before the other ends; touching periods, where one ends
         // exactly where the next starts, are allowed.
         var overlaps = await _context.CashClosings.AnyAsync(x =>
@@ -157,8 +159,6 @@ public sealed class CashClosingService : ICashClosingService
         if (overlaps)
             throw new InvalidOperationException(
                 "The cash closing period overlaps an existing closing.");
-
-        await using var transaction = await _context.Database.BeginTransactionAsync();
 
         try
         {
