@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using RestaurantPOS.Application;
 using RestaurantPOS.Domain;
+using System.Data;
 using System.Text.Json;
 namespace RestaurantPOS.Infrastructure;
 /// <summary>
@@ -22,6 +23,7 @@ public sealed class CashClosingService : ICashClosingService
     {
         if (id == Guid.Empty)
             throw new ArgumentException("Cash closing is required.", nameof(id));
+        _authorization.RequirePermission(AppPermission.CashReportView);
         // The restaurant check comes after loading, because only the stored row says which
         // restaurant owns the closing. An unknown id returns null without any restaurant check.
         var closing = await _context.CashClosings
@@ -94,11 +96,11 @@ public sealed class CashClosingService : ICashClosingService
             .FirstOrDefaultAsync(x => x.Id == cashRegisterId && x.RestaurantId == restaurantId && x.IsActive);
         if (register is null)
             throw new InvalidOperationException("Active cash register identity was not found.");
+        await using var transaction = await _context.Database.BeginTransactionAsync(IsolationLevel.Serializable);
         var overlaps = await _context.CashClosings
             .AnyAsync(x => x.CashRegisterId == cashRegisterId && x.PeriodStartUtc < periodEndUtc && x.PeriodEndUtc > periodStartUtc);
         if (overlaps)
             throw new InvalidOperationException("The cash closing period overlaps an existing closing.");
-        await using var transaction = await _context.Database.BeginTransactionAsync();
         try
         {
             // Numbering is per register and starts at 1 when the register has no closings (a null
