@@ -252,6 +252,12 @@ public static class DatabaseSchemaRepairer
         // All creations, indexes, foreign keys and seed rows share one transaction. A failure at
         // any step leaves no half-built tables behind.
         using var transaction = context.Database.BeginTransaction();
+        foreach (var operation in differences.OfType<EnsureSchemaOperation>()
+            .Where(operation => createTables.Any(table => string.Equals(
+                table.Schema, operation.Name, StringComparison.OrdinalIgnoreCase))))
+        {
+            ExecuteOperation(context, model, operation);
+        }
         foreach (var operation in createTables)
         {
             ExecuteOperation(context, model, operation);
