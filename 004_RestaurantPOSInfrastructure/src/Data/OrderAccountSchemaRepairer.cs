@@ -19,7 +19,7 @@ public static class OrderAccountSchemaRepairer
     {
         return new[]
         {
-            "IF OBJECT_ID('dbo.Orders','U') IS NOT NULL AND COL_LENGTH('dbo.Orders','TableId') IS NOT NULL ALTER TABLE dbo.Orders ALTER COLUMN TableId int NULL;",
+            "IF OBJECT_ID('dbo.Orders','U') IS NOT NULL AND COL_LENGTH('dbo.Orders','TableId') IS NOT NULL AND COLUMNPROPERTY(OBJECT_ID('dbo.Orders'),'TableId','AllowsNull')=0 ALTER TABLE dbo.Orders ALTER COLUMN TableId int NULL;",
             "IF OBJECT_ID('dbo.Orders','U') IS NOT NULL AND COL_LENGTH('dbo.Orders','ServiceMode') IS NULL ALTER TABLE dbo.Orders ADD ServiceMode int NOT NULL CONSTRAINT DF_Orders_ServiceMode_Repair DEFAULT(0);",
             "IF OBJECT_ID('dbo.Orders','U') IS NOT NULL AND COL_LENGTH('dbo.Orders','AccountLabel') IS NULL ALTER TABLE dbo.Orders ADD AccountLabel nvarchar(120) NOT NULL CONSTRAINT DF_Orders_AccountLabel_Repair DEFAULT('');",
             "IF OBJECT_ID('dbo.Orders','U') IS NOT NULL AND COL_LENGTH('dbo.Orders','MergedIntoOrderId') IS NULL ALTER TABLE dbo.Orders ADD MergedIntoOrderId int NULL;",
