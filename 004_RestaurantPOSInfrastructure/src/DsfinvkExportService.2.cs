@@ -30,19 +30,20 @@ public sealed class DsfinvkExportService : IDsfinvkExportService
 
         var restaurant = await _context.Restaurants.AsNoTracking().SingleOrDefaultAsync(x => x.Id == restaurantId, cancellationToken) ?? throw new InvalidOperationException("Restaurant was not found.");
         var cashRegister = await _context.CashRegisterIdentities.AsNoTracking().Where(x => x.RestaurantId == restaurantId && x.IsActive).OrderBy(x => x.CreatedAtUtc).FirstOrDefaultAsync(cancellationToken) ?? throw new InvalidOperationException("An active cash register identity is required before DSFinV-K export.");
-        // Only Paid and Cancelled orders are loaded, and the window is half-open, [fromUtc,
-        // toUtc). An order created exactly at toUtc belongs to the next export.
-        var orders = await _context.Orders.AsNoTracking().Include(x => x.Items).Where(x => x.RestaurantId == restaurantId && x.CreatedAt >= fromUtc && x.CreatedAt < toUtc && (x.Status == OrderStatus.Paid || x.Status == OrderStatus.Cancelled)).OrderBy(x => x.CreatedAt).ThenBy(x => x.OrderNumber).ToListAsync(cancellationToken);
-        var orderIds = orders.Select(x => x.Id).ToList();
-        // Payments are filtered by PaidAt rather than by the order's creation time. A payment
-        // inside the window can therefore belong to an order created before fromUtc that is absent
-        // from `orders`. Such a payment still counts in payment and cash totals, but its order
-        // does not appear in transactions or lines.
-        var payments = await _context.Payments.AsNoTracking().Join(_context.Orders.AsNoTracking(), payment => payment.OrderId, order => order.Id, (payment, order) => new { payment, order }).Where(x => x.order.RestaurantId == restaurantId && x.payment.PaidAt >= fromUtc && x.payment.PaidAt < toUtc).OrderBy(x => x.payment.PaidAt).Select(x => x.payment).ToListAsync(cancellationToken);
         // A closing is selected by its PeriodEndUtc falling inside the window. Payments within
         // each closing are then bounded by [PeriodStartUtc, PeriodEndUtc), and that start can lie
         // before fromUtc.
         var cashClosings = await _context.CashClosings.AsNoTracking().Where(x => x.RestaurantId == restaurantId && x.PeriodEndUtc >= fromUtc && x.PeriodEndUtc < toUtc).OrderBy(x => x.ClosingNumber).ToListAsync(cancellationToken);
+        var paymentsFromUtc = cashClosings.Select(x => x.PeriodStartUtc).Append(fromUtc).Min();
+        // Only Paid and Cancelled orders are loaded, and the window is half-open, [fromUtc,
+        // toUtc). An order created exactly at toUtc belongs to the next export. Orders created
+        // earlier are also loaded when they have a payment among the loaded payments.
+        var orders = await _context.Orders.AsNoTracking().Include(x => x.Items).Where(x => x.RestaurantId == restaurantId && ((x.CreatedAt >= fromUtc && x.CreatedAt < toUtc) || _context.Payments.Any(p => p.OrderId == x.Id && p.PaidAt >= paymentsFromUtc && p.PaidAt < toUtc)) && (x.Status == OrderStatus.Paid || x.Status == OrderStatus.Cancelled)).OrderBy(x => x.CreatedAt).ThenBy(x => x.OrderNumber).ToListAsync(cancellationToken);
+        var orderIds = orders.Select(x => x.Id).ToList();
+        // Payments are filtered by PaidAt rather than by the order's creation time, starting at
+        // the earliest selected closing's start. A payment can therefore belong to an order
+        // created before fromUtc; such orders are loaded into `orders` as well.
+        var payments = await _context.Payments.AsNoTracking().Join(_context.Orders.AsNoTracking(), payment => payment.OrderId, order => order.Id, (payment, order) => new { payment, order }).Where(x => x.order.RestaurantId == restaurantId && x.payment.PaidAt >= paymentsFromUtc && x.payment.PaidAt < toUtc).OrderBy(x => x.payment.PaidAt).Select(x => x.payment).ToListAsync(cancellationToken);
         // This filter relies on orderIds being translated into an IN list. An export with no
         // orders gives an empty list and therefore no fiscal transactions.
         var fiscalTransactions = await _context.FiscalTransactions.AsNoTracking().Where(x => x.RestaurantId == restaurantId && orderIds.Contains(x.OrderId)).OrderBy(x => x.CreatedAtUtc).ToListAsync(cancellationToken);
@@ -308,10 +309,9 @@ public sealed class DsfinvkExportService : IDsfinvkExportService
             // example, 30,00 cash plus 20,00 card gives "50,00" and "30,00".
             var cashTotal = closingPayments.Sum(payment => payment.Amount);
             var cashTotalInCash = closingPayments.Where(payment => payment.Method == PaymentMethod.Cash).Sum(payment => payment.Amount);
-            // This row uses closing.CashRegisterId, while the other files use the identity from
-            // the active register. Its timestamp and number are formatted with the current culture
-            // instead of the invariant one.
-            cashPointClosingRows.Add(new[] { closing.CashRegisterId.ToString("N"), closing.CreatedAtUtc.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"), closing.ClosingNumber.ToString(), null, "2.4", transactionStart, transactionEnd, restaurant.Name, null, null, null, countryCode, string.IsNullOrWhiteSpace(restaurant.TaxNumber) ? null : restaurant.TaxNumber.Trim(), string.IsNullOrWhiteSpace(restaurant.VatId) ? null : restaurant.VatId.Trim(), cashTotal.ToString("0.00", culture), cashTotalInCash.ToString("0.00", culture) });
+            // Like the other files, this row uses the identity of the active register and formats
+            // its timestamp and number with the invariant culture.
+            cashPointClosingRows.Add(new[] { cashRegister.Id.ToString("N"), closing.CreatedAtUtc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture), closing.ClosingNumber.ToString(CultureInfo.InvariantCulture), null, "2.4", transactionStart, transactionEnd, restaurant.Name, null, null, null, countryCode, string.IsNullOrWhiteSpace(restaurant.TaxNumber) ? null : restaurant.TaxNumber.Trim(), string.IsNullOrWhiteSpace(restaurant.VatId) ? null : restaurant.VatId.Trim(), cashTotal.ToString("0.00", culture), cashTotalInCash.ToString("0.00", culture) });
         }
         await DsfinvkCsvWriter.WriteAsync(Path.Combine(outputDirectory, "cashpointclosing.csv"), DsfinvkSchema.CashPointClosing, cashPointClosingRows, cancellationToken);
         var locationRows = new List<IReadOnlyList<string>>();
