@@ -92,15 +92,38 @@ public sealed class DsfinvkExportService : IDsfinvkExportService
                 "An active cash register identity is required before DSFinV-K export.");
         }
 
+        // A closing is included when its period ends inside the range, even if the period began
+        // before fromUtc.
+        var cashClosings = await _context.CashClosings
+            .AsNoTracking()
+            .Where(x =>
+                x.RestaurantId == restaurantId &&
+                x.PeriodEndUtc >= fromUtc &&
+                x.PeriodEndUtc < toUtc)
+            .OrderBy(x => x.ClosingNumber)
+            .ToListAsync(cancellationToken);
+
+        var earliestClosingStart = cashClosings.Count == 0
+            ? fromUtc
+            : cashClosings.Min(x => x.PeriodStartUtc);
+        var loadFromUtc = earliestClosingStart < fromUtc
+            ? earliestClosingStart
+            : fromUtc;
+
         // Orders are selected by creation time and payments by payment time, both over the
-        // half-open range [fromUtc, toUtc).
+        // half-open range [loadFromUtc, toUtc), which reaches back to the earliest closing start.
+        // An order created earlier is loaded too when it was paid inside that range.
         var orders = await _context.Orders
             .AsNoTracking()
             .Include(x => x.Items)
             .Where(x =>
                 x.RestaurantId == restaurantId &&
-                x.CreatedAt >= fromUtc &&
-                x.CreatedAt < toUtc &&
+                ((x.CreatedAt >= loadFromUtc &&
+                  x.CreatedAt < toUtc) ||
+                 _context.Payments.Any(p =>
+                     p.OrderId == x.Id &&
+                     p.PaidAt >= loadFromUtc &&
+                     p.PaidAt < toUtc)) &&
                 (
                     x.Status == OrderStatus.Paid ||
                     x.Status == OrderStatus.Cancelled))
@@ -121,21 +144,10 @@ public sealed class DsfinvkExportService : IDsfinvkExportService
                 (payment, order) => new { payment, order })
             .Where(x =>
                 x.order.RestaurantId == restaurantId &&
-                x.payment.PaidAt >= fromUtc &&
+                x.payment.PaidAt >= loadFromUtc &&
                 x.payment.PaidAt < toUtc)
             .OrderBy(x => x.payment.PaidAt)
             .Select(x => x.payment)
-            .ToListAsync(cancellationToken);
-
-        // A closing is included when its period ends inside the range, even if the period began
-        // before fromUtc.
-        var cashClosings = await _context.CashClosings
-            .AsNoTracking()
-            .Where(x =>
-                x.RestaurantId == restaurantId &&
-                x.PeriodEndUtc >= fromUtc &&
-                x.PeriodEndUtc < toUtc)
-            .OrderBy(x => x.ClosingNumber)
             .ToListAsync(cancellationToken);
 
         var fiscalTransactions = await _context.FiscalTransactions
@@ -995,9 +1007,8 @@ public sealed class DsfinvkExportService : IDsfinvkExportService
 
             cashPointClosingRows.Add(
             [
-                closing.CashRegisterId.ToString("N"),
+                cashRegister.Id.ToString("N"),
                 closing.CreatedAtUtc
-                    .ToUniversalTime()
                     .ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture),
                 closing.ClosingNumber.ToString(CultureInfo.InvariantCulture),
                 null!,
