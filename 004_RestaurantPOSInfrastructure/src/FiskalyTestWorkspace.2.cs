@@ -59,9 +59,8 @@ public static class FiskalyTestWorkspace
         var receipt = FiskalyTestReceipt.Create(order, payment);
         var store = new FiscalTransactionStore(db);
         var transaction = await store.GetByOrderIdAsync(order.Id) ?? await store.CreatePendingStartAsync(order.Id, restaurantId, "Fiskaly-TEST-Receipts", Guid.NewGuid(), DateTime.UtcNow);
-        // A record from another provider, without an operation id, or already completed is never
-        // reused or signed again.
-        if (transaction.Provider != "Fiskaly-TEST-Receipts" || transaction.OperationId is not { } operation || transaction.Status == FiscalTransactionStatus.Completed)
+        // A record from another provider or without an operation id is never reused or signed.
+        if (transaction.Provider != "Fiskaly-TEST-Receipts" || transaction.OperationId is not { } operation)
             throw new InvalidOperationException("TEST: fiscal record belongs to another workflow.");
 
         var snapshotPath = Path.Combine(DirectoryPath, operation + ".receipt.json");
@@ -90,8 +89,8 @@ public static class FiskalyTestWorkspace
             File.Move(temporary, snapshotPath);
         }
 
-        // A started transaction is returned as is instead of being signed a second time.
-        if (transaction.Status == FiscalTransactionStatus.Started)
+        // A completed transaction is returned as is instead of being signed a second time.
+        if (transaction.Status == FiscalTransactionStatus.Completed)
             return transaction;
         var completed = await client.SignAsync(operation, receipt, cancellationToken);
         // Only a pending record needs promoting before completion; a record in another state goes
