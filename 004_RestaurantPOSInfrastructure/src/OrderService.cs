@@ -893,6 +893,8 @@ public class OrderService : IOrderService
             throw new InvalidOperationException("Order was not found.");
         }
 
+        _authorization.RequireRestaurant(order.RestaurantId);
+
         if (order.Status != OrderStatus.Open)
         {
             throw new InvalidOperationException(
@@ -1134,7 +1136,7 @@ public class OrderService : IOrderService
 
         // Update the DB directly for an open order so this cannot clobber a
         // concurrently-applied cart update.
-        await _context.Orders
+        int updated = await _context.Orders
             .Where(o => o.Id == orderId && o.Status == OrderStatus.Open)
             .ExecuteUpdateAsync(set => set
                 .SetProperty(o => o.ReadyAt, readyAt)
@@ -1146,13 +1148,16 @@ public class OrderService : IOrderService
                 .FirstOrDefault(e => e.Entity.Id == orderId);
 
         // ExecuteUpdateAsync writes straight to the database and bypasses the change tracker, so a
-        // tracked copy would keep the old ready time. Marking it Modified makes the next
-        // SaveChanges write all of its properties.
-        if (entry is not null)
+        // tracked copy would keep the old ready time. Its original values are updated too, so the
+        // next SaveChanges does not write these properties again.
+        if (entry is not null && updated > 0)
         {
-            entry.Entity.ReadyAt = readyAt;
-            entry.Entity.IsPreOrder = preOrder;
-            entry.State = EntityState.Modified;
+            entry.Property(o => o.ReadyAt).OriginalValue = readyAt;
+            entry.Property(o => o.ReadyAt).CurrentValue = readyAt;
+            entry.Property(o => o.ReadyAt).IsModified = false;
+            entry.Property(o => o.IsPreOrder).OriginalValue = preOrder;
+            entry.Property(o => o.IsPreOrder).CurrentValue = preOrder;
+            entry.Property(o => o.IsPreOrder).IsModified = false;
         }
     }
     public async Task ApplyDiscountAsync(
