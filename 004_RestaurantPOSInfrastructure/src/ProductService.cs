@@ -61,7 +61,7 @@ public class ProductService : IProductService
         // Validation already checked the trimmed name for length and duplicates, so the stored
         // value matches what was checked.
         product.Name = product.Name.Trim();
-        product.Category = product.Category.Trim();
+        product.Category = product.Category?.Trim() ?? string.Empty;
 
         await _context.Products.AddAsync(product);
         await _context.SaveChangesAsync();
@@ -121,7 +121,7 @@ public class ProductService : IProductService
         existing.TakeAwayPrice = product.TakeAwayPrice;
         existing.DeliveryPrice = product.DeliveryPrice;
         existing.TaxRate = product.TaxRate;
-        existing.Category = product.Category.Trim();
+        existing.Category = product.Category?.Trim() ?? string.Empty;
         existing.CategoryId = product.CategoryId;
         existing.Barcode = product.Barcode;
         existing.IsAvailable = product.IsAvailable;
@@ -208,8 +208,8 @@ public class ProductService : IProductService
                 "Product name cannot exceed 200 characters.");
         }
 
-        // Category may be null here, but CreateAsync and UpdateAsync trim it without a null check
-        // afterwards.
+        // Category may be null here; CreateAsync and UpdateAsync store a null category as an empty
+        // one, since the column is required.
         if (product.Category?.Trim().Length > 100)
         {
             throw new InvalidOperationException(
