@@ -83,6 +83,7 @@ public class ReservationService : IReservationService
         _authorization.RequireRestaurant(reservation.RestaurantId);
 
         // Validation runs before numbering, so a rejected booking never reads or uses a number.
+        reservation.Status = ReservationStatus.Confirmed;
         await ValidateAsync(reservation, false);
 
         // The next number is max + 1 per restaurant, starting at 1 for the first booking (null max
