@@ -4,6 +4,7 @@ using RestaurantPOS.Core.Interfaces;
 using RestaurantPOS.Infrastructure.Data;
 using System.Linq;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection; // Needed for CreateScope
 using System;
@@ -18,6 +19,7 @@ namespace RestaurantPOS.Infrastructure.Services
     {
         private readonly IServiceScopeFactory _scopeFactory;
         private readonly ISalesEventService _salesEventService; // Inyección del servicio de eventos
+        private readonly SemaphoreSlim _stockLock = new SemaphoreSlim(1, 1);
 
         public InventoryService(IServiceScopeFactory scopeFactory, ISalesEventService salesEventService)
         {
@@ -161,28 +163,37 @@ namespace RestaurantPOS.Infrastructure.Services
         /// </summary>
         private async Task AdjustStockInternalAsync(RestaurantDbContext context, int inventoryItemId, decimal quantity, TransactionType type, string? note = null, int? referenceId = null)
         {
-            var item = await context.InventoryItems.FindAsync(inventoryItemId);
-            if (item == null) return;
-
-            // No lower bound is applied here, so stock can go below zero when sales outrun what
-            // validation saw.
-            item.CurrentStock += quantity;
-            item.LastUpdated = DateTime.Now;
-
-            var transaction = new InventoryTransaction
+            await _stockLock.WaitAsync();
+            try
             {
-                InventoryItemId = inventoryItemId,
-                Type = type,
-                Quantity = quantity,
-                Date = DateTime.Now,
-                ReferenceId = referenceId,
-                Note = note
-            };
+                var item = await context.InventoryItems.FindAsync(inventoryItemId);
+                if (item == null) return;
+                await context.Entry(item).ReloadAsync();
 
-            context.InventoryTransactions.Add(transaction);
-            // Saving per movement keeps each stock change and its transaction record in the same
-            // commit.
-            await context.SaveChangesAsync();
+                // No lower bound is applied here, so stock can go below zero when sales outrun what
+                // validation saw.
+                item.CurrentStock += quantity;
+                item.LastUpdated = DateTime.Now;
+
+                var transaction = new InventoryTransaction
+                {
+                    InventoryItemId = inventoryItemId,
+                    Type = type,
+                    Quantity = quantity,
+                    Date = DateTime.Now,
+                    ReferenceId = referenceId,
+                    Note = note
+                };
+
+                context.InventoryTransactions.Add(transaction);
+                // Saving per movement keeps each stock change and its transaction record in the same
+                // commit.
+                await context.SaveChangesAsync();
+            }
+            finally
+            {
+                _stockLock.Release();
+            }
         }
 
         // Verificar si hay suficiente stock para un producto y cantidad dada
