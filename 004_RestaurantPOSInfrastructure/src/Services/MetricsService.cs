@@ -150,7 +150,7 @@ public class MetricsService : IMetricsService
             .ToListAsync();
 
         var consumption = transactions
-            .GroupBy(t => new { t.InventoryItemId, t.InventoryItem.Name, Unit = t.InventoryItem.Unit.Abbreviation })
+            .GroupBy(t => new { t.InventoryItemId, t.InventoryItem.Name, Unit = t.InventoryItem.Unit?.Abbreviation ?? "" })
             .Select(g => new IngredientConsumptionMetric
             {
                 IngredientName = g.Key.Name,
