@@ -317,7 +317,13 @@ SELECT CASE WHEN EXISTS (SELECT 1 FROM dbo.Tables WHERE LEN(SalonName) > 80)
                                     $"Columnas principales: {string.Join(", ", contextRepairedMigrationColumns)}. " +
                                     $"Columnas de distribución: {string.Join(", ", layoutRepairedMigrationColumns)}." +
                                     Environment.NewLine;
-                                File.AppendAllText("schema_repair.log", repairLog);
+                                try
+                                {
+                                    File.AppendAllText("schema_repair.log", repairLog);
+                                }
+                                catch
+                                {
+                                }
                             }
 
                             EnsureCatalogGlobalIdColumns(context);
@@ -1367,7 +1373,7 @@ WHERE database_id = DB_ID(@databaseName) AND type_desc IN (N'ROWS', N'LOG')";
                     BEGIN
                         CREATE TABLE [PreparationAreas] (
                             [Id] int NOT NULL IDENTITY,
-                            [GlobalId] uniqueidentifier NOT NULL CONSTRAINT [DF_InventoryItems_GlobalId] DEFAULT(NEWID()),
+                            [GlobalId] uniqueidentifier NOT NULL CONSTRAINT [DF_PreparationAreas_GlobalId] DEFAULT(NEWID()),
                             [Name] nvarchar(100) NOT NULL,
                             [PrinterName] nvarchar(200) NULL,
                             [IsBuiltIn] bit NOT NULL DEFAULT(0),
