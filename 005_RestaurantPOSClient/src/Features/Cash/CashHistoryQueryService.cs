@@ -165,7 +165,7 @@ public static class CashHistoryQueryService
                 reader.GetDecimal(reader.GetOrdinal("TotalCard")),
                 reader.GetDecimal(reader.GetOrdinal("TotalMixed")),
                 reader.IsDBNull(reader.GetOrdinal("TotalExpected")) ? null : reader.GetDecimal(reader.GetOrdinal("TotalExpected")),
-                false,
+                true,
                 reader.IsDBNull(reader.GetOrdinal("ClosingBalance")) ? decimal.Zero : reader.GetDecimal(reader.GetOrdinal("ClosingBalance")),
                 reader.IsDBNull(reader.GetOrdinal("Difference")) ? null : reader.GetDecimal(reader.GetOrdinal("Difference")),
                 reader.IsDBNull(reader.GetOrdinal("Observations")) ? string.Empty : reader.GetString(reader.GetOrdinal("Observations"))));
