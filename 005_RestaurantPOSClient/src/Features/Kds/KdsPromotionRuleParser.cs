@@ -37,7 +37,10 @@ public static class KdsPromotionRuleParser
             return quantities;
         }
 
-        foreach (var productId in ParseIds(promotion.ApplicableProductIds ?? string.Empty))
+        foreach (var productId in (promotion.ApplicableProductIds ?? string.Empty)
+            .Split(new[] { ',', ';', '|', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+            .Select(value => int.TryParse(value.Trim(), out var id) ? id : 0)
+            .Where(id => id > 0))
         {
             quantities[productId] = quantities.TryGetValue(productId, out var current) ? current + 1 : 1;
         }
