@@ -93,7 +93,7 @@ public static class KdsTableEndpoints
             }
 
             var table = await database.Tables.FindAsync(tableId);
-            if (table is null)
+            if (table is null || IsMobileInternalTable(table.Name))
             {
                 return Results.NotFound();
             }
