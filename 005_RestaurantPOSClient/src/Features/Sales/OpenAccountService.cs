@@ -409,6 +409,10 @@ public sealed class OpenAccountService
             .Where(link => link.OrderId == source.Id && link.IsActive)
             .ToListAsync(cancellationToken);
         var sourceTableIds = sourceLinks.Select(link => link.TableId).Distinct().ToList();
+        if (sourceTableIds.Count == 0 && source.TableId is not null)
+        {
+            sourceTableIds.Add(source.TableId.Value);
+        }
         foreach (var link in sourceLinks)
         {
             link.IsActive = false;
