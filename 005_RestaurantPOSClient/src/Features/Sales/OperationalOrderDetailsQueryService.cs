@@ -47,10 +47,14 @@ public static class OperationalOrderDetailsQueryService
                 {
                     ConnectTimeout = 2,
                     ConnectRetryCount = 0,
-                    ConnectRetryInterval = 1,
-                    Encrypt = SqlConnectionEncryptOption.Optional,
-                    TrustServerCertificate = true
+                    ConnectRetryInterval = 1
                 };
+                // The configured connection string keeps its own encryption settings; only the local defaults are relaxed.
+                if (!string.Equals(candidate, Environment.GetEnvironmentVariable("RESTAURANTPOS_CONN"), StringComparison.OrdinalIgnoreCase))
+                {
+                    builder.Encrypt = SqlConnectionEncryptOption.Optional;
+                    builder.TrustServerCertificate = true;
+                }
                 using var connection = new SqlConnection(builder.ConnectionString);
                 connection.Open();
                 using var command = connection.CreateCommand();
@@ -63,7 +67,7 @@ BEGIN
     IF COL_LENGTH('dbo.OrderOperationalDetails','Phone') IS NULL ALTER TABLE dbo.OrderOperationalDetails ADD Phone nvarchar(40) NOT NULL DEFAULT('');
     IF COL_LENGTH('dbo.OrderOperationalDetails','DeliveryAddress') IS NULL ALTER TABLE dbo.OrderOperationalDetails ADD DeliveryAddress nvarchar(250) NOT NULL DEFAULT('');
     IF COL_LENGTH('dbo.OrderOperationalDetails','DeliveryDriver') IS NULL ALTER TABLE dbo.OrderOperationalDetails ADD DeliveryDriver nvarchar(120) NOT NULL DEFAULT('');
-    SELECT TOP 1 COALESCE(NULLIF(CustomerName,''),''), COALESCE(Phone,''), COALESCE(DeliveryAddress,''), COALESCE(DeliveryDriver,''), COALESCE(Notes,'') FROM dbo.OrderOperationalDetails WHERE OrderId = @orderId;
+    EXEC sp_executesql N'SELECT TOP 1 COALESCE(NULLIF(CustomerName,''''),''''), COALESCE(Phone,''''), COALESCE(DeliveryAddress,''''), COALESCE(DeliveryDriver,''''), COALESCE(Notes,'''') FROM dbo.OrderOperationalDetails WHERE OrderId = @orderId;', N'@orderId int', @orderId = @orderId;
 END";
                 command.Parameters.AddWithValue("@orderId", orderId.Value);
                 using var reader = command.ExecuteReader();
