@@ -89,7 +89,7 @@ public sealed class PromotionRuleService
                 {
                     var options = group.ProductIds
                         .Where(remainingUnits.ContainsKey)
-                        .SelectMany(id => remainingUnits[id].Select(price => (Id: id, Price: price)))
+                        .SelectMany(id => remainingUnits[id].Skip(picked.Count(p => p == id)).Select(price => (Id: id, Price: price)))
                         .OrderByDescending(option => option.Price)
                         .ThenBy(option => option.Id)
                         .Take(group.Quantity)
