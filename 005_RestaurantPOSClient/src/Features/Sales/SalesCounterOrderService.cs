@@ -14,6 +14,7 @@ public sealed class SalesCounterOrderService
 {
     private readonly RestaurantDbContext _context;
     private string? _counterCustomerNameCache;
+    private int? _counterCustomerNameCacheOrderId;
 
     public SalesCounterOrderService(RestaurantDbContext context)
     {
@@ -73,10 +74,10 @@ public sealed class SalesCounterOrderService
     /// </summary>
     public async Task<string> GetCounterCustomerReferenceAsync(int orderId)
     {
-        // The cached name is shared by every order this instance handles, so once a non-blank name
-        // is cached it is returned for any orderId without reading the database. A blank cached
+        // The cached name belongs to a single order, so a non-blank cached name is returned only
+        // for that same orderId without reading the database. A blank cached
         // value does not stop the query.
-        if (!string.IsNullOrWhiteSpace(_counterCustomerNameCache)) return _counterCustomerNameCache!;
+        if (_counterCustomerNameCacheOrderId == orderId && !string.IsNullOrWhiteSpace(_counterCustomerNameCache)) return _counterCustomerNameCache!;
         try
         {
             await EnsureOrderOperationalDetailsSchemaAsync();
@@ -90,6 +91,7 @@ public sealed class SalesCounterOrderService
             // order without details and an order with a blank name read the same.
             var result = (await cmd.ExecuteScalarAsync())?.ToString() ?? "";
             _counterCustomerNameCache = result;
+            _counterCustomerNameCacheOrderId = orderId;
             return result;
         }
         catch { return ""; }
@@ -112,6 +114,7 @@ VALUES({orderId}, 1, N'En preparacion', N'Mostrador', {customerName}, N'', N'', 
         // The cache is refreshed only after the MERGE succeeds. If it throws, the previous cached
         // name stays.
         _counterCustomerNameCache = customerName;
+        _counterCustomerNameCacheOrderId = orderId;
     }
 
     /// <summary>
