@@ -33,7 +33,8 @@ public sealed class SalesOrderItemService
             oi.Status == ItemStatus.Pending &&
             oi.SendState == SendState.Pending &&
             oi.OriginTableId == originTableId &&
-            HasSameConfiguration(oi, product.Id, normalizedNote, selectedExtras));
+            HasSameConfiguration(oi, product.Id, normalizedNote,
+                selectedExtras.Select(e => (e.ExtraId, e.Quantity * oi.Quantity)).ToList()));
 
         if (existingItem is not null)
         {
@@ -206,7 +207,7 @@ public sealed class SalesOrderItemService
             // The edited item is folded into the matching line: quantities add, and extras that
             // the target already has add their counts.
             dbTarget.Quantity += dbItem.Quantity;
-            MergeExtraQuantities(dbTarget, dbItem.Extras.Select(e => (e.ExtraId, e.Quantity)));
+            MergeExtraQuantities(dbTarget, selectedExtras);
             // The extras are removed together with their parent item so that no orphan rows
             // remain.
             _context.OrderItemExtras.RemoveRange(dbItem.Extras);
