@@ -347,8 +347,9 @@ ORDER BY 1
         await using var command = CreateCommand(connection, """
 SELECT u.FullName,COUNT(DISTINCT o.Id),SUM(p.Amount),SUM(o.DiscountAmount+o.PromotionDiscountAmount),
 COALESCE((SELECT COUNT(*) FROM dbo.OrderItems ci INNER JOIN dbo.Orders co ON co.Id=ci.OrderId WHERE ci.Status=4 AND co.UserId=u.Id AND co.CreatedAt BETWEEN @from AND @to),0)
-FROM dbo.Orders o INNER JOIN dbo.Users u ON u.Id=o.UserId INNER JOIN dbo.Payments p ON p.OrderId=o.Id
-WHERE p.CreatedAt BETWEEN @from AND @to GROUP BY u.Id,u.FullName ORDER BY SUM(p.Amount) DESC
+FROM dbo.Orders o INNER JOIN dbo.Users u ON u.Id=o.UserId
+INNER JOIN (SELECT OrderId,SUM(Amount) Amount FROM dbo.Payments WHERE CreatedAt BETWEEN @from AND @to GROUP BY OrderId) p ON p.OrderId=o.Id
+GROUP BY u.Id,u.FullName ORDER BY SUM(p.Amount) DESC
 """, from, to);
         await using var reader = await command.ExecuteReaderAsync();
         while (await reader.ReadAsync())
