@@ -558,7 +558,7 @@ public sealed class InventoryRecipesExcelService
             System.Globalization.CultureInfo.GetCultureInfo("es-ES"),
         }.Distinct())
         {
-            if (decimal.TryParse(text,
+            if (GroupsValid(text, culture) && decimal.TryParse(text,
                 System.Globalization.NumberStyles.AllowLeadingWhite
                 | System.Globalization.NumberStyles.AllowTrailingWhite
                 | System.Globalization.NumberStyles.AllowLeadingSign
@@ -571,6 +571,12 @@ public sealed class InventoryRecipesExcelService
         }
         value = 0;
         return false;
+    }
+    private static bool GroupsValid(string text, System.Globalization.CultureInfo culture)
+    {
+        var format = culture.NumberFormat;
+        var integerPart = text.Split(format.NumberDecimalSeparator)[0];
+        return integerPart.Split(format.NumberGroupSeparator).Skip(1).All(group => group.TakeWhile(char.IsDigit).Count() == 3);
     }
     /// <summary>
     /// Starts after the header and yields only rows with some non-blank cell, so blank rows in the
