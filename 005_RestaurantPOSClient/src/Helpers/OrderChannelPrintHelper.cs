@@ -109,7 +109,9 @@ public static class OrderChannelPrintHelper
                         .FirstOrDefaultAsync(c => c.Zone == zone);
                 }
 
-                var printerName = preparationArea?.PrinterName ?? config?.PrinterName;
+                var printerName = string.IsNullOrWhiteSpace(preparationArea?.PrinterName)
+                    ? config?.PrinterName
+                    : preparationArea?.PrinterName;
                 if (string.IsNullOrWhiteSpace(printerName))
                 {
                     failedAreas.Add(areaName);
