@@ -542,10 +542,17 @@ public sealed class RefundService : IRefundService
             // transaction as the raw SQL inserts, so a failure rolls everything back together.
             await _db.SaveChangesAsync();
             await transaction.CommitAsync();
-            // Auditing runs after commit, so a failing audit call is caught below after the refund
+            // Auditing runs after commit, so a failing audit call is ignored here because the refund
             // has already been saved.
-            await _operations.AuditAsync("Refund", kind.ToString(), order.Id.ToString(), authorizedByUserId, authorizer.FullName,
-                $"Total {refunded:C}; efectivo {cashPart:C}; tarjeta {cardPart:C}; transferencia {transferPart:C}; {reason}");
+            try
+            {
+                await _operations.AuditAsync("Refund", kind.ToString(), order.Id.ToString(), authorizedByUserId, authorizer.FullName,
+                    $"Total {refunded:C}; efectivo {cashPart:C}; tarjeta {cardPart:C}; transferencia {transferPart:C}; {reason}");
+            }
+            catch (Exception)
+            {
+                // The committed refund stays valid even when its audit entry cannot be written.
+            }
             return new RefundResult(true, kind == RefundKind.Void ? "Anulación registrada correctamente." : "Reembolso registrado correctamente.", kind, refunded, cashPart, cardPart, transferPart);
         }
         catch (Exception ex)
