@@ -42,9 +42,12 @@ public sealed class ReliableInventoryService : IInventoryService, IDisposable
         {
             await ProcessSaleAsync(order);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Inventory failures must never affect payment.
+            // Inventory failures must never affect payment, but they are recorded so the
+            // missing deduction can be found and corrected.
+            System.Diagnostics.Trace.TraceError(
+                $"Inventory deduction failed for sale #{order?.Id}: {ex}");
         }
     }
 
