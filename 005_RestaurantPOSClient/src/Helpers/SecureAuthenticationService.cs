@@ -85,6 +85,11 @@ public sealed class SecureAuthenticationService : IAuthenticationService
             await using var transaction = await db.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable);
 
             var users = await db.Users.OrderBy(user => user.Id).ToListAsync();
+            if (users.Any(user => user.Role == UserRole.Admin && user.IsActive && !IsDefaultPasswordHash(user.PasswordHash)))
+            {
+                throw new InvalidOperationException("La configuración inicial ya se completó.");
+            }
+
             var bootstrapAdmin = users.FirstOrDefault(user => user.Role == UserRole.Admin && IsDefaultPasswordHash(user.PasswordHash));
 
             // The bootstrap admin is excluded so it may keep its own name; the check ignores case,
