@@ -131,12 +131,12 @@ public sealed class TerminalContext
             if (!string.Equals(terminal.Code, settings.Code, StringComparison.OrdinalIgnoreCase))
             {
                 // If another row already uses the code, the database wins and the local settings
-                // take that row's code and name.
+                // take that row's code and name, unless the station mode forces the code.
                 if (!context.Terminals.Any(t => t.Id != terminal.Id && t.Code == settings.Code))
                 {
                     terminal.Code = settings.Code;
                 }
-                else
+                else if (_stationSettingsService.GetSettings().Mode is not (StationMode.Server or StationMode.Client))
                 {
                     settings.Code = terminal.Code;
                     settings.Name = terminal.Name;
