@@ -52,17 +52,10 @@ public sealed class TerminalStateService
         if (!File.Exists(_path))
             return new TerminalState();
 
-        try
-        {
-            var json = File.ReadAllText(_path);
-            return JsonSerializer.Deserialize<TerminalState>(json) ?? new TerminalState();
-        }
-        catch
-        {
-            // An unreadable file restarts every register's count at 1, which can repeat earlier
-            // folios.
-            return new TerminalState();
-        }
+        // An unreadable file is passed to the caller rather than restarting every register's
+        // count at 1, which could repeat earlier folios.
+        var json = File.ReadAllText(_path);
+        return JsonSerializer.Deserialize<TerminalState>(json) ?? new TerminalState();
     }
 
     private void SaveUnsafe(TerminalState state)
@@ -72,9 +65,7 @@ public sealed class TerminalStateService
         var tmp = _path + ".tmp";
         var json = JsonSerializer.Serialize(state, JsonOptions);
         File.WriteAllText(tmp, json);
-        if (File.Exists(_path))
-            File.Delete(_path);
-        File.Move(tmp, _path);
+        File.Move(tmp, _path, overwrite: true);
     }
 
     private sealed class TerminalState
