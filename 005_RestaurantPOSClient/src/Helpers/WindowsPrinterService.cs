@@ -31,12 +31,12 @@ namespace RestaurantPOS.Client.Helpers
 
         public Task PrintAsync(Order order, IEnumerable<OrderItem> items, string printerName, string title, bool isCancellation, int paperWidth = 58, PrintCutMode cutMode = PrintCutMode.SinCorte)
         {
-            // Snapshot the order on the calling thread before Task.Run; the print work then
+            // Snapshot the order on the calling thread before the print thread starts; the print work then
             // touches only plain copies, never the caller's order, table, product or extra
             // objects.
             var printOrder = CreatePrintSnapshot(order, items);
 
-            return Task.Run(() =>
+            return RunOnStaThread(() =>
             {
                 var server = new LocalPrintServer();
                 // The printer may be given by full name or short name, compared without case.
@@ -78,6 +78,27 @@ namespace RestaurantPOS.Client.Helpers
                 // ticket still printing.
                 RawPrinter.SendCut(printerName, cutMode);
             });
+        }
+
+        private static Task RunOnStaThread(Action action)
+        {
+            var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var thread = new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    action();
+                    tcs.SetResult(true);
+                }
+                catch (Exception ex)
+                {
+                    tcs.SetException(ex);
+                }
+            });
+            thread.SetApartmentState(System.Threading.ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            return tcs.Task;
         }
 
         /// <summary>
