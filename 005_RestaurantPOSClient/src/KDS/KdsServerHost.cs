@@ -184,7 +184,7 @@ public static class KdsServerHost
 				{
 					var selected = group.ProductIds
 						.Where(remainingUnits.ContainsKey)
-						.SelectMany(id => remainingUnits[id].Select(price => (id, price)))
+						.SelectMany(id => remainingUnits[id].Skip(selectedUnitIds.Count(taken => taken == id)).Select(price => (id, price)))
 						.OrderByDescending(option => option.price)
 						.ThenBy(option => option.id)
 						.Take(group.Quantity)
