@@ -176,8 +176,9 @@ public partial class CashControlViewModel : ObservableObject
         {
             IsReadOnly = true;
             CurrentRegister = register;
-            // IsReadOnly is set before the totals. RefreshCashDrawerPreCutBalance, run by the
-            // chained constructor, only sees the live register's values.
+            // IsReadOnly is set before the totals, so the drawer figures loaded by the chained
+            // constructor for the live register are cleared here.
+            RefreshCashDrawerPreCutBalance();
             IsCashRegisterOpen = register.Status == "Open";
             
             decimal sumCashTop = payments.Where(p => p.PaymentMethod == "Cash" && !p.IsRefund).Sum(p => p.Amount);
@@ -221,6 +222,13 @@ public partial class CashControlViewModel : ObservableObject
         {
             // Crear corte vacío en modo lectura
             IsReadOnly = true;
+            CurrentRegister = null;
+            IsCashRegisterOpen = false;
+            TotalEfectivo = 0;
+            TotalTarjeta = 0;
+            TotalTransferencia = 0;
+            TotalVendido = 0;
+            RefreshCashDrawerPreCutBalance();
             FondoInicial = 0;
             EfectivoEnCaja = 0;
             ObservacionesCorte = "";
@@ -314,9 +322,18 @@ public partial class CashControlViewModel : ObservableObject
         TotalVendido = TotalEfectivo + TotalTarjeta + TotalTransferencia;
     }
 
+    private (DateTime desde, DateTime hasta)? GetLast24HoursRange()
+    {
+        if (SelectedTimeRange != "24 Horas" || FechaDesde is not { } desde || FechaHasta is not { } hasta || desde.TimeOfDay == TimeSpan.Zero || hasta.TimeOfDay == TimeSpan.Zero)
+            return null;
+        return (desde, hasta.AddMinutes(1));
+    }
+
     private (DateTime desde, DateTime hasta) GetCashBreakdownDateRange()
     {
         var today = DateTime.Today;
+        if (GetLast24HoursRange() is { } last24)
+            return last24;
 
         if (FechaDesde.HasValue || FechaHasta.HasValue)
         {
@@ -648,6 +665,8 @@ public partial class CashControlViewModel : ObservableObject
 
     private (DateTime desde, DateTime hasta) GetRegisterHistoryDateRange()
     {
+        if (GetLast24HoursRange() is { } last24)
+            return last24;
         var desde = FechaDesde?.Date ?? DateTime.Today;
         var hasta = FechaHasta?.Date ?? DateTime.Today;
         if (hasta < desde)
@@ -933,7 +952,7 @@ public partial class CashControlViewModel : ObservableObject
                 DifferenceApproved: CurrentRegister.DifferenceApproved,
                 DifferenceApprovalReason: CurrentRegister.DifferenceApprovalReason,
                 ProductSales: await BuildProductSalesSummaryAsync(
-                    currentPayments.Where(p => p.OrderId.HasValue).Select(p => p.OrderId!.Value).Distinct().ToList(),
+                    currentPayments.Select(p => p.Id).Distinct().ToList(),
                     CurrentRegister.Id),
                 TotalTransferencia: totalTransferencia,
                 CashMovements: GetCashMovementsForReceipt(CurrentRegister)));
@@ -959,14 +978,14 @@ public partial class CashControlViewModel : ObservableObject
             var periodOrderIds = await _context.Payments
                 .AsNoTracking()
                 .Where(p => p.CashRegisterId.HasValue && cutIds.Contains(p.CashRegisterId.Value))
-                .Select(p => new { CashRegisterId = p.CashRegisterId!.Value, p.OrderId })
+                .Select(p => new { CashRegisterId = p.CashRegisterId!.Value, p.OrderId, p.Id })
                 .ToListAsync();
 
-            // Order Ids are grouped per register so each cut's products are built with that cut's
+            // Payment Ids are grouped per register so each cut's products are built with that cut's
             // register as the fallback. Missing keys get an empty list.
             var groupedOrderIds = periodOrderIds
                 .GroupBy(p => p.CashRegisterId)
-                .ToDictionary(g => g.Key, g => g.Select(p => p.OrderId).Distinct().ToList());
+                .ToDictionary(g => g.Key, g => g.Select(p => p.Id).Distinct().ToList());
 
             int ordenesPagadas = periodOrderIds.Select(p => p.OrderId).Distinct().Count();
             var productRows = new List<CashCutProductRow>();
@@ -1089,7 +1108,7 @@ public partial class CashControlViewModel : ObservableObject
                 diferenciaGlobal,
                 ordenesPagadasLocal.DistinctBy(o => o.Id).Count(),
                 obsReporte,
-                ProductSales: (await BuildProductSalesSummaryAsync(orderIds))
+                ProductSales: (await BuildProductSalesSummaryAsync(currentPaymentsLocal.Select(p => p.Id).ToList()))
                     .GroupBy(p => p.Name)
                     .Select(g => new CashCutProductRow
                     {
