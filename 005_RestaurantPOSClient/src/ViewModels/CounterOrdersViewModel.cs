@@ -22,6 +22,7 @@ public partial class CounterOrdersViewModel : ObservableObject
     [ObservableProperty] private bool _isBusy;
     [ObservableProperty] private bool _showHistory;
     [ObservableProperty] private string _searchText = string.Empty;
+    private bool _reloadPending;
 
     public ObservableCollection<CounterOrderRow> Orders { get; } = [];
     public string HistoryButtonText => ShowHistory ? "Ver abiertas" : "Historial de ordenes";
@@ -58,9 +59,9 @@ public partial class CounterOrdersViewModel : ObservableObject
     public async Task LoadAsync()
     {
         // IsBusy guards against overlapping reloads. A reload requested while another runs is
-        // dropped rather than queued, so a search change typed during a load only shows up on the
-        // next load.
-        if (IsBusy) return;
+        // queued and runs once the current one finishes, so a search change typed during a load
+        // is not lost.
+        if (IsBusy) { _reloadPending = true; return; }
         IsBusy = true;
         try
         {
@@ -72,6 +73,11 @@ public partial class CounterOrdersViewModel : ObservableObject
         finally
         {
             IsBusy = false;
+        }
+        if (_reloadPending)
+        {
+            _reloadPending = false;
+            await LoadAsync();
         }
     }
 
@@ -271,15 +277,15 @@ WHERE OrderId = {order.Id};");
 
         await using var cmd = conn.CreateCommand();
         // Orders are matched by table name rather than service mode, so orders on either counter
-        // table name are listed. The HAVING clause hides orders whose items are all in status 4,
-        // as well as orders with no items, because the LEFT JOIN then yields a null oi.Id.
+        // table name are listed. The HAVING clause hides orders with no items, because the LEFT
+        // JOIN then yields a null oi.Id, and outside history also orders whose items are all in status 4.
         cmd.CommandText = @"
 SELECT o.Id,
        o.CreatedAt,
        o.Total,
        o.Status,
        COALESCE(NULLIF(d.CustomerName,''),'') CustomerName,
-       SUM(CASE WHEN oi.Id IS NOT NULL AND oi.Status <> 4 THEN oi.Quantity ELSE 0 END) ItemCount,
+       SUM(CASE WHEN oi.Id IS NOT NULL AND oi.Status <> 4 THEN 1 ELSE 0 END) ItemCount,
        SUM(CASE WHEN oi.Id IS NOT NULL AND oi.SendState = 0 AND oi.Status <> 4 THEN 1 ELSE 0 END) PendingSendCount,
        SUM(CASE WHEN oi.Id IS NOT NULL AND oi.SendState = 1 AND oi.Status <> 4 THEN 1 ELSE 0 END) SentCount,
        SUM(CASE WHEN oi.Id IS NOT NULL AND oi.Status = 1 THEN 1 ELSE 0 END) InPreparationCount,
@@ -293,6 +299,7 @@ WHERE (t.Name = 'TAKEAWAY_INTERNAL' OR t.Name = 'PARA LLEVAR')
   AND (@showHistory = 1 OR o.Status NOT IN (3,4,5))
 GROUP BY o.Id,o.CreatedAt,o.Total,o.Status,d.CustomerName
 HAVING SUM(CASE WHEN oi.Id IS NOT NULL AND oi.Status <> 4 THEN 1 ELSE 0 END) > 0
+    OR (@showHistory = 1 AND COUNT(oi.Id) > 0)
 ORDER BY o.CreatedAt DESC;";
 
         var showHistoryParam = cmd.CreateParameter();
