@@ -1073,6 +1073,10 @@ WHERE oi.Status <> @cancelledStatus;";
                     File.Copy(tempBackupPath, finalPath, true);
                     File.Delete(tempBackupPath);
                 }
+                else
+                {
+                    throw new IOException($"No se encontró en este equipo el archivo de respaldo generado por el servidor:\n{tempBackupPath}");
+                }
 
                 // Backup del Layout (si existe conexión separada)
                 var layoutConnString = GetLayoutConnectionString();
@@ -1097,6 +1101,10 @@ WHERE oi.Status <> @cancelledStatus;";
                     {
                         File.Copy(layoutTemp, layoutFinal, true);
                         File.Delete(layoutTemp);
+                    }
+                    else
+                    {
+                        throw new IOException($"No se encontró en este equipo el archivo de respaldo generado por el servidor:\n{layoutTemp}");
                     }
                 }
 
@@ -1182,17 +1190,22 @@ WHERE oi.Status <> @cancelledStatus;";
                     await using var cmd1 = new SqlCommand(killSql, conn);
                     await cmd1.ExecuteNonQueryAsync();
 
-                    // 2. Restaurar Usando la ruta temporal segura
-                    string restoreSql = "RESTORE DATABASE @dbName FROM DISK = @path WITH REPLACE";
-                    await using var cmd2 = new SqlCommand(restoreSql, conn);
-                    cmd2.Parameters.AddWithValue("@dbName", dbName);
-                    cmd2.Parameters.AddWithValue("@path", tempBackupPath);
-                    await cmd2.ExecuteNonQueryAsync();
-
-                    // 3. Devolver a Multi_User
-                    string restoreMultiSql = $"ALTER DATABASE [{dbName.Replace("]", "]]")}] SET MULTI_USER";
-                    await using var cmd3 = new SqlCommand(restoreMultiSql, conn);
-                    await cmd3.ExecuteNonQueryAsync();
+                    try
+                    {
+                        // 2. Restaurar Usando la ruta temporal segura
+                        string restoreSql = "RESTORE DATABASE @dbName FROM DISK = @path WITH REPLACE";
+                        await using var cmd2 = new SqlCommand(restoreSql, conn);
+                        cmd2.Parameters.AddWithValue("@dbName", dbName);
+                        cmd2.Parameters.AddWithValue("@path", tempBackupPath);
+                        await cmd2.ExecuteNonQueryAsync();
+                    }
+                    finally
+                    {
+                        // 3. Devolver a Multi_User
+                        string restoreMultiSql = $"ALTER DATABASE [{dbName.Replace("]", "]]")}] SET MULTI_USER";
+                        await using var cmd3 = new SqlCommand(restoreMultiSql, conn);
+                        await cmd3.ExecuteNonQueryAsync();
+                    }
 
                     // Restauración del Layout (si existe)
                     var layoutConnString = GetLayoutConnectionString();
@@ -1217,15 +1230,20 @@ WHERE oi.Status <> @cancelledStatus;";
                             await using var cmdLayout1 = new SqlCommand(killSqlLayout, connLayout);
                             await cmdLayout1.ExecuteNonQueryAsync();
 
-                            string restoreSqlLayout = "RESTORE DATABASE @dbName FROM DISK = @path WITH REPLACE";
-                            await using var cmdLayout2 = new SqlCommand(restoreSqlLayout, connLayout);
-                            cmdLayout2.Parameters.AddWithValue("@dbName", layoutDb);
-                            cmdLayout2.Parameters.AddWithValue("@path", tempLayoutBackupPath);
-                            await cmdLayout2.ExecuteNonQueryAsync();
-
-                            string restoreMultiSqlLayout = $"ALTER DATABASE [{layoutDb.Replace("]", "]]")}] SET MULTI_USER";
-                            await using var cmdLayout3 = new SqlCommand(restoreMultiSqlLayout, connLayout);
-                            await cmdLayout3.ExecuteNonQueryAsync();
+                            try
+                            {
+                                string restoreSqlLayout = "RESTORE DATABASE @dbName FROM DISK = @path WITH REPLACE";
+                                await using var cmdLayout2 = new SqlCommand(restoreSqlLayout, connLayout);
+                                cmdLayout2.Parameters.AddWithValue("@dbName", layoutDb);
+                                cmdLayout2.Parameters.AddWithValue("@path", tempLayoutBackupPath);
+                                await cmdLayout2.ExecuteNonQueryAsync();
+                            }
+                            finally
+                            {
+                                string restoreMultiSqlLayout = $"ALTER DATABASE [{layoutDb.Replace("]", "]]")}] SET MULTI_USER";
+                                await using var cmdLayout3 = new SqlCommand(restoreMultiSqlLayout, connLayout);
+                                await cmdLayout3.ExecuteNonQueryAsync();
+                            }
                         }
                     }
 
