@@ -425,7 +425,20 @@ public partial class InventoryViewModel : ObservableObject
                 _context.InventoryTransactions.Add(movement);
             }
 
-            await _context.SaveChangesAsync();
+            try
+            {
+                await _context.SaveChangesAsync();
+            }
+            catch
+            {
+                // The unsaved item and its opening movement are dropped from tracking so a later save does not resend them.
+                foreach (var entry in _context.ChangeTracker.Entries()
+                    .Where(e => e.Entity == newItem || (e.Entity is InventoryTransaction t && t.InventoryItem == newItem)).ToList())
+                {
+                    entry.State = EntityState.Detached;
+                }
+                throw;
+            }
             NewItemName = "";
             NewItemCost = 0;
             NewItemStock = 0;
