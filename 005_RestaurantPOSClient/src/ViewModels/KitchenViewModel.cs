@@ -77,6 +77,7 @@ public partial class KitchenViewModel : ObservableObject, IDisposable
     private readonly HashSet<string> _urgentOrderKeys = new(StringComparer.OrdinalIgnoreCase);
     private System.Windows.Threading.DispatcherTimer? _timer;
     private readonly object _loadSync = new();
+    private readonly SemaphoreSlim _contextGate = new(1, 1);
 
     [ObservableProperty] private int _pendingCount;
     [ObservableProperty] private int _inPreparationCount;
@@ -277,6 +278,7 @@ public partial class KitchenViewModel : ObservableObject, IDisposable
 
     private async Task LoadOrdersSnapshotAsync()
     {
+        await _contextGate.WaitAsync();
         IsLoading = true;
         try
         {
@@ -336,6 +338,7 @@ public partial class KitchenViewModel : ObservableObject, IDisposable
         finally
         {
             IsLoading = false;
+            _contextGate.Release();
         }
     }
 
@@ -404,7 +407,7 @@ public partial class KitchenViewModel : ObservableObject, IDisposable
             }
         }
         catch (Exception)
-        { }
+        { throw; }
     }
 
     private IEnumerable<KitchenOrderGroup> SortGroups(IEnumerable<KitchenOrderGroup> groups)
@@ -596,9 +599,17 @@ public partial class KitchenViewModel : ObservableObject, IDisposable
 
             // Saved before syncing the stage, because the sync reads the items back through the
             // same context and must see the new status.
-            await _context.SaveChangesAsync();
+            await _contextGate.WaitAsync();
+            try
+            {
+                await _context.SaveChangesAsync();
 
-            await SyncPedidoStageFromItemsAsync(item.OrderId);
+                await SyncPedidoStageFromItemsAsync(item.OrderId);
+            }
+            finally
+            {
+                _contextGate.Release();
+            }
 
             await _notifier.NotifyOrderStateChanged(item.Id, (OrderState)item.Status);
             await LoadOrdersAsync();
@@ -832,7 +843,15 @@ WHERE OrderId = {orderId};");
                     item.Status = ItemStatus.Served;
                 }
 
-                await _context.SaveChangesAsync();
+                await _contextGate.WaitAsync();
+                try
+                {
+                    await _context.SaveChangesAsync();
+                }
+                finally
+                {
+                    _contextGate.Release();
+                }
 
                 foreach (var item in group.Items)
                 {
@@ -852,11 +871,19 @@ WHERE OrderId = {orderId};");
                 else if (item.Status == ItemStatus.Ready) item.Status = ItemStatus.Served;
             }
 
-            await _context.SaveChangesAsync();
-
-            foreach (var orderId in group.Items.Select(i => i.OrderId).Distinct())
+            await _contextGate.WaitAsync();
+            try
             {
-                await SyncPedidoStageFromItemsAsync(orderId);
+                await _context.SaveChangesAsync();
+
+                foreach (var orderId in group.Items.Select(i => i.OrderId).Distinct())
+                {
+                    await SyncPedidoStageFromItemsAsync(orderId);
+                }
+            }
+            finally
+            {
+                _contextGate.Release();
             }
 
             foreach (var item in group.Items)
