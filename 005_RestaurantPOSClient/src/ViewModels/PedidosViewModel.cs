@@ -95,6 +95,7 @@ public partial class PedidosViewModel : ObservableObject
         }
 
         IsBusy = true;
+        await _selectedProductsOps.WaitAsync();
         try
         {
             await EnsureSchemaAsync();
@@ -126,6 +127,7 @@ public partial class PedidosViewModel : ObservableObject
         }
         finally
         {
+            _selectedProductsOps.Release();
             IsBusy = false;
 
             // Replays exactly one reload, however many were asked for during the busy period,
@@ -948,9 +950,13 @@ ORDER BY o.CreatedAt DESC;";
         // Selection is kept by id across the reload. It becomes null if that customer is no longer
         // active.
         var selectedId = SelectedCustomer?.Id;
+        var (typedName, typedPhone, typedAddress) = (CustomerName, Phone, DeliveryAddress);
         Customers.ReplaceRange(customers);
         if (selectedId.HasValue)
+        {
             SelectedCustomer = Customers.FirstOrDefault(c => c.Id == selectedId.Value);
+            (CustomerName, Phone, DeliveryAddress) = (typedName, typedPhone, typedAddress);
+        }
     }
 }
 
