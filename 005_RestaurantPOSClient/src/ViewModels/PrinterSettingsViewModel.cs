@@ -275,7 +275,15 @@ public partial class PrinterSettingsViewModel : ObservableObject
             };
 
             _context.PreparationAreas.Add(area);
-            await _context.SaveChangesAsync();
+            try
+            {
+                await _context.SaveChangesAsync();
+            }
+            catch
+            {
+                _context.Entry(area).State = EntityState.Detached;
+                throw;
+            }
 
             // The area is shown only after the insert succeeds, so the list never holds an unsaved
             // area.
