@@ -1185,6 +1185,7 @@ namespace RestaurantPOS.Client.ViewModels
                     SelectedProduct.Name = dbProd.Name;
                     SelectedProduct.Price = dbProd.Price;
                     SelectedProduct.CategoryId = dbProd.CategoryId;
+                    SelectedProduct.Category = ProductCategory;
                     SelectedProduct.KitchenArea = dbProd.KitchenArea;
                     SelectedProduct.CustomAreaName = dbProd.CustomAreaName;
                     SelectedProduct.ImagePath = dbProd.ImagePath;
