@@ -184,6 +184,7 @@ public partial class RecipesViewModel : ObservableObject
             }
 
             _activeRecipeItem = item;
+            SetListSelectionWithoutReload(item == null ? null : PagedRecipes.FirstOrDefault(r => SameRecipe(r, item)) ?? item);
             OnPropertyChanged(nameof(EditorTitle));
             OnPropertyChanged(nameof(HasActiveEditor));
             await LoadRecipeIntoEditorAsync(item);
@@ -1001,8 +1002,10 @@ public partial class RecipesViewModel : ObservableObject
             SetListSelectionWithoutReload(null);
             IsNewRecipe = true;
             IsEditing = true;
+            _suppressEditorTracking = true;
             SelectedRecipeType = item.Type;
             SelectedReference = null;
+            _suppressEditorTracking = false;
             CurrentIngredients.Clear();
 
             foreach (var source in sourceIngredients)
