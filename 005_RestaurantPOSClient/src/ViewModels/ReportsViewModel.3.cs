@@ -265,26 +265,29 @@ public partial class ReportsViewModel : ObservableObject
         await using var connection = new SqlConnection(connectionString);
         await connection.OpenAsync();
         // Each id gets its own parameter (@id0, @id1, …) instead of being pasted into the SQL
-        // text, so the IN list grows with the id count.
-        var parameterNames = ids.Select((_, index) => $"@id{index}").ToList();
-        await using var command = connection.CreateCommand();
-        command.CommandText = $@"SELECT OrderId, Kind, Amount, Reason
-                FROM dbo.Refunds WHERE OrderId IN ({string.Join(",", parameterNames)}) ORDER BY OrderId,CreatedAt";
-        for (var i = 0; i < ids.Count; i++)
-            command.Parameters.AddWithValue(parameterNames[i], ids[i]);
-        await using var reader = await command.ExecuteReaderAsync();
-        while (await reader.ReadAsync())
+        // text. Ids are queried in batches so each command stays below SQL Server's parameter limit.
+        foreach (var batch in ids.Chunk(2000))
         {
-            var orderId = reader.GetInt32(0);
-            var kind = (RefundKind)reader.GetInt32(1);
-            var amount = reader.GetDecimal(2);
-            var reason = reader.IsDBNull(3) ? string.Empty : reader.GetString(3);
-            if (result.TryGetValue(orderId, out var current))
+            var parameterNames = batch.Select((_, index) => $"@id{index}").ToList();
+            await using var command = connection.CreateCommand();
+            command.CommandText = $@"SELECT OrderId, Kind, Amount, Reason
+                FROM dbo.Refunds WHERE OrderId IN ({string.Join(",", parameterNames)}) ORDER BY OrderId,CreatedAt";
+            for (var i = 0; i < batch.Length; i++)
+                command.Parameters.AddWithValue(parameterNames[i], batch[i]);
+            await using var reader = await command.ExecuteReaderAsync();
+            while (await reader.ReadAsync())
             {
-                var combinedReason = string.IsNullOrWhiteSpace(current.Reason) ? reason : string.IsNullOrWhiteSpace(reason) ? current.Reason : $"{current.Reason}; {reason}";
-                result[orderId] = new RefundInfo((RefundKind)Math.Max((int)current.Kind, (int)kind), current.Amount + amount, combinedReason);
+                var orderId = reader.GetInt32(0);
+                var kind = (RefundKind)reader.GetInt32(1);
+                var amount = reader.GetDecimal(2);
+                var reason = reader.IsDBNull(3) ? string.Empty : reader.GetString(3);
+                if (result.TryGetValue(orderId, out var current))
+                {
+                    var combinedReason = string.IsNullOrWhiteSpace(current.Reason) ? reason : string.IsNullOrWhiteSpace(reason) ? current.Reason : $"{current.Reason}; {reason}";
+                    result[orderId] = new RefundInfo((RefundKind)Math.Max((int)current.Kind, (int)kind), current.Amount + amount, combinedReason);
+                }
+                else result[orderId] = new RefundInfo(kind, amount, reason);
             }
-            else result[orderId] = new RefundInfo(kind, amount, reason);
         }
         return result;
     }
