@@ -218,6 +218,24 @@ namespace RestaurantPOS.Client.ViewModels
 
                     if (order != null)
                     {
+                        var payments = await _context.Payments.Where(p => p.OrderId == orderId).ToListAsync();
+                        var registerIds = payments.Where(p => p.CashRegisterId.HasValue).Select(p => p.CashRegisterId!.Value).Distinct().ToList();
+                        if (registerIds.Count > 0 && await _context.CashRegisters.AnyAsync(c => registerIds.Contains(c.Id) && c.ClosedAt != null))
+                        {
+                            MessageBox.Show("No se puede eliminar una venta incluida en un corte cerrado.", "Registro protegido", MessageBoxButton.OK, MessageBoxImage.Warning);
+                            return;
+                        }
+                        var inventoryTransactions = await _context.InventoryTransactions.Where(t => t.ReferenceId == orderId && t.Type == TransactionType.Sale).ToListAsync();
+                        foreach (var transaction in inventoryTransactions)
+                        {
+                            var itemInventory = await _context.InventoryItems.FindAsync(transaction.InventoryItemId);
+                            if (itemInventory != null)
+                            {
+                                itemInventory.CurrentStock -= transaction.Quantity;
+                                itemInventory.LastUpdated = DateTime.Now;
+                            }
+                        }
+                        _context.InventoryTransactions.RemoveRange(inventoryTransactions);
                         _context.Orders.Remove(order);
                         if (!string.IsNullOrWhiteSpace(authorization.UpgradedPasswordHash)) authorization.Admin.PasswordHash = authorization.UpgradedPasswordHash;
                         await _context.SaveChangesAsync();
