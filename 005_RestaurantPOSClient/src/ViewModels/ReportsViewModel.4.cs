@@ -512,15 +512,15 @@ namespace RestaurantPOS.Client.ViewModels
 
                 foreach (var r in rows)
                 {
-                    // Fields are written unquoted, so a comma inside a name or payment method shifts
-                    // the columns. Total uses the current culture's decimal format.
+                    // Text fields are quoted when they contain commas, quotes or line breaks.
+                    // Total uses the invariant decimal format.
                     sb.AppendLine(
                         $"{r.FechaHora:yyyy-MM-dd HH:mm}," +
-                        $"{r.Mesa}," +
-                        $"{(string.IsNullOrEmpty(r.Mesero) ? "—" : r.Mesero)}," +
-                        $"{(string.IsNullOrEmpty(r.Cajero) ? "—" : r.Cajero)}," +
-                        $"{r.Total}," +
-                        $"{(string.IsNullOrEmpty(r.MetodoPago) ? "—" : r.MetodoPago)}," +
+                        $"{CsvField(r.Mesa)}," +
+                        $"{CsvField(string.IsNullOrEmpty(r.Mesero) ? "—" : r.Mesero)}," +
+                        $"{CsvField(string.IsNullOrEmpty(r.Cajero) ? "—" : r.Cajero)}," +
+                        $"{r.Total.ToString(System.Globalization.CultureInfo.InvariantCulture)}," +
+                        $"{CsvField(string.IsNullOrEmpty(r.MetodoPago) ? "—" : r.MetodoPago)}," +
                         $"{r.Estado}");
                 }
 
@@ -535,6 +535,14 @@ namespace RestaurantPOS.Client.ViewModels
             {
                 ReportStatus = $"Error al exportar: {ex.Message}";
             }
+        }
+
+        private static string CsvField(string? value)
+        {
+            var s = value ?? "";
+            return s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0
+                ? "\"" + s.Replace("\"", "\"\"") + "\""
+                : s;
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -258,10 +259,13 @@ public partial class ReportsViewModel : ObservableObject
         await GenerarReporteAsync();
     }
 
+    private int _reportGeneration;
+
     [RelayCommand]
     private async Task GenerarReporteAsync()
     {
         if (_filterService is null) return;
+        var gen = Interlocked.Increment(ref _reportGeneration);
         await _dispatcher!.RunAsync(() => { IsLoading = true; ReportStatus = "Generando..."; });
         try
         {
@@ -321,6 +325,7 @@ public partial class ReportsViewModel : ObservableObject
 
             await _dispatcher!.RunAsync(() =>
             {
+                if (gen != Volatile.Read(ref _reportGeneration)) return;
                 Resultados = rows;
                 ReportStatus = $"{rows.Count} ventas";
                 if (rows.Count == 0 && _api is not null)
@@ -339,7 +344,8 @@ public partial class ReportsViewModel : ObservableObject
     {
         if (_filterService is null || !Resultados.Any()) return;
 
-        var saleIds = Resultados.Select(r => r.SaleId).ToList();
+        var snapshot = Resultados;
+        var saleIds = snapshot.Select(r => r.SaleId).ToList();
         var desde = Desde;
         // This extends Hasta to the last tick of its day, so sales made on the end date count
         // toward the per-user totals. For example, Hasta 10/03 00:00 becomes 10/03
@@ -359,7 +365,7 @@ public partial class ReportsViewModel : ObservableObject
         var productos = await productosTask;
         var usuarios = await usuariosTask;
 
-        foreach (var row in Resultados)
+        foreach (var row in snapshot)
         {
             // For refunded rows, GrandTotal and TotalPagado are overwritten with the net amount,
             // clamped at zero. For example, 50,000 with 20,000 refunded becomes 30,000, and a
@@ -380,7 +386,8 @@ public partial class ReportsViewModel : ObservableObject
         // A new list instance is assigned because the same reference would not raise change
         // notification, and that notification is what recomputes the totals through
         // RefreshPagination.
-        Resultados = new(Resultados);
+        if (ReferenceEquals(Resultados, snapshot))
+            Resultados = new(snapshot);
 
         await _dispatcher!.RunAsync(() =>
         {
@@ -444,8 +451,8 @@ public partial class ReportsViewModel : ObservableObject
             if (index >= 0)
             {
                 // The replacement row copies only a subset of fields from the reloaded sale, so
-                // breakdown text and refund figures are missing until the next report. An indexed
-                // write on a List does not notify the view.
+                // breakdown text and refund figures are missing until the next report. The list is
+                // then reassigned, because an indexed write on a List does not notify the view.
                 Resultados[index] = new ReportSaleRow
                 {
                     SaleId = sale.Id,
@@ -459,6 +466,7 @@ public partial class ReportsViewModel : ObservableObject
                     Status = sale.Status,
                     TotalPagado = sale.TotalPagado,
                 };
+                Resultados = new(Resultados);
             }
 
             ReportStatus = $"Método de pago actualizado para Mesa {row.NumeroMesa}";
@@ -556,6 +564,7 @@ public partial class ReportsViewModel : ObservableObject
                     PaymentMethod = row.PaymentMethod,
                     Status = SaleStatus.Cancelada
                 };
+                Resultados = new(Resultados);
             }
             ReportStatus = $"Venta cancelada (Mesa {row.NumeroMesa})";
             if (SeleccionActual?.SaleId == row.SaleId)
@@ -686,6 +695,7 @@ public partial class ReportsViewModel : ObservableObject
                         PaymentMethod = originalRow.PaymentMethod,
                         Status       = newStatus,
                     };
+                    Resultados = new(Resultados);
                 }
 
                 if (SeleccionActual?.SaleId == row.SaleId)
@@ -734,15 +744,15 @@ public partial class ReportsViewModel : ObservableObject
 
             foreach (var r in rows)
             {
-                // Fields are written unquoted, so a comma inside a name or payment method shifts
-                // the columns. Total uses the current culture's decimal format.
+                // Text fields are quoted when they contain commas, quotes or line breaks.
+                // Total uses the invariant decimal format.
                 sb.AppendLine(
                     $"{r.SaleDate:yyyy-MM-dd HH:mm}," +
-                    $"Mesa {r.NumeroMesa}," +
-                    $"{(string.IsNullOrEmpty(r.MeseroNombre) ? "—" : r.MeseroNombre)}," +
-                    $"{(string.IsNullOrEmpty(r.CajeroNombre) ? "—" : r.CajeroNombre)}," +
-                    $"{r.Total}," +
-                    $"{(string.IsNullOrEmpty(r.PaymentMethod) ? "—" : r.PaymentMethod)}," +
+                    $"{CsvField($"Mesa {r.NumeroMesa}")}," +
+                    $"{CsvField(string.IsNullOrEmpty(r.MeseroNombre) ? "—" : r.MeseroNombre)}," +
+                    $"{CsvField(string.IsNullOrEmpty(r.CajeroNombre) ? "—" : r.CajeroNombre)}," +
+                    $"{r.Total.ToString(CultureInfo.InvariantCulture)}," +
+                    $"{CsvField(string.IsNullOrEmpty(r.PaymentMethod) ? "—" : r.PaymentMethod)}," +
                     $"{r.Status switch { SaleStatus.Cerrada => "Cerrada", SaleStatus.Pendiente => "Pendiente", SaleStatus.Cancelada => "Cancelada", _ => r.Status.ToString() }}");
             }
 
@@ -758,6 +768,14 @@ public partial class ReportsViewModel : ObservableObject
         {
             ReportStatus = $"Error al exportar: {ex.Message}";
         }
+    }
+
+    private static string CsvField(string? value)
+    {
+        var s = value ?? "";
+        return s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0
+            ? "\"" + s.Replace("\"", "\"\"") + "\""
+            : s;
     }
 
     // Private record para distinguir tipo de ajuste en el diálogo.
