@@ -558,6 +558,7 @@ public partial class SalesOrderViewModel : ObservableObject
         // shared context.
         var order = _context.Orders.AsNoTracking()
             .Include(o => o.OrderItems).ThenInclude(oi => oi.Product)
+            .Include(o => o.OrderPayments)
             .FirstOrDefault(o => o.Id == CurrentOrder.Id);
         // The local draft is reloaded even when the order is not found. It is applied only when an
         // order exists.
