@@ -273,6 +273,7 @@ namespace RestaurantPOS.Client.ViewModels
                     }
                     catch
                     {
+                        throw;
                     }
                 }
 
