@@ -328,6 +328,10 @@ public partial class SalesOrderViewModel : ObservableObject
             // the payment persists online.
             var itemsForPreparationComplete = CompletePreparationForReleasedTable(CurrentOrder.OrderItems);
 
+            var previousOrderStatus = CurrentOrder.Status;
+            var previousClosedAt = CurrentOrder.ClosedAt;
+            var previousOperationId = CurrentOrder.OperationId;
+
             CurrentOrder.Status = OrderStatus.Closed;
             CurrentOrder.ClosedAt = DateTime.Now;
             CurrentOrder.OperationId ??= saleOperationId;
@@ -359,8 +363,8 @@ public partial class SalesOrderViewModel : ObservableObject
             try
             {
                 // Only recoverable network failures on a non-standalone station drop into the
-                // offline path. Any other error reaches the outer catch with the order already
-                // marked closed in the tracked entities.
+                // offline path. Any other error restores the order, table and payment before
+                // reaching the outer catch.
                 await _salesPaymentPersistenceService.PersistAsync(payment, terminal);
             }
             catch (Exception onlineEx) when (IsTransientReadFailure(onlineEx) && !_terminalContext.IsStandaloneStation)
@@ -437,6 +441,25 @@ public partial class SalesOrderViewModel : ObservableObject
 
                 GoBack();
                 return;
+            }
+            catch
+            {
+                _context!.Payments.Remove(payment);
+                CurrentOrder.Status = previousOrderStatus;
+                CurrentOrder.ClosedAt = previousClosedAt;
+                CurrentOrder.OperationId = previousOperationId;
+                CurrentTable.Status = TableStatus.Occupied;
+                await _openAccountService.SetLinkedTableStatusAsync(CurrentOrder.Id, TableStatus.Occupied);
+
+                try
+                {
+                    KdsServerHost.RaiseTableStatusChanged(CurrentTable.Id, CurrentTable.Status);
+                }
+                catch
+                {
+                }
+
+                throw;
             }
 
             // Inventory and the sale-completed event run only after an online persist succeeds.
