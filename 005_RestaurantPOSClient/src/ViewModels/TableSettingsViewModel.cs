@@ -748,7 +748,10 @@ namespace RestaurantPOS.Client.ViewModels
 
             return await _context.Orders
                 .AsNoTracking()
-                .AnyAsync(o => o.TableId == tableId);
+                .AnyAsync(o => o.TableId == tableId) ||
+                await _context.OrderTableLinks
+                .AsNoTracking()
+                .AnyAsync(link => link.TableId == tableId);
         }
 
         [RelayCommand]
