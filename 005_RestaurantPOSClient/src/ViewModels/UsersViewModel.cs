@@ -560,8 +560,7 @@ public partial class UsersViewModel : ObservableObject
     public async Task DesactivarUsuarioAsync(User? user)
     {
         if (user is null) return;
-        user.IsActive = false;
-        await _context.SaveChangesAsync();
+        await SetActivoAsync(user, false);
         await CargarAsync();
     }
 
@@ -625,7 +624,7 @@ public partial class UsersViewModel : ObservableObject
             if (activeAdmins <= 0)
             {
                 user.IsActive = true;
-                MessageBox.Show("No se puede desactivar el ultimo administrador activo.");
+                ShowLastAdminWarning();
                 return;
             }
         }
@@ -639,6 +638,11 @@ public partial class UsersViewModel : ObservableObject
             _ops.Release();
         }
     }
+
+    // The warning lives in its own method, so callers that never hit the last-admin case (such as
+    // DesactivarUsuarioAsync) do not load WPF when SetActivoAsync runs.
+    private static void ShowLastAdminWarning() =>
+        MessageBox.Show("No se puede desactivar el ultimo administrador activo.");
 
     [RelayCommand]
     public async Task EliminarUsuarioAsync(User? user)
