@@ -533,10 +533,12 @@ private async System.Threading.Tasks.Task<Terminal> ResolveTerminalEntityAsync(T
 
             var text = (input.ResultText ?? "").Trim();
 
-            // Current culture is tried first, then invariant, so both "1.234,50" style and
-            // "1234.50" input are accepted depending on the machine's locale.
-            if (!decimal.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out value) &&
-                !decimal.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value))
+            // Current culture is tried first without group separators, then invariant, then the
+            // current culture with group separators, so both "1.234,50" style and "1234.50" input
+            // are accepted depending on the machine's locale.
+            if (!decimal.TryParse(text, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out value) &&
+                !decimal.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value) &&
+                !decimal.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out value))
             {
                 MessageBox.Show("Monto inválido.", "Caja", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return false;

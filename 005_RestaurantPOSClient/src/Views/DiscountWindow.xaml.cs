@@ -104,7 +104,7 @@ namespace RestaurantPOS.Client.Views
                 return 0m;
             }
 
-            if (decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out var value))
+            if (decimal.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var value))
             {
                 return value;
             }
