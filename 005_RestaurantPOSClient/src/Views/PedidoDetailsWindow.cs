@@ -19,6 +19,8 @@ namespace RestaurantPOS.Client.Views
         public string PromisedAtText { get; set; }
         public DateTime? PromisedAt { get; private set; }
 
+        private const string PromisedAtFormat = "dd/MM/yyyy HH:mm";
+
         public PedidoDetailsWindow(string customerName, string phone, string deliveryAddress, string notes, string deliveryDriver, DateTime? promisedAt)
         {
             InitializeComponent();
@@ -28,9 +30,9 @@ namespace RestaurantPOS.Client.Views
             Notes = notes;
             DeliveryDriver = deliveryDriver;
             PromisedAt = promisedAt;
-            // The time is shown as day/month/year and 24-hour time so the user can edit it and
-            // TryParsePromisedAt can read it back.
-            PromisedAtText = promisedAt?.ToString("dd/MM/yyyy HH:mm", CultureInfo.CurrentCulture) ?? string.Empty;
+            // The time is shown as day/month/year and 24-hour time, the format the screen asks for,
+            // so the user can edit it and TryParsePromisedAt can read it back in any culture.
+            PromisedAtText = promisedAt?.ToString(PromisedAtFormat, CultureInfo.InvariantCulture) ?? string.Empty;
             DataContext = this;
             CustomerNameText.Focus();
             CustomerNameText.SelectAll();
@@ -75,6 +77,14 @@ namespace RestaurantPOS.Client.Views
             if (TimeSpan.TryParse(text.Trim(), CultureInfo.CurrentCulture, out var timeOnly))
             {
                 value = DateTime.Today.Add(timeOnly);
+                return true;
+            }
+
+            // The shown format is read back as written, so a month-first culture does not swap day
+            // and month.
+            if (DateTime.TryParseExact(text.Trim(), PromisedAtFormat, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var shownDate))
+            {
+                value = shownDate;
                 return true;
             }
 
