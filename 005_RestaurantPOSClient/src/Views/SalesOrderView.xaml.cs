@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Threading;
 using RestaurantPOS.Client.Helpers;
 using RestaurantPOS.Client.ViewModels;
 using RestaurantPOS.Core.Models;
@@ -189,6 +190,8 @@ public partial class SalesOrderView : UserControl
         {
             if (e.Row?.Item is OrderItem orderItem)
             {
+                // Let the grid write the edited value to the item before reading it.
+                await Dispatcher.Yield(DispatcherPriority.Background);
                 await vm.UpdateOrderItemQuantityAsync(orderItem.Id, orderItem.Quantity);
             }
             else
