@@ -130,6 +130,21 @@ public class SetupTests
     }
 
     [Fact]
+    public async Task APaymentCancelledWhileItIsTakenIsStillFiscalized()
+    {
+        using var pos = await PosDb.CreateAsync();
+        var order = await pos.OrderAsync(OrderType.TakeAway, 6);
+        using var cancel = new CancellationTokenSource();
+        var db = pos.Scope();
+        db.SavedChanges += (_, _) => cancel.Cancel();
+        var workflow = new FiscalizedPaymentWorkflow(new PaymentService(db, pos.Auth), pos.Orders, new NoOpFiscalizationService());
+
+        var result = await workflow.ProcessAsync(order.Id, PaymentMethod.Cash, 10.00m, cancel.Token);
+
+        Assert.Equal((9.50m, "NO-OP"), (result.Payment.Amount, result.Fiscalization.Provider));
+    }
+
+    [Fact]
     public async Task TheSmtpPasswordIsKeptOutOfTheRestaurantAndOnlyForItsUser()
     {
         var store = new SmtpCredentialStore();
