@@ -188,4 +188,32 @@ public class CashTests
             Directory.Delete(Path.GetDirectoryName(folder)!, true);
         }
     }
+
+    [Fact]
+    public async Task AnOrderOpenedBeforeAClosingAndPaidAfterItIsExportedWithTheClosingOfItsPayment()
+    {
+        using var pos = await PosDb.CreateAsync();
+        (await pos.Db.Restaurants.SingleAsync()).VatId = "DE123456789";
+        await pos.Db.SaveChangesAsync();
+        var register = await pos.Registers.EnsureAsync(pos.RestaurantId);
+        var start = Now.AddHours(-1);
+        var pizza = await pos.OrderAsync(OrderType.TakeAway, 6);
+        await pos.CashClosings.CreateNextAsync(pos.RestaurantId, register.Id, start, Now);
+        var from = Now;
+        await pos.Payments.ProcessPaymentAsync(pizza.Id, PaymentMethod.Cash, 10.00m);
+        await pos.CashClosings.CreateNextAsync(pos.RestaurantId, register.Id, start, Now);
+
+        var folder = Path.Combine(Directory.CreateTempSubdirectory("dsfinvk-").FullName, "export");
+        try
+        {
+            await pos.Dsfinvk.ExportAsync(pos.RestaurantId, from, Now.AddMinutes(1), folder);
+
+            var transaction = Assert.Single(File.ReadAllLines(Path.Combine(folder, "transactions.csv")).Skip(1)).Split(';');
+            Assert.Equal(pizza.Id.ToString("N"), transaction[3]);
+        }
+        finally
+        {
+            Directory.Delete(Path.GetDirectoryName(folder)!, true);
+        }
+    }
 }
