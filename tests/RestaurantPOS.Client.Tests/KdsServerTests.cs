@@ -256,6 +256,18 @@ public sealed class KdsServerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task FreeingTheTakeawayTableFromThePhoneLeavesItsOrdersOpen()
+    {
+        _app.Services.GetRequiredService<MobileWaiterPermissionsService>().SaveSettings(new MobileWaiterPermissions { CanFreeTable = true });
+        var takeaway = new Table { Name = "PARA LLEVAR", Status = TableStatus.Occupied };
+        var order = new Order { Table = takeaway, UserId = _waiter.Id, Status = OrderStatus.Open, CreatedAt = DateTime.Now };
+        Query(db => { db.Orders.Add(order); return db.SaveChanges(); });
+
+        Assert.Equal(HttpStatusCode.NotFound, (await _http.PostAsync($"/api/tables/{takeaway.Id}/free", null)).StatusCode);
+        Assert.Equal(OrderStatus.Open, Query(db => db.Orders.Single(o => o.Id == order.Id).Status));
+    }
+
+    [Fact]
     public async Task UnknownOrderAnswersNotFound()
     {
         _app.Services.GetRequiredService<MobileWaiterPermissionsService>().SaveSettings(new MobileWaiterPermissions { CanCharge = true });
