@@ -81,6 +81,26 @@ public sealed class SalesScreensTests : IDisposable
     }
 
     [Fact]
+    public async Task TheSameConfiguredLineAddedAThirdTimeStillMergesIntoOneLine()
+    {
+        var cheese = new Extra { Name = "Queso extra", Price = 15 };
+        _db.Save(cheese);
+        _db.Save(new Order { UserId = 1, Status = OrderStatus.Open, ServiceMode = OrderServiceMode.Takeaway });
+        using var context = _db.NewContext();
+        var order = await context.Orders.SingleAsync();
+        var lines = new SalesOrderItemService(context);
+        var lookup = new Dictionary<int, Extra> { [cheese.Id] = cheese };
+
+        // Each add selects one cheese per unit; the line stores them times its quantity.
+        for (var i = 0; i < 3; i++)
+            await lines.AddOrMergeConfiguredItemAsync(order, _burger, [(cheese.Id, 1)], null, lookup);
+
+        using var check = _db.NewContext();
+        var stored = await check.OrderItems.AsNoTracking().Include(i => i.Extras).ToListAsync();
+        Assert.Equal((3, 3), (Assert.Single(stored).Quantity, stored[0].Extras.Sum(e => e.Quantity)));
+    }
+
+    [Fact]
     public void SplitBillSharesExtrasAndThePromotionOverUnitsAndKeepsEachPersonsItemsWhenReopened()
     {
         var cheese = new Extra { Name = "Queso extra", Price = 15 };
