@@ -50,4 +50,16 @@ public sealed class LoginTests : IDisposable
         Assert.Equal(created.Id, (await auth.LoginAsync("gerente ", "clave-1"))?.Id);
         Assert.Equal(created.Id, auth.GetCurrentUser()?.Id);
     }
+
+    [Fact]
+    public async Task InitialSetupThatAnotherStationAlreadyCompletedAddsNoSecondAdmin()
+    {
+        _db.Save(new User { Username = "gerente", FullName = "Gerente", Role = UserRole.Admin, PasswordHash = PasswordSecurity.Hash("clave-1") });
+        var auth = _db.Services.GetRequiredService<IAuthenticationService>();
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => auth.CreateInitialAdminAsync("otro", "Otro Admin", "clave-2", "clave-2"));
+
+        using var context = _db.NewContext();
+        Assert.False(await context.Users.AnyAsync(u => u.Username == "otro"));
+    }
 }
