@@ -143,4 +143,29 @@ public sealed class InventoryTests : IDisposable
 
         Assert.Equal(3m, editor.TotalCost);
     }
+
+    [Fact]
+    public async Task InventoryImportReadsADecimalCommaStockAsTheDecimalItIs()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"inventario-{Guid.NewGuid():N}.xlsx");
+        using var context = _db.NewContext();
+        var service = new InventoryRecipesExcelService(context);
+        await service.CreateInventoryTemplateAsync(path);
+        using (var workbook = new ClosedXML.Excel.XLWorkbook(path))
+        {
+            var sheet = workbook.Worksheet("Inventario");
+            // Stock typed as text in a sheet written with a decimal comma.
+            sheet.Cell(2, 2).Value = "Sal";
+            sheet.Cell(2, 3).Value = "Kilogramo";
+            sheet.Cell(2, 4).Value = "1,5";
+            sheet.Cell(2, 6).Value = 20;
+            workbook.Save();
+        }
+
+        var preview = await service.PreviewInventoryAsync(path);
+        File.Delete(path);
+
+        Assert.Empty(preview.Errors);
+        Assert.Equal(1.5m, Assert.Single(preview.Rows).Stock);
+    }
 }
