@@ -135,14 +135,14 @@ public class DeliveryDriverService : IDeliveryDriverService
 
         // Delivered orders get only a lower bound here; the exact day is checked later against the
         // payment time, which may differ from UpdatedAtUtc.
-        var ausServiert = await _context.DeliveryOrders.AsNoTracking()
+        var dispatchedDeliveries = await _context.DeliveryOrders.AsNoTracking()
             .Where(d => d.RestaurantId == restaurantId
                         && d.DriverId != null
                         && (d.Status == DeliveryStatus.Delivered && d.UpdatedAtUtc >= fromUtc
                             || isToday && d.Status == DeliveryStatus.OutForDelivery))
             .ToListAsync();
 
-        var orderIds = ausServiert.Select(d => d.OrderId).ToList();
+        var orderIds = dispatchedDeliveries.Select(d => d.OrderId).ToList();
 
         var orders = await _context.Orders.AsNoTracking()
             .Include(o => o.Items)
@@ -156,7 +156,7 @@ public class DeliveryDriverService : IDeliveryDriverService
             .ToDictionary(g => g.Key, g => g.ToList());
 
         var rows = new List<(Guid DriverId, DriverDelivery Row)>();
-        foreach (var delivery in ausServiert)
+        foreach (var delivery in dispatchedDeliveries)
         {
             if (!orders.TryGetValue(delivery.OrderId, out var order) || order.Status == OrderStatus.Cancelled)
             {

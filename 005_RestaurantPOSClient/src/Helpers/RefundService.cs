@@ -147,10 +147,10 @@ public sealed class RefundService : IRefundService
         foreach (var p in payments)
         {
             var paymentAmount = Math.Max(0, p.Amount);
-            var pc = Math.Max(0, p.CashAmount);
-            var pcd = Math.Max(0, p.CardAmount);
-            var pt = Math.Max(0, p.TransferAmount);
-            var split = pc + pcd + pt;
+            var paymentCash = Math.Max(0, p.CashAmount);
+            var paymentCard = Math.Max(0, p.CardAmount);
+            var paymentTransfer = Math.Max(0, p.TransferAmount);
+            var split = paymentCash + paymentCard + paymentTransfer;
 
             // Sólo los cobros antiguos sin desglose son inferidos. Un pago actual
             // con desglose parcial o inconsistente debe bloquear el reembolso para evitar
@@ -160,11 +160,11 @@ public sealed class RefundService : IRefundService
                 switch ((p.PaymentMethod ?? string.Empty).Trim().ToUpperInvariant())
                 {
                     case "CASH":
-                    case "EFECTIVO": pc = paymentAmount; break;
+                    case "EFECTIVO": paymentCash = paymentAmount; break;
                     case "CARD":
-                    case "TARJETA": pcd = paymentAmount; break;
+                    case "TARJETA": paymentCard = paymentAmount; break;
                     case "TRANSFER":
-                    case "TRANSFERENCIA": pt = paymentAmount; break;
+                    case "TRANSFERENCIA": paymentTransfer = paymentAmount; break;
                     default: throw new InvalidOperationException("Un pago histórico no contiene desglose suficiente para identificar sus medios originales.");
                 }
             }
@@ -172,7 +172,7 @@ public sealed class RefundService : IRefundService
             {
                 throw new InvalidOperationException("El desglose de un pago no coincide con su importe; requiere revisión antes de devolver.");
             }
-            cash += pc; card += pcd; transfer += pt;
+            cash += paymentCash; card += paymentCard; transfer += paymentTransfer;
         }
         return (cash, card, transfer);
     }

@@ -364,9 +364,9 @@ public static class NavigationViewFactory
                     "Áreas de Preparación");
                 return true;
             case "Respaldo":
-                var ssRespaldo = services.GetRequiredService<StationSettingsService>();
+                var stationSettingsService = services.GetRequiredService<StationSettingsService>();
                 result = new NavigationViewResult(
-                    new DatabaseView { DataContext = new DatabaseViewModel(ssRespaldo) });
+                    new DatabaseView { DataContext = new DatabaseViewModel(stationSettingsService) });
                 return true;
             default:
                 // Callers must check the return value before using result, since it is null here.

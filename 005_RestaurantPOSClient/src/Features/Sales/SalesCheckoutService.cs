@@ -109,8 +109,7 @@ public sealed partial class SalesCheckoutService
         }
 
         _context.Orders.Add(request.Order);
-        var result = await FinalizePaymentAsync(request, cancellationToken);
-        return result;
+        return await FinalizePaymentAsync(request, cancellationToken);
     }
 
     public async Task<SalesSplitBillCheckoutResult> FinalizeSplitBillPaymentAsync(
@@ -648,8 +647,8 @@ public sealed partial class SalesCheckoutService
                     await _context.SaveChangesAsync(cancellationToken);
                 }
 
-                var research = await _paidOrderInventoryService.ProcessAsync(order, cancellationToken);
-                if (research.Succeeded)
+                var inventoryResult = await _paidOrderInventoryService.ProcessAsync(order, cancellationToken);
+                if (inventoryResult.Succeeded)
                 {
                     if (job is not null)
                     {
@@ -664,7 +663,7 @@ public sealed partial class SalesCheckoutService
                 else if (job is not null)
                 {
                     job.Attempts++;
-                    job.LastError = research.Exception?.Message
+                    job.LastError = inventoryResult.Exception?.Message
                                     ?? "Error no identificado al descontar inventario.";
                     // The backoff is 2^attempts minutes, with the exponent capped at 5 and the
                     // wait capped at 30 minutes: 2, 4, 8, 16, then 30 from the fifth attempt on.
