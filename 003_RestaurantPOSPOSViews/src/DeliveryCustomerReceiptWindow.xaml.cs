@@ -3,7 +3,6 @@ using RestaurantPOS.Domain;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
-using DocumentFormatFontFamily = System.Windows.Media.FontFamily;
 
 namespace RestaurantPOS.POS.Views;
 
@@ -225,7 +224,7 @@ public partial class DeliveryCustomerReceiptWindow : Window
             PageWidth = printableWidth > 0 ? Math.Min(paperWidth, printableWidth) : paperWidth,
             PagePadding = new Thickness(_restaurant.ReceiptPaperSize == ReceiptPaperSize.A4 ? 45 : 8),
             ColumnWidth = double.PositiveInfinity,
-            FontFamily = new DocumentFormatFontFamily("Arial"),
+            FontFamily = new FontFamily("Arial"),
             FontSize = bodySize
         };
         DeliveryText.Configure(document);
