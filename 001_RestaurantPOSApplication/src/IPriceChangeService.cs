@@ -2,7 +2,7 @@ using RestaurantPOS.Domain;
 
 namespace RestaurantPOS.Application;
 
-/// <summary>REW-100: previews and applies a bulk price change ("Update prices for all").</summary>
+/// <summary>Previews and applies a bulk price change ("Update prices for all").</summary>
 public interface IPriceChangeService
 {
     /// <summary>
@@ -13,7 +13,7 @@ public interface IPriceChangeService
     Task<int> ApplyAsync(Guid restaurantId, PriceChangeRequest request);
 }
 
-/// <summary>REW-100: which price list(s) a bulk change applies to ("Update prices for all").</summary>
+/// <summary>Which price list(s) a bulk change applies to ("Update prices for all").</summary>
 [Flags]
 public enum PriceTargets
 {

@@ -2,7 +2,7 @@ using RestaurantPOS.Domain;
 
 namespace RestaurantPOS.Application;
 
-/// <summary>Service interface for product category management (REW-94).</summary>
+/// <summary>Service interface for product category management.</summary>
 public interface IProductCategoryService
 {
     /// <summary>

@@ -13,6 +13,6 @@ public interface IProductService
     Task UpdateAsync(Product product);
     Task DeleteAsync(Guid id);
 
-    /// <summary>Toggles whether an item is available on the ordering screen (REW-71).</summary>
+    /// <summary>Toggles whether an item is available on the ordering screen.</summary>
     Task SetAvailabilityAsync(Guid id, bool isAvailable);
 }

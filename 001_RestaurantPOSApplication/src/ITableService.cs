@@ -9,7 +9,7 @@ public interface ITableService
     Task CreateAsync(Table table);
     Task DeleteAsync(Guid tableId);
 
-    /// <summary>Sets a table's floor-plan shape (REW-27).</summary>
+    /// <summary>Sets a table's floor-plan shape.</summary>
     Task SetShapeAsync(Guid tableId, TableShape shape);
     Task UpdateAsync(Table table);
     Task UpdateStatusAsync(Guid tableId, bool isOccupied);

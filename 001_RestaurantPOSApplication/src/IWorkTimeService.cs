@@ -3,7 +3,7 @@ using RestaurantPOS.Domain;
 namespace RestaurantPOS.Application;
 
 /// <summary>
-/// REW-36: per-restaurant roster + clock-in/clock-out + manager corrections, and the shift-handover
+/// Per-restaurant roster + clock-in/clock-out + manager corrections, and the shift-handover
 /// settlement for a closing staff member's tip-out. Restaurant-scoped.
 /// </summary>
 public interface IWorkTimeService
