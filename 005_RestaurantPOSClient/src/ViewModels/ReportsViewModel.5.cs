@@ -649,7 +649,7 @@ public partial class ReportsViewModel : ObservableObject
                 var sale = await _saleRepo.GetByIdAsync(row.SaleId);
                 if (sale is null) return;
 
-                // Centralizado en el servicio (Fase 5): deriva los flags NC legacy del
+                // Centralizado en el servicio: deriva los flags NC legacy del
                 // CreditNote y descarta el montoMaximo para mantener el caller desacoplado.
                 await _filterService.AplicarVoidOReturnAsync(
                     row.SaleId, r.Amount, r.Reason, r.Kind == RefundKind.Devolucion);

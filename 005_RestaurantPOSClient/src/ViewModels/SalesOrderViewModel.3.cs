@@ -647,7 +647,7 @@ public partial class SalesOrderViewModel : ObservableObject
     [RelayCommand]
     private async Task SendToCustomArea(string? areaName)
     {
-        // [HOLD] Forma de resolver el texto reciven del CRUD remoto en crudo con el valor trigger servido.
+        // Forma de resolver el texto reciven del CRUD remoto en crudo con el valor trigger servido.
         if (CurrentOrder == null || string.IsNullOrWhiteSpace(areaName)) return;
 
         var router = App.Services.GetRequiredService<PreparationRouterService>();
