@@ -122,8 +122,8 @@ namespace RestaurantPOS.Client.ViewModels
                     UpdatePromotionMap(promotionCatalog);
                     // The promotions entry is a placeholder category with Id -1 that exists only
                     // in memory. The Any check keeps it from being added twice.
-                    if (promotionCatalog.Products.Count > 0 && !Categories.Any(c => c.Id == -1))
-                        Categories.Add(new Category { Id = -1, Name = "Promos", IsActive = true });
+                    if (promotionCatalog.Products.Count > 0 && !Categories.Any(c => c.Id == PromotionsCategoryId))
+                        Categories.Add(new Category { Id = PromotionsCategoryId, Name = "Promos", IsActive = true });
                     NotifyMenuAvailabilityChanged();
 
                     try
@@ -149,7 +149,7 @@ namespace RestaurantPOS.Client.ViewModels
                         // Because the promotions entry is appended after the root categories, it
                         // is selected first only when there are no active root categories. Its
                         // products come from the promotion catalog, not from a category query.
-                        if (SelectedCategory.Id == -1)
+                        if (SelectedCategory.Id == PromotionsCategoryId)
                             SetPromotionProducts(promotionCatalog.Products);
                         else
                             await LoadProductsForCategory(SelectedCategory.Id);

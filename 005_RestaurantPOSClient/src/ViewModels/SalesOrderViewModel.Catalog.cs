@@ -42,10 +42,10 @@ namespace RestaurantPOS.Client.ViewModels
 
             // Id -1 marks the synthetic promotions category; it is added only when there are
             // promotions and removed when there are none, so it never appears twice.
-            var existingPromosCat = Categories.FirstOrDefault(c => c.Id == -1);
+            var existingPromosCat = Categories.FirstOrDefault(c => c.Id == PromotionsCategoryId);
             if (result.Products.Count > 0 && existingPromosCat == null)
             {
-                Categories.Add(new Category { Id = -1, Name = "Promos", IsActive = true });
+                Categories.Add(new Category { Id = PromotionsCategoryId, Name = "Promos", IsActive = true });
             }
             else if (result.Products.Count == 0 && existingPromosCat != null)
             {
@@ -55,7 +55,7 @@ namespace RestaurantPOS.Client.ViewModels
             // If the promotions category is selected and promotions disappear, selection falls
             // back to the first real category, or the product list is emptied when no other
             // category exists.
-            if (SelectedCategory?.Id == -1)
+            if (SelectedCategory?.Id == PromotionsCategoryId)
             {
                 if (result.Products.Count > 0)
                 {
@@ -63,7 +63,7 @@ namespace RestaurantPOS.Client.ViewModels
                 }
                 else
                 {
-                    SelectedCategory = Categories.FirstOrDefault(category => category.Id != -1);
+                    SelectedCategory = Categories.FirstOrDefault(category => category.Id != PromotionsCategoryId);
                     if (SelectedCategory != null)
                     {
                         await LoadProductsForCategory(SelectedCategory.Id);
