@@ -331,8 +331,7 @@ public sealed class AddOnSelectionWindow : Window
         border.AppendChild(presenter);
         // Replaces the default button chrome, so the Background, BorderBrush, BorderThickness and
         // Padding set on each chip are what gets drawn.
-        var template = new ControlTemplate(typeof(Button)) { VisualTree = border };
-        return template;
+        return new ControlTemplate(typeof(Button)) { VisualTree = border };
     }
 }
 
