@@ -36,7 +36,7 @@ public class CompositionTests
         using var peReader = new PEReader(File.OpenRead(clientPath));
         var metadata = peReader.GetMetadataReader();
         Type Mirror(string name) => client.GetType(name, throwOnError: true)!;
-        // Implementations live in the Client (005) and in Infrastructure (004).
+        // Implementations live in the Client and in Infrastructure.
         var implementationAssemblies = new[] { client, context.LoadFromAssemblyPath(typeof(RestaurantPOS.Infrastructure.Data.RestaurantDbContext).Assembly.Location) };
 
         // Service name -> implementation name; null where a factory (or AddDbContext) builds it.

@@ -14,7 +14,7 @@ namespace RestaurantPOS.POS.Tests;
 /// </summary>
 public class LocalizationTests
 {
-    private static readonly string Src = Path.Combine(RepoRoot(), "003_RestaurantPOSPOSViews", "src");
+    private static readonly string Src = Path.Combine(RepoRoot(), "RestaurantPOS.POS", "src");
     private static readonly XNamespace Xaml = "http://schemas.microsoft.com/winfx/2006/xaml";
 
     [Fact]
@@ -109,7 +109,7 @@ public class LocalizationTests
             .Select(e => e.Attribute(Xaml + "Key")!.Value)
             .ToHashSet();
 
-    /// <summary>All 003 sources with the extension, except the string dictionaries themselves.</summary>
+    /// <summary>All POS sources with the extension, except the string dictionaries themselves.</summary>
     private static IEnumerable<string> SourceFiles(string extension) =>
         Directory.EnumerateFiles(Src, "*" + extension, SearchOption.AllDirectories)
             .Where(file => !file.Contains(Path.Combine(Src, "Localization") + Path.DirectorySeparatorChar));

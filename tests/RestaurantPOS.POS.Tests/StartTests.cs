@@ -26,7 +26,7 @@ public sealed class StartTests : IDisposable
     [Fact]
     public void EveryServiceTheScreensAskForResolves()
     {
-        var src = Path.Combine(RepoRoot(), "003_RestaurantPOSPOSViews", "src");
+        var src = Path.Combine(RepoRoot(), "RestaurantPOS.POS", "src");
         var asked = Directory.EnumerateFiles(src, "*.cs", SearchOption.AllDirectories)
             .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"Get(?:Required)?Service<([\w.]+)>"))
             .Select(m => m.Groups[1].Value.Split('.')[^1])
