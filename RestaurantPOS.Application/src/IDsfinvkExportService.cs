@@ -1,13 +1,9 @@
 namespace RestaurantPOS.Application;
 
-/// GoBD "Datenexport" (DSFinV-K): writes the period's full transaction log
-/// as the DSFinV-K CSV tables into a new subdirectory of outputDirectory,
-/// ready to be zipped for a Betriebsprüfung.
 public interface IDsfinvkExportService
 {
     /// <summary>
-    /// Period bounds are UTC. The returned result carries the outcome, and the token can stop a
-    /// long export.
+    /// Exports fiscal data for a UTC time range into a directory the caller supplies.
     /// </summary>
     Task<DsfinvkExportResult> ExportAsync(
         Guid restaurantId,

@@ -1,9 +1,9 @@
 namespace RestaurantPOS.Application;
 
-/// <summary>
-/// Exposes only the fiscal provider's name, as a string.
-/// </summary>
 public interface IFiscalProviderIdentity
 {
+    /// <summary>
+    /// Name under which a provider's transactions are stored.
+    /// </summary>
     string ProviderName { get; }
 }

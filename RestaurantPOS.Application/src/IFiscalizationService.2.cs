@@ -3,7 +3,9 @@ namespace RestaurantPOS.Application;
 public interface IFiscalizationService
 {
     /// <summary>
-    /// Single entry point that turns a fiscalization request into a result.
+    /// One request in, one result out; the token allows abandoning the call.
     /// </summary>
-    Task<FiscalizationResult> FiscalizeAsync(FiscalizationRequest request, CancellationToken cancellationToken = default);
+    Task<FiscalizationResult> FiscalizeAsync(
+        FiscalizationRequest request,
+        CancellationToken cancellationToken = default);
 }

@@ -3,9 +3,7 @@ namespace RestaurantPOS.Application;
 public interface IFiscalizationService
 {
     /// <summary>
-    /// One request in, one result out; the token allows abandoning the call.
+    /// Single entry point that turns a fiscalization request into a result.
     /// </summary>
-    Task<FiscalizationResult> FiscalizeAsync(
-        FiscalizationRequest request,
-        CancellationToken cancellationToken = default);
+    Task<FiscalizationResult> FiscalizeAsync(FiscalizationRequest request, CancellationToken cancellationToken = default);
 }

@@ -1,9 +1,13 @@
-namespace RestaurantPOS.Application;
-
-public interface ITaxCalculator
+namespace RestaurantPOS.Application
 {
     /// <summary>
-    /// The input amount already includes tax, and the rate is given per call.
+    /// Calculates net, tax, and gross values from a gross (customer-paid) amount.
     /// </summary>
-    TaxCalculation CalculateFromGross(decimal grossAmount, decimal taxRate);
+    public interface ITaxCalculator
+    {
+        /// <summary>
+        /// Tax is taken out of grossAmount, not added on top.
+        /// </summary>
+        TaxCalculation CalculateFromGross(decimal grossAmount, decimal taxRate);
+    }
 }

@@ -1,13 +1,9 @@
-namespace RestaurantPOS.Application
+namespace RestaurantPOS.Application;
+
+public interface ITaxCalculator
 {
     /// <summary>
-    /// Calculates net, tax, and gross values from a gross (customer-paid) amount.
+    /// The input amount already includes tax, and the rate is given per call.
     /// </summary>
-    public interface ITaxCalculator
-    {
-        /// <summary>
-        /// Tax is taken out of grossAmount, not added on top.
-        /// </summary>
-        TaxCalculation CalculateFromGross(decimal grossAmount, decimal taxRate);
-    }
+    TaxCalculation CalculateFromGross(decimal grossAmount, decimal taxRate);
 }

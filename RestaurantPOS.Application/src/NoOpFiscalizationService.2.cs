@@ -1,23 +1,20 @@
 namespace RestaurantPOS.Application;
 
 /// <summary>
-/// Inactive fiscalizer used until a provider-specific integration is configured.
+/// Validates the request, then reports it as not fiscalized; nothing is sent anywhere.
 /// </summary>
 public sealed class NoOpFiscalizationService : IFiscalizationService
 {
-    /// <summary>
-    /// Validates the request exactly as a real fiscalizer would, then always reports not
-    /// fiscalized, so bad data still fails early.
-    /// </summary>
     public Task<FiscalizationResult> FiscalizeAsync(
         FiscalizationRequest request,
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(request);
-        // Cancellation is checked only after the null check, before any validation.
         cancellationToken.ThrowIfCancellationRequested();
         ValidateRequest(request);
 
+        // Reached only when validation passed; invalid requests throw instead of returning a
+        // result.
         return Task.FromResult(FiscalizationResult.NotFiscalized("NO-OP"));
     }
 
@@ -30,7 +27,9 @@ public sealed class NoOpFiscalizationService : IFiscalizationService
 
         if (request.OrderNumber <= 0)
         {
-            throw new ArgumentException("Order number must be greater than zero.", nameof(request));
+            throw new ArgumentException(
+                "Order number must be greater than zero.",
+                nameof(request));
         }
 
         if (request.RestaurantId == Guid.Empty)
@@ -40,27 +39,36 @@ public sealed class NoOpFiscalizationService : IFiscalizationService
 
         if (request.Amount <= 0)
         {
-            throw new ArgumentException("Fiscalization amount must be greater than zero.", nameof(request));
+            throw new ArgumentException(
+                "Fiscalization amount must be greater than zero.",
+                nameof(request));
         }
 
-        // Rejects amounts with a third decimal: 12.345 rounds to 12.34 and differs, while 12.30
-        // passes.
+        // Rejects more than two decimals: 12.345 rounds to 12.34 and differs. Trailing zeros pass,
+        // as 12.300 equals 12.30.
         if (decimal.Round(request.Amount, 2, MidpointRounding.ToEven) != request.Amount)
         {
-            throw new ArgumentException("Fiscalization amount cannot have more than two decimal places.", nameof(request));
+            throw new ArgumentException(
+                "Fiscalization amount cannot have more than two decimal places.",
+                nameof(request));
         }
 
-        // Any three characters pass after trimming and upper-casing; " eur " becomes "EUR".
+        // Normalized only for this check; null stays null and fails, " usd " passes. Only the
+        // length is checked, not letters.
         var normalizedCurrencyCode = request.CurrencyCode?.Trim().ToUpperInvariant();
         if (string.IsNullOrWhiteSpace(normalizedCurrencyCode) || normalizedCurrencyCode.Length != 3)
         {
-            throw new ArgumentException("A valid three-letter currency code is required.", nameof(request));
+            throw new ArgumentException(
+                "A valid three-letter currency code is required.",
+                nameof(request));
         }
 
-        // Local and Unspecified kinds are both rejected, even when the clock value is correct.
+        // Unspecified and Local kinds both fail.
         if (request.TransactionTimeUtc.Kind != DateTimeKind.Utc)
         {
-            throw new ArgumentException("Transaction time must be UTC.", nameof(request));
+            throw new ArgumentException(
+                "Transaction time must be UTC.",
+                nameof(request));
         }
     }
 }

@@ -1,16 +1,13 @@
+using RestaurantPOS.Domain;
+
 namespace RestaurantPOS.Application;
 
-/// <summary>Provider-neutral outcome of a notification delivery attempt.</summary>
-/// <param name="Succeeded">True when the provider confirmed delivery.</param>
-/// <param name="ErrorMessage">A short, customer-safe error description when the attempt failed.</param>
+/// <summary>
+/// Success leaves ErrorMessage null, while Failure pairs Succeeded false with the message.
+/// </summary>
 public sealed record ReservationNotificationResult(bool Succeeded, string? ErrorMessage = null)
 {
-    /// <summary>
-    /// Success carries no error message.
-    /// </summary>
     public static ReservationNotificationResult Success() => new(true);
-    /// <summary>
-    /// The message should be safe to show a customer.
-    /// </summary>
+
     public static ReservationNotificationResult Failure(string errorMessage) => new(false, errorMessage);
 }

@@ -1,11 +1,9 @@
 namespace RestaurantPOS.Infrastructure;
 
-/// <summary>
-/// Values are fixed numbers; keep them stable if outcomes are persisted.
-/// </summary>
+/// <summary>What happened when the safety copy was checked at start-up.</summary>
 public enum AutoBackupOutcome
 {
-    NotDue = 0,
-    Done = 1,
-    Failed = 2,
+    NotDue,
+    Done,
+    Failed
 }

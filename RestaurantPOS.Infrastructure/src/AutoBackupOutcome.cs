@@ -1,9 +1,11 @@
 namespace RestaurantPOS.Infrastructure;
 
-/// <summary>What happened when the safety copy was checked at start-up.</summary>
+/// <summary>
+/// Values are fixed numbers; keep them stable if outcomes are persisted.
+/// </summary>
 public enum AutoBackupOutcome
 {
-    NotDue,
-    Done,
-    Failed
+    NotDue = 0,
+    Done = 1,
+    Failed = 2,
 }
