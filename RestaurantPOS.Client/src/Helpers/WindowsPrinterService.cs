@@ -5,6 +5,7 @@ using System.Printing;
 using System.Threading.Tasks;
 using System.Windows.Documents;
 using System.Windows.Media;
+using RestaurantPOS.Client.Features.Kds;
 using RestaurantPOS.Core.Models;
 
 namespace RestaurantPOS.Client.Helpers
@@ -36,7 +37,7 @@ namespace RestaurantPOS.Client.Helpers
             // objects.
             var printOrder = CreatePrintSnapshot(order, items);
 
-            return RunOnStaThread(() =>
+            return Task.Run(() => KdsPrintExecutionService.RunOnSta(() =>
             {
                 var server = new LocalPrintServer();
                 // The printer may be given by full name or short name, compared without case.
@@ -77,28 +78,7 @@ namespace RestaurantPOS.Client.Helpers
                 // The cut is sent only after the wait, so it does not land in the middle of the
                 // ticket still printing.
                 RawPrinter.SendCut(printerName, cutMode);
-            });
-        }
-
-        private static Task RunOnStaThread(Action action)
-        {
-            var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            var thread = new System.Threading.Thread(() =>
-            {
-                try
-                {
-                    action();
-                    tcs.SetResult(true);
-                }
-                catch (Exception ex)
-                {
-                    tcs.SetException(ex);
-                }
-            });
-            thread.SetApartmentState(System.Threading.ApartmentState.STA);
-            thread.IsBackground = true;
-            thread.Start();
-            return tcs.Task;
+            }));
         }
 
         /// <summary>
