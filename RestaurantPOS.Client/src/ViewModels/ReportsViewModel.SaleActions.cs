@@ -138,30 +138,10 @@ namespace RestaurantPOS.Client.ViewModels
 
                 var items = await _context.OrderItems.Where(i => i.OrderId == id).ToListAsync();
                 var payments = await _context.Payments.Where(p => p.OrderId == id).ToListAsync();
-                var registerIds = payments.Where(p => p.CashRegisterId.HasValue).Select(p => p.CashRegisterId!.Value).Distinct().ToList();
                 // Any payment tied to a closed cash cut blocks the whole deletion. Nothing has
                 // been removed yet, so returning here leaves the sale untouched.
-                if (registerIds.Count > 0 && await _context.CashRegisters.AnyAsync(c => registerIds.Contains(c.Id) && c.ClosedAt != null))
-                {
-                    MessageBox.Show("No se puede eliminar una venta incluida en un corte cerrado.", "Registro protegido", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
-                }
-                // Sale movements are matched by ReferenceId equal to the order id, so only
-                // movements written with that order as their reference are reversed.
-                var inventoryTransactions = await _context.InventoryTransactions.Where(t => t.ReferenceId == id && t.Type == TransactionType.Sale).ToListAsync();
-                foreach (var transaction in inventoryTransactions)
-                {
-                    var itemInventory = await _context.InventoryItems.FindAsync(transaction.InventoryItemId);
-                    if (itemInventory != null)
-                    {
-                        // Subtracting each recorded sale movement's quantity applies its inverse
-                        // to the inventory item, so stock is restored before the movement rows are
-                        // deleted in the same save.
-                        itemInventory.CurrentStock -= transaction.Quantity;
-                        itemInventory.LastUpdated = DateTime.Now;
-                    }
-                }
-                _context.InventoryTransactions.RemoveRange(inventoryTransactions);
+                if (await IsInClosedCutAsync(payments)) return;
+                await RestoreSaleStockAsync(id);
 
 
                 if (items.Count > 0) _context.OrderItems.RemoveRange(items);
@@ -219,23 +199,8 @@ namespace RestaurantPOS.Client.ViewModels
                     if (order != null)
                     {
                         var payments = await _context.Payments.Where(p => p.OrderId == orderId).ToListAsync();
-                        var registerIds = payments.Where(p => p.CashRegisterId.HasValue).Select(p => p.CashRegisterId!.Value).Distinct().ToList();
-                        if (registerIds.Count > 0 && await _context.CashRegisters.AnyAsync(c => registerIds.Contains(c.Id) && c.ClosedAt != null))
-                        {
-                            MessageBox.Show("No se puede eliminar una venta incluida en un corte cerrado.", "Registro protegido", MessageBoxButton.OK, MessageBoxImage.Warning);
-                            return;
-                        }
-                        var inventoryTransactions = await _context.InventoryTransactions.Where(t => t.ReferenceId == orderId && t.Type == TransactionType.Sale).ToListAsync();
-                        foreach (var transaction in inventoryTransactions)
-                        {
-                            var itemInventory = await _context.InventoryItems.FindAsync(transaction.InventoryItemId);
-                            if (itemInventory != null)
-                            {
-                                itemInventory.CurrentStock -= transaction.Quantity;
-                                itemInventory.LastUpdated = DateTime.Now;
-                            }
-                        }
-                        _context.InventoryTransactions.RemoveRange(inventoryTransactions);
+                        if (await IsInClosedCutAsync(payments)) return;
+                        await RestoreSaleStockAsync(orderId);
                         _context.Orders.Remove(order);
                         if (!string.IsNullOrWhiteSpace(authorization.UpgradedPasswordHash)) authorization.Admin.PasswordHash = authorization.UpgradedPasswordHash;
                         await _context.SaveChangesAsync();
@@ -257,6 +222,39 @@ namespace RestaurantPOS.Client.ViewModels
                 SeleccionActual = null;
                 DetalleItems = new List<Core.Models.OrderItem>();
             }
+        }
+        /// <summary>
+        /// True, after telling the user, when a payment of the sale is counted in a closed cash cut.
+        /// </summary>
+        private async Task<bool> IsInClosedCutAsync(List<Payment> payments)
+        {
+            var registerIds = payments.Where(p => p.CashRegisterId.HasValue).Select(p => p.CashRegisterId!.Value).Distinct().ToList();
+            if (registerIds.Count > 0 && await _context.CashRegisters.AnyAsync(c => registerIds.Contains(c.Id) && c.ClosedAt != null))
+            {
+                MessageBox.Show("No se puede eliminar una venta incluida en un corte cerrado.", "Registro protegido", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return true;
+            }
+            return false;
+        }
+
+        private async Task RestoreSaleStockAsync(int orderId)
+        {
+            // Sale movements are matched by ReferenceId equal to the order id, so only
+            // movements written with that order as their reference are reversed.
+            var inventoryTransactions = await _context.InventoryTransactions.Where(t => t.ReferenceId == orderId && t.Type == TransactionType.Sale).ToListAsync();
+            foreach (var transaction in inventoryTransactions)
+            {
+                var itemInventory = await _context.InventoryItems.FindAsync(transaction.InventoryItemId);
+                if (itemInventory != null)
+                {
+                    // Subtracting each recorded sale movement's quantity applies its inverse
+                    // to the inventory item, so stock is restored before the movement rows are
+                    // deleted in the same save.
+                    itemInventory.CurrentStock -= transaction.Quantity;
+                    itemInventory.LastUpdated = DateTime.Now;
+                }
+            }
+            _context.InventoryTransactions.RemoveRange(inventoryTransactions);
         }
         // 3. MÉTODO PARA IMPRIMIR TICKET
         [RelayCommand(CanExecute = nameof(CanReimprimirTicket))]
