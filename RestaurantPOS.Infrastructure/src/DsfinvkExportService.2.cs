@@ -326,7 +326,7 @@ public sealed class DsfinvkExportService : IDsfinvkExportService
 
         // Materialise the complete bundle as a ZIP archive only after every CSV has been
         // written successfully. Always zip the normalised export directory itself.
-        var fullOutputDirectory = Path.GetFullPath(outputDirectory);
+        var fullOutputDirectory = Path.TrimEndingDirectorySeparator(Path.GetFullPath(outputDirectory));
         // The ZIP file is placed beside the export folder, not inside it. Otherwise
         // CreateFromDirectory would try to add the archive being written into itself. A root
         // directory has no parent and is therefore rejected.

@@ -1097,9 +1097,9 @@ public sealed class DsfinvkExportService : IDsfinvkExportService
                 cancellationToken);
         }
 
-        // The full path resolves a relative output directory. A root directory has no parent and
-        // is rejected below.
-        var exportDirectory = Path.GetFullPath(outputDirectory);
+        // The full path resolves a relative output directory, without a trailing separator so its
+        // parent is the folder above it. A root directory has no parent and is rejected below.
+        var exportDirectory = Path.TrimEndingDirectorySeparator(Path.GetFullPath(outputDirectory));
         var parentDirectory = Directory.GetParent(exportDirectory)?.FullName
             ?? throw new InvalidOperationException(
                 "DSFinV-K export directory must have a parent directory.");

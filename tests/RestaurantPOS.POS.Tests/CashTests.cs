@@ -91,9 +91,10 @@ public class CashTests
         var folder = Path.Combine(Directory.CreateTempSubdirectory("dsfinvk-").FullName, "export");
         try
         {
-            var result = await pos.Dsfinvk.ExportAsync(pos.RestaurantId, start, Now.AddMinutes(1), folder);
+            var result = await pos.Dsfinvk.ExportAsync(pos.RestaurantId, start, Now.AddMinutes(1), folder + Path.DirectorySeparatorChar);
 
             Assert.Equal((2, 2, 1), (result.ExportedOrders, result.ExportedPayments, result.ExportedCashClosings));
+            Assert.Equal(folder + ".zip", result.ZipFilePath);
             Assert.True(File.Exists(result.ZipFilePath));
             foreach (var table in new[] { "cashpointclosing", "transactions", "lines", "payment", "vat", "businesscases" })
                 Assert.True(File.Exists(Path.Combine(folder, table + ".csv")), table);
