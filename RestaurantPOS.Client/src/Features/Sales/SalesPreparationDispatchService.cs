@@ -27,9 +27,11 @@ public static class SalesPreparationDispatchService
     {
         if (currentOrder == null) return;
 
-        // Items marked Both are picked up here and by the bar dispatch.
+        // Items marked Both are picked up here and by the bar dispatch, which marks them sent.
+        // Items with a custom area go to that area's dispatch, as on reprint.
         var items = (currentOrder.OrderItems ?? new List<OrderItem>())
-            .Where(i => i.Status != ItemStatus.Cancelled && i.SendState == SendState.Pending && (i.Product?.KitchenArea == KitchenArea.Kitchen || i.Product?.KitchenArea == KitchenArea.Both))
+            .Where(i => i.Status != ItemStatus.Cancelled && i.SendState == SendState.Pending && (i.Product?.KitchenArea == KitchenArea.Kitchen || i.Product?.KitchenArea == KitchenArea.Both)
+                        && string.IsNullOrWhiteSpace(i.Product?.CustomAreaName))
             .ToList();
         if (items.Count == 0) return;
 
@@ -45,7 +47,7 @@ public static class SalesPreparationDispatchService
             // Items are marked sent even when no printer is configured, so they do not stay
             // pending and come back on the next send. For takeaway the warning is shown only when
             // the setting asks for it.
-            await MarkSentAndNotifyAsync(scope, items);
+            await MarkSentAndNotifyAsync(scope, items.Where(i => i.Product?.KitchenArea != KitchenArea.Both));
             return;
         }
 
@@ -64,7 +66,7 @@ public static class SalesPreparationDispatchService
         // The batch is remembered before the items are marked sent. Reprint later selects only
         // Sent items, so the remembered ids match once MarkSentAndNotifyAsync has saved.
         RememberLastPrintedBatch(currentOrder.Id, items);
-        await MarkSentAndNotifyAsync(scope, items);
+        await MarkSentAndNotifyAsync(scope, items.Where(i => i.Product?.KitchenArea != KitchenArea.Both));
     }
 
     public static async Task SendToBarAsync(Order? currentOrder, bool isTakeaway, SalesPreparationDispatchContext scope)
@@ -77,7 +79,8 @@ public static class SalesPreparationDispatchService
         if (currentOrder == null) return;
 
         var items = (currentOrder.OrderItems ?? new List<OrderItem>())
-            .Where(i => i.Status != ItemStatus.Cancelled && i.SendState == SendState.Pending && (i.Product?.KitchenArea == KitchenArea.Bar || i.Product?.KitchenArea == KitchenArea.Both))
+            .Where(i => i.Status != ItemStatus.Cancelled && i.SendState == SendState.Pending && (i.Product?.KitchenArea == KitchenArea.Bar || i.Product?.KitchenArea == KitchenArea.Both)
+                        && string.IsNullOrWhiteSpace(i.Product?.CustomAreaName))
             .ToList();
         if (items.Count == 0) return;
 
