@@ -204,15 +204,20 @@ public partial class CustomersViewModel : ObservableObject
         // Edits are made on tracked entities, so saving only persists what the grid has already
         // changed.
         if (customer is null) return;
+        // The gate is released before each LoadAsync, as in AddCustomerAsync.
         if (string.IsNullOrWhiteSpace(customer.Name))
         {
             MessageBox.Show("El cliente necesita nombre.", "Clientes", MessageBoxButton.OK, MessageBoxImage.Warning);
             // The rejected edit is undone on the tracked entity, so the next save does not write it.
-            await _context.Entry(customer).ReloadAsync();
+            await _ops.WaitAsync();
+            try { await _context.Entry(customer).ReloadAsync(); }
+            finally { _ops.Release(); }
             await LoadAsync();
             return;
         }
-        await _context.SaveChangesAsync();
+        await _ops.WaitAsync();
+        try { await _context.SaveChangesAsync(); }
+        finally { _ops.Release(); }
         await LoadAsync();
     }
 
@@ -221,13 +226,21 @@ public partial class CustomersViewModel : ObservableObject
     {
         if (customer is null) return;
         if (MessageBox.Show($"Eliminar a {customer.Name}?", "Clientes", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-        await EnsureSchemaAsync();
-        // Order references are cleared first so the delete does not leave rows pointing at a
-        // removed customer.
-        await _context.Database.ExecuteSqlInterpolatedAsync($"UPDATE dbo.Orders SET CustomerId = NULL WHERE CustomerId = {customer.Id};");
-        await _context.Database.ExecuteSqlInterpolatedAsync($"UPDATE dbo.OrderOperationalDetails SET CustomerId = NULL WHERE CustomerId = {customer.Id};");
-        _context.Customers.Remove(customer);
-        await _context.SaveChangesAsync();
+        await _ops.WaitAsync();
+        try
+        {
+            await EnsureSchemaAsync();
+            // Order references are cleared first so the delete does not leave rows pointing at a
+            // removed customer.
+            await _context.Database.ExecuteSqlInterpolatedAsync($"UPDATE dbo.Orders SET CustomerId = NULL WHERE CustomerId = {customer.Id};");
+            await _context.Database.ExecuteSqlInterpolatedAsync($"UPDATE dbo.OrderOperationalDetails SET CustomerId = NULL WHERE CustomerId = {customer.Id};");
+            _context.Customers.Remove(customer);
+            await _context.SaveChangesAsync();
+        }
+        finally
+        {
+            _ops.Release();
+        }
         await LoadAsync();
     }
 
