@@ -328,12 +328,11 @@ public sealed class StationSettingsService
 
         try
         {
-            // Overrides whatever the saved string says, so the test always encrypts and accepts a
-            // self-signed certificate.
+            // The test always encrypts and keeps the string's own certificate trust, so a
+            // self-signed certificate passes only when the string trusts it.
             var builder = new SqlConnectionStringBuilder(connectionString)
             {
                 Encrypt = SqlConnectionEncryptOption.Mandatory,
-                TrustServerCertificate = true, // Permitir certificados autofirmados del servidor local
                 ConnectTimeout = 5
             };
             using var conn = new SqlConnection(builder.ConnectionString);
