@@ -137,9 +137,8 @@ public partial class SalesTablesViewModel : ObservableObject, IDisposable
     /// </summary>
     public async Task LoadTablesAsync()
     {
-        // The semaphore only guards the _isLoading check; a second call that arrives while a load
-        // is running returns at once instead of queuing, so callers after a change (open, merge,
-        // free) may see the map from the load already in progress.
+        // The semaphore is held for the whole load, so a second call waits for the running load
+        // and then loads again with the salon selected by then; _isLoading is false by then.
         await _loadSemaphore.WaitAsync();
         if (_isLoading)
         {
@@ -151,9 +150,9 @@ public partial class SalesTablesViewModel : ObservableObject, IDisposable
 
         try
         {
-            // Cancelling the previous token cannot stop an earlier load here, because _isLoading
-            // already turned later calls away; it only covers a token left over from a load that
-            // ended without clearing it.
+            // Cancelling the previous token cannot stop an earlier load here, because later calls
+            // wait on the semaphore until it ends; it only covers a token left over from a load
+            // that ended without clearing it.
             _loadCts?.Cancel();
             _loadCts?.Dispose();
             _loadCts = new CancellationTokenSource();
