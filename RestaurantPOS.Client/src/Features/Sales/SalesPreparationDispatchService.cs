@@ -34,6 +34,7 @@ public static class SalesPreparationDispatchService
                         && string.IsNullOrWhiteSpace(i.Product?.CustomAreaName))
             .ToList();
         if (items.Count == 0) return;
+        var itemsSentHere = items.Where(i => i.Product?.KitchenArea != KitchenArea.Both).ToList();
 
         if (isTakeaway)
             await scope.EnsureCounterCustomerReferenceAsync();
@@ -47,7 +48,7 @@ public static class SalesPreparationDispatchService
             // Items are marked sent even when no printer is configured, so they do not stay
             // pending and come back on the next send. For takeaway the warning is shown only when
             // the setting asks for it.
-            await MarkSentAndNotifyAsync(scope, items.Where(i => i.Product?.KitchenArea != KitchenArea.Both));
+            await MarkSentAndNotifyAsync(scope, itemsSentHere);
             return;
         }
 
@@ -66,7 +67,7 @@ public static class SalesPreparationDispatchService
         // The batch is remembered before the items are marked sent. Reprint later selects only
         // Sent items, so the remembered ids match once MarkSentAndNotifyAsync has saved.
         RememberLastPrintedBatch(currentOrder.Id, items);
-        await MarkSentAndNotifyAsync(scope, items.Where(i => i.Product?.KitchenArea != KitchenArea.Both));
+        await MarkSentAndNotifyAsync(scope, itemsSentHere);
     }
 
     public static async Task SendToBarAsync(Order? currentOrder, bool isTakeaway, SalesPreparationDispatchContext scope)
